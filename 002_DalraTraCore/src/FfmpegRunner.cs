@@ -1,0 +1,3 @@
+using System.Buffers.Binary;
+
+namespace DalraTra.Core;

@@ -1,0 +1,6 @@
+namespace DalraTra.Core;
+
+/// <summary>
+/// Rectangle is zero, the default mask shape.
+/// </summary>
+public enum LightMaskShape { Rectangle, Ellipse }

@@ -1,0 +1,4 @@
+namespace DalraTra.Core;
+
+/// <summary>Undo/redo snapshots of the project.</summary>
+public sealed record ProjectHistory(StudioProject[] Undo, StudioProject[] Redo);

@@ -1,0 +1,24 @@
+namespace DalraTra.Core;
+
+public sealed record ProjectSaveOptions(
+    bool Package,
+    bool Video = true,
+    bool Audio = true,
+    bool Text = true,
+    bool Images = true,
+    bool History = true)
+{
+    /// <summary>
+    /// Title, Capture and Webcam are never included, and nothing is included unless Package is set;
+    /// any other kind without its own flag follows Text.
+    /// </summary>
+    public bool Includes(MediaKind kind) =>
+        kind is not (MediaKind.Title or MediaKind.Capture or MediaKind.Webcam) &&
+        Package && kind switch
+        {
+            MediaKind.Video => Video,
+            MediaKind.Audio => Audio,
+            MediaKind.Image => Images,
+            _ => Text
+        };
+}

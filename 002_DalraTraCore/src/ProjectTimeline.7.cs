@@ -1,0 +1,5 @@
+namespace DalraTra.Core;
+
+public sealed partial class ProjectTimeline
+{
+}

@@ -1,0 +1,27 @@
+namespace DalraTra.Core;
+
+/// <summary>
+/// Values are implicit, so Video is 0 and the default; inserting or reordering members changes the
+/// numbers any stored integer form maps to.
+/// </summary>
+public enum TrackKind
+{
+    Video,
+    Audio
+}
+
+/// <summary>A timeline lane holding clips, with its display height, fades, mute and
+/// volume, an optional parent track, its effect order and an optional link id.</summary>
+public sealed record ProjectTrack(
+    TrackKind Kind,
+    string Name,
+    ProjectClip[] Clips,
+    Guid Id = default,
+    double Height = 48,
+    double FadeIn = 0,
+    double FadeOut = 0,
+    bool IsMuted = false,
+    double VolumeDb = 0,
+    Guid? ParentId = null,
+    int EffectOrder = 0,
+    Guid? LinkId = null);

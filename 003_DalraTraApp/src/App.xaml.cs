@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace DalraTra.App;
+
+public partial class App : Application
+{
+}
