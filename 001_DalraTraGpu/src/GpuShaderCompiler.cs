@@ -17,7 +17,7 @@ static class GpuShaderCompiler {
       fixed (byte* sourcePointer = sourceBytes) {
         // Compiles with entry point "main" and the given profile; on failure the compiler's error
         // text becomes the exception message, with a generic message if none.
-        if (Compiler.Compile(sourcePointer, (PointerUSize)(nuint)sourceBytes.Length, "StudioGpuShader", null, null, "main", profile, flags, EffectFlags.None, ref shaderCode, ref shaderErrors).Failure)
+        if (Compiler.Compile(sourcePointer, (PointerUSize)(nuint)sourceBytes.Length, "StudioGpuShader", null, null, "main", profile, flags, EffectFlags.None, out shaderCode, out shaderErrors).Failure)
           throw new InvalidDataException(shaderErrors?.AsString() ?? "GPU shader compilation failed.");
         // Copies the bytecode into a managed array so the blob can be disposed in the finally
         // block.

@@ -335,7 +335,7 @@ public static class AiUpscaleJob
         {
             // Failures are reported as an "error" progress line on stdout with exit code 1, so the
             // caller can parse them like any other progress.
-            Console.WriteLine(JsonSerializer.Serialize(new AiUpscaleProgress("error", Message: error.Message)));
+            Console.WriteLine(JsonSerializer.Serialize(new AiUpscaleProgress("error", Detail: error.Message)));
             return 1;
         }
     }

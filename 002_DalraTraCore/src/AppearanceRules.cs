@@ -51,5 +51,10 @@ public static class AppearanceRules
   clip.Source.Kind==MediaKind.Graphic?"Graphic:"+clip.Appearance?.Graphic?.Kind:
   clip.Source.Kind.ToString();
  public static readonly CueAppearance Default=new(1,1,0,0,1,1,0,0,0,0,0);
+ /// <summary>
+ /// The source seconds a clip plays, SourceOffset plus Duration at its playback rate; a reversed
+ /// clip covers the same span backwards.
+ /// </summary>
+ public static (double Start,double End) PlaybackTimeRange(TimelineClip clip)=>(clip.SourceOffset,clip.SourceOffset+clip.Duration*clip.PlaybackRate);
 }
 public sealed record CueMetadata(string? Type,CueAppearance? Appearance,CueStyle? Style,double? FadeIn,double? FadeOut,VttPreviewProfile VttProfile);

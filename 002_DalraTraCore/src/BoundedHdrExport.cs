@@ -96,7 +96,7 @@ internal static class BoundedHdrExport
                 var useGpuComposition = gpuComposition && vulkan;
                 var plan = useGpuComposition
                     ? VulkanHdrPipeline.Plan(timeline, options, script, file, batches[i])
-                    : HybridHdrPipeline.Plan(timeline, options, Array.Empty<string>(), script, file, batches[i], discardVideo: true);
+                    : HybridHdrPipeline.Plan(timeline, options, Array.Empty<string>(), script, file, batches[i], videoOnly: true);
                 await File.WriteAllTextAsync(script, plan.Filter, new UTF8Encoding(false), token).ConfigureAwait(false);
                 long count = batches[i].Sum(s => s.End - s.Start);
                 // Maps the monotonic batch-local frame back to a section of the batch.
@@ -125,7 +125,7 @@ internal static class BoundedHdrExport
                 }
                 ReportBatch(0);
                 ExportPlan Fallback()
-                    => HybridHdrPipeline.Plan(timeline, options, Array.Empty<string>(), script, file, batches[i], discardVideo: true);
+                    => HybridHdrPipeline.Plan(timeline, options, Array.Empty<string>(), script, file, batches[i], videoOnly: true);
                 // Clearing gpuComposition here is seen by the loop condition of later iterations,
                 // because the local function captures the parameter.
                 void OnFallback(string reason)
@@ -183,7 +183,7 @@ internal static class BoundedHdrExport
         return new(number, count,
             section.Start / (double)options.FramesPerSecond, section.End / (double)options.FramesPerSecond,
             section.Layers.Select(c => timeline.Tracks[timeline.RowOf(c)].Name).Distinct().ToArray(),
-            gpuComposition ? ExportComposition.Vulkan : vulkan ? ExportComposition.Mixed : ExportComposition.Map);
+            gpuComposition ? ExportComposition.GpuColorComposition : vulkan ? ExportComposition.Mixed : ExportComposition.Gpu);
     }
 
     // Renders one part, retrying with the sequential FFmpeg composition (discard mode) when

@@ -89,12 +89,12 @@ public sealed record CaptureInput(
             Kind == CaptureInputKind.Microphone ? DeviceId : null,
             VideoSettings,
             AudioSettings,
-            CaptureCamera: false,
-            CaptureSystemAudio: false,
-            PauseTimeoutSeconds: 10,
-            CaptureFrameRate: 540,
-            CaptureCursor: false,
-            IncludeSelectedWindow: true,
+            Nvidia: false,
+            LivePreview: false,
+            PreviewFps: 10,
+            LivePreviewHeight: 540,
+            SharedPreview: false,
+            PreviewInitiallyEnabled: true,
             ProcessAudio: !IsProcessAudio ? null :
                 new ProcessAudioTarget(WindowIdentities?.FirstOrDefault(w =>
                     w.Handle == Screen?.WindowHandle)?.ProcessId ?? 0,

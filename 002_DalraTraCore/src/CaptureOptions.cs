@@ -47,9 +47,9 @@ public sealed record CaptureOptions(
         // both or neither are set. Audio can then come only from the separate endpoints or process
         // audio, never from Microphone.
         if (SharedPreview && (!LivePreview || Screen is null == (Camera is null) || Microphone is not null)) throw new InvalidDataException("Shared preview requires one video source and separate audio.");
-        // Both PreserveHdr and Sdr are refused unless Screen uses graphics capture, so only the
-        // remaining color modes work for camera-only recording.
-        if (VideoSettings?.ColorMode is CaptureColorMode.PreserveHdr or CaptureColorMode.Sdr && Screen?.GraphicsCapture != true) throw new InvalidDataException("HDR benötigt Windows Graphics Capture für Bildschirm, Fenster oder Bereich / HDR requires Windows Graphics Capture for a display, window or region.");
+        // Both HDR modes are refused unless Screen uses graphics capture, so camera-only recording
+        // stays SDR.
+        if (VideoSettings?.ColorMode is CaptureColorMode.PreserveHdr or CaptureColorMode.HdrToSdr && Screen?.GraphicsCapture != true) throw new InvalidDataException("HDR benötigt Windows Graphics Capture für Bildschirm, Fenster oder Bereich / HDR requires Windows Graphics Capture for a display, window or region.");
         // For regions smaller than 16 × 16, Sdr still passes this check.
         if (VideoSettings?.ColorMode == CaptureColorMode.PreserveHdr && Screen is { } screen && (screen.Width < 16 || screen.Height < 16)) throw new InvalidDataException("HDR-Original benötigt mindestens 16 × 16 Pixel. Für kleinere Bereiche HDR → SDR wählen / HDR originals require at least 16 × 16 pixels. Choose HDR → SDR for smaller regions.");
         if (PreviewFps is not (10 or 15 or 30 or 60)) throw new InvalidDataException("Invalid live preview frame rate.");

@@ -46,7 +46,7 @@ public sealed class CaptureSession:IAsyncDisposable{
         // value after the first "-i" with the CPU input's path. This works only because this input
         // is added first.
         if(options.Screen is {} screen){if(CpuHdrInput(options))args.AddRange(["-nostdin","-thread_queue_size","2","-nofind_stream_info","-f","matroska","-i","pipe:0"]);else{
-        InputClock(false);if(screen.GraphicsCapture){args.Add("-nofind_stream_info");bool hdr=options.VideoSettings?.ColorMode is CaptureColorMode.Hdr1000or4000or10000 or CaptureColorMode.PreserveHdr;string pixels=hdr?"rgbaf16":"bgra";
+        InputClock(false);if(screen.GraphicsCapture){args.Add("-nofind_stream_info");bool hdr=options.VideoSettings?.ColorMode is CaptureColorMode.HdrToSdr or CaptureColorMode.PreserveHdr;string pixels=hdr?"rgbaf16":"bgra";
                 args.AddRange(["-f","lavfi",
         "-i",ScreenInput(screen,hdr)+",hwdownload,format="+pixels+(hdr?","+(PqCaptureInput(options)?VideoColorConversion.CaptureEncoderPixels:VideoColorConversion.CapturePixels):""),
                 ]);
@@ -87,7 +87,7 @@ public sealed class CaptureSession:IAsyncDisposable{
             // Ultra fixes the preview at 540 lines. Performance caps it at 720. Any other level
             // uses LivePreviewHeight unchanged.
             int height=options.Performance==CapturePerformance.Ultra?540:options.Performance==CapturePerformance.Performance?Math.Min(options.LivePreviewHeight,720):options.LivePreviewHeight;
-            bool hdrTonemap=options.Screen!=null&&options.VideoSettings?.ColorMode is CaptureColorMode.Hdr1000or4000or10000 or CaptureColorMode.PreserveHdr;
+            bool hdrTonemap=options.Screen!=null&&options.VideoSettings?.ColorMode is CaptureColorMode.HdrToSdr or CaptureColorMode.PreserveHdr;
             string conversion=hdrTonemap?"format=gbrpf32le,colorchannelmixer=rr=0.8:gg=0.8:bb=0.8,zscale=p=bt709,tonemap=mobius:param=0.3:desat=0:peak=10,zscale=t=bt709:m=bt709:r=limited,format=yuv444p,pad=ceil(iw/2)*2:ceil(ih/2)*2,format=yuv420p,sidedata=mode=delete:type=MASTERING_DISPLAY_METADATA,sidedata=mode=delete:type=CONTENT_LIGHT_LEVEL,sidedata=mode=delete:type=DYNAMIC_HDR_PLUS,sidedata=mode=delete:type=DOVI_RPU_BUFFER,sidedata=mode=delete:type=DOVI_METADATA,":"";
             args.AddRange(["-map",files.Screen!=null?"0:v:0":$"{cameraInput}:v:0","-an","-vf",conversion+"fps="+Math.Min(options.PreviewFps,options.Screen?.Fps??options.Format?.Fps??options.PreviewFps).ToString(CultureInfo.InvariantCulture)+","+PreviewScale(height),"-c:v","mjpeg","-q:v","5","-threads","1","-f","image2pipe","pipe:1"]);
         }
@@ -153,7 +153,7 @@ public sealed class CaptureSession:IAsyncDisposable{
         // The shared preview replaces proxy files, so no proxies are written.
         if(options.SharedPreview)files=files with{Preview=null,ScreenPreview=null};
         var args=Arguments(options,files,clock).ToList();
-        if(!CpuHdrInput(options)&&options.VideoSettings?.ColorMode is CaptureColorMode.Hdr1000or4000or10000 or CaptureColorMode.PreserveHdr)await CaptureHdrSupport.EnsureAsync(token,PqCaptureInput(options));
+        if(!CpuHdrInput(options)&&options.VideoSettings?.ColorMode is CaptureColorMode.HdrToSdr or CaptureColorMode.PreserveHdr)await CaptureHdrSupport.EnsureAsync(token,PqCaptureInput(options));
         var cpuInput=CpuHdrInput(options)?new CaptureHdrCpuInput(options,clock??new()):null;
         if(cpuInput!=null)args[args.IndexOf("-i")+1]=cpuInput.EncoderPath;
         var si=StartInfo();

@@ -5,7 +5,7 @@ public sealed record GroupClip(
     string? TextOverride = null, CueStyle? StyleOverride = null, double? FadeIn = null, double? FadeOut = null,
     bool AudioOnly = false, VttPreviewProfile VttProfile = VttPreviewProfile.Auto,
     CueAppearance? Appearance = null, Guid? ParentId = null, int? ParentRow = null, Guid? SyncGroupId = null,
-    Guid OriginalTrackId = default, double? CaptureTimeOrigin = null);
+    Guid OriginalTrackId = default, double? CaptureTimeOrigin = null, Guid Id = default, Guid? LinkId = null);
 
 public sealed record ClipGroup(GroupClip[] Clips);
 

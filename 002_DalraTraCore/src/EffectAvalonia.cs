@@ -125,7 +125,7 @@ public static class EffectFilters
         if(settings.Kind==EffectKind.MetadataSwap)return "";
         if(settings.Kind==EffectKind.Blur)return GaussianBlur(clip,settings,unit,wide);
         if(settings.Kind==EffectKind.Animation)return MotionFilters.For(clip,canvas,wide);
-        if(settings.Kind>=EffectKind.PixelSort)return ExtendedEffectFilters.For(clip,unit,wide);
+        if(settings.Kind>=EffectKind.Brightness)return ExtendedEffectFilters.For(clip,unit,wide);
         var local="(T-"+N(clip.Start)+")";var w=Envelope(clip);
         // Register 0 holds the eased envelope and register 1 the envelope scaled by intensity;
         // value and amount read them instead of repeating the expression.

@@ -23,7 +23,7 @@ public static class ExportColor
              (GeneratedHdr.IsGenerated(c) && (c.Appearance?.HdrWhiteNits != null || c.Appearance?.HdrLight is not null))));
 
     public static bool SupportsHdr(VideoEncoder encoder) =>
-        encoder is VideoEncoder.H265 or VideoEncoder.SvtAv1 or VideoEncoder.Vp9;
+        encoder is VideoEncoder.H265 or VideoEncoder.H265Nvidia or VideoEncoder.Av1Nvidia;
 
     public static int[] Depths(ProjectTimeline timeline) =>
         timeline.AllClips.Any(c => !c.AudioOnly &&

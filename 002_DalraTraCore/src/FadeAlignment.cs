@@ -33,7 +33,7 @@ public static class FadeAlignment
         // Incoming looks forward from the start and outgoing looks backward from the end, and only
         // targets within maximum of that edge are kept.
         var direction = incoming ? 1 : -1;
-        return timeline.SnapTargets(moving)
+        return timeline.SnapTargets([moving])
             .Concat(Targets(timeline, moving, incoming).Select(t => edge + direction * t.Duration))
             .Distinct()
             .Where(time => (time - edge) * direction >= 0 && (time - edge) * direction <= maximum)

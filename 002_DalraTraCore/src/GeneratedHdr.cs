@@ -31,7 +31,7 @@ public static class GeneratedHdr
     {
         if (clip.Appearance?.LocalLight is { } local)
             return ExportColor.ToHdr(clip.Source, White(timeline, clip))
-                + local.Filter(White(timeline, clip), LocalHdrLight.SourceExpression(clip));
+                + local.Filter(White(timeline, clip), LocalHdrLight.SourceExpression(clip, "T"));
         // The animation is authored on the generated clip timeline.
         // Filter time remains local; the path below receives whole-source time.
         if (!IsGenerated(clip) || clip.Appearance?.HdrLight is not { } animation)

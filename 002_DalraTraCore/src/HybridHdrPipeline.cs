@@ -33,7 +33,7 @@ internal static class HybridHdrPipeline
             {
                 // Fades only disqualify the clip when the faded part itself falls inside the
                 // window; a fade outside the exported range is ignored.
-                if (clip.AudioOnly || clip.Source.Kind != SourceKind.Video || clip.Source.IsOffline ||
+                if (clip.AudioOnly || clip.Source.Kind != MediaKind.Video || clip.Source.IsOffline ||
                     clip.IsReversed || clip.Source.Width is not >= 144 || clip.Source.Height is not >= 144 ||
                     clip.Source.VideoCodec is not ("h264" or "hevc" or "av1") ||
                     ClipEnvelope.In(clip, track) > 0 && Overlap(clip.Start, clip.Start + ClipEnvelope.In(clip, track)) ||

@@ -158,7 +158,7 @@ public sealed class MediaInspector
             Text(video, "color_primaries"), Text(video, "color_transfer"), Text(video, "color_space"),
             Text(video, "color_range"), Text(video, "pix_fmt"), PixelDepth(video)) : null;
         return new MediaAsset(path, kind, size, timelineDuration, w, h, fps,
-            videoCodec, audioCodec, sampleRate, channels, Colors: videoColor);
+            videoCodec, audioCodec, sampleRate, channels, Color: videoColor);
     }
 
     /// <summary>Bits per channel of an ffprobe stream, from <c>bits_per_raw_sample</c> or the <c>pix_fmt</c> name.</summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Text.Json.Serialization;
 
 namespace DalraTra.Core
 {
@@ -10,15 +11,15 @@ namespace DalraTra.Core
     public sealed record MediaAsset(
         string FilePath,
         MediaKind Kind,
-        long FileSize,
-        TimeSpan? Duration,
-        int? Width,
-        int? Height,
-        double? FrameRate,
-        string? VideoCodec,
-        string? AudioCodec,
-        int? SampleRate,
-        int? Channels,
+        long FileSize = 0,
+        TimeSpan? Duration = null,
+        int? Width = null,
+        int? Height = null,
+        double? FrameRate = null,
+        string? VideoCodec = null,
+        string? AudioCodec = null,
+        int? SampleRate = null,
+        int? Channels = null,
         TextDocument? TextDocument = null,
         string? ContentHash = null,
         bool IsOffline = false,
@@ -29,7 +30,13 @@ namespace DalraTra.Core
         string? CaptureDeviceId = null,
         VideoColor? Color = null,
         CaptureInputKind? CaptureKind = null,
-        LibrarySoundReference? LibrarySound = null);
+        LibrarySoundReference? LibrarySound = null)
+    {
+        /// <summary>True for a file a live capture input writes, which must never be disposed as a
+        /// temporary preview file. Written only when set, so stored projects keep their shape.</summary>
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+        public bool IsCaptureInput { get; init; }
+    }
 
     public sealed class MediaImportException : Exception
     {

@@ -22,7 +22,7 @@ internal static class MotionFilters
         // offset added, so a clip at 10 s with offset 2 evaluates its keyframes at T-10+2.
         var time = MotionExpressions.Time(
             motion, $"T-{N(clip.Start)}+{N(clip.SourceOffset)}");
-        double Value(Func<MotionKeyframe, double> field) =>
+        string Value(Func<MotionKeyframe, double> field) =>
             MotionExpressions.Value(motion, time, field);
         bool Constant(Func<MotionKeyframe, double> field, double value) =>
             motion.Frames.All(f => field(f) == value);

@@ -23,7 +23,7 @@ internal static class NvidiaHdrPipeline
             // tolerance for float noise) means two layers overlap in time.
             if (clip.Start < previousEnd - 0.0000001) return "Gleichzeitig sichtbare HDR-Bildebenen benötigen noch CPU-Bildaufbau / Simultaneously visible HDR layers still require CPU composition.";
             previousEnd = clip.End;
-            bool unsupportedKind = asset.Kind != FileKind.Video || clip.IsReversed;
+            bool unsupportedKind = asset.Kind != MediaKind.Video || clip.IsReversed;
             if (!unsupportedKind && asset.VideoCodec is not ("hevc" or "av1")) unsupportedKind = true;
             if (unsupportedKind || !SupportedColor(asset.Color))
                 return "Diese HDR-Quelle benötigt noch CPU-Farbverarbeitung; GPU unterstützt derzeit PQ-/BT.2020-Videos mit 10 Bit / This HDR source still requires CPU colour processing; GPU currently supports 10-bit PQ/BT.2020 videos.";
@@ -74,11 +74,11 @@ internal static class NvidiaHdrPipeline
             // clips.Length.
             frameInputs[clip.Id] = i;
             if (!File.Exists(clip.Source.FilePath) || clip.Source.IsOffline) throw new IOException("Source missing: " + clip.Source.FilePath);
-            if (!clip.AudioOnly && clip.Source.Kind is FileKind.Video) arguments.AddRange(["-hwaccel", "cuda", "-hwaccel_device", "studio", "-hwaccel_output_format", "cuda"]);
+            if (!clip.AudioOnly && clip.Source.Kind is MediaKind.Video) arguments.AddRange(["-hwaccel", "cuda", "-hwaccel_device", "studio", "-hwaccel_output_format", "cuda"]);
             ExportSourceClock? timing = null;
             // A source clock is built only for video clips that cover at least one output frame;
             // the visual loop relies on this for every clip it does not send to nullsink.
-            if (!clip.AudioOnly && clip.Source.Kind is FileKind.Video && ExportPartition.At(clip.End, options.FramesPerSecond) > ExportPartition.At(clip.Start, options.FramesPerSecond))
+            if (!clip.AudioOnly && clip.Source.Kind is MediaKind.Video && ExportPartition.At(clip.End, options.FramesPerSecond) > ExportPartition.At(clip.Start, options.FramesPerSecond))
                 sourceClocks[clip.Id] = timing = ExportSourceClock.For(clip, options.FramesPerSecond, new(0, ExportPartition.At(timeline.End, options.FramesPerSecond)), false, false);
             // Without a source clock the whole source span is read: a 4 s clip at rate 1.5 takes 6
             // s of source.

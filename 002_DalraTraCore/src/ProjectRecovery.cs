@@ -24,10 +24,10 @@ public static class ProjectRecovery
                 // it.
                 var asset=sources.Count;
                 string? path=Path.Combine(Path.GetTempPath(),"albenia-title-"+Guid.NewGuid().ToString("N")+".txt");
-                sources.Add(new(path,MediaKind.Subtitle,0,TimeSpan.FromSeconds(duration),Document:new(new[]{cue},title.Text),
-                    RecordingSessionId:take.Session,CaptureInputId:take.Input));
-                clips.Add(new(asset,title.Start,duration,null,Guid.NewGuid(),0,Style:take.Style,Layout:take.Layout,
-                    RecordingSessionId:take.Session));
+                sources.Add(new(path,MediaKind.Text,0,TimeSpan.FromSeconds(duration),TextDocument:new(new[]{cue},title.Text),
+                    CaptureSessionId:take.Session,CaptureInputId:take.Input));
+                clips.Add(new(asset,title.Start,duration,null,Guid.NewGuid(),0,StyleOverride:take.Style,Appearance:take.Layout,
+                    CaptureSessionId:take.Session));
             }
             tracks[index]=tracks[index] with{Clips=clips.ToArray()};
         }

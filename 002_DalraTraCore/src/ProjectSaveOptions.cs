@@ -9,11 +9,11 @@ public sealed record ProjectSaveOptions(
     bool History = true)
 {
     /// <summary>
-    /// Title, Capture and Webcam are never included, and nothing is included unless Package is set;
+    /// Title is never included, and nothing is included unless Package is set;
     /// any other kind without its own flag follows Text.
     /// </summary>
     public bool Includes(MediaKind kind) =>
-        kind is not (MediaKind.Title or MediaKind.Capture or MediaKind.Webcam) &&
+        kind is not MediaKind.Title &&
         Package && kind switch
         {
             MediaKind.Video => Video,

@@ -48,7 +48,7 @@ public static partial class ProjectStorage
         }
         var upgraded = State(project) with { };
         var history = project.History;
-        upgraded.History = history is null ? null : new(history.Undo.Select(State).ToArray(), history.Redo.Select(State).ToArray());
+        upgraded = upgraded with { History = history is null ? null : new(history.Undo.Select(State).ToArray(), history.Redo.Select(State).ToArray()) };
         Validate(upgraded);
         return upgraded;
     }
@@ -83,12 +83,12 @@ public static partial class ProjectStorage
         }
         var mapped = State(project) with { };
         var history = project.History;
-        mapped.History = history is null ? null : new(history.Undo.Select(State).ToArray(), history.Redo.Select(State).ToArray());
+        mapped = mapped with { History = history is null ? null : new(history.Undo.Select(State).ToArray(), history.Redo.Select(State).ToArray()) };
         return mapped;
     }
 
     public static long EstimateSize(StudioProject project, bool includeMedia)
-        => EstimateSize(project, new(includeMedia, true, true, true, true, true));
+        => EstimateSize(project, new ProjectSaveOptions(includeMedia, true, true, true, true, true));
 
     public static long EstimateSize(StudioProject project, ProjectSaveOptions options)
     {
@@ -117,7 +117,7 @@ public static partial class ProjectStorage
     }
 
     public static Task SaveAsync(string path, StudioProject project, bool includeMedia, CancellationToken token = default)
-        => SaveAsync(path, project, new(includeMedia, true, true, true, true, true), token);
+        => SaveAsync(path, project, new ProjectSaveOptions(includeMedia, true, true, true, true, true), token);
 
     public static async Task SaveAsync(string path, StudioProject project, ProjectSaveOptions options, CancellationToken token = default, IProgress<ProjectStorageProgress>? progress = null)
     {
@@ -141,7 +141,7 @@ public static partial class ProjectStorage
         {
             progress?.Report(new("verify", source.FilePath, verified++, all.Length));
             token.ThrowIfCancellationRequested();
-            if (source.Kind is MediaKind.Title or MediaKind.Text or MediaKind.Subtitle) { mapped[source.FilePath] = source with { IsOffline = false }; continue; }
+            if (source.Kind is MediaKind.Title or MediaKind.Text) { mapped[source.FilePath] = source with { IsOffline = false }; continue; }
             var digest = source.ContentHash;
             var offline = source.IsOffline || !File.Exists(source.FilePath);
             if (!offline)
@@ -263,7 +263,7 @@ public static partial class ProjectStorage
                 // Packages without stored options get them inferred: a kind counts as included
                 // when any of its sources has a relative path inside the package.
                 var media = States(project).SelectMany(s => s.Sources).Where(s => !Path.IsPathFullyQualified(s.FilePath)).Select(s => s.Kind).ToHashSet();
-                project = project with { SaveOptions = new(true, media.Contains(MediaKind.Video), media.Contains(MediaKind.Audio), media.Any(k => k is MediaKind.Music or MediaKind.Voice or MediaKind.Sample), media.Contains(MediaKind.Image), project.History is not null) };
+                project = project with { SaveOptions = new(true, media.Contains(MediaKind.Video), media.Contains(MediaKind.Audio), media.Any(k => k is not (MediaKind.Video or MediaKind.Audio or MediaKind.Image)), media.Contains(MediaKind.Image), project.History is not null) };
             }
             else project = project with { SaveOptions = project.SaveOptions with { Package = true } };
             var root = Path.GetFullPath(cacheRoot);
@@ -274,7 +274,7 @@ public static partial class ProjectStorage
             foreach (var source in States(project).SelectMany(s => s.Sources).DistinctBy(s => s.FilePath, StringComparer.OrdinalIgnoreCase))
             {
                 token.ThrowIfCancellationRequested();
-                if (source.Kind is MediaKind.Title or MediaKind.Text or MediaKind.Subtitle) continue;
+                if (source.Kind is MediaKind.Title or MediaKind.Text) continue;
                 if (LibrarySoundReference.IsPortable(source)) continue;
                 if (Path.IsPathFullyQualified(source.FilePath)) continue;
                 var relative = source.FilePath.Replace('\\', '/');
@@ -304,7 +304,7 @@ public static partial class ProjectStorage
         foreach (var source in allSources)
         {
             progress?.Report(new("verify", source.FilePath, checkedSources++, allSources.Length));
-            if (source.Kind is MediaKind.Title or MediaKind.Text or MediaKind.Subtitle) { mapped[source.FilePath] = source with { IsOffline = false }; continue; }
+            if (source.Kind is MediaKind.Title or MediaKind.Text) { mapped[source.FilePath] = source with { IsOffline = false }; continue; }
             bool offline = !File.Exists(source.FilePath);
             string? digest = source.ContentHash;
             // Read failures during hashing mark the source offline instead of aborting the load.

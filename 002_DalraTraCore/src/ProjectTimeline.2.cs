@@ -57,7 +57,7 @@ public sealed partial class ProjectTimeline
         {
             split.First().SyncGroupId = null;
         }
-        foreach (var clip in AllClips.Where(clip => clip.Kind == TrackKind.Effect))
+        foreach (var clip in AllClips.Where(clip => clip.Kind == MediaKind.Effect))
             clip.Appearance = clip.Appearance with { Effect = EffectEnvelope.Fit(clip.Appearance.Effect, clip.Duration) };
         // Numbers are unique per source file, compared without case. A clip with no number gets 1
         // when it is the first of its source, otherwise the next free number past the current
@@ -291,12 +291,12 @@ public sealed partial class ProjectTimeline
         // Partners are looked for only for video or captured sources on the timeline. Video kinds
         // are ranked first, then the nearest start, then track order.
         if (RowOf(clip) < 0 || (clip.Source.Kind != MediaKind.Video && clip.Source.Capture is null)) return [];
-        Range TimeOf(TimelineClip value) => AppearanceRules.PlaybackTimeRange(value);
+        (double Start, double End) TimeOf(TimelineClip value) => AppearanceRules.PlaybackTimeRange(value);
         return AllClips.Where(c => RowOf(c) >= 0 && c != clip && c.IsEnabled && c.Source.FilePath == clip.Source.FilePath &&
             (clip.Source.Capture is not null ||
                 (clip.Source.Width == c.Source.Width && clip.Source.Height == c.Source.Height) ||
                 (clip.Source.Kind == MediaKind.Video && TimeOf(c) == TimeOf(clip))))
             .OrderBy(c => c.Source.Kind == MediaKind.Video ? 0 : 1)
-            .ThenBy(c => Math.Abs(c.Start - clip.Start)).ThenBy(c => c.Track.Clips.IndexOf(c));
+            .ThenBy(c => Math.Abs(c.Start - clip.Start)).ThenBy(c => tracks[RowOf(c)].Clips.IndexOf(c));
     }
 }

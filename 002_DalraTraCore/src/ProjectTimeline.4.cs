@@ -88,7 +88,7 @@ public sealed partial class ProjectTimeline
         finally { IsCapturePublication = false; }
     }
     public IReadOnlyList<TimelineTrack> Tracks => tracks.AsReadOnly();
-    public VideoAspectRatio AspectRatio { get; private set; } = VideoAspectRatio.Screen;
+    public VideoAspectRatio AspectRatio { get; private set; } = VideoAspectRatio.Auto;
     public ExportColorMode? ColorMode { get; private set; }
     public double SdrReferenceWhiteNits { get; private set; }
 
@@ -134,16 +134,17 @@ public sealed partial class ProjectTimeline
     public bool IsLiveChange { get; private set; }
 
     /// <summary>
-    /// Applies one interactive edit with the live flag set and restores the previous
+    /// Applies one interactive edit with the live flag set (cleared when <paramref name="coalesce"/>
+    /// is false, for a one-off edit no consumer may rate-limit) and restores the previous
     /// flags afterwards. Undo still checkpoints each burst increment.
     /// </summary>
-    private void ChangeLive(Action change, bool audioOnly = false)
+    private void ChangeLive(Action change, bool audioOnly = false, bool coalesce = true)
     {
         // The previous flags are saved so a nested live change restores the outer burst's state
         // rather than clearing it.
         var live = IsLiveChange;
         var audio = IsAudioChange;
-        IsLiveChange = true;
+        IsLiveChange = coalesce;
         IsAudioChange = audioOnly;
         try
         {

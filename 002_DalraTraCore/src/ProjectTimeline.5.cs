@@ -210,7 +210,7 @@ public sealed partial class ProjectTimeline
                 else ranges.Add((c.Start,c.End));
             // A title is taken when it overlaps a merged span by more than TimeEpsilon; a title
             // that only touches a span edge stays.
-            removed.UnionWith(AllClips.Where(c=>c.Kind==ClipKind.Title&&ranges.Any(r=>c.Start<r.End-TimelineGeometry.TimeEpsilon&&c.End>r.Start+TimelineGeometry.TimeEpsilon)));
+            removed.UnionWith(AllClips.Where(c=>c.Kind==MediaKind.Title&&ranges.Any(r=>c.Start<r.End-TimelineGeometry.TimeEpsilon&&c.End>r.Start+TimelineGeometry.TimeEpsilon)));
         }
         return removed.ToArray();
     }

@@ -50,7 +50,7 @@ public sealed partial class ProjectTimeline
         if (ActiveCaptureSession is { } session && group.Clips.Any(c => c.SyncGroupId == session)) { CaptureEditBlocked?.Invoke(this, EventArgs.Empty); return Array.Empty<TimelineClip>(); }
         var check = CheckPaste(group, time, row);
         if (mode != PasteMode.NewTracks &&
-            (!check.Compatible || mode == PasteMode.TextOnly && check.TextCollision
+            (!check.Compatible || mode == PasteMode.Unchanged && check.TextCollision
              || mode == PasteMode.TrimText && !check.CanTrim || mode == PasteMode.NextFree && check.NextFree is null))
             throw new InvalidOperationException("Die Auswahl passt hier nicht unverändert hinein.");
         if (mode == PasteMode.NextFree) time = check.NextFree!.Value;
@@ -94,10 +94,10 @@ public sealed partial class ProjectTimeline
         Changing?.Invoke(this, EventArgs.Empty);
         if (extra.Count > 0)
         {
-            // Appearance ids are remapped only when new tracks are created, so each copy gets its
-            // own appearance and does not share state with the source.
-            var exclusive = group.Clips.Where(c => c.Appearance.Id != Guid.Empty).GroupBy(c => c.Appearance.Id)
-                .ToDictionary(g => g.Key, _ => Guid.NewGuid());
+            // Swap targets are remapped only when new tracks are created, so a copied swap points at
+            // the copy of its copied track and does not share state with the source.
+            var exclusive = group.Clips.Where(c => c.OriginalTrackId != Guid.Empty).GroupBy(c => c.OriginalTrackId)
+                .ToDictionary(g => g.Key, g => extra[g.First().Row].Id);
             var copied = ids;
             for (var n = 0; n < copied.Length; n++) copied[n].copy.Appearance = MetadataSwap.Remap(copied[n].copy.Appearance, exclusive);
         }
@@ -141,9 +141,7 @@ public sealed partial class ProjectTimeline
             .Distinct().ToDictionary(l => l, _ => Guid.NewGuid());
         var additions = group.Tracks.Select(src => new TimelineTrack(src.Kind, CopyName(src.Name, copySuffix),
             src.Clips.Select(c => c with { Row = 0, Id = Guid.NewGuid(),
-                TextOverride = LinkedText(c.TextOverride, cueLinks), StyleOverride = LinkedStyle(c.StyleOverride, cueLinks), 
-                LinkId = c.LinkId is { } l ? cueLinks[l] : null,
-                Appearance = c.Appearance with { FeedbackStreamGroupId = null, FeedbackSelfContained = false, LinkedIds = [], LinkedGroupIds = [], IsTransitioning = false } }),
+                LinkId = c.LinkId is { } l ? cueLinks[l] : null }),
             src.Height, src.FadeIn, src.FadeOut, src.IsMuted, src.VolumeDb,
             src.ParentId is { } p && ids.TryGetValue(p, out var parentCopy) ? parentCopy : null, src.EffectOrder, src.LinkId is { } lid ? links[lid] : null, src.Id is { } original ? ids[original] : null)).ToArray();
         // Checked before any change is made, so a failed paste leaves the timeline untouched.

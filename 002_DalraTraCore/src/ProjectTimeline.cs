@@ -166,9 +166,9 @@ public sealed partial class ProjectTimeline
         {
             var appearance = c.Appearance ?? AppearanceRules.Default;
             var effect = (appearance.Effect is { } settings
-                // Keep new instances visibly 0.5 s like fade values written before instances were explicit.
+                // A cue without an effect gets a fade whose other side is a visible 0.5 s.
                 ? settings
-                : new EffectSettings(6, default, default, [EffectInstance.Up(appearance.Effect?.AppliedAt ?? 0.5)]))
+                : new EffectSettings(EffectKind.FadeIn))
                 with { FadeIn = incoming ? seconds : appearance.Effect?.FadeIn ?? 0.5,
                     FadeOut = incoming ? appearance.Effect?.FadeOut ?? 0.5 : seconds };
             return appearance with { Effect = effect };
@@ -176,7 +176,7 @@ public sealed partial class ProjectTimeline
     }
     public static CueMetadata CopyMetadata(TimelineClip clip)
         => new(AppearanceRules.TypeKey(clip), clip.Appearance,
-            clip.Cue is null ? clip.StyleOverride : SubtitleAppearance.Read(clip, explicitOnly: false),
+            clip.Cue is null ? clip.StyleOverride : SubtitleAppearance.Read(clip, applyPreviewProfile: true),
             clip.FadeIn, clip.FadeOut, clip.VttProfile);
     public (int Edited, int Skipped) PasteMetadata(CueMetadata metadata, IEnumerable<TimelineClip> selection)
     {
@@ -271,7 +271,7 @@ public sealed partial class ProjectTimeline
         if (!CanEditCapture([clip])) return;
         // Only graphic kinds that carry text can be edited, and setting the same text again does
         // nothing.
-        if (RowOf(clip) < 0 || clip.Appearance?.Graphic?.Kind is not (GraphicKind.Text or GraphicKind.StockTicker or GraphicKind.Handwrite or GraphicKind.KineticText) || clip.TextOverride == text) return;
+        if (RowOf(clip) < 0 || clip.Appearance?.Graphic?.Kind is not (GraphicKind.Handwrite or GraphicKind.KineticText) || clip.TextOverride == text) return;
         KineticSettings.ValidateText(clip.Appearance.Graphic, text);
         ChangeLive(() => { clip.TextOverride = text; clip.Appearance = ConstrainAppearance(clip, clip.Appearance); }, coalesce: false);
     }
@@ -279,10 +279,10 @@ public sealed partial class ProjectTimeline
     {
         if (!CanEditCapture(selection)) return;
         var edits = selection.Distinct().Where(c => RowOf(c) >= 0 && c.Cue is not null)
-            .Select(c => (Clip: c, Style: change(SubtitleAppearance.Read(c, explicitOnly: true)))).ToArray();
+            .Select(c => (Clip: c, Style: change(SubtitleAppearance.Read(c, applyPreviewProfile: false)))).ToArray();
         // Styles that come out equal to the cue's explicit style are dropped, so a change that
         // does nothing adds no undo step.
-        edits = [.. edits.Where(e => e.Style != SubtitleAppearance.Read(e.Clip, explicitOnly: true))];
+        edits = [.. edits.Where(e => e.Style != SubtitleAppearance.Read(e.Clip, applyPreviewProfile: false))];
         // Validate every edit fully before any mutation so a bad field cannot leave the edit half-applied.
         foreach (var e in edits) AppearanceRules.ValidateStyle(e.Style);
         if (edits.Length == 0) return;

@@ -2,7 +2,7 @@ namespace DalraTra.Core;
 public static class SpotifyCanvas
 {
   public static readonly VideoFrameSize Size = new(576, 1024);
-  public static bool Selected(ProjectTimeline timeline,VideoExportOptions options)=>options.AspectRatio==VideoAspectRatio.SpotifyCanvas||options.AspectRatio==VideoAspectRatio.Project&&timeline.AspectRatio==VideoAspectRatio.SpotifyCanvas;
+  public static bool Selected(ProjectTimeline timeline,VideoExportOptions options)=>options.AspectRatio==VideoAspectRatio.SpotifyCanvas||options.AspectRatio==VideoAspectRatio.Auto&&timeline.AspectRatio==VideoAspectRatio.SpotifyCanvas;
   public static int Frames(double seconds,int fps){
     // The tolerance lets a timeline length such as 8.00005 s pass, while only 30 or 60 fps is
     // accepted.

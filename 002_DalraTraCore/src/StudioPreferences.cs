@@ -33,6 +33,17 @@ public sealed record StudioPreferences(
     int CapturePreviewFps = 10,
     bool AutosaveEnabled = true)
 {
+    /// <summary>Die Werte eines frischen Scratch-Projekts.</summary>
+    public static StudioPreferences Default { get; } = new();
+
+    /// <summary>Liest die Einstellungen; fehlt die Datei oder ist sie kein gültiges JSON, gilt Default.</summary>
+    public static StudioPreferences Load(string file)
+    {
+        if (!File.Exists(file)) return Default;
+        try { return JsonSerializer.Deserialize<StudioPreferences>(File.ReadAllText(file)) ?? Default; }
+        catch (JsonException) { return Default; }
+    }
+
     /// <summary>Schreibt die Einstellungen über eine temporäre Datei, damit eine bestehende Datei nie halb überschrieben wird.</summary>
     public void Save(string file)
     {

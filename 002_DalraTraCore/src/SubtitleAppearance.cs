@@ -14,14 +14,14 @@ public static class SubtitleAppearance
     /// check.
     /// </summary>
     public static bool UsesYouTube(TimelineClip clip) => IsVtt(clip) && (clip.VttProfile == VttPreviewProfile.YouTube ||
-        (clip.VttProfile == VttPreviewProfile.FromFile && (clip.Source.TextDocument!.Original.Contains("NOTE DalraTra positioning: youtube", StringComparison.Ordinal) ||
+        (clip.VttProfile == VttPreviewProfile.Auto && (clip.Source.TextDocument!.Original.Contains("NOTE DalraTra positioning: youtube", StringComparison.Ordinal) ||
         !clip.Source.TextDocument!.Original.Contains("NOTE DalraTra positioning: webvtt", StringComparison.Ordinal) && Path.GetFileName(clip.Source.FilePath).Contains("youtube", StringComparison.OrdinalIgnoreCase))));
     public static CueStyle Read(TimelineClip clip, bool applyPreviewProfile = true)
     {
         // An explicit override wins, then a style stored on the cue, and only then is the style
         // parsed from the file.
         if ((object?)clip.StyleOverride is not null) return clip.StyleOverride;
-        if ((object?)clip.Cue?.Style is { } own) return own;
+        if (clip.Cue?.Style is { } own) return own;
         CueStyle style = new CueStyle("Segoe UI", 48, "#FFFFFF", "#B0000000", false, false, false, 50, 90, "center", "auto", "center", 94);
         string markup = clip.Cue?.Markup ?? "";
         string text = clip.Source.TextDocument?.Original ?? "";

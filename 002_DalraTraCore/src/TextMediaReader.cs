@@ -42,7 +42,7 @@ public static class TextMediaReader
         catch (DecoderFallbackException ex) { throw new MediaImportException("Die Zeichenkodierung ist ungültig. Bitte die Datei als UTF-8 speichern.", ex); }
         string extension = file.Extension.ToLowerInvariant();
         var document = await Task.Run(() => Parse(value, extension, token), token).ConfigureAwait(false);
-        return new MediaAsset(path, extension == ".palkaslyrics" ? MediaKind.Lyrics : MediaKind.Text, file.Length, TimeSpan.FromSeconds(document.Cues.Max(c => c.End)),
+        return new MediaAsset(path, MediaKind.Text, file.Length, TimeSpan.FromSeconds(document.Cues.Max(c => c.End)),
             null, null, null, extension[1..].ToUpperInvariant(), null, null, null, document);
     }
 

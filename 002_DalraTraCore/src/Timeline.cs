@@ -16,6 +16,25 @@ public sealed class TimelineTrack
         Clips = new List<TimelineClip>();
     }
 
+    /// <summary>A pasted track copy; each copied clip lands at its copied start (Offset), as Paste
+    /// places clips. A null id keeps the fresh one.</summary>
+    internal TimelineTrack(TrackKind kind, string name, IEnumerable<GroupClip> clips, double height, double fadeIn,
+        double fadeOut, bool isMuted, double volumeDb, Guid? parentId, int effectOrder, Guid? linkId, Guid? id)
+        : this(kind, name)
+    {
+        Id = id ?? Id;
+        Height = height; FadeIn = fadeIn; FadeOut = fadeOut; IsMuted = isMuted; VolumeDb = volumeDb;
+        ParentId = parentId; EffectOrder = effectOrder; LinkId = linkId;
+        Clips.AddRange(clips.Select(c => new TimelineClip
+        {
+            Id = c.Id == Guid.Empty ? Guid.NewGuid() : c.Id, Source = c.Source, Cue = c.Cue, Start = c.Offset,
+            Duration = c.Duration, SourceOffset = c.SourceOffset,
+            TextOverride = c.TextOverride, StyleOverride = c.StyleOverride, FadeIn = c.FadeIn, FadeOut = c.FadeOut,
+            AudioOnly = c.AudioOnly, VttProfile = c.VttProfile, Appearance = c.Appearance, LinkId = c.LinkId,
+            SyncGroupId = c.SyncGroupId, CaptureTimeOrigin = c.CaptureTimeOrigin
+        }));
+    }
+
     public Guid Id { get; internal set; }
     public TrackKind Kind { get; }
     public string Name { get; internal set; }
@@ -49,15 +68,23 @@ public sealed class TimelineClip
         Duration = duration.TotalSeconds;
     }
 
+    /// <summary>For copies whose initializer sets every member, as Paste does.</summary>
+    internal TimelineClip() => Source = null!;
+
     public Guid? SyncGroupId { get; internal set; }
     public StillInsertion? Still { get; internal set; }
     public Guid? CaptureSessionId { get; internal set; }
     public double? CaptureTimeOrigin { get; internal set; }
     public Guid Id { get; internal set; }
     public MediaAsset Source { get; internal set; }
+    public MediaKind Kind => Source.Kind;
+    /// <summary>Only a clip whose media is reachable can stand in for a partner.</summary>
+    public bool IsEnabled => !Source.IsOffline;
+    /// <summary>Pasted copies of linked cues share one fresh id, apart from the originals.</summary>
+    public Guid? LinkId { get; internal set; }
     public bool SupportsMediaLink => Source.Kind == MediaKind.Video || Source.Capture is not null;
     public bool IsCaptureCue => Source.Capture is not null;
-    public TextCue? Cue { get; }
+    public TextCue? Cue { get; internal set; }
     public int Number { get; internal set; }
 
     /// <summary>
@@ -102,7 +129,7 @@ public sealed class TimelineClip
     public bool AudioOnly { get; internal set; }
     public CueAppearance? Appearance { get; internal set; }
     internal (double Position, double Scale)? LocalLightClockOverride { get; set; }
-    public VttPreviewProfile? VttProfile { get; internal set; }
+    public VttPreviewProfile VttProfile { get; internal set; }
     public double End => Start + Duration;
 }
 

@@ -1,15 +1,5 @@
 namespace DalraTra.Core;
 
-/// <summary>
-/// Values are implicit, so Video is 0 and the default; inserting or reordering members changes the
-/// numbers any stored integer form maps to.
-/// </summary>
-public enum TrackKind
-{
-    Video,
-    Audio
-}
-
 /// <summary>A timeline lane holding clips, with its display height, fades, mute and
 /// volume, an optional parent track, its effect order and an optional link id.</summary>
 public sealed record ProjectTrack(

@@ -541,7 +541,7 @@ public static class VideoExport
                 progress?.Report(ExportMetrics.Progress(
                     latest.Frame, latest.TotalFrames, elapsed.Elapsed.TotalSeconds, latest.FramesPerSecond) with
                     {
-                        Stage = finalizing ? ExportStage.Finalizing : ExportStage.Encoding,
+                        Stage = finalizing ? ExportStage.Finalizing : ExportStage.Rendering,
                         Speed = speed.Update(latest.Frame, elapsed.Elapsed.TotalSeconds, finalizing),
                         Process = resources.Read(elapsed.Elapsed.TotalSeconds)
                     });

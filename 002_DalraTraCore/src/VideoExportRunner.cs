@@ -82,7 +82,7 @@ public static class VideoExportRunner
         try
         {
             await File.WriteAllTextAsync(gpuScript, gpu.Filter, new System.Text.UTF8Encoding(false), token);
-            string? detail = hybrid ? "HDR-Abschnitte laufen auf der GPU. Nur sichtbare SDR-Fenster und überlagerte Abschnitte werden auf der CPU umgerechnet und zusammengesetzt; die Codierung bleibt auf der GPU. / HDR sections run on the GPU. Only visible SDR windows and overlapping sections are converted and composited on the CPU; encoding stays on the GPU." : timeline.AllClips.Any(c => c.Source.Kind == ClipKind.Video && NvidiaLayerTransform.Needed(c.Appearance)) ? "Drehung, Zuschnitt und Hintergrundentfernung einzelner Videoebenen erfolgen auf der CPU; Dekodierung, Skalierung, Zusammenfügen und Codierung bleiben auf der GPU. / Rotation, cropping and background removal of individual video layers use the CPU; decoding, scaling, composition and encoding stay on the GPU." : null;
+            string? detail = hybrid ? "HDR-Abschnitte laufen auf der GPU. Nur sichtbare SDR-Fenster und überlagerte Abschnitte werden auf der CPU umgerechnet und zusammengesetzt; die Codierung bleibt auf der GPU. / HDR sections run on the GPU. Only visible SDR windows and overlapping sections are converted and composited on the CPU; encoding stays on the GPU." : timeline.AllClips.Any(c => c.Source.Kind == MediaKind.Video && NvidiaLayerTransform.Needed(c.Appearance)) ? "Drehung, Zuschnitt und Hintergrundentfernung einzelner Videoebenen erfolgen auf der CPU; Dekodierung, Skalierung, Zusammenfügen und Codierung bleiben auf der GPU. / Rotation, cropping and background removal of individual video layers use the CPU; decoding, scaling, composition and encoding stay on the GPU." : null;
             if (bounded) detail = $"Bildabschnitte geben ihren Grafikspeicher nach der Verarbeitung frei. Unterstützte HDR-/SDR-Ebenen werden auf der GPU umgerechnet und zusammengefügt. Der aktuelle Abschnitt zeigt den tatsächlich verwendeten Pfad. Danach werden bereits codierte Bilder mit Ton und Untertiteln zusammengeführt. / Picture batches release GPU memory after rendering. Supported HDR/SDR layers are converted and composited on the GPU. The current section shows the actual route in use. Encoded pictures are then joined with audio and subtitles.";
             // The route callback adds the GPU detail text only to GPU routes, so fallback routes
             // keep their own failure reason.
@@ -93,7 +93,7 @@ public static class VideoExportRunner
                     MixedComposition = hybrid
                 } : r),
                 (plan, ct) => bounded && ReferenceEquals(plan, gpu)
-                    ? BoundedHdrExport.RunAsync(ffmpeg, timeline, options, subtitles, candidate, progress, ct, autoRange: true)
+                    ? BoundedHdrExport.RunAsync(ffmpeg, timeline, options, subtitles, candidate, progress, ct)
                     : timeline.End > 30 * 60
                         ? BoundedSceneExport.RunAsync(ffmpeg, ffprobe, timeline, options, titles, subtitles,
                             output, positioned, regions, false, route, progress, ct)

@@ -154,7 +154,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private readonly CaptureFinalizers retiringCaptures = new();
     private readonly DispatcherTimer captureHealth = new() { Interval = TimeSpan.FromSeconds(1) };
     private readonly DispatcherTimer capturePreview = new() { Interval = TimeSpan.FromMilliseconds(100) };
-    private readonly Dictionary<Guid, (ProgressBar Bar, TextBlock Status)> captureMeters = [];
+    private readonly Dictionary<Guid, (ProgressBar Meter, TextBlock Text)> captureMeters = [];
     private readonly Dictionary<Guid, TextBlock> capturePreviewNotices = [];
     private bool livePreviewEnabled = true;
     private readonly List<CaptureStorageBuffer> captureTransfers = [];
@@ -165,7 +165,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private Dictionary<Guid, string> storedHistoryStates = [];
     private List<StudioProject> undo = [];
     private List<StudioProject> redo = [];
-    private string projectName = "Unbenanntes Projekt";
+    private string projectName = UiStrings.T("Unbenanntes Projekt", "Untitled project");
     private StudioPreferences preferences = StudioPreferences.Load(Path.Combine(SettingsDirectory, "preferences.json"));
     private readonly DispatcherTimer recoveryTimer = new(DispatcherPriority.Background) { Interval = RecoveryCheckpoint.Interval };
     private readonly RecoveryCheckpoint recoveryCheckpoint = new();
@@ -263,7 +263,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         {
             // Clearing is skipped while a real preparation is still running, so the frame-loading
             // notice does not hide its progress.
-            if (loading) showPreparation(FindResource("UiAnalysingFrame")?.ToString(), null);
+            if (loading) showPreparation(FindResource("UiPausedFrameLoading")?.ToString(), null);
             else if (!Preview.Preparing) showPreparation(null, null);
         };
         // Timestamps alone left a frozen picture and a counting clock indistinguishable.

@@ -10,69 +10,44 @@ namespace DalraTra.App;
 
 public partial class MainWindow
 {
-    readonly PersonalLibrary personalLibrary = new();
     internal const string AssetDragFormat = "DalraTra.Asset";
-    readonly AssetCatalog assetCatalog = new(SettingsDirectory);
-    readonly System.Windows.Media.MediaPlayer soundPreview = new();
     string? soundPreviewPath;
     int soundRequest;
     Button? playingSampleButton;
-    ContentControl assetPage = new();
-    readonly CaptureRegistry captureRegistry = new();
-    readonly List<CaptureSlot> captureSlots = [];
-    readonly List<string> captureProblems = [];
     CaptureConfiguration? armedCapture;
     CaptureClock? captureClock;
     Task? captureStopTask;
-    readonly CaptureFinalizers retiringCaptures;
     bool capturePreparing, captureFinishing, capturePublishing, endingCapture;
     int capturePreviousHeight;
     IDisposable? monitorNumbers;
-    readonly DispatcherTimer captureHealth, capturePreview;
     bool updatingCapturePreview, checkingCaptureHealth, configuringCapture;
     CaptureHotkeys? captureHotkeys;
     TextBlock? captureHotkeyNotice;
     StudioDialog? capturePanel;StackPanel? captureSourceRows;Button? captureEndButton;bool choosingCaptureSource;string captureRootFolder=@"D:\Aufzeichnung";
-    const string DonationUrl="https://www.paypal.com/donate/?hosted_button_id=YOUR_BUTTON_ID";readonly System.Collections.Generic.Dictionary<Guid,(ProgressBar Bar,TextBlock Notice)> captureMeters=[];readonly Dictionary<Guid,TextBlock> capturePreviewNotices=[];bool livePreviewEnabled;
-    readonly List<CaptureStorageBuffer> captureTransfers = [];
+    const string DonationUrl="https://www.paypal.com/donate/?hosted_button_id=YOUR_BUTTON_ID";
     CaptureStorageBuffer? activeCaptureStorage;
-    readonly DispatcherTimer captureTransferTimer;
     bool transferringCapturePaths;
     bool previewMuted;string? historyFeedback;
     bool refreshingInspector, choosingColour;
     CueMetadata? metadataClipboard;ClipGroup? clipboardGroup;TrackGroup? clipboardTracks;
     Window? shortcutWindow;
-    readonly DispatcherTimer hdrMonitorTimer;
-    string? hdrPreviewNotice;TimelineClip[]? historySelection;
-    readonly Dictionary<Guid,string?> storedHistoryStates=[];
-    readonly List<StudioProject> undo = [], redo = [];
     bool projectBusy, restoring, allowClose;
-    string projectName = UiStrings.T("Unbenanntes Projekt", "Untitled project");
     string savedSignature;
     string? currentProjectPath;
     ProjectSaveOptions currentSaveOptions = ProjectSaveOptions.Default;
-    StudioPreferences preferences = StudioPreferences.Default;
-    readonly DispatcherTimer recoveryTimer = new();
-    readonly RecoveryCheckpoint recoveryCheckpoint = new();
-    readonly string recoveryPath = Path.Combine(SettingsDirectory, "recovery-draft");
     FileStream? recoveryLease;string? loadedRecoveryPath;
     bool recoveryReady;Task? recoveryMirror,completedCaptureBackup;string? recoveryWarning;
     bool checkingRollback;
-    StudioStorageUsage storageUsage=StudioStorageUsage.Empty;
     bool measuringStorage;
     StorageVolume storageVolume=new(null,null);
-    readonly DispatcherTimer storageTimer=new();
-    readonly System.Threading.CancellationTokenSource updateLifetime=new();
     bool checkingUpdates;
     Velopack.UpdateManager? updateManager;
     Velopack.UpdateInfo? availableUpdate;
     UpdateCheckState updateCheckState;
     const string LegalVersion="legal-2026-10-04";
-    readonly Dictionary<string,StudioPanel> workspacePanels;
 
 [System.Runtime.InteropServices.DllImport("user32.dll")]
 static extern bool EnumDisplayMonitors(IntPtr dc,IntPtr clip,MonitorCallback callback,IntPtr data);bool changingWorkspace,closingWorkspace;
-    double dockTimelineHeight,dockLibraryWidth,dockInspectorWidth;
     readonly ProjectTimeline timeline;MediaLibrary library;CancellationTokenSource? importCancellation;MediaItem? selectedItem;string status;List<ImportFailure> importFailures;
 
     private async void AiUpscale_Click(object sender,RoutedEventArgs e)

@@ -35,6 +35,7 @@ public static class UiStrings
         ("UiPreviewQuality", "Vorschauqualität · kleinere Kopie wird einmal vorbereitet. Export bleibt unverändert.", "Preview quality · smaller copy is prepared once. Export stays unchanged."), ("UiLivePreviewQuality", "Aktuelle Live-Vorschau · eingestellt vor dem Sessionstart. Kleine Quellen werden nicht hochskaliert. Aufnahme und Export behalten ihre eigene Qualität.", "Current live preview · configured before the session starts. Smaller sources are not upscaled. Recording and export retain their own quality."),
         ("UiCancelPreviewPreparation", "Abbrechen · Cue aus Zeitleiste entfernen", "Cancel · remove cue from timeline"), ("UiCancelPreviewPreparationHint", "Umrechnung stoppen. Dieser Cue samt passendem Videoton wird entfernt; die Datei bleibt in der Medienbibliothek.", "Stop conversion. Remove this cue and its matching video audio; keep the file in the media library."),
         ("UiText55", "Rückgängig · Shift+U", "Undo · Shift+U"), ("UiText56", "Wiederholen · Shift+R", "Redo · Shift+R"),
+        ("UiPlaying", "Wiedergabe", "Playing"), ("UiPaused", "Angehalten", "Paused"),
     ];
 
     /// <summary>
