@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using DalraTra.Core;
-using DalraTra.App.Resources;
 
 namespace DalraTra.App;
 

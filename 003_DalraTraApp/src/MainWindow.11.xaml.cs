@@ -301,7 +301,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         finally { cancel?.Dispose(); }
     }
     void PreviewCache_Click(object sender, RoutedEventArgs e) => ShowPreviewCache();
-    void ShowPreviewCache(Window? owner = null)
+    void ShowTemporaryFiles(Window? owner = null)
     {
         if (IsBusy) return;
         // Preview copies are not cleared while a live capture is armed.

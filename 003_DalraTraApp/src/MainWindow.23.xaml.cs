@@ -22,6 +22,9 @@ using DalraTra.Gpu;
 namespace DalraTra.App;
 public partial class MainWindow
 {
+    /// <summary>One card of the online library: its actions use, import and play a sample of its asset.</summary>
+    private sealed class CatalogCard
+    {
     private async void Use(object sender, RoutedEventArgs e)
     {
         var installed = InstalledCatalogAsset();
@@ -61,6 +64,7 @@ public partial class MainWindow
         catch (Exception ex) when (ex is IOException or HttpRequestException or OperationCanceledException or InvalidOperationException)
         { info.Text = UiStrings.T("Hörprobe nicht verfügbar: ", "Sample unavailable: ") + ex.Message; }
         finally { play.IsEnabled = true; }
+    }
     }
 
     private sealed class SaveOptions

@@ -431,7 +431,7 @@ public partial class MainWindow
             dialog.Body.Children.Add(text);
         }
         dialog.Button(UiStrings.T("Aufnahmeordner öffnen", "Open recording folder"), () => CaptureFolder_Click(sender, e), null, true);
-        dialog.Button(UiStrings.T("Temporäre Studio-Dateien …", "Temporary studio files …"), () => ShowPreviewCache(dialog), null, true);
+        dialog.Button(UiStrings.T("Temporäre Studio-Dateien …", "Temporary studio files …"), () => ShowTemporaryFiles(dialog), null, true);
         dialog.Button(UiStrings.T("Aufnahmen · Speicher-Fallback …", "Recordings · storage fallback …"), () => ShowCaptureTransferProgress(null), null, true);
         dialog.Button(UiStrings.T("Schließen", "Close"), dialog.Close, null, true);
         dialog.ShowDialog();

@@ -48,7 +48,7 @@ public partial class MainWindow
 
 [System.Runtime.InteropServices.DllImport("user32.dll")]
 static extern bool EnumDisplayMonitors(IntPtr dc,IntPtr clip,MonitorCallback callback,IntPtr data);bool changingWorkspace,closingWorkspace;
-    readonly ProjectTimeline timeline;MediaLibrary library;CancellationTokenSource? importCancellation;MediaItem? selectedItem;string status;List<ImportFailure> importFailures;
+    MediaLibrary library;MediaItem? selectedItem;
 
     private async void AiUpscale_Click(object sender,RoutedEventArgs e)
     {

@@ -8,7 +8,7 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
 {
     private sealed partial record SeekReaderState;
 
-    public async Task<PreloadResult> PreloadAsync(double? windowSeconds, long? maximumBytes, bool? forceGpu,
+    internal async Task<PreloadResult> PreloadAsync(double? windowSeconds, long? maximumBytes, bool? forceGpu,
         Action<PreloadProgress> report, CancellationToken token)
     {
         Pause();
