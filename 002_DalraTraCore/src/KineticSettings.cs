@@ -10,7 +10,8 @@ public sealed record KineticSettings(
     double Depth = 1, double Glow = .85, bool VariedFlight = false, double SpeedSpread = .7,
     bool LateFragment = false, bool Trails = true)
 {
-    public static bool IsKinetic(GraphicSettings? g) => g?.Kind is GraphicKind.KineticText;
+    /// <summary>Fragment text and the energy orbit both move by these settings.</summary>
+    public static bool IsKinetic(GraphicSettings? g) => g?.Kind is GraphicKind.KineticText or GraphicKind.EnergyOrbit;
 
     public static void Validate(KineticSettings? s)
     {

@@ -9,11 +9,12 @@ public sealed record ProjectSaveOptions(
     bool History = true)
 {
     /// <summary>
-    /// Title is never included, and nothing is included unless Package is set;
+    /// Title and Text are never included (their cues live in the project, and opening a package
+    /// extracts neither), and nothing is included unless Package is set;
     /// any other kind without its own flag follows Text.
     /// </summary>
     public bool Includes(MediaKind kind) =>
-        kind is not MediaKind.Title &&
+        kind is not (MediaKind.Title or MediaKind.Text) &&
         Package && kind switch
         {
             MediaKind.Video => Video,

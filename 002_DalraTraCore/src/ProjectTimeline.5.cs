@@ -198,9 +198,8 @@ public sealed partial class ProjectTimeline
     }
     public TimelineClip[] RemovalClips(IEnumerable<TimelineClip> clips)
     {
-        // Despite the name, the starting set holds only the clips that pass IsCaptureLocked;
-        // unlocked clips in the selection are dropped here.
-        var removed=clips.Where(IsCaptureLocked).ToHashSet();
+        // The starting set is the selected clips still on the timeline.
+        var removed=clips.Where(IsPlaced).ToHashSet();
         // Removing linked media also removes the captions over its span.
         foreach(var group in removed.Where(c=>c.SyncGroupId is not null).GroupBy(c=>c.SyncGroupId).ToArray())
         {

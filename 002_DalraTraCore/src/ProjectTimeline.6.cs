@@ -68,6 +68,12 @@ public sealed partial class ProjectTimeline
             Appearance = c.Appearance, LinkId = c.LinkId is { } l ? links[l] : null,
             SyncGroupId = c.SyncGroupId, CaptureTimeOrigin = c.CaptureTimeOrigin
         })).ToArray();
+        // TrimText shortens each pasted video or subtitle cue to end where the cue it meets begins
+        // (CheckPaste has made sure that leaves at least 0.04 s).
+        if (mode == PasteMode.TrimText)
+            foreach (var (c, copy) in ids.Where(i => i.c.Kind is TrackKind.Video or TrackKind.Subtitle))
+                copy.Duration = tracks[row + c.Row].Clips.Where(o => o.Start < copy.End - .000001 && o.End > copy.Start + .000001)
+                    .Select(o => o.Start - copy.Start).Append(copy.Duration).Min();
         var extra = new Dictionary<int, TimelineTrack>();
         if (mode == PasteMode.NewTracks)
         {

@@ -16,7 +16,8 @@ public sealed partial class ProjectTimeline
     public const string CaptureLockMessage =
         "Dieser Capture-Cue ist während der laufenden Live-Capture-Session gesperrt. / This capture cue is locked until the live session ends.";
     private readonly List<TimelineTrack> tracks = [];
-    private readonly Dictionary<TrackKind, int> trackNumbers = [];
+    // Every kind starts at 0, so a fresh timeline can add its first track before any Restore.
+    private readonly Dictionary<TrackKind, int> trackNumbers = Enum.GetValues<TrackKind>().ToDictionary(kind => kind, _ => 0);
     // Only video and audio media carry a source range to trim.
     public static bool HasSourceBounds(TimelineClip clip)
     {
@@ -258,8 +259,7 @@ public sealed partial class ProjectTimeline
     public TimelineTrack AddGraphicTrack()
     {
         Changing?.Invoke(this, EventArgs.Empty);
-        // The row number is counted up before use, so the graphic kind's counter must already be
-        // present in trackNumbers.
+        // The row number is counted up before use.
         var track = new TimelineTrack(TrackKind.Graphic, "Grafik " + ++trackNumbers[TrackKind.Graphic]);
         tracks.Add(track);
         PublishChange();

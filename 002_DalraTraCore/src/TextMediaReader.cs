@@ -125,10 +125,10 @@ public static class TextMediaReader
 
     private static List<TextCue> ParseLrc(string value, CancellationToken token)
     {
-        // LRC offset is in milliseconds and is added to every stamp; a positive value moves lines
-        // later.
+        // LRC offset is in milliseconds and is subtracted from every stamp; as the format defines
+        // it, a positive value makes lines appear sooner.
         double offset = 0; var offsetMatch = Match(value, @"(?:^|\n)\s*\[offset:([+-]?\d+)\]");
-        if (offsetMatch.Success) offset = Number(offsetMatch.Groups[1].Value) / 1000;
+        if (offsetMatch.Success) offset = -Number(offsetMatch.Groups[1].Value) / 1000;
         var stamps = new List<(double Time, string Text, string Raw)>();
         foreach (string rawLine in value.Split('\n'))
         {

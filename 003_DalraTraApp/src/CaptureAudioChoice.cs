@@ -32,15 +32,15 @@ internal sealed class CaptureAudioChoice : StackPanel {
     internal CaptureAudioChoice(CaptureInputKind kind, IEnumerable<CaptureInput> existing, bool? includeApplicationAudio = null) {
         // Copied once so the enumerable is not re-enumerated on every selection change.
         this.existing = [.. existing];
-        Children.Add(new TextBlock { Text = kind == CaptureInputKind.HdrWindow ? UiStrings.T("Anwendungston mit erfassen · eigene Tonspur", "Include app audio · separate audio track") : UiStrings.T("Ton zu dieser Bildquelle · eigene Tonspur", "Audio for this picture source · separate audio track"), TextWrapping = TextWrapping.Wrap });
+        Children.Add(new TextBlock { Text = kind == CaptureInputKind.Window ? UiStrings.T("Anwendungston mit erfassen · eigene Tonspur", "Include app audio · separate audio track") : UiStrings.T("Ton zu dieser Bildquelle · eigene Tonspur", "Audio for this picture source · separate audio track"), TextWrapping = TextWrapping.Wrap });
         var choices = new List<Choice> { new(CaptureAudioChoiceMode.None, UiStrings.T("Keine zusätzliche Tonspur", "No additional audio track")) };
         // Window and HDR window sources put "this app's audio" first; other kinds offer choosing
         // an app, and only full screen adds all PC audio.
-        var window = kind is CaptureInputKind.Window or CaptureInputKind.HdrWindow;
+        var window = kind is CaptureInputKind.Window;
         if (window) choices.Insert(0, new(CaptureAudioChoiceMode.Window, UiStrings.T("Ton dieser Anwendung aufnehmen", "Record this app's audio")));
         else {
             choices.Add(new(CaptureAudioChoiceMode.Application, UiStrings.T("Ton einer Anwendung auswählen …", "Choose an app's audio …")));
-            if (kind == CaptureInputKind.FullScreen) choices.Add(new(CaptureAudioChoiceMode.System, UiStrings.T("Gesamten PC-Ton aufnehmen (inkl. Benachrichtigungen)", "Record all PC audio (including notifications)")));
+            if (kind == CaptureInputKind.Monitor) choices.Add(new(CaptureAudioChoiceMode.System, UiStrings.T("Gesamten PC-Ton aufnehmen (inkl. Benachrichtigungen)", "Record all PC audio (including notifications)")));
         }
         Mode.ItemsSource = choices;
         // A null setting counts as enabled, so window sources default to recording their own audio

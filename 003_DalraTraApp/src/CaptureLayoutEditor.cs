@@ -133,7 +133,7 @@ internal sealed class CaptureLayoutEditor : StackPanel, IDisposable
 		if (selection.SelectedItem is not Core.TimelineTrack track || Layout(track) is not { } clip) return;
 		preview.SelectOverlay(clip);
 		var frame = preview.ProjectCanvas;
-		Rect Bounds(Core.CueAppearance a) => CaptureTitleLayout.Bounds(clip, a, frame);
+		Rect Bounds(Core.CueAppearance a) => OverlayCanvasBounds.Bounds(clip, a, frame);
 		var isTitle = clip.Cue is not null;
 		presets.Visibility = isTitle ? Visibility.Collapsed : Visibility.Visible;
 		UpdateTitleStatus();

@@ -16,11 +16,11 @@ internal sealed class CaptureSetupFeedback : StackPanel
     private CaptureInput? app, other;
     private CaptureInput[] selected = [];
     /// <summary>
-    /// Conflict decides which button is shown: DifferentApp offers matching, any other conflict
+    /// Conflict decides which button is shown: MismatchedRemaining offers matching, any other conflict
     /// offers removal.
     /// </summary>
     private CaptureAudioConflict conflict;
-    private bool Mismatch => conflict == CaptureAudioConflict.DifferentApp;
+    private bool Mismatch => conflict == CaptureAudioConflict.MismatchedRemaining;
     internal TextBlock Message { get; } = new() { TextWrapping = TextWrapping.Wrap };
     internal Button MatchAudio { get; } = new() { Content = UiStrings.T("Separat aufgenommenen Ton hier ausschließen", "Exclude the separately recorded app here"), Margin = new(0, 8, 0, 0), Padding = new(10, 7, 10, 7), Visibility = Visibility.Collapsed };
     internal Button RemovePcAudio { get; } = new() { Content = UiStrings.T("Zusätzlichen PC-Ton entfernen", "Remove additional PC audio"), Margin = new(0, 8, 0, 0), Padding = new(10, 7, 10, 7), Visibility = Visibility.Collapsed };
@@ -39,10 +39,10 @@ internal sealed class CaptureSetupFeedback : StackPanel
         MatchAudio.Click += (_, _) => { if (Mismatch) AudioMatched?.Invoke(MatchTarget(other!, app!)); };
         RemovePcAudio.Click += (_, _) =>
         {
-            // With AppPlusSystem the full system capture is dropped and the app source is kept;
+            // With MixedSystem the full system capture is dropped and the app source is kept;
             // other conflicts drop the excluding-apps sources. Every matching id is removed, not
             // just the first.
-            var kind = conflict == CaptureAudioConflict.AppPlusSystem ? CaptureInputKind.SystemAudio : CaptureInputKind.SystemAudioExcludingApps;
+            var kind = conflict == CaptureAudioConflict.MixedSystem ? CaptureInputKind.SystemAudio : CaptureInputKind.OtherAudio;
             if (conflict != CaptureAudioConflict.None) AudioRemoved?.Invoke(selected.Where(s => s.Kind == kind).Select(s => s.Id).ToArray());
         };
     }
@@ -51,8 +51,8 @@ internal sealed class CaptureSetupFeedback : StackPanel
     {
         selected = sources.ToArray();
         conflict = CaptureAudioRules.Conflict(selected);
-        app = selected.FirstOrDefault(s => s.Kind == CaptureInputKind.ProcessAudio);
-        other = selected.FirstOrDefault(s => s.Kind == CaptureInputKind.SystemAudioExcludingApps);
+        app = selected.FirstOrDefault(s => s.Kind == CaptureInputKind.ApplicationAudio);
+        other = selected.FirstOrDefault(s => s.Kind == CaptureInputKind.OtherAudio);
         MatchAudio.Visibility = Mismatch ? Visibility.Visible : Visibility.Collapsed;
         RemovePcAudio.Visibility = conflict != CaptureAudioConflict.None && !Mismatch ? Visibility.Visible : Visibility.Collapsed;
         // A conflict always shows its rule message here, never an exception text.
@@ -81,8 +81,8 @@ internal sealed class CaptureSetupFeedback : StackPanel
     /// </summary>
     internal static CaptureInput? Suggest(CaptureInputKind kind, IEnumerable<CaptureInput> sources)
     {
-        if (kind is not (CaptureInputKind.ProcessAudio or CaptureInputKind.SystemAudioExcludingApps)) return null;
-        var complements = sources.Where(s => s.Kind == (kind == CaptureInputKind.SystemAudioExcludingApps ? CaptureInputKind.ProcessAudio : CaptureInputKind.SystemAudioExcludingApps)).ToArray();
+        if (kind is not (CaptureInputKind.ApplicationAudio or CaptureInputKind.OtherAudio)) return null;
+        var complements = sources.Where(s => s.Kind == (kind == CaptureInputKind.OtherAudio ? CaptureInputKind.ApplicationAudio : CaptureInputKind.OtherAudio)).ToArray();
         var app = complements.Length == 1 ? complements[0] : null;
         // The copy gets a fresh Id so it does not collide with the source it was made from.
         return app is null ? null : MatchTarget(app with { Id = Guid.NewGuid(), Kind = kind }, app);
@@ -94,6 +94,6 @@ internal sealed class CaptureSetupFeedback : StackPanel
         // labels. Only the first match is removed.
         foreach (var prefix in new[] { "Anwendungston · ", "App audio · ", "Übriger PC-Ton ohne · ", "Remaining PC audio excluding · ", "PC-Ton ohne · ", "PC audio excluding · " }) if (name.StartsWith(prefix, StringComparison.Ordinal)) { name = name[prefix.Length..]; break; }
         // Arrays are copied so later edits to one source do not change the other.
-        return input with { DeviceId = target.DeviceId, Screen = target.Screen, ApprovedWindows = target.ApprovedWindows?.ToArray(), WindowIdentities = target.WindowIdentities?.ToArray(), ApplicationPaths = target.ApplicationPaths?.ToArray(), Name = (input.Kind == CaptureInputKind.SystemAudioExcludingApps ? UiStrings.T("PC-Ton ohne · ", "PC audio excluding · ") : UiStrings.T("Anwendungston · ", "App audio · ")) + name };
+        return input with { DeviceId = target.DeviceId, Screen = target.Screen, ApprovedWindows = target.ApprovedWindows?.ToArray(), WindowIdentities = target.WindowIdentities?.ToArray(), ApplicationPaths = target.ApplicationPaths?.ToArray(), Name = (input.Kind == CaptureInputKind.OtherAudio ? UiStrings.T("PC-Ton ohne · ", "PC audio excluding · ") : UiStrings.T("Anwendungston · ", "App audio · ")) + name };
     }
 }

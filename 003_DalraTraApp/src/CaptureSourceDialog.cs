@@ -16,11 +16,11 @@ internal static class CaptureSourceDialog
     internal static Task<CaptureSourceSelection?> PickSelectionAsync(Window owner, CaptureInputKind kind,
         CaptureInput? previous = null, IEnumerable<CaptureInput>? sources = null)
     {
-        if (kind == CaptureInputKind.TextTitle)
+        if (kind == CaptureInputKind.MediaTitle)
             return MediaTitleDialog.PickAsync(owner, previous, sources);
         // Both app-audio kinds choose a process through its window, so they share the window list
         // with window capture.
-        var processAudio = kind is CaptureInputKind.AppAudio or CaptureInputKind.AppAudioExcluded;
+        var processAudio = kind is CaptureInputKind.ApplicationAudio or CaptureInputKind.OtherAudio;
         var windowSource = kind == CaptureInputKind.Window || processAudio;
         var dialog = new StudioDialog(owner,
             UiStrings.T("Aufnahmequelle auswählen", "Choose recording source"), 650);
@@ -40,17 +40,17 @@ internal static class CaptureSourceDialog
         var loading = false;
         dialog.Text(kind switch
         {
-            CaptureInputKind.Screen => UiStrings.T("Gesamter Bildschirm einschließlich sichtbarer Fenster und Benachrichtigungen.", "Entire display, including visible windows and notifications."),
-            CaptureInputKind.ScreenRegion => UiStrings.T("Bildschirm wählen und den gewünschten Bereich neu auswählen. Die bisherige Auswahl bleibt erhalten, bis du sie änderst.", "Choose a display and select a new region. The previous region is kept until you change it."),
+            CaptureInputKind.Monitor => UiStrings.T("Gesamter Bildschirm einschließlich sichtbarer Fenster und Benachrichtigungen.", "Entire display, including visible windows and notifications."),
+            CaptureInputKind.Region => UiStrings.T("Bildschirm wählen und den gewünschten Bereich neu auswählen. Die bisherige Auswahl bleibt erhalten, bis du sie änderst.", "Choose a display and select a new region. The previous region is kept until you change it."),
             CaptureInputKind.Window => UiStrings.T("Fenster auswählen und unten festlegen, ob dessen Ton mit aufgenommen werden soll. Weitere Einstellungen für Client-/Spielwechsel sind optional.", "Choose a window and select below whether to record its audio too. Additional settings for client/game transitions are optional."),
             CaptureInputKind.Microphone => UiStrings.T("Mikrofon separat aufnehmen. Mithören ist aus. Stumm schreibt Stille in dieselbe laufende Aufnahme.", "Record a separate microphone. Monitoring is off. Mute writes silence into the same recording."),
             CaptureInputKind.SystemAudio => UiStrings.T("Gesamter Ton dieses Windows-Ausgabegeräts – einschließlich Musik, Benachrichtigungen und Studio-Wiedergabe. Wenn nur bestimmte Programme aufgenommen werden sollen, wähle stattdessen deren Anwendungston.", "All sound from this Windows output, including music, notifications and Studio playback. To record only specific programs, select their app audio instead."),
-            CaptureInputKind.AppAudio => UiStrings.T("Nur Ton der ausgewählten Anwendung und ihrer Unterprozesse. Andere Anwendungen und das Mikrofon bleiben getrennt. Bei Browsern umfasst dies gegebenenfalls mehrere Tabs und Fenster derselben Anwendung.", "Only sound from the selected application and its child processes. Other apps and the microphone stay separate. Browsers may include multiple tabs and windows of the same application."),
-            CaptureInputKind.AppAudioExcluded => UiStrings.T("Optional: Alle PC-Geräusche außer EINER Anwendung aufnehmen, auch Benachrichtigungen. Wähle unten die auszuschließende Anwendung. Mehrere separat aufgenommene Anwendungen lassen sich hier derzeit nicht gemeinsam ausschließen. Wenn du nur Anwendungston möchtest, brauchst du diese Quelle nicht.", "Optional: Record all PC sounds except ONE app, including notifications. Select the app to exclude below. Excluding several separately recorded apps together is not supported yet. You do not need this source to record app audio only."),
+            CaptureInputKind.ApplicationAudio => UiStrings.T("Nur Ton der ausgewählten Anwendung und ihrer Unterprozesse. Andere Anwendungen und das Mikrofon bleiben getrennt. Bei Browsern umfasst dies gegebenenfalls mehrere Tabs und Fenster derselben Anwendung.", "Only sound from the selected application and its child processes. Other apps and the microphone stay separate. Browsers may include multiple tabs and windows of the same application."),
+            CaptureInputKind.OtherAudio => UiStrings.T("Optional: Alle PC-Geräusche außer EINER Anwendung aufnehmen, auch Benachrichtigungen. Wähle unten die auszuschließende Anwendung. Mehrere separat aufgenommene Anwendungen lassen sich hier derzeit nicht gemeinsam ausschließen. Wenn du nur Anwendungston möchtest, brauchst du diese Quelle nicht.", "Optional: Record all PC sounds except ONE app, including notifications. Select the app to exclude below. Excluding several separately recorded apps together is not supported yet. You do not need this source to record app audio only."),
             _ => UiStrings.T("Kamera und ein vom Gerät unterstütztes Format auswählen.", "Choose a camera and a format supported by the device.")
         });
         if (windowSource)
-            dialog.Text(kind == CaptureInputKind.AppAudioExcluded
+            dialog.Text(kind == CaptureInputKind.OtherAudio
                 ? UiStrings.T("Diese Anwendung aus dem PC-Ton ausschließen", "Exclude this app from PC audio")
                 : UiStrings.T("Verfügbare Fenster · hier auswählen", "Available windows · choose here"));
         var devices = new ComboBox { DisplayMemberPath = windowSource ? nameof(CaptureWindow.Title) : nameof(CaptureDevice.Name), Margin = new(0, 4, 0, 10) };
@@ -63,7 +63,7 @@ internal static class CaptureSourceDialog
         // and the later casts of SelectedItem would then fail.
         var fps = new ComboBox { ItemsSource = new[] { 15, 30, 60 }, SelectedItem = previous?.Screen?.Fps ?? 30, Margin = new(0, 4, 0, 10) };
         var cursor = new CheckBox { Content = UiStrings.T("Mauszeiger aufnehmen", "Include cursor"), IsChecked = previous?.Screen?.Cursor ?? true, Margin = new(0, 4, 0, 10) };
-        if (kind is CaptureInputKind.Screen or CaptureInputKind.ScreenRegion or CaptureInputKind.Window)
+        if (kind is CaptureInputKind.Monitor or CaptureInputKind.Region or CaptureInputKind.Window)
         {
             dialog.Text(UiStrings.T("Bildrate (FPS)", "Frame rate (FPS)"));
             dialog.Body.Children.Add(fps);
@@ -75,17 +75,17 @@ internal static class CaptureSourceDialog
         if (processAudio && !ProcessAudioActivation.Supported)
             status.Text = ProcessAudioActivation.Unsupported;
         // A kept region is only reused when the previous input was itself a region.
-        ScreenCaptureOptions? selectedRegion = previous?.Kind == CaptureInputKind.ScreenRegion ? previous.Screen : null;
-        var audioChoice = kind is CaptureInputKind.Screen or CaptureInputKind.ScreenRegion or CaptureInputKind.Window
+        ScreenCaptureOptions? selectedRegion = previous?.Kind == CaptureInputKind.Region ? previous.Screen : null;
+        var audioChoice = kind is CaptureInputKind.Monitor or CaptureInputKind.Region or CaptureInputKind.Window
             ? new CaptureAudioChoice(kind, existingSources, previous?.IncludeApplicationAudio)
             : null;
         // Region capture keeps its own SelectionChanged handler further down, because its context
         // depends on the picked region and not on the display.
-        if (audioChoice != null && kind != CaptureInputKind.ScreenRegion)
+        if (audioChoice != null && kind != CaptureInputKind.Region)
             devices.SelectionChanged += (_, _) => audioChoice.SetContext(devices.SelectedItem as CaptureWindow,
-                kind == CaptureInputKind.ScreenRegion ? selectedRegion : (devices.SelectedItem as CaptureDisplay)?.Options(30, false),
+                kind == CaptureInputKind.Region ? selectedRegion : (devices.SelectedItem as CaptureDisplay)?.Options(30, false),
                 devices.ItemsSource as CaptureWindow[] ?? CaptureDesktop.Windows(false, true));
-        if (kind == CaptureInputKind.ScreenRegion)
+        if (kind == CaptureInputKind.Region)
         {
             void UpdateRegion()
             {
@@ -279,7 +279,7 @@ internal static class CaptureSourceDialog
         // the source is a camera.
         devices.SelectionChanged += async (_, _) => await RefreshFormatsAsync();
         dialog.Button(windowSource ? UiStrings.T("Fensterliste aktualisieren", "Refresh windows") :
-                      kind is CaptureInputKind.Screen or CaptureInputKind.ScreenRegion ? UiStrings.T("Bildschirmliste aktualisieren", "Refresh displays") : UiStrings.T("Geräteliste aktualisieren", "Refresh devices"),
+                      kind is CaptureInputKind.Monitor or CaptureInputKind.Region ? UiStrings.T("Bildschirmliste aktualisieren", "Refresh displays") : UiStrings.T("Geräteliste aktualisieren", "Refresh devices"),
             async () => await RefreshDevicesAsync());
 
         async Task RefreshFormatsAsync()
@@ -324,7 +324,7 @@ internal static class CaptureSourceDialog
         {
             try
             {
-                if (kind is CaptureInputKind.Screen or CaptureInputKind.ScreenRegion)
+                if (kind is CaptureInputKind.Monitor or CaptureInputKind.Region)
                 {
                     var displays = CaptureDisplays.List();
                     devices.ItemsSource = displays;
@@ -374,7 +374,7 @@ internal static class CaptureSourceDialog
         var isAudio = processAudio || kind is CaptureInputKind.Microphone or CaptureInputKind.SystemAudio;
         if (!isAudio)
         {
-            if (kind is CaptureInputKind.Screen or CaptureInputKind.ScreenRegion or CaptureInputKind.Window)
+            if (kind is CaptureInputKind.Monitor or CaptureInputKind.Region or CaptureInputKind.Window)
             {
                 dialog.Text(UiStrings.T("Bildschirmfarben · passend zur Windows-HDR-Einstellung wählen", "Screen colour · match the Windows HDR setting"));
                 var colours = new ComboBox
@@ -518,13 +518,13 @@ internal static class CaptureSourceDialog
                 CaptureInput input;
                 if (devices.SelectedItem is CaptureDisplay display)
                 {
-                    var screenOptions = kind == CaptureInputKind.ScreenRegion
+                    var screenOptions = kind == CaptureInputKind.Region
                         ? (selectedRegion is { } region
                             ? region with { Fps = (int)fps.SelectedItem!, Cursor = cursor.IsChecked == true }
                             : CaptureDesktop.PickRegion(display, (int)fps.SelectedItem!, cursor.IsChecked == true, dialog))
                         : display.Options((int)fps.SelectedItem!, cursor.IsChecked == true);
                     if (screenOptions == null) return;
-                    input = new CaptureInput(id, kind, (kind == CaptureInputKind.ScreenRegion
+                    input = new CaptureInput(id, kind, (kind == CaptureInputKind.Region
                             ? UiStrings.T("Region – Bildschirm ", "Region – Display ")
                             : UiStrings.T("Screen – Bildschirm ", "Screen – Display ")) + display.Number,
                         display.DeviceName, screenOptions);
@@ -561,7 +561,7 @@ internal static class CaptureSourceDialog
                         : previous?.LastHdrColorMode
                 };
                 if (processAudio)
-                    input = input with { Name = (kind == CaptureInputKind.AppAudio
+                    input = input with { Name = (kind == CaptureInputKind.ApplicationAudio
                         ? UiStrings.T("Anwendungston · ", "App audio · ")
                         : UiStrings.T("PC-Ton ohne · ", "PC audio excluding · ")) + input.Name };
                 input.Validate(Path.GetTempPath());
@@ -589,7 +589,7 @@ internal static class CaptureSourceDialog
                 // Rules are checked on the sources as they would be after this selection, removals
                 // included.
                 var conflict = CaptureAudioRules.Conflict(selection.ApplyTo(existingSources));
-                if (conflict != CaptureAudioConflict.Compatible)
+                if (conflict != CaptureAudioConflict.None)
                     throw new IOException(UiStrings.T(
                         CaptureAudioRules.Message(conflict, false), CaptureAudioRules.Message(conflict, true)));
                 // Tone mapping and GPU HDR processing need a support check first; it may take a

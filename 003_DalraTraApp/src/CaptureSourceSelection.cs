@@ -31,11 +31,11 @@ internal sealed record CaptureSourceSelection(
     }
 
     /// <summary>
-    /// For an audio exclusion, the existing inputs that duplicate it as a screen input; otherwise none.
+    /// For an audio exclusion, the existing inputs that duplicate it as application audio; otherwise none.
     /// </summary>
     internal static CaptureInput[] IncludedByExclusion(
         CaptureInput exclusion, IEnumerable<CaptureInput> existing) =>
-        exclusion.Kind == CaptureInputKind.MacAudio
-            ? [.. existing.Where((exclusion with { Kind = CaptureInputKind.MacScreen }).Duplicates)]
+        exclusion.Kind == CaptureInputKind.OtherAudio
+            ? [.. existing.Where((exclusion with { Kind = CaptureInputKind.ApplicationAudio }).Duplicates)]
             : [];
 }

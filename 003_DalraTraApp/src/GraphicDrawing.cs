@@ -14,12 +14,12 @@ internal static class GraphicDrawing
         Geometry geometry = g.Kind switch
         {
             GraphicKind.Checkmark => Poly(new[] { P(0.05, 0.50), P(0.38, 0.92), P(0.95, 0.08) }),
-            GraphicKind.X => Poly(new[] { P(0.10, 0.10), P(0.90, 0.90) }, new[] { P(0.90, 0.10), P(0.10, 0.90) }),
-            GraphicKind.Circle or GraphicKind.Dot => new EllipseGeometry(bounds),
-            GraphicKind.Arrow or GraphicKind.Bullet => Poly(new[] { P(0.05, 0.50), P(0.95, 0.50) }, new[] { P(0.65, 0.15), P(0.95, 0.50), P(0.65, 0.85) }),
+            GraphicKind.Cross => Poly(new[] { P(0.10, 0.10), P(0.90, 0.90) }, new[] { P(0.90, 0.10), P(0.10, 0.90) }),
+            GraphicKind.Circle or GraphicKind.DrawCircle => new EllipseGeometry(bounds),
+            GraphicKind.Arrow or GraphicKind.DrawArrow => Poly(new[] { P(0.05, 0.50), P(0.95, 0.50) }, new[] { P(0.65, 0.15), P(0.95, 0.50), P(0.65, 0.85) }),
             GraphicKind.Underline => Poly(new[] { P(0.0, 0.80), P(1.0, 0.80) }),
-            GraphicKind.DoubleUnderline => Poly(new[] { P(0.0, 0.40), P(1.0, 0.40) }, new[] { P(0.02, 0.60), P(0.98, 0.60) }),
-            GraphicKind.Label when text is not null => text.BuildGeometry(new Point(bounds.X + g.Padding * unit, bounds.Y + g.Padding * unit)),
+            GraphicKind.Marker => Poly(new[] { P(0.0, 0.40), P(1.0, 0.40) }, new[] { P(0.02, 0.60), P(0.98, 0.60) }),
+            GraphicKind.Handwrite when text is not null => text.BuildGeometry(new Point(bounds.X + g.Padding * unit, bounds.Y + g.Padding * unit)),
             _ => new RectangleGeometry(bounds)
         };
         return geometry;

@@ -71,7 +71,7 @@ internal static class GraphicOverlay
     {
         // Stroke width is at least one unit before scaling.
         var width = Math.Max(1, settings.StrokeWidth) * unit;
-        if (settings.Kind == GraphicKind.Highlight)
+        if (settings.Kind == GraphicKind.Marker)
             width = Math.Max(width, bounds.Height * .30);
         var pen = new Pen(
             TextOverlay.ColorBrush(settings.Color, Brushes.Orange), width)
@@ -82,7 +82,7 @@ internal static class GraphicOverlay
         };
         // Highlights draw at half opacity, shadow included; the matching Pop follows the main
         // stroke.
-        if (settings.Kind == GraphicKind.Highlight)
+        if (settings.Kind == GraphicKind.Marker)
             dc.PushOpacity(.5);
         if (settings.Shadow > 0d)
         {
@@ -96,7 +96,7 @@ internal static class GraphicOverlay
             dc.Pop();
         }
         dc.DrawGeometry(null, pen, path);
-        if (settings.Kind == GraphicKind.Highlight)
+        if (settings.Kind == GraphicKind.Marker)
             dc.Pop();
     }
 
@@ -136,7 +136,7 @@ internal static class GraphicOverlay
         }
 
         var settings = clip.Appearance?.Graphic;
-        if (settings is null || settings.Animation != GraphicAnimation.DrawOn)
+        if (settings is null || settings.Animation != GraphicAnimation.Draw)
             return null;
 
         // Layout and the stroke path are computed once here rather than on every frame.
@@ -185,7 +185,7 @@ internal static class GraphicOverlay
         var settings = clip.Appearance!.Graphic!;
         var motion = GraphicMotion.At(settings, elapsed);
         var bounds = Measure(clip, width, height);
-        if (settings.Animation == GraphicAnimation.DrawOn)
+        if (settings.Animation == GraphicAnimation.Draw)
         {
             using (var dc = visual.RenderOpen())
                 Draw(dc, clip, width, height, drawProgress: motion.Reveal);
@@ -247,14 +247,14 @@ internal static class GraphicOverlay
         var w = bounds.Width;
         var h = bounds.Height;
         var padding = g.Padding * unit;
-        // Draw-on graphics and every kind from Parenthetical upward are drawn as strokes; the
+        // Draw-on graphics and every kind from Checkmark upward are drawn as strokes; the
         // order of GraphicKind values decides this.
-        if (g.Animation == GraphicAnimation.DrawOn ||
-            g.Kind >= GraphicKind.Parenthetical)
+        if (g.Animation == GraphicAnimation.Draw ||
+            g.Kind >= GraphicKind.Checkmark)
         {
             DrawStroke(dc, g, bounds, text, unit, drawProgress);
             // Text is skipped during draw-on so it does not appear before the stroke finishes.
-            if (g.Animation != GraphicAnimation.DrawOn)
+            if (g.Animation != GraphicAnimation.Draw)
                 DrawText();
             return;
         }
@@ -281,12 +281,12 @@ internal static class GraphicOverlay
             case GraphicKind.Arrow:
                 geometry = Polygon(new[] { P(0, .3), P(.6, .3), P(.6, 0), P(1, .5), P(.6, 1), P(.6, .7), P(0, .7) });
                 break;
-            case GraphicKind.Emoji:
-            case GraphicKind.Balloon:
+            case GraphicKind.Smiley:
+            case GraphicKind.Circle:
                 geometry = new EllipseGeometry(bounds);
                 break;
             case GraphicKind.SpeechBubble:
-            case GraphicKind.Thought:
+            case GraphicKind.ThoughtBubble:
             {
                 var group = new GeometryGroup { FillRule = FillRule.Nonzero };
                 group.Children.Add(new RectangleGeometry(
@@ -329,7 +329,7 @@ internal static class GraphicOverlay
                 : null,
             geometry);
 
-        if (g.Kind == GraphicKind.Emoji)
+        if (g.Kind == GraphicKind.Smiley)
         {
             var face = TextOverlay.ColorBrush(g.Stroke, Brushes.Black);
             // Face features use fractions of the bounds, so they scale with the ellipse.
@@ -369,7 +369,7 @@ internal static class GraphicOverlay
     {
         // These kinds draw with an ordinary visual; the shader path below is used only for static,
         // fade and scale graphics.
-        if (clip.Appearance.Graphic.Animation == GraphicAnimation.DrawOn ||
+        if (clip.Appearance.Graphic.Animation == GraphicAnimation.Draw ||
             clip.Appearance.Graphic.Kind == GraphicKind.LightTrail ||
             KineticSettings.IsKinetic(clip.Appearance.Graphic))
         {
@@ -427,7 +427,7 @@ internal static class GraphicOverlay
         FormattedText? text = null;
         // Only bubbles and pills carry text; other kinds keep their configured Width and Height
         // and return no text.
-        if (g.Kind is GraphicKind.SpeechBubble or GraphicKind.Thought or GraphicKind.Pill)
+        if (g.Kind is GraphicKind.SpeechBubble or GraphicKind.ThoughtBubble or GraphicKind.Handwrite)
         {
             text = new FormattedText(
                 clip.TextOverride ?? "", System.Globalization.CultureInfo.CurrentCulture,

@@ -26,7 +26,7 @@ sealed class KineticDrawing
         double bw = Math.Min(width * .94, graphic.Width * unit), bh = Math.Min(height * .85, graphic.Height * unit);
         box = new((width - bw) / 2, (height - bh) / 2, bw, bh);
         var result = new List<Part>();
-        if (graphic.Kind == GraphicKind.SpectrumIntro)
+        if (graphic.Kind == GraphicKind.EnergyOrbit)
         {
             for (int i = 0; i < settings.Count; i++)
             {
@@ -136,7 +136,7 @@ sealed class KineticDrawing
         // cost.
         if (result.Count > 1024) throw new InvalidDataException("Too many kinetic fragments.");
         Parts = result;
-        if (graphic.Kind == GraphicKind.KineticWordmark && settings.Mode == KineticMode.Flight) Flight = new(result, graphic, width, height);
+        if (graphic.Kind == GraphicKind.KineticText && settings.Mode == KineticMode.Flight) Flight = new(result, graphic, width, height);
     }
 
     internal State At(Part part, double elapsed)
@@ -146,7 +146,7 @@ sealed class KineticDrawing
         double delay = KineticSettings.Noise(part.Index, settings.Seed);
         double direction = KineticSettings.Noise(part.Index + 371, settings.Seed);
         var start = part.Bounds;
-        if (graphic.Kind == GraphicKind.SpectrumIntro)
+        if (graphic.Kind == GraphicKind.EnergyOrbit)
         {
             int ring = part.Index % 3;
             double step = (double)part.Index / settings.Count;

@@ -15,10 +15,10 @@ internal sealed class LiveCaptureTake : IAsyncDisposable
     /// probe the HEVC encoder, other takes H.264.
     /// </summary>
     private static readonly Lazy<Task<EncoderAvailability>> hardware = new(() =>
-        ExportEncoding.ProbeAsync(MediaTools.Find("ffmpeg", null), VideoEncoder.NvencH264,
+        ExportEncoding.ProbeAsync(MediaTools.Find("ffmpeg", null), VideoEncoder.H264Nvidia,
             CancellationToken.None, false, 10));
     private static readonly Lazy<Task<EncoderAvailability>> hdrHardware = new(() =>
-        ExportEncoding.ProbeAsync(MediaTools.Find("ffmpeg", null), VideoEncoder.NvencHevc,
+        ExportEncoding.ProbeAsync(MediaTools.Find("ffmpeg", null), VideoEncoder.H265Nvidia,
             CancellationToken.None, true, 10));
     public bool Muted
     {

@@ -285,7 +285,7 @@ public partial class MainWindow
         speed.SelectionChanged += (_, _) => Estimate();
         quality.SelectionChanged += (_, _) =>
         {
-            var value = ExportEncoding.QualityValue(quality.SelectedIndex, codec.SelectedIndex);
+            var value = ExportEncoding.SuggestedQuality(SelectedExportEncoder(), quality.SelectedIndex);
             // The text is assigned only when it differs. Assigning raises TextChanged, which would
             // run Estimate a second time.
             if (!Equals(qualityValue.Text, value.ToString(CultureInfo.InvariantCulture))) qualityValue.Text = value.ToString(CultureInfo.InvariantCulture);

@@ -59,29 +59,30 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         {
             list.Children.Clear();
             string term = query.Text.Trim();
-            foreach (StudioPreset preset in PersonalLibrary.Search(preferences.PersonalHistory, term))
+            foreach (StudioPreset preset in ReadPersonalLibrary().Where(preset => ShortcutHelp.Matches(term, "", preset.Name + " " + preset.Text + " " + string.Join(' ', preset.Tags), PresetCategory(preset.Kind))))
             {
                 Border row = new() { Style = (Style)FindResource("AppRowBorder"), Margin = new(0, 3, 0, 3) };
                 DockPanel content = new(); row.Child = content;
                 // After applying, the new selection is stored again so the history reflects the
                 // design that was just placed.
-                Button use = Button(preset.Name + " · " + preset.Modified.ToLocalTime().ToString("g"), () => { ApplyPersonalPreset(preset, Preview.PlaybackTime, Timeline.TargetTrack); StoreHistory(Timeline.Selection); });
-                use.ToolTip = PresetCategory(preset.Kind) + " · " + (preset.SoundName ?? preset.Tags);
+                Button use = Button(preset.Name + " · " + preset.SavedAt.ToLocalTime().ToString("g"), () => { ApplyPersonalPreset(preset, Preview.PlaybackTime, Timeline.TargetTrack); StoreHistory(Timeline.Selection); });
+                use.ToolTip = PresetCategory(preset.Kind) + " · " + string.Join(", ", preset.Tags);
                 content.Children.Add(use);
                 Button save = Button(UiStrings.T("Speichern", "Save"), () =>
                 {
                     SaveFileDialog dialog = new() { Filter = UiStrings.T("Vorlage|*.pvspreset", "Preset|*.pvspreset"), FileName = preset.Name + ".pvspreset" };
-                    if (dialog.ShowDialog() == true) PersonalLibrary.Save(dialog.FileName, preset);
+                    // A preset file is a library file holding this one preset; the file the user
+                    // chose to replace is removed first, so nothing else is merged into it.
+                    if (dialog.ShowDialog() == true) { File.Delete(dialog.FileName); new PersonalLibrary(dialog.FileName).Put(preset); }
                 });
                 DockPanel.SetDock(save, Dock.Right); content.Children.Add(save);
                 Button remove = Button("×", () =>
                 {
                     if (ChoiceDialog(UiStrings.T("Aus der Historie löschen?", "Delete from history?"), preset.Name, (UiStrings.T("Löschen", "Delete"), () =>
                     {
-                        // The removal is written to preferences at once, so the history survives a
-                        // crash without a separate save step.
-                        preferences.PersonalHistory.Remove(preset);
-                        ((App)Application.Current).Preferences(preferences);
+                        // The removal is written to the library file at once, so the history
+                        // survives a crash without a separate save step.
+                        personalLibrary.Delete(preset.Id);
                         refresh();
                     })))
                         return;
@@ -96,7 +97,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             SaveFileDialog dialog = new() { Filter = UiStrings.T("Personal Preset-Paket|*.pvsources", "Personal preset pack|*.pvsources"), FileName = "albenia-personal-presets.pvsources" };
             if (dialog.ShowDialog() == true)
             {
-                PersonalLibrary.ExportPack(dialog.FileName, preferences.PersonalHistory);
+                personalLibrary.Export(dialog.FileName);
                 StudioDialog.Info(this, Title, UiStrings.T("Personal Preset-Paket exportiert.", "Personal preset pack exported."));
             }
         });
@@ -104,28 +105,34 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         {
             OpenFileDialog dialog = new() { Filter = UiStrings.T("Personal Preset-Paket|*.pvsources|Vorlage|*.pvspreset", "Personal preset pack|*.pvsources|Preset|*.pvspreset") };
             if (dialog.ShowDialog() != true) return;
-            // Pack files are told apart only by their extension, compared without case; anything
-            // else is loaded as a single preset.
-            StudioPreset[] imported = dialog.FileName.EndsWith(PersonalLibrary.PackExtension, StringComparison.OrdinalIgnoreCase) ? PersonalLibrary.ImportPack(dialog.FileName).Item1 : [PersonalLibrary.Load(dialog.FileName)];
-            // Presets already in the history, by the list's own equality, are skipped, so
-            // importing the same file twice adds nothing.
-            foreach (StudioPreset preset in imported.Where(p => !preferences.PersonalHistory.Contains(p)))
-            {
-                // At most 99 entries are kept after an import; the oldest entry at index 0 is
-                // dropped first so each new preset still gets appended at the end.
-                if (preferences.PersonalHistory.Count >= 99) preferences.PersonalHistory.RemoveAt(0);
-                preferences.PersonalHistory.Add(preset);
-            }
-            ((App)Application.Current).Preferences(preferences);
+            // Packs and single presets share the library format. Presets whose content is already
+            // in the history are skipped, so importing the same file twice adds nothing.
+            personalLibrary.Import(dialog.FileName);
             refresh();
         });
         command(UiStrings.T("Leeren …", "Clear …"), () =>
         {
-            if (ChoiceDialog(UiStrings.T("Persönliche Historie leeren?", "Clear personal history?"), UiStrings.T("Die Liste wird hier und in den Einstellungen gelöscht.", "The list is cleared here and in Settings."), (UiStrings.T("Löschen", "Delete"), () => { preferences.PersonalHistory.Clear(); ((App)Application.Current).Preferences(preferences); refresh(); })))
+            if (ChoiceDialog(UiStrings.T("Persönliche Historie leeren?", "Clear personal history?"), UiStrings.T("Die Liste wird hier und in den Einstellungen gelöscht.", "The list is cleared here and in Settings."), (UiStrings.T("Löschen", "Delete"), () => { personalLibrary.Clear(); refresh(); })))
                 return;
         });
         query.TextChanged += (_, _) => refresh();
         refresh();
+
+        Button Button(string label, Action action)
+        {
+            Button button = new() { Content = label, FontSize = 11, Margin = new(2), Padding = new(5) };
+            button.Click += (_, _) => action();
+            return button;
+        }
+
+        // Offers the given choices plus Cancel and runs the chosen one; true when a choice ran.
+        bool ChoiceDialog(string title, string message, params (string Label, Action Run)[] choices)
+        {
+            int chosen = StudioDialog.Choose(this, title, message, [.. choices.Select(choice => choice.Label), UiStrings.T("Abbrechen", "Cancel")]);
+            if (chosen < 0 || chosen >= choices.Length) return false;
+            choices[chosen].Run();
+            return true;
+        }
     }
 
     /// <summary>
@@ -162,7 +169,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 if (target?.Kind == TrackKind.Effect) target = timeline.Tracks.First(t => t.Id == target.ParentId);
                 if (target is null || target.Kind is TrackKind.Audio or TrackKind.Adjustment) throw new InvalidOperationException(UiStrings.T("Eine Video-, Text- oder Grafikspur auswählen.", "Select a video, text or graphic track."));
                 EffectSettings effect = preset.Kind == PresetKind.Motion
-                    ? new(EffectKind.Zoom, 1, 0, 1.2, 0, EffectEasing.Smooth, 1, 1.3, 0.5, 0.5, 0.7, 0.4, 8, 0.25, 0, false, false, 24, 1, "#000000", null, preset.Motion.Repeat == MotionRepeat.Continuous, 0, "#FFFFFF", preset.Motion)
+                    ? new(EffectKind.Animation, 1, 0, 1.2, 0, EffectEasing.Smooth, 1, 1.3, 0.5, 0.5, 0.7, 0.4, 8, 0.25, 0, false, false, 24, 1, "#000000", null, preset.Motion.Repeat == MotionRepeat.Loop, 0, "#FFFFFF", preset.Motion)
                     : preset.Appearance.Effect;
                 TimelineTrack layer = timeline.AddEffectTrack(target);
                 // Motion length is the motion duration divided by its speed, e.g. 4 s at speed 2
@@ -268,7 +275,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             Button start = dialog.Button(UiStrings.T("Um den Zeitkopf vorladen", "Preload around playhead"), () => { });
             Button clear = dialog.Button(UiStrings.T("Bildpuffer leeren", "Clear frame buffer"), () => { });
             Button stop = dialog.Button(UiStrings.T("Schließen", "Close"), () => { cancel.Cancel(); dialog.Close(); });
-            foreach (Button button in new[] { start, clear, stop }) wrapLongText(button, (string)button.Content);
+            foreach (Button button in new[] { start, clear, stop }) SetWrappedContent(button, (string)button.Content);
             clear.Click += (_, _) =>
             {
                 Preview.ClearFrameCache();
@@ -323,7 +330,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             clearing = true; remove.IsEnabled = false; status.Text = UiStrings.T("Vorschaukopien werden gelöscht …", "Deleting preview copies …");
             await Preview.ClearFrameCacheAsync(); clearing = false; remove.IsEnabled = true; refresh();
         };
-        Button legacyBackups = dialog.Button(UiStrings.T("Alte Sicherungen …", "Old backups …"), ShowLegacyBackups);
+        Button legacyBackups = dialog.Button(UiStrings.T("Alte Sicherungen …", "Old backups …"), () => ShowRecoveryCleanup(dialog));
         Button close = dialog.Button(UiStrings.T("Schließen", "Close"), dialog.Close);
         dialog.InlineActions(remove, legacyBackups, close);
         // During clearing, choosing to keep the window cancels the close; the clearing itself is

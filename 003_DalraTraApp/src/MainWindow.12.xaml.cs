@@ -230,7 +230,7 @@ public partial class MainWindow : Window
         var dialog = new StudioDialog(this, UiStrings.T("Video Studio aktualisieren", "Update Video Studio"), 600);
         dialog.Text(UiStrings.T($"Version {version} ist verfügbar. Installiert: {AppVersion}.", $"Version {version} is available. Installed: {AppVersion}."));
         dialog.Text(UiStrings.T("Das Update kommt direkt von studio-updates.example. Deine Projekte und Medien bleiben auf deinem Gerät. Zur Installation wird das Studio neu gestartet; ungespeicherte Änderungen werden vorher abgefragt.", "The update comes directly from studio-updates.example. Your projects and media stay on your device. Installation restarts the studio; you will be asked about unsaved changes first."));
-        dialog.Button(UiStrings.T("Änderungen im Changelog ansehen ↗", "View changes in the changelog ↗"), () => OpenExternalUrl(ChangelogUrl), null, true);
+        dialog.Button(UiStrings.T("Änderungen im Changelog ansehen ↗", "View changes in the changelog ↗"), () => OpenLink(ChangelogUrl), null, true);
         if (pending is null && availableUpdate is not null) dialog.Text(UiStrings.T("Download bis zu ", "Download up to ") + FormatSize(availableUpdate.TargetFullRelease.Size));
         var progress = new ProgressBar { Height = 10, Minimum = 0, Maximum = 100, Visibility = Visibility.Collapsed, Margin = new Thickness(0, 12, 0, 12) };
         var label = new TextBlock { TextWrapping = TextWrapping.Wrap };
@@ -273,6 +273,22 @@ public partial class MainWindow : Window
 
     private string DisclaimerUrl => WelcomeDialog.DisclaimerUrl(UiStrings.English);
 
+    /// <summary>
+    /// Shown at every start. Both documents must be ticked until this device has acknowledged the
+    /// current legal version; closing the dialog without Continue closes the studio.
+    /// </summary>
+    private bool ShowWelcome()
+    {
+        bool mustAcknowledge = LegalDocumentsPublished && preferences.LegalVersion != LegalVersion;
+        // "Welcome back" follows an update restart or a version change since the last start.
+        bool updated = Program.WasUpdated || preferences.LastSeenAppVersion is { } seen && seen != AppVersion;
+        var welcome = new WelcomeDialog(this, AppVersion, updated, mustAcknowledge, ChangeLanguage, OpenLink);
+        if (welcome.Dialog.ShowDialog() != true) return false;
+        preferences = preferences with { LegalVersion = LegalVersion, LastSeenAppVersion = AppVersion };
+        SavePreferences();
+        return true;
+    }
+
     // --- Studio panels -------------------------------------------------
 
     private string PanelName(string key) => key switch { "media" => UiStrings.T("Medien", "Media"), "properties" => UiStrings.T("Eigenschaften", "Properties"), _ => UiStrings.T("Vorschau", "Preview") };
@@ -312,7 +328,7 @@ public partial class MainWindow : Window
             var header = new DockPanel { Background = (WpfBrush)FindResource("StudioRaised"), LastChildFill = true, Height = 29 };
             var actions = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal }; DockPanel.SetDock(actions, System.Windows.Controls.Dock.Right); header.Children.Add(actions);
             void Action(string icon, string de, string en, Action run) { var b = new Button { Content = icon, Width = 30, Height = 29, ToolTip = UiStrings.T(de, en) }; b.Click += (_, _) => run(); actions.Children.Add(b); }
-            Action("ⓘ", "Hilfe zu diesem Bereich", "Help for this section", () => StudioContentHelp.Show(Window.GetWindow(this) ?? this, key, UiStrings.English));
+            Action("ⓘ", "Hilfe zu diesem Bereich", "Help for this section", () => StudioHelp.Open(Window.GetWindow(this) ?? this, key));
             Action("▾", "Bereich ein-/ausklappen", "Collapse/expand panel", () => { panel.Collapsed = !panel.Collapsed; ApplyWorkspace(); });
             Action("↗", "Fenster lösen / wieder andocken", "Undock / dock window", () => { panel.Floating = !panel.Floating; ApplyWorkspace(); });
             Action("×", "Bereich ausblenden · über Fenster-Menü wieder öffnen", "Hide panel · reopen from Window menu", () => { panel.Visible = false; ApplyWorkspace(); });

@@ -9,6 +9,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using DalraTra.Core;
 using Velopack;
+using static DalraTra.App.DialogWorkArea;
 
 namespace DalraTra.App;
 
@@ -105,7 +106,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         var transform = System.Windows.PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice ?? System.Windows.Media.Matrix.Identity;
         var monitors = new List<Rect>();
 
-        MonitorCallback callback = (IntPtr monitor, IntPtr _, ref NativeRect _, IntPtr _) =>
+        MonitorCallback callback = (IntPtr monitor, IntPtr _, ref MonitorRect _, IntPtr _) =>
         {
             var info = new NativeMonitorInfo { Size = Marshal.SizeOf<NativeMonitorInfo>() };
             // A monitor whose information cannot be read is skipped. Returning true keeps the
@@ -208,8 +209,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         Preview.OverlaySelected += clip =>
         {
             var host = timeline.CaptureLayoutTrack(clip);
-            if (host != null) Timeline.SelectTracks(host);
-            else Timeline.SelectClips(clip);
+            if (host != null) Timeline.SelectTracks([host]);
+            else Timeline.SelectClips([clip]);
         };
         Preview.OverlayEditRequested += clip =>
         {
@@ -279,7 +280,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             if (playing == lastPlaying && time == lastDisplayedTime) return;
             lastDisplayedTime = time;
             lastPlaying = playing;
-            Timeline.Playhead = time;
+            Timeline.SetPlayhead(time);
         };
         timeline.Changing += BeforeTimelineChange;
         timeline.Changed += (_, _) => { UpdatePlayTime(Preview.Position); RefreshFrameNavigation(); Notify(nameof(Counts)); Notify(nameof(ProjectFormatLabel)); Notify(nameof(ProjectResolutionLabel)); NotifyHistory(); RefreshCueInspector(); };

@@ -80,17 +80,17 @@ public partial class MainWindow : System.Windows.Window, INotifyPropertyChanged
     /// </summary>
     internal static string EffectCategory(EffectKind effect) => effect switch
     {
-        EffectKind.Transform or EffectKind.Crop or EffectKind.MirrorFlip => UiStrings.T("Basis / Bild", "Basic / image"),
-        EffectKind.Opacity or EffectKind.Brightness or EffectKind.ColorBalance or EffectKind.HueSaturation or EffectKind.RgbMixer => UiStrings.T("Farbe / Look", "Colour / look"),
-        EffectKind.GaussianBlur or EffectKind.BoxBlur or EffectKind.SharpenBlur => UiStrings.T("Unschärfe", "Blur"),
-        EffectKind.Swirl or EffectKind.Ripple or EffectKind.Wave or EffectKind.Vortex => UiStrings.T("Verzerrung", "Distortion"),
-        EffectKind.Pixelate or EffectKind.Noise or EffectKind.Scanlines or EffectKind.Vignette or EffectKind.Grain or EffectKind.ChromaticAberration or EffectKind.Glitch =>
+        EffectKind.ZoomIn or EffectKind.ZoomOut or EffectKind.FlipHorizontal => UiStrings.T("Basis / Bild", "Basic / image"),
+        EffectKind.Opacity or EffectKind.Brightness or EffectKind.Temperature or EffectKind.HueShift or EffectKind.Duotone => UiStrings.T("Farbe / Look", "Colour / look"),
+        EffectKind.Blur or EffectKind.DirectionalBlur or EffectKind.Sharpen => UiStrings.T("Unschärfe", "Blur"),
+        EffectKind.Twirl or EffectKind.Ripple or EffectKind.Distortion or EffectKind.Pinch => UiStrings.T("Verzerrung", "Distortion"),
+        EffectKind.Pixelate or EffectKind.Noise or EffectKind.Scanlines or EffectKind.Vignette or EffectKind.Vhs or EffectKind.ChromaticAberration or EffectKind.Glitch =>
             UiStrings.T("Digital / Retro", "Digital / retro"),
         EffectKind.Strobe => UiStrings.T("Blitz / Rhythmus", "Flash / rhythm"),
-        EffectKind.Position or EffectKind.Scale or EffectKind.Rotate or EffectKind.Flip => UiStrings.T("Basis / Bild", "Basic / image"),
+        EffectKind.Pan or EffectKind.PunchZoom or EffectKind.Rotate or EffectKind.FlipVertical => UiStrings.T("Basis / Bild", "Basic / image"),
         EffectKind.Tint or EffectKind.Contrast or EffectKind.Saturation or EffectKind.Grayscale => UiStrings.T("Farbe / Look", "Colour / look"),
-        EffectKind.Blur or EffectKind.Distort or EffectKind.MotionBlur or EffectKind.RadialBlur => "Blur / Distortion",
-        EffectKind.Flash or EffectKind.Pulse or EffectKind.Shake => UiStrings.T("Blitz / Rhythmus", "Flash / rhythm"),
+        EffectKind.Bulge or EffectKind.LensDistortion or EffectKind.MotionBlur or EffectKind.RadialBlur => "Blur / Distortion",
+        EffectKind.FlashWhite or EffectKind.Pulse or EffectKind.Shake => UiStrings.T("Blitz / Rhythmus", "Flash / rhythm"),
         _ => UiStrings.T("Transformation / Übergang", "Transform / transition")
     };
 
@@ -169,10 +169,10 @@ public partial class MainWindow : System.Windows.Window, INotifyPropertyChanged
 
     internal static string EncoderDescription(VideoEncoder value) => value switch
     {
-        VideoEncoder.Cpu => UiStrings.T("H.264 · CPU · breite Player-Unterstützung", "H.264 · CPU · broad player support"),
-        VideoEncoder.CpuHevc => UiStrings.T("H.265 / HEVC · CPU", "H.265 / HEVC · CPU"),
-        VideoEncoder.Nvidia => "H.264 · NVIDIA (h264_nvenc)",
-        VideoEncoder.NvidiaHevc => "H.265 / HEVC · NVIDIA (hevc_nvenc)",
+        VideoEncoder.H264 => UiStrings.T("H.264 · CPU · breite Player-Unterstützung", "H.264 · CPU · broad player support"),
+        VideoEncoder.H265 => UiStrings.T("H.265 / HEVC · CPU", "H.265 / HEVC · CPU"),
+        VideoEncoder.H264Nvidia => "H.264 · NVIDIA (h264_nvenc)",
+        VideoEncoder.H265Nvidia => "H.265 / HEVC · NVIDIA (hevc_nvenc)",
         _ => "AV1 · NVIDIA (av1_nvenc)"
     };
 

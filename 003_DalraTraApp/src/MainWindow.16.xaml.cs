@@ -30,7 +30,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged {
     };
 
     static bool IsFileMedia(MediaAsset asset) =>
-        asset.Kind is not (MediaKind.Text or MediaKind.Color or MediaKind.Shape);
+        asset.Kind is not (MediaKind.Text or MediaKind.Title or MediaKind.Effect or MediaKind.Graphic);
 
     static bool HasTextClips(TimelineTrack track) =>
         track.Kind == TrackKind.Text && track.Clips.Count > 0;
@@ -172,13 +172,13 @@ public partial class MainWindow : Window, INotifyPropertyChanged {
                         CaptureInputKind.Camera => cameras.Contains(source.DeviceId),
                         CaptureInputKind.SystemAudio or CaptureInputKind.Microphone =>
                             SystemAudioCapture.Outputs(source.Kind == CaptureInputKind.SystemAudio).Any(output => output.Id == source.DeviceId),
-                        CaptureInputKind.Screen or CaptureInputKind.Region =>
+                        CaptureInputKind.Monitor or CaptureInputKind.Region =>
                             CaptureDisplays.List().Any(display => display.DeviceName == source.Screen?.DeviceName),
                         _ => restored is not null
                     };
                     if (available && restored is not null)
                     {
-                        if (restored.Kind is CaptureInputKind.Screen or CaptureInputKind.Region or CaptureInputKind.Window)
+                        if (restored.Kind is CaptureInputKind.Monitor or CaptureInputKind.Region or CaptureInputKind.Window)
                         {
                             MonitorHdrState hdr = MonitorHdr.ReadCapture(restored);
                             CaptureInput adjusted = CaptureColourRestore.Apply(restored, hdr.Supported, hdr.Enabled);

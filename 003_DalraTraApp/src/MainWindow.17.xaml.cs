@@ -89,7 +89,7 @@ public partial class MainWindow
         /// Disabled slots never count as active, whatever their kind.
         /// </summary>
         public bool IsActiveOfKind(MainWindow.CaptureSlot s) =>
-            s.State!=DalraTra.Core.CaptureInputState.Disabled&&s.Input.Kind==kind;
+            s.State!=DalraTra.Core.CaptureInputState.Stopped&&s.Input.Kind==kind;
     }
 
     private sealed class SlotReplacement
@@ -103,20 +103,20 @@ public partial class MainWindow
         /// The slot being replaced and disabled slots are never reported as duplicates.
         /// </summary>
         public bool IsDuplicate(MainWindow.CaptureSlot s) =>
-            !ReferenceEquals(s,slotKind.replace)&&s.State!=DalraTra.Core.CaptureInputState.Disabled&&source.Duplicates(s.Input);
+            !ReferenceEquals(s,slotKind.replace)&&s.State!=DalraTra.Core.CaptureInputState.Stopped&&source.Duplicates(s.Input);
 
         /// <summary>
         /// Expects selected to be set before this is called.
         /// </summary>
         public bool IsRemovedAudio(MainWindow.CaptureSlot s) =>
-            selected!.RemoveAudio?.Contains(s.Input.Id)==true&&s.State!=DalraTra.Core.CaptureInputState.Disabled;
+            selected!.RemoveAudio?.Contains(s.Input.Id)==true&&s.State!=DalraTra.Core.CaptureInputState.Stopped;
 
         /// <summary>
         /// A slot is kept only if it is enabled, is not the one being replaced and is not in the
         /// removal list.
         /// </summary>
         public bool IsKept(MainWindow.CaptureSlot s) =>
-            !ReferenceEquals(s,slotKind.replace)&&s.State!=DalraTra.Core.CaptureInputState.Disabled&&!removing.Contains(s);
+            !ReferenceEquals(s,slotKind.replace)&&s.State!=DalraTra.Core.CaptureInputState.Stopped&&!removing.Contains(s);
     }
 
     private sealed class StoragePanels
@@ -279,10 +279,10 @@ public partial class MainWindow
         public void OpenDisclaimer()=>window.OpenLink(window.DisclaimerUrl);
     }
 
-    private sealed partial class hb
+    private sealed partial class CuePanelBuilder
     {
         public DalraTra.Core.TimelineClip clip=null!;
-        public MainWindow window=null!;
+        public MainWindow owner=null!;
         public StackPanel body=null!;
         public bool liveLayout;
         public DalraTra.Core.CueAppearance appearance=null!;
@@ -290,7 +290,7 @@ public partial class MainWindow
 
         public bool ContainsClip(DalraTra.Core.TimelineTrack t)=>t.Clips.Contains(clip);
 
-        public void OnRecordAnimation(object a,RoutedEventArgs b)=>window.RecordCueAnimation(clip);
+        public void OnRecordAnimation(object a,RoutedEventArgs b)=>owner.RecordCueAnimation(clip);
 
         public void AddLabel(string de,string en)=>body.Children.Add(new TextBlock
         {Text=UiStrings.T(de,en),Margin=new Thickness(0,8,0,4),TextWrapping=TextWrapping.Wrap});
@@ -320,31 +320,34 @@ public partial class MainWindow
 
         public (Action<double>continuous,Action edit)CreateEdit(Action<double>apply)
         {
-            var tracker=new hc{coq=this,apply=apply,before=null};
-            return(tracker.cor,tracker.cos);
+            var tracker=new UndoableEdit{panel=this,apply=apply,before=null};
+            return(tracker.Change,tracker.Commit);
         }
 
         public void AddSlider(string de,string en,double value,double minimum,double maximum,Action<double>apply,double?numberMinimum=null,double?numberMaximum=null)
         {
-            var state=new kk{ctk=this,minimum=minimum,maximum=maximum,edit=CreateEdit(apply)};
+            var edit=CreateEdit(apply);
             // Ranges of 2 or less get fine steps, e.g. 0 to 1 moves by 0.01 and 0.1; wider ranges
             // move by 1 and 5. The slider value is clamped to its range.
-            AddLabel(de,en);state.syncing=false;state.slider=new Slider{Minimum=minimum,Maximum=maximum,
+            AddLabel(de,en);var slider=new Slider{Minimum=minimum,Maximum=maximum,
                 Value=Math.Clamp(value,minimum,maximum),SmallChange=maximum-minimum<=2?.01:1,LargeChange=maximum-minimum<=2?.1:5,MinHeight=28,
                 IsMoveToPointEnabled=true,AutoToolTipPlacement=System.Windows.Controls.Primitives.AutoToolTipPlacement.TopLeft,AutoToolTipPrecision=1,
                 ToolTip=UiStrings.T(de,en)+$" ({minimum}…{maximum})"};
             // The number box may allow a wider range than the slider and gets the unclamped value.
-            state.input=LiveNumberInput.Create(value,numberMinimum??minimum,numberMaximum??maximum,state.ctl,state.edit.Item2,null);
-            state.input.ToolTip=UiStrings.T(de,en)+$" ({numberMinimum??minimum}…{numberMaximum??maximum})";
+            // Typed values reach the sync object, which exists once both controls do.
+            SliderInputSync? state=null;
+            var input=LiveNumberInput.Create(value,numberMinimum??minimum,numberMaximum??maximum,v=>state!.ApplyInput(v),edit.Item2,null);
+            state=new SliderInputSync(owner,slider,input,minimum,maximum,edit);
+            input.ToolTip=UiStrings.T(de,en)+$" ({numberMinimum??minimum}…{numberMaximum??maximum})";
             // The hint line adds the number range only when one of the number limits differs from
             // the slider's.
-            body.Children.Add(state.input);body.Children.Add(state.slider);body.Children.Add(new TextBlock{Text=$"{minimum:0.##} – {maximum:0.##}"+((numberMinimum.HasValue||numberMaximum.HasValue)?UiStrings.T($" · Zahl: {numberMinimum??minimum:0.##} – {numberMaximum??maximum:0.##}",$" · Number: {numberMinimum??minimum:0.##} – {numberMaximum??maximum:0.##}"):""),
+            body.Children.Add(input);body.Children.Add(slider);body.Children.Add(new TextBlock{Text=$"{minimum:0.##} – {maximum:0.##}"+((numberMinimum.HasValue||numberMaximum.HasValue)?UiStrings.T($" · Zahl: {numberMinimum??minimum:0.##} – {numberMaximum??maximum:0.##}",$" · Number: {numberMinimum??minimum:0.##} – {numberMaximum??maximum:0.##}"):""),
                 Margin=new Thickness(0,0,0,3),Foreground=Brushes.LightSlateGray,FontSize=11,TextWrapping=TextWrapping.Wrap});
             // Handlers are attached only after the slider, box and hint are in place.
-            state.slider.ValueChanged+=state.ctm;
-            state.slider.AddHandler(System.Windows.Controls.Primitives.Thumb.DragCompletedEvent,new System.Windows.Controls.Primitives.DragCompletedEventHandler(state.ctn));
-            state.slider.PreviewMouseLeftButtonUp+=state.cto;state.slider.KeyUp+=state.ctp;
-            state.slider.LostKeyboardFocus+=state.ctq;state.slider.Unloaded+=state.ctr;
+            slider.ValueChanged+=state.OnSliderChanged;
+            slider.AddHandler(System.Windows.Controls.Primitives.Thumb.DragCompletedEvent,new System.Windows.Controls.Primitives.DragCompletedEventHandler(state.OnDragCompleted));
+            slider.PreviewMouseLeftButtonUp+=state.OnMouseUp;slider.KeyUp+=state.OnKeyUp;
+            slider.LostKeyboardFocus+=state.OnLostKeyboardFocus;slider.Unloaded+=state.OnCommit;
         }
     }
 }

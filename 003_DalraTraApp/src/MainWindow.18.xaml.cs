@@ -117,7 +117,7 @@ public partial class MainWindow
             _ => UiStrings.T("Smooth: weich starten, in der Mitte schneller, weich ankommen.", "Smooth: start gently, move faster in the middle, arrive gently."),
         };
         easingHelp.Text += UiStrings.T(" Gilt für jede Blende. Während Halten bleibt die Stärke konstant.", " Applies to each fade. Strength stays constant during Hold.");
-        if (effect.Kind is EffectKind.Pulse or EffectKind.Wave)
+        if (effect.Kind is EffectKind.Pulse or EffectKind.Distortion)
         {
             easingHelp.Text += UiStrings.T(" Die Pulse bzw. Wellenbewegung laufen währenddessen weiter.", " Pulses or wave motion continue during this phase.");
         }

@@ -76,9 +76,9 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
 		try
 		{
 			MediaItems.Clear();
-			// Images, text cards and black cards are left out of the media list. They are still
+			// Images, titles and generated effect and graphic sources are left out of the media list. They are still
 			// seeded into the new library below, so clips that use them can resolve their sources.
-			foreach(var asset in project.Sources.Where(s => s.Kind is not (MediaKind.Image or MediaKind.TextCard or MediaKind.BlackCard))) MediaItems.Add(new MediaItem(asset));
+			foreach(var asset in project.Sources.Where(s => s.Kind is not (MediaKind.Image or MediaKind.Title or MediaKind.Effect or MediaKind.Graphic))) MediaItems.Add(new MediaItem(asset));
 			SelectedItem = MediaItems.FirstOrDefault();
 			projectName = project.Name;
 			library = new MediaLibrary(new MediaInspector());
@@ -177,7 +177,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
 		Item("Studio-Einstellungen sichern / wiederherstellen …", "Back up / restore studio settings …", ShowStudioBackup, "", !IsBusy && armedCapture is null);
 		Item("Temporäre Studio-Dateien …", "Temporary studio files …", () => ShowTemporaryFiles(), "", !IsBusy);
 		menu.Items.Add(new Separator());
-		Item("Nach Updates suchen …", "Check for updates …", async () => await CheckForUpdatesAsync(manual: true), "", !IsBusy && !checkingUpdates);
+		Item("Nach Updates suchen …", "Check for updates …", async () => await CheckUpdatesAsync(manual: true), "", !IsBusy && !checkingUpdates);
 		var startupUpdates = Item("Beim Start nach Updates suchen", "Check for updates at startup", () => { if(preferences is not null) preferences = preferences with { CheckUpdatesOnStartup = !preferences.CheckUpdatesOnStartup }; SavePreferences(); }, "", true);
 		startupUpdates.IsCheckable = true; startupUpdates.IsChecked = preferences!.CheckUpdatesOnStartup; startupUpdates.ToolTip = UiStrings.T("Prüft neue Versionen über den VPS. Download und Installation starten erst nach deiner Auswahl.", "Check the VPS for new versions. Download and installation start only when you choose them.");
 		var credits = Item("Credits …", "Credits …", ShowCredits);
@@ -292,10 +292,10 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
 			choices.IsEnabled = package.IsChecked == true;
 			// Each category can only be chosen when the project has matching clips. Text also
 			// counts when the timeline references fonts.
-			video.IsEnabled = package.IsChecked == true && project.Timeline.Tracks.Any(t => t.Kind == TimelineTrackKind.Video && t.Clips.Count > 0);
-			audio.IsEnabled = package.IsChecked == true && project.Timeline.Tracks.Any(t => t.Kind == TimelineTrackKind.Audio && t.Clips.Count > 0);
-			text.IsEnabled = package.IsChecked == true && FontCatalog.References(project.Timeline).Any();
-			image.IsEnabled = package.IsChecked == true && project.Timeline.Tracks.Any(t => t.Kind == TimelineTrackKind.Overlay && t.Clips.Any(c => c.Source.Kind == MediaKind.Image));
+			video.IsEnabled = package.IsChecked == true && timeline.Tracks.Any(t => t.Kind == TrackKind.Video && t.Clips.Count > 0);
+			audio.IsEnabled = package.IsChecked == true && timeline.Tracks.Any(t => t.Kind == TrackKind.Audio && t.Clips.Count > 0);
+			text.IsEnabled = package.IsChecked == true && FontCatalog.References(timeline).Any();
+			image.IsEnabled = package.IsChecked == true && timeline.Tracks.Any(t => t.Kind == TrackKind.Video && t.Clips.Any(c => c.Source.Kind == MediaKind.Image));
 			history.IsEnabled = package.IsChecked == true;
 			// A plain project file always includes history, so the box is forced back on whenever
 			// that mode is selected.
@@ -303,13 +303,13 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
 			// The estimate sums each distinct existing source file once. In plain mode every clip
 			// file counts, and in package mode only files on tracks of a checked kind count. Font
 			// files are added only for packages with text selected. Missing files add nothing.
-			long embedded = TimelineClips(project).Select(c => c.Source.FilePath).Distinct(StringComparer.OrdinalIgnoreCase).Where(path => File.Exists(path) && (package.IsChecked != true || (video.IsChecked == true && project.Timeline.Tracks.Any(t => t.Kind == TimelineTrackKind.Video && t.Clips.Any(c => c.Source.FilePath.Equals(path, StringComparison.OrdinalIgnoreCase)))) || (audio.IsChecked == true && project.Timeline.Tracks.Any(t => t.Kind == TimelineTrackKind.Audio && t.Clips.Any(c => c.Source.FilePath.Equals(path, StringComparison.OrdinalIgnoreCase)))) || (image.IsChecked == true && project.Timeline.Tracks.Any(t => t.Kind == TimelineTrackKind.Overlay && t.Clips.Any(c => c.Source.FilePath.Equals(path, StringComparison.OrdinalIgnoreCase)))))).Sum(path => new FileInfo(path).Length) + (package.IsChecked == true && text.IsChecked == true ? FontCatalog.References(project.Timeline).Where(font => File.Exists(font.FilePath)).Sum(font => new FileInfo(font.FilePath).Length) : 0);
+			long embedded = timeline.AllClips.Select(c => c.Source.FilePath).Distinct(StringComparer.OrdinalIgnoreCase).Where(path => File.Exists(path) && (package.IsChecked != true || (video.IsChecked == true && timeline.Tracks.Any(t => t.Kind == TrackKind.Video && t.Clips.Any(c => c.Source.FilePath.Equals(path, StringComparison.OrdinalIgnoreCase)))) || (audio.IsChecked == true && timeline.Tracks.Any(t => t.Kind == TrackKind.Audio && t.Clips.Any(c => c.Source.FilePath.Equals(path, StringComparison.OrdinalIgnoreCase)))) || (image.IsChecked == true && timeline.Tracks.Any(t => t.Kind == TrackKind.Video && t.Clips.Any(c => c.Source.FilePath.Equals(path, StringComparison.OrdinalIgnoreCase)))))).Sum(path => new FileInfo(path).Length) + (package.IsChecked == true && text.IsChecked == true ? FontCatalog.References(timeline).Where(font => File.Exists(font.FilePath)).Sum(font => new FileInfo(font.FilePath).Length) : 0);
 			size.Text = UiStrings.T($"Geschätzter Umfang: {FormatSize(embedded)}.", $"Estimated size: {FormatSize(embedded)}.");
 		}
 		RoutedEventHandler select = (_, _) => UpdateChoices();
 		// Unchecking the last remaining category checks them all again, so a package never ends up
 		// empty. Text is only re-checked when fonts are referenced.
-		RoutedEventHandler selected = (_, _) => { if(video.IsChecked == false && audio.IsChecked == false && text.IsChecked == false && image.IsChecked == false) { video.IsChecked = audio.IsChecked = image.IsChecked = true; text.IsChecked = FontCatalog.References(project.Timeline).Any(); } UpdateChoices(); };
+		RoutedEventHandler selected = (_, _) => { if(video.IsChecked == false && audio.IsChecked == false && text.IsChecked == false && image.IsChecked == false) { video.IsChecked = audio.IsChecked = image.IsChecked = true; text.IsChecked = FontCatalog.References(timeline).Any(); } UpdateChoices(); };
 		foreach(var button in new ToggleButton[] { normal, package, video, audio, text, image, history }) { button.Checked += select; button.Unchecked += selected; }
 		UpdateChoices();
 		dialog.Button(UiStrings.T("Speicherort wählen …", "Choose save location …"), () => dialog.DialogResult = true);
@@ -360,13 +360,9 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
 		try
 		{
 			Status = UiStrings.T("Projekt wird gespeichert …", "Saving project …");
-			await Task.Run(async () =>
-			{
-				// Packages report progress and can be cancelled through the progress dialog. Plain
-				// files are written as JSON with the export cache the options allow.
-				if(options.Package) await ProjectPackage.SaveAsync(path, project, options, new Progress<(double fraction, string message)>(update => progress.Report(update.message, update.fraction)), progress.Token);
-				else await File.WriteAllTextAsync(path, ProjectSerializer.Serialize(ProjectPackage.WithExportCache(project, options), path), progress.Token);
-			});
+			// Plain files and packages are both written by ProjectStorage, which reports each phase
+			// to the progress dialog. The saved copy carries the name entered in the save dialog.
+			await Task.Run(() => ProjectStorage.SaveAsync(path, project with { Name = name }, options, default, progress.Progress));
 			// The saved signature is taken from a fresh capture and is later compared to detect
 			// unsaved changes.
 			currentProjectPath = path; currentSaveOptions = options; projectName = name; savedSignature = ProjectContent.Signature(CaptureProject()); Notify(nameof(ProjectName));

@@ -16,23 +16,23 @@ public partial class MainWindow : INotifyPropertyChanged
 {
     private void ShowGraphicAssets()
     {
-        // LightTrail, StageSpot, FragmentText and EnergyOrbit are listed only once, with no
-        // animation. PickUpAnnotate is offered only for kinds ordered at or after Check in the
+        // LightTrail, Spotlight, KineticText and EnergyOrbit are listed only once, with no
+        // animation. Draw is offered only for kinds ordered at or after Checkmark in the
         // enum, so enum order decides that set.
         var graphics = Enum.GetValues<GraphicKind>()
             .SelectMany(kind => Enum.GetValues<GraphicAnimation>().Where(animation =>
-                kind is GraphicKind.LightTrail or GraphicKind.StageSpot or GraphicKind.FragmentText or GraphicKind.EnergyOrbit
+                kind is GraphicKind.LightTrail or GraphicKind.Spotlight or GraphicKind.KineticText or GraphicKind.EnergyOrbit
                     ? animation == GraphicAnimation.None
-                    : kind >= GraphicKind.Check || animation != GraphicAnimation.PickUpAnnotate)
+                    : kind >= GraphicKind.Checkmark || animation != GraphicAnimation.Draw)
                 .Select(animation =>
                 {
                     object source = new GraphicAsset(kind, animation);
                     string label = GraphicLabel(kind) +
                         (animation == GraphicAnimation.None ? "" : " · " + GraphicAnimationName(animation));
-                    // StageSpot without animation counts as static. The other three special kinds
+                    // Spotlight without animation counts as static. The other three special kinds
                     // are labelled animated even though they list only None.
                     bool staticVisual = animation == GraphicAnimation.None &&
-                        kind is not (GraphicKind.LightTrail or GraphicKind.FragmentText or GraphicKind.EnergyOrbit);
+                        kind is not (GraphicKind.LightTrail or GraphicKind.KineticText or GraphicKind.EnergyOrbit);
                     // The keywords hold the enum names, so a search also matches the untranslated
                     // identifiers.
                     return (source, label, staticVisual ? UiStrings.T("Statisch", "Static") : UiStrings.T("Animiert", "Animated"), kind + " " + animation);
@@ -269,9 +269,9 @@ public partial class MainWindow : INotifyPropertyChanged
     {
         return kind switch
         {
-            GraphicKind.FragmentText => UiStrings.T("Fragment-Schrift", "Fragment title"),
+            GraphicKind.KineticText => UiStrings.T("Fragment-Schrift", "Fragment title"),
             GraphicKind.EnergyOrbit => UiStrings.T("Energie-Orbit", "Energy orbit"),
-            GraphicKind.StageSpot => UiStrings.T("Bühnenstrahler", "Stage spotlight"),
+            GraphicKind.Spotlight => UiStrings.T("Bühnenstrahler", "Stage spotlight"),
             GraphicKind.LightTrail => UiStrings.T("Leuchtspur", "Light trail"),
             GraphicKind.Heart => UiStrings.T("Herz", "Heart"),
             GraphicKind.Smiley => "Smiley",
@@ -279,14 +279,14 @@ public partial class MainWindow : INotifyPropertyChanged
             GraphicKind.Arrow => UiStrings.T("Pfeil", "Arrow"),
             GraphicKind.Circle => UiStrings.T("Kreis", "Circle"),
             GraphicKind.Rectangle => UiStrings.T("Rechteck", "Rectangle"),
-            GraphicKind.Bubble => UiStrings.T("Sprechblase", "Speech bubble"),
-            GraphicKind.Check => UiStrings.T("Häkchen", "Checkmark"),
+            GraphicKind.SpeechBubble => UiStrings.T("Sprechblase", "Speech bubble"),
+            GraphicKind.Checkmark => UiStrings.T("Häkchen", "Checkmark"),
             GraphicKind.Cross => UiStrings.T("Kreuz", "Cross"),
-            GraphicKind.Ring => UiStrings.T("Kreislinie", "Circle outline"),
-            GraphicKind.LineArrow => UiStrings.T("Linienpfeil", "Line arrow"),
+            GraphicKind.DrawCircle => UiStrings.T("Kreislinie", "Circle outline"),
+            GraphicKind.DrawArrow => UiStrings.T("Linienpfeil", "Line arrow"),
             GraphicKind.Underline => UiStrings.T("Unterstreichung", "Underline"),
             GraphicKind.Marker => UiStrings.T("Marker", "Marker"),
-            GraphicKind.HandwritingOutline => UiStrings.T("Handschrift-Kontur", "Handwriting outline"),
+            GraphicKind.Handwrite => UiStrings.T("Handschrift-Kontur", "Handwriting outline"),
             _ => UiStrings.T("Gedankenblase", "Thought bubble")
         };
     }
@@ -436,14 +436,14 @@ public partial class MainWindow : INotifyPropertyChanged
                 // dialog thread.
                 if (!progressDialog.CheckAccess() || !text.CheckAccess() || !progress.CheckAccess())
                     return;
-                // With Total 0 the bar stays at 0. Otherwise Done/Total is capped at 100 %; 50 of
+                // With TotalFrames 0 the bar stays at 0. Otherwise Frame/TotalFrames is capped at 100 %; 50 of
                 // 200 frames gives 25.
-                progress.Value = value.Total <= 0 ? 0 : Math.Min(100, 100.0 * value.Done / value.Total);
+                progress.Value = value.TotalFrames <= 0 ? 0 : Math.Min(100, 100.0 * value.Frame / value.TotalFrames);
                 // The rate divides by at least 0.001 s and the remaining time by at least 0.001
                 // frames/s, so a zero start neither divides by zero nor shows infinity. For
                 // example, 100 of 400 frames after 10 s is 10 frames/s and about 30 s remaining.
-                text.Text = UiStrings.T($"Frame {value.Done} von {value.Total} · {(value.Done / Math.Max(.001, clock.Elapsed.TotalSeconds)):0.#} Frames/s · ca. {Math.Max(0, (int)(value.Total - value.Done) / Math.Max(.001, value.Done / Math.Max(.1, clock.Elapsed.TotalSeconds))):0} Sekunden verbleibend",
-                    $"Frame {value.Done} of {value.Total} · {(value.Done / Math.Max(.001, clock.Elapsed.TotalSeconds)):0.#} frames/s · approximately {Math.Max(0, (int)(value.Total - value.Done) / Math.Max(.001, value.Done / Math.Max(.1, clock.Elapsed.TotalSeconds))):0} seconds remaining");
+                text.Text = UiStrings.T($"Frame {value.Frame} von {value.TotalFrames} · {(value.Frame / Math.Max(.001, clock.Elapsed.TotalSeconds)):0.#} Frames/s · ca. {Math.Max(0, (int)(value.TotalFrames - value.Frame) / Math.Max(.001, value.Frame / Math.Max(.1, clock.Elapsed.TotalSeconds))):0} Sekunden verbleibend",
+                    $"Frame {value.Frame} of {value.TotalFrames} · {(value.Frame / Math.Max(.001, clock.Elapsed.TotalSeconds)):0.#} frames/s · approximately {Math.Max(0, (int)(value.TotalFrames - value.Frame) / Math.Max(.001, value.Frame / Math.Max(.1, clock.Elapsed.TotalSeconds))):0} seconds remaining");
             });
             try
             {

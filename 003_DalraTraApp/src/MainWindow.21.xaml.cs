@@ -345,7 +345,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             {
                 // This assumes choices always holds a CPU entry. If it does not, the indexer
                 // throws KeyNotFoundException.
-                codec.SelectedItem = choices[VideoEncoder.Cpu];
+                codec.SelectedItem = choices[VideoEncoder.H264];
             }
         }
 
@@ -362,7 +362,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         internal VideoEncoder SelectedEncoder()
         {
             // Falls back to the CPU encoder when the selected item carries no VideoEncoder tag.
-            return codec.SelectedItem is ComboBoxItem item && item.Tag is VideoEncoder e ? e : VideoEncoder.Cpu;
+            return codec.SelectedItem is ComboBoxItem item && item.Tag is VideoEncoder e ? e : VideoEncoder.H264;
         }
 
         internal void UpdateEstimate()
@@ -392,7 +392,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
                 }
                 // The estimate applies the same overrides that Confirm applies, so it matches what
                 // will actually be exported.
-                estimateOptions = estimateOptions with { AspectRatio = VideoAspectRatio.Spotify, Resolution = 1080, Encoder = VideoEncoder.Cpu };
+                estimateOptions = estimateOptions with { AspectRatio = VideoAspectRatio.Spotify, Resolution = 1080, Encoder = VideoEncoder.H264 };
             }
             var size = ExportMetrics.Estimate(duration, estimateOptions);
             estimate.Text = UiStrings.T("Grobe Größenschätzung: ", "Rough size estimate: ") + MainWindow.FormatSize(size.MinimumBytes) + " – " + MainWindow.FormatSize(size.MaximumBytes) + UiStrings.T(" (inhaltabhängig, keine feste Zielgröße).", " (content-dependent; not a fixed target size).") + Environment.NewLine + ExportMetrics.Frames(duration, estimateOptions.FramesPerSecond).ToString("N0") + UiStrings.T(" Bilder insgesamt", " total frames");
@@ -418,7 +418,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             // A change of encoder or preset can change the allowed quality range, so the size
             // estimate is refreshed here.
             UpdateEstimate();
-            compatibility.Text = encoder is VideoEncoder.Cpu or VideoEncoder.Nvidia264 ? UiStrings.T("H.264 ist eine gute Wahl für möglichst viele Wiedergabeplayer.", "H.264 is a good choice for broad playback compatibility.") : UiStrings.T("Der Wiedergabeplayer benötigt Unterstützung für " + (encoder == VideoEncoder.NvidiaAv1 ? "AV1" : "H.265 / HEVC") + ".", "The playback application needs " + (encoder == VideoEncoder.NvidiaAv1 ? "AV1" : "H.265 / HEVC") + " support.");
+            compatibility.Text = encoder is VideoEncoder.H264 or VideoEncoder.H264Nvidia ? UiStrings.T("H.264 ist eine gute Wahl für möglichst viele Wiedergabeplayer.", "H.264 is a good choice for broad playback compatibility.") : UiStrings.T("Der Wiedergabeplayer benötigt Unterstützung für " + (encoder == VideoEncoder.Av1Nvidia ? "AV1" : "H.265 / HEVC") + ".", "The playback application needs " + (encoder == VideoEncoder.Av1Nvidia ? "AV1" : "H.265 / HEVC") + " support.");
         }
 
         internal void OnAspectChanged(object a, SelectionChangedEventArgs b)
@@ -521,7 +521,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
                 }
                 // Canvas output always uses the CPU encoder at 1080, with no subtitles, whatever
                 // the dialog showed.
-                result = result with { Encoder = VideoEncoder.Cpu, EmbedSubtitles = false, Subtitles = SubtitleOutput.None, Resolution = 1080 };
+                result = result with { Encoder = VideoEncoder.H264, EmbedSubtitles = false, Subtitles = SubtitleOutput.None, Resolution = 1080 };
             }
             // Setting DialogResult closes the dialog, and it is reached only once every check has
             // passed.

@@ -45,8 +45,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     // In this mode only the two NVIDIA encoders can stay enabled, and both also
                     // need NVIDIA HEVC to have passed at this depth, so a failed HEVC check
                     // disables AV1 as well.
-                    enabled = encoder is VideoEncoder.NvidiaHevc or VideoEncoder.NvidiaAv1
-                        && (availability.GetValueOrDefault((VideoEncoder.NvidiaHevc, bits))?.Available ?? false);
+                    enabled = encoder is VideoEncoder.H265Nvidia or VideoEncoder.Av1Nvidia
+                        && (availability.GetValueOrDefault((VideoEncoder.H265Nvidia, bits))?.Available ?? false);
                 }
 
                 item.IsEnabled = enabled;
@@ -61,7 +61,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             // disabled.
             if (codec.SelectedItem is not ComboBoxItem selected || !selected.IsEnabled)
             {
-                codec.SelectedItem = new[] { VideoEncoder.NvidiaHevc, VideoEncoder.NvidiaAv1, VideoEncoder.SoftwareHevc, VideoEncoder.SoftwareAv1, VideoEncoder.Software }
+                codec.SelectedItem = new[] { VideoEncoder.H265Nvidia, VideoEncoder.Av1Nvidia, VideoEncoder.H265, VideoEncoder.H264Nvidia, VideoEncoder.H264 }
                     .Select(ChoiceFor)
                     .FirstOrDefault(item => item.IsEnabled);
             }

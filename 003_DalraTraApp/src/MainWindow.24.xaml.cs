@@ -56,11 +56,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             var slot = owner.captureSlots.First(s => s.Track == track);
             // A source that is starting or warning is paused. Clearing ResumeWithTransport first
             // keeps the next transport start from bringing it back.
-            if (slot.State is CaptureInputState.Starting or CaptureInputState.Warning) {
+            if (slot.State is CaptureInputState.Starting or CaptureInputState.Live) {
                 slot.ResumeWithTransport = false;
                 slot.Starting?.Cancel();
                 await owner.FinishSourceAsync(slot, owner.Preview.Position, CaptureInputState.Paused);
-            } else if (slot.State is CaptureInputState.Waiting or CaptureInputState.Paused or CaptureInputState.Failed or CaptureInputState.RecoveryNeeded) {
+            } else if (slot.State is CaptureInputState.Waiting or CaptureInputState.Paused or CaptureInputState.Unavailable or CaptureInputState.Stopped) {
                 slot.ResumeWithTransport = true;
                 // With the transport running, a resumed source starts at once. Otherwise it is
                 // marked Waiting and starts along with the transport.

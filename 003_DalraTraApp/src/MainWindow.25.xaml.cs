@@ -177,7 +177,7 @@ public partial class MainWindow
                         WindowIdentities = (slot.Input.WindowIdentities ?? []).Where(w => w.Handle != change.Window.Handle).Append(new CaptureWindowIdentity(change.Window.Handle, change.Window.ProcessId)).ToArray(),
                     };
                 }
-                slot.State = change.Window is null ? CaptureInputState.WaitingForSource : CaptureInputState.Ready;
+                slot.State = change.Window is null ? CaptureInputState.Waiting : CaptureInputState.Ready;
                 // Makes the slot eligible for a retry at once instead of waiting out an earlier
                 // backoff.
                 slot.RetryAfter = DateTime.UtcNow;
@@ -191,7 +191,7 @@ public partial class MainWindow
         var retargeted = changes.Where(change => change.Window is not null).ToArray();
         // Finishing runs outside the gates; the task is registered per track, which is what
         // HasCapacity checked at the start.
-        foreach (var slot in retiring) retiringCaptures.Add(slot.Track.Id, FinishSourceAsync(slot, frozen, CaptureInputState.Completed));
+        foreach (var slot in retiring) retiringCaptures.Add(slot.Track.Id, FinishSourceAsync(slot, frozen, CaptureInputState.Stopped));
         if (retargeted.Length > 0) await StartSourcesAsync(retargeted.Select(c => c.Slot).ToArray(), false, CancellationToken.None, at,
             retargeted.ToDictionary(c => c.Slot.Input.Id, c => c.Window!));
         else NotifyCapture();

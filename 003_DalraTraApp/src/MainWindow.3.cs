@@ -38,7 +38,7 @@ public partial class MainWindow
             var fresh = new StudioDialog(this, UiStrings.T("Geprüfter Aufnahme-Stand", "Verified capture version"), 600);
             fresh.Text(UiStrings.T("Der gesicherte Stand ist Version 0.7.0. Diese Entwicklungsversion wird nicht vom Updater ersetzt. Für den Rückwechsel einer installierten Version kannst du deren Updateprüfung verwenden.",
                                    "The saved version is 0.7.0. The updater does not replace this development build. Use the installed application's update check to restore its previous version."));
-            fresh.Button(UiStrings.T(@"Rollback-Downloads ansehen ↗", @"View rollback downloads ↗"), () => OpenLink(RollbackRelease.DownloadsUrl), null, true);
+            fresh.Button(UiStrings.T(@"Rollback-Downloads ansehen ↗", @"View rollback downloads ↗"), () => OpenLink(RollbackRelease.Page(UiStrings.English)), null, true);
             fresh.Button(UiStrings.T("Schließen", "Close"), fresh.Close, null, true);
             fresh.ShowDialog();
             return;
@@ -288,8 +288,7 @@ public partial class MainWindow
         var lifetime = new CancellationTokenSource(TimeSpan.FromSeconds(45));
         try
         {
-            var asset = await Task.Run(() => VideoExport.StillFrameAsync(ToolPaths.Ffmpeg, ToolPaths.Ffprobe, video.Source.FilePath, at,
-                path, t => VideoExport.Time(t), lifetime.Token));
+            var asset = await StillFrameImage.CreateAsync(video, at, path, lifetime.Token);
             // The snapshot is taken before the insert so that Remember records the pre-insert
             // state for undo.
             var project = CaptureProject();

@@ -16,7 +16,7 @@ public partial class MainWindow
         ? UiStrings.T("● Abschließen …", "● Finishing …")
         : armedCapture is null
             ? "○ Live Capture"
-            : $"● Live Capture · {captureSlots.Count(static s => s.State == CaptureInputState.Running)} live";
+            : $"● Live Capture · {captureSlots.Count(static s => s.State == CaptureInputState.Live)} live";
 
     /// <summary>Wires the capture controls and the transport lifecycle after startup.</summary>
     private void InitializeCapture()
@@ -50,7 +50,7 @@ public partial class MainWindow
             // as ones added while it prepared. They start now instead of waiting for the next
             // resume.
             var late = captureSlots.Where(static s => s.ResumeWithTransport &&
-                s.State == CaptureInputState.Inactive && s.Take is null).ToArray();
+                s.State == CaptureInputState.Ready && s.Take is null).ToArray();
             if (late.Length > 0) RunCaptureAction(() => StartSourcesAsync(late));
         };
         Preview.TransportPaused += position =>
@@ -87,18 +87,18 @@ public partial class MainWindow
                 slot.State,
                 slot.Input.IsAudio,
                 slot.Muted,
-                slot.HasTimelineStart && slot.State == CaptureInputState.Running ? slot.Start : null,
+                slot.HasTimelineStart && slot.State == CaptureInputState.Live ? slot.Start : null,
                 slot.Error,
                 slot.Take?.AudioPeak ?? 0,
                 slot.Take?.SignalWarning);
         };
-        // The same request toggles. A slot set to resume is paused to Inactive, and any other slot
+        // The same request toggles. A slot set to resume is paused to Ready, and any other slot
         // is started.
         Timeline.CapturePauseRequested += track => RunCaptureAction(async () =>
         {
             var slot = captureSlots.First(s => s.Track == track);
             if (slot.ResumeWithTransport)
-                await FinishSourceAsync(slot, Preview.Position, CaptureInputState.Inactive);
+                await FinishSourceAsync(slot, Preview.Position, CaptureInputState.Ready);
             else
                 await StartSourcesAsync([slot]);
         });
@@ -108,7 +108,7 @@ public partial class MainWindow
             RequestSourceStop(slot, Preview.Position);
             // This uses RequestedEnd rather than the position, because an earlier stop request
             // wins over this one.
-            await FinishSourceAsync(slot, slot.RequestedEnd!.Value, CaptureInputState.Completed);
+            await FinishSourceAsync(slot, slot.RequestedEnd!.Value, CaptureInputState.Stopped);
             NotifyCapture();
         });
         Timeline.CaptureMuteRequested += track =>
@@ -204,13 +204,13 @@ public partial class MainWindow
         try
         {
             var ready = captureSlots.Where(s => s.ResumeWithTransport &&
-                s.State is CaptureInputState.Inactive or CaptureInputState.Paused or CaptureInputState.RetryingAfterWindowRemoval).ToArray();
+                s.State is CaptureInputState.Ready or CaptureInputState.Paused or CaptureInputState.Waiting).ToArray();
             await StartSourcesAsync(ready, beforeTransport: true, token).ConfigureAwait(true);
             token.ThrowIfCancellationRequested();
             // This throws only when sources were due and every one ended without a take and none
             // is waiting for a window. The throw aborts the transport start. An empty list never
             // throws.
-            if (ready.Length > 0 && ready.All(s => s.Take is null && s.TitleTake is null && s.State != CaptureInputState.RetryingAfterWindowRemoval))
+            if (ready.Length > 0 && ready.All(s => s.Take is null && s.TitleTake is null && s.State != CaptureInputState.Waiting))
                 throw new IOException(UiStrings.T("Keine Aufnahmequelle konnte starten. Details stehen im Capture-Panel.",
                     "No recording source could start. See the Capture panel for details."));
         }
@@ -265,13 +265,13 @@ public partial class MainWindow
             var refreshes = new List<Task>();
             foreach (var slot in captureSlots.ToArray())
             {
-                if (slot.State == CaptureInputState.Running && slot.TitleTake is not null)
+                if (slot.State == CaptureInputState.Live && slot.TitleTake is not null)
                 {
                     ShowCaptureTitle(slot);
                     RefreshCaptureTitleAsync(slot);
                     continue;
                 }
-                if (slot.State != CaptureInputState.Running || slot.Take is not { } take) continue;
+                if (slot.State != CaptureInputState.Live || slot.Take is not { } take) continue;
                 UpdateCaptureMeter(slot.Input.Id, take.AudioPeak, take.SignalWarning);
                 UpdateCapturePreviewNotice(slot);
                 if (!LivePreviewEnabled) continue;
@@ -344,11 +344,11 @@ public partial class MainWindow
             // audio, and size changes restart video only.
             var changes = captureSlots.Where(slot => !slot.Input.IsTitle && slot.Input.FollowsWindow &&
                 slot.ResumeWithTransport && Preview.IsTransportRunning &&
-                ((slot.State == CaptureInputState.Running && slot.Take is not null) ||
-                 slot.State == CaptureInputState.RetryingAfterWindowRemoval && DateTime.UtcNow >= slot.RetryAfter))
+                ((slot.State == CaptureInputState.Live && slot.Take is not null) ||
+                 slot.State == CaptureInputState.Waiting && DateTime.UtcNow >= slot.RetryAfter))
                 .Select(slot => (Slot: slot, Window: CaptureDesktop.ChooseWindow(slot.Input,
                     windows.Where(w => slot.Input.IsProcessAudio || !w.Minimized).ToArray(), completeListing)))
-                .Where(change => change.Slot.State == CaptureInputState.RetryingAfterWindowRemoval
+                .Where(change => change.Slot.State == CaptureInputState.Waiting
                     ? change.Window is not null
                     : change.Window is null || change.Window.Handle != change.Slot.Input.Screen!.WindowHandle ||
                     !change.Slot.Input.IsProcessAudio && (change.Window.Width != change.Slot.Input.Screen.Width ||
@@ -359,11 +359,11 @@ public partial class MainWindow
                 // Slots already handled by window following are not checked a second time in this
                 // pass.
                 if (changes.Any(c => c.Slot == slot)) continue;
-                if (slot.State == CaptureInputState.Failed && slot.ResumeWithTransport &&
+                if (slot.State == CaptureInputState.Unavailable && slot.ResumeWithTransport &&
                     Preview.IsTransportRunning && DateTime.UtcNow >= slot.RetryAfter &&
                     Directory.Exists(CaptureWriteFolder))
                     await StartSourcesAsync([slot]);
-                else if (slot.State == CaptureInputState.Running && slot.Take is { } take && take.HasExited)
+                else if (slot.State == CaptureInputState.Live && slot.Take is { } take && take.HasExited)
                 {
                     // The take exited. A window-following slot either moves to a new handle or, if
                     // none is found, goes to the retry path. A null successor is handled inside
@@ -381,8 +381,8 @@ public partial class MainWindow
                         slot.ResumeWithTransport, nextDefaultAudio);
                     await FinishSourceAsync(slot, Preview.Position,
                         follow ? CaptureInputState.Paused
-                            : follows ? CaptureInputState.RetryingAfterWindowRemoval
-                            : CaptureInputState.Failed);
+                            : follows ? CaptureInputState.Waiting
+                            : CaptureInputState.Unavailable);
                     // The 3-second delay paces retries of failed or vanished sources. It is
                     // checked against UtcNow on later ticks.
                     slot.RetryAfter = DateTime.UtcNow.AddSeconds(3);
@@ -394,8 +394,8 @@ public partial class MainWindow
                     }
                     }
                 }
-                else if (slot.State == CaptureInputState.Running && slot.Take is not null &&
-                    slot.Input.Kind is CaptureInputKind.DesktopVideo or CaptureInputKind.GameVideo)
+                else if (slot.State == CaptureInputState.Live && slot.Take is not null &&
+                    slot.Input.Kind is CaptureInputKind.Monitor or CaptureInputKind.Region)
                 {
                     ScreenCaptureOptions? screen = null;
                     try { screen = CaptureDesktop.Refresh(slot.Input); }
@@ -403,7 +403,7 @@ public partial class MainWindow
                     {
                         slot.Error = exception.Message;
                         slot.ResumeWithTransport = false;
-                        await FinishSourceAsync(slot, Preview.Position, CaptureInputState.Failed);
+                        await FinishSourceAsync(slot, Preview.Position, CaptureInputState.Unavailable);
                     }
                     // Options are compared by value, so the take restarts only when the screen
                     // geometry actually changed.

@@ -22,5 +22,5 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// Runs as async void so it can be called from event code without awaiting. The silent flag
     /// asks the update check not to show anything.
     /// </summary>
-    private async void CheckForUpdates() => await CheckUpdatesAsync(silent: true);
+    private async void CheckForUpdates() => await CheckUpdatesAsync(manual: false);
 }

@@ -55,7 +55,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             if (captureStopTask is not null) await captureStopTask;
             // All slots are finished at the same paused position and marked Locked, so every track
             // ends at one shared session end time.
-            await Task.WhenAll(captureSlots.Select(s => FinishSourceAsync(s, Preview.Position, CaptureInputState.Locked)));
+            await Task.WhenAll(captureSlots.Select(s => FinishSourceAsync(s, Preview.Position, CaptureInputState.Stopped)));
             // Captures being retired by a source change still write files; draining them first
             // ensures storage is not finished while they are writing.
             await retiringCaptures.DrainAsync();
@@ -212,21 +212,21 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     }
     private static string CaptureKindName(CaptureInputKind kind) => kind switch
     {
-        CaptureInputKind.Title => UiStrings.T("Medientitel als Text", "Media title as text"),
-        CaptureInputKind.Display => UiStrings.T("Bildschirm", "Display"),
+        CaptureInputKind.MediaTitle => UiStrings.T("Medientitel als Text", "Media title as text"),
+        CaptureInputKind.Monitor => UiStrings.T("Bildschirm", "Display"),
         CaptureInputKind.Region => UiStrings.T("Bereich", "Region"),
         CaptureInputKind.Window => UiStrings.T("Fenster / Anwendung", "Window / application"),
         CaptureInputKind.Camera => UiStrings.T("Kamera", "Camera"),
         CaptureInputKind.Microphone => UiStrings.T("Mikrofon", "Microphone"),
         CaptureInputKind.ApplicationAudio => UiStrings.T("Anwendungston", "App audio"),
-        CaptureInputKind.ExcludedSystemAudio => UiStrings.T("PC-Ton ohne eine Anwendung", "PC audio excluding an app"),
+        CaptureInputKind.OtherAudio => UiStrings.T("PC-Ton ohne eine Anwendung", "PC audio excluding an app"),
         _ => UiStrings.T("PC-Ton · gemischt", "System audio · mixed")
     };
     private static string CaptureStateName(CaptureInputState state) => state switch
     {
-        CaptureInputState.Recording => "● LIVE", CaptureInputState.Paused => "Ⅱ PAUSED", CaptureInputState.Starting => UiStrings.T("Startet …", "Starting …"),
-        CaptureInputState.Stopping => UiStrings.T("Abschließen …", "Finishing …"), CaptureInputState.Unavailable => UiStrings.T("Nicht verfügbar", "Unavailable"),
-        CaptureInputState.Locked => UiStrings.T("Beendet · gesperrt bis Session-Ende", "Stopped · locked until session ends"), CaptureInputState.WaitingForWindow => UiStrings.T("Warte auf Anwendungsfenster …", "Waiting for application window …"), _ => UiStrings.T("Bereit", "Ready")
+        CaptureInputState.Live => "● LIVE", CaptureInputState.Paused => "Ⅱ PAUSED", CaptureInputState.Starting => UiStrings.T("Startet …", "Starting …"),
+        CaptureInputState.Finishing => UiStrings.T("Abschließen …", "Finishing …"), CaptureInputState.Unavailable => UiStrings.T("Nicht verfügbar", "Unavailable"),
+        CaptureInputState.Stopped => UiStrings.T("Beendet · gesperrt bis Session-Ende", "Stopped · locked until session ends"), CaptureInputState.Waiting => UiStrings.T("Warte auf Anwendungsfenster …", "Waiting for application window …"), _ => UiStrings.T("Bereit", "Ready")
     };
     private static void SourceButtons(StudioDialog dialog, Action<CaptureInputKind> select)
     {
@@ -314,8 +314,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 row.Children.Add(meter); row.Children.Add(label);
                 captureMeters[slot.Input.Id] = (meter, label);
             }
-            // A Locked source has finished for this session, so it gets no replace button.
-            if (slot.State != CaptureInputState.Locked)
+            // A Stopped source has finished for this session, so it gets no replace button.
+            if (slot.State != CaptureInputState.Stopped)
             {
                 var replace = new Button { Content = UiStrings.T("Quelle wechseln …", "Replace source …"), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 4, 0, 0) };
                 replace.Click += (_, _) => RunCaptureAction(() => ChangeCaptureSourceAsync(slot.Input.Kind, slot));

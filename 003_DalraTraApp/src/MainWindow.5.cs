@@ -8,9 +8,9 @@ namespace DalraTra.App;
 
 public partial class MainWindow
 {
-    delegate bool MonitorCallback(nint monitor, nint dc, ref MonitorRect rect, nint data);
+    internal delegate bool MonitorCallback(nint monitor, nint dc, ref MonitorRect rect, nint data);
 
-    struct MonitorRect
+    internal struct MonitorRect
     {
         public int Left;
         public int Top;
@@ -43,7 +43,7 @@ public partial class MainWindow
                 // Bails out without touching state when nothing is armed, capture is ending, the
                 // slot already holds a live or title take, or it is stopping, so a repeated call
                 // never starts a second take.
-                if (configuration == null || endingCapture || slot.Take != null || slot.TitleTake != null || slot.State == CaptureInputState.Stopping) return;
+                if (configuration == null || endingCapture || slot.Take != null || slot.TitleTake != null || slot.State == CaptureInputState.Finishing) return;
                 // The default device is looked up again on each start so a slot that follows it
                 // picks up a device switched since the last attempt.
                 if (FollowsDefaultAudio(captureSlots.Select(s => s.Input), slot.Input))
@@ -81,7 +81,7 @@ public partial class MainWindow
                         slot.TitleText = title.Text;
                         slot.DisplayedTitle = null;
                         if (slot.HasTimelineStart) slot.TitleTake.Sample(slot.Start, title.Text);
-                        slot.State = CaptureInputState.Running;
+                        slot.State = CaptureInputState.Live;
                         return;
                     }
                     if (input.IsProcessAudio)
@@ -96,7 +96,7 @@ public partial class MainWindow
                             WindowIdentities = [.. (input.WindowIdentities ?? []).Where(w => w.Handle != window.Handle), new CaptureWindowIdentity(window.Handle, window.ProcessId)]
                         };
                     }
-                    if (input.Role == CaptureSource.Window)
+                    if (input.Kind == CaptureInputKind.Window)
                         input = input with { Screen = resolved != null ? resolved.Options(input.Screen.Fps, input.Screen.Cursor) : CaptureDesktop.Refresh(input) };
                     slot.Input = input;
                     activeCaptureStorage?.Track(files);
@@ -110,7 +110,7 @@ public partial class MainWindow
                         files, starting.Token, clock, slot.Muted);
                     slot.Take.PreviewEnabled = LivePreviewEnabled;
                     slot.Take.Muted = slot.Muted;
-                    slot.State = CaptureInputState.Running;
+                    slot.State = CaptureInputState.Live;
                 }
             }
             catch (OperationCanceledException)
@@ -126,7 +126,7 @@ public partial class MainWindow
                 slot.RetryDefaultAudio = FollowsDefaultAudio(captureSlots.Select(s => s.Input), slot.Input) && SystemAudioCapture.IsDeviceInvalidated(error);
                 // A window-following source whose window is gone waits for it instead of showing
                 // as failed.
-                slot.State = slot.Input.FollowsWindow && CaptureDesktop.ResolveWindow(slot.Input) == null ? CaptureInputState.WaitingForWindow : CaptureInputState.Failed;
+                slot.State = slot.Input.FollowsWindow && CaptureDesktop.ResolveWindow(slot.Input) == null ? CaptureInputState.Waiting : CaptureInputState.Unavailable;
                 // Retries are held back for 2 seconds after any failure.
                 slot.RetryAfter = DateTime.UtcNow.AddSeconds(2);
                 Status = slot.Input.Name + ": " + error.Message;

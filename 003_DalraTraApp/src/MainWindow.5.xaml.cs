@@ -77,18 +77,18 @@ public partial class MainWindow
     /// </summary>
     internal static bool KeepCaptureResumeAfterExit(CaptureInputKind kind, bool resume,
         bool automaticAudio) =>
-        kind is CaptureInputKind.Camera or CaptureInputKind.ProcessAudio or CaptureInputKind.MediaTitle
+        kind is CaptureInputKind.Camera or CaptureInputKind.ApplicationAudio or CaptureInputKind.OtherAudio or CaptureInputKind.MediaTitle
         || (automaticAudio && resume);
 
     /// <summary>
-    /// Slots in Starting, Stopping or Completed are never switched. Otherwise a slot follows when
+    /// Slots in Starting, Finishing or Stopped are never switched. Otherwise a slot follows when
     /// its device differs from the default, or re-tries the same default when it is Waiting, is
     /// marked for retry and resume, and retryAfter has passed.
     /// </summary>
     internal static bool ShouldFollowAudio(CaptureInputState state, string? currentId, string defaultId,
         bool retryDefaultAudio, bool resume, DateTime retryAfter, DateTime now)
-        => state is not (CaptureInputState.Starting or CaptureInputState.Stopping
-            or CaptureInputState.Completed)
+        => state is not (CaptureInputState.Starting or CaptureInputState.Finishing
+            or CaptureInputState.Stopped)
             && (currentId != defaultId
                 || (state == CaptureInputState.Waiting && retryDefaultAudio && resume && now >= retryAfter));
 
@@ -121,8 +121,8 @@ public partial class MainWindow
         await Task.WhenAll(captureSlots.Where(s =>
         {
             bool follows = FollowsDefaultAudio(sources, s.Input)
-                && s.State is not (CaptureInputState.Starting or CaptureInputState.Stopping
-                    or CaptureInputState.Completed);
+                && s.State is not (CaptureInputState.Starting or CaptureInputState.Finishing
+                    or CaptureInputState.Stopped);
             return follows;
         }).ToArray().Select(async slot =>
         {
@@ -132,12 +132,12 @@ public partial class MainWindow
                     device.Id, slot.RetryDefaultAudio,
                     slot.ResumeWithTransport, slot.RetryAfter, DateTime.UtcNow)) return;
             var original = slot.Input;
-            await FinishSourceAsync(slot, Preview.Position, CaptureInputState.Standby);
+            await FinishSourceAsync(slot, Preview.Position, CaptureInputState.Ready);
             // FinishSourceAsync yields, so the capture may have ended or been disarmed, or the
             // slot's input replaced, in the meantime. Record inequality with the snapshot means
             // another change took over this slot, and that change wins.
             if (armedCapture is null || endingCapture || captureFinishing || slot.Input != original
-                || slot.State == CaptureInputState.Completed)
+                || slot.State == CaptureInputState.Stopped)
                 return;
             bool resume = slot.ResumeWithTransport;
             slot.Input = slot.Input with { DeviceId = device.Id, Name = device.Name };
@@ -145,9 +145,9 @@ public partial class MainWindow
             slot.Error = null;
             slot.RetryDefaultAudio = false;
             timeline.ReplaceCaptureSource(slot.Track, slot.Input);
-            // Pending lets the new device start with the running transport; Standby waits for the
+            // Waiting lets the new device start with the running transport; Ready waits for the
             // next start.
-            slot.State = resume ? CaptureInputState.Pending : CaptureInputState.Standby;
+            slot.State = resume ? CaptureInputState.Waiting : CaptureInputState.Ready;
             if (resume && Preview.IsTransportRunning)
                 await StartSourcesAsync([slot], false, CancellationToken.None);
             NotifyCapture();
@@ -394,7 +394,7 @@ public partial class MainWindow
             MediaTitleValue value = await slot.TitleReader.ReadAsync(slot.Input, CancellationToken.None);
             // The read is asynchronous. The sample is stored only if the same take is still
             // recording with the transport running; ReferenceEquals catches a replaced take.
-            if (!ReferenceEquals(slot.TitleTake, take) || slot.State != CaptureInputState.Recording
+            if (!ReferenceEquals(slot.TitleTake, take) || slot.State != CaptureInputState.Live
                 || slot.RequestedEnd is not null || !Preview.IsTransportRunning) return;
             take.Sample(Preview.Position, value.Text);
             slot.TitleText = value.Text;

@@ -49,7 +49,7 @@ public partial class MainWindow
 
         // Motion recording is offered only for visual kinds that carry no audio of their own;
         // clips with audio take the playback and volume path further down.
-        if (!liveLayout && propertyClip.Source.Kind is MediaKind.Video or MediaKind.VideoWithAudio or MediaKind.LowerThird or MediaKind.Image
+        if (!liveLayout && propertyClip.Source.Kind is MediaKind.Video or MediaKind.Title or MediaKind.Image
             && !ProjectTimeline.HasAudio(propertyClip))
         {
             var motion = new Button { Content = UiStrings.T("Bewegung aufnehmen / gestalten …", "Record / design motion …"), Margin = new(0, 4, 0, 8) };
@@ -81,7 +81,7 @@ public partial class MainWindow
         {
             // Cue animations have their own editor, and nothing else of this panel is built for
             // them.
-            if (effect.Kind == EffectKind.CueAnimation)
+            if (effect.Kind == EffectKind.Animation)
             {
                 BuildAnimationProperties(body, propertyClip);
                 return;
@@ -104,20 +104,20 @@ public partial class MainWindow
             if (effect.KeepActive)
                 Caption("Der Cue markiert Start und Übergang. Danach bleibt der Zustand bis zum Projektende auf dieser Spur aktiv. Die Original-Cues werden nicht verlängert; Ausblenden entfällt.", "The cue marks the start and transition. Afterwards the state remains active on this track until project end. Original cues are not extended; fade-out is disabled.");
             // The swap partner list holds every other video track and leaves out the clip's own
-            // track. A stored PartnerTrackId that matches no listed track leaves the selection
+            // track. A stored SwapTrackId that matches no listed track leaves the selection
             // empty.
-            if (effect.Kind == EffectKind.VideoSwap)
+            if (effect.Kind == EffectKind.MetadataSwap)
             {
                 var ownLane = timeline.Tracks[timeline.RowOf(propertyClip)];
                 var partners = timeline.Tracks.Where(track => track != ownLane && track.Kind == TrackKind.Video).ToArray();
                 Caption("Tauschpartner · Videospur", "Swap partner · video track");
-                var pick = new ComboBox { ItemsSource = partners, DisplayMemberPath = "Name", SelectedItem = partners.FirstOrDefault(track => track.Id == effect.PartnerTrackId) };
+                var pick = new ComboBox { ItemsSource = partners, DisplayMemberPath = "Name", SelectedItem = partners.FirstOrDefault(track => track.Id == effect.SwapTrackId) };
                 body.Children.Add(pick);
                 pick.SelectionChanged += (_, _) =>
                 {
                     // A cleared selection keeps the stored partner unchanged.
                     if (pick.SelectedItem is not TimelineTrack partner) return;
-                    effect.PartnerTrackId = partner.Id;
+                    effect.SwapTrackId = partner.Id;
                     TimelineChanged(); ResetPreview(); DisposeMonitor();
                 };
                 Caption("Tauscht für die gesamte Cue-Länge Bildinhalt und Darstellung einschließlich Vorder-/Hintergrund. Ton, Tempo und Original-Cues bleiben unverändert. Beide Videospuren müssen zur gleichen Zeit ein Video enthalten. Ohne Tauschpartner bleibt das Bild unverändert.", "Swaps picture contents and layout, including foreground/background, for the full cue length. Audio, speed and original cues stay unchanged. Both tracks must contain video at the same time. Without a partner the picture is unchanged.");
@@ -127,7 +127,7 @@ public partial class MainWindow
             }
             // The blur radius is stored as pixels in Intensity, not as a fraction like the other
             // effects, so 0 to 100 maps one to one.
-            if (effect.Kind == EffectKind.RegionBlur)
+            if (effect.Kind == EffectKind.Blur)
             {
                 ScalarRow("Unschärferadius (Pixel)", "Blur radius (pixels)", effect.Intensity, 0, 100, value => { effect.Intensity = value; });
                 var selectRegion = new Button
@@ -153,21 +153,21 @@ public partial class MainWindow
             else
             {
                 // Zoom, mirror and the fixed colour looks have no intensity row.
-                var noIntensity = effect.Kind is EffectKind.ZoomIn or EffectKind.ZoomOut or EffectKind.MirrorHorizontal or EffectKind.MirrorVertical
-                    or EffectKind.Invert or EffectKind.Grayscale or EffectKind.Sepia or EffectKind.Thermal or EffectKind.NightVision;
+                var noIntensity = effect.Kind is EffectKind.ZoomIn or EffectKind.ZoomOut or EffectKind.FlipHorizontal or EffectKind.FlipVertical
+                    or EffectKind.Invert or EffectKind.Grayscale or EffectKind.Sepia;
                 if (!noIntensity)
                 {
                     // These kinds are signed, so their slider runs from -100 to max. Intensity
                     // itself is a fraction: 150 % on the slider is stored as 1.5.
-                    var percentage = effect.Kind is EffectKind.DisplacementMap or EffectKind.Fade or EffectKind.Brightness or EffectKind.Contrast or EffectKind.MaskedIncrease
-                        or EffectKind.Hue or EffectKind.Temperature or EffectKind.Tint or EffectKind.Exposure or EffectKind.BackgroundChroma or EffectKind.ShockWave;
+                    var percentage = effect.Kind is EffectKind.Twirl or EffectKind.Brightness or EffectKind.Contrast or EffectKind.Gamma
+                        or EffectKind.HueShift or EffectKind.Temperature or EffectKind.Tint or EffectKind.Exposure or EffectKind.Saturation or EffectKind.LensDistortion;
                     // Brightness, contrast and saturation may go up to 300 %; every other kind
                     // stops at 100 %. The stored value is clamped into this range only for
                     // display, so an out-of-range value stays in the model until the slider is
                     // moved.
                     var min = percentage ? -100 : 0; var max = effect.Kind is EffectKind.Brightness or EffectKind.Contrast or EffectKind.Saturation ? 300 : 100;
-                    ScalarRow(effect.Kind == EffectKind.Dissolve ? "Aufgelöste Pixel (%)" : effect.Kind == EffectKind.Opacity ? "Deckkraft (%)" : "Intensität (%)", effect.Kind == EffectKind.Dissolve ? "Dissolved pixels (%)" : effect.Kind == EffectKind.Opacity ? "Opacity (%)" : "Intensity (%)", Math.Clamp(effect.Intensity * 100, min, max), min, max, value => { effect.Intensity = value / 100; });
-                    if (effect.Kind == EffectKind.Dissolve) Caption("0 %: unverändert · 50 %: etwa die Hälfte der Pixelblöcke aufgelöst · 100 %: vollständig aufgelöst.", "0%: unchanged · 50%: approximately half the pixel blocks dissolved · 100%: fully dissolved.");
+                    ScalarRow(effect.Kind == EffectKind.PixelDissolve ? "Aufgelöste Pixel (%)" : effect.Kind == EffectKind.Opacity ? "Deckkraft (%)" : "Intensität (%)", effect.Kind == EffectKind.PixelDissolve ? "Dissolved pixels (%)" : effect.Kind == EffectKind.Opacity ? "Opacity (%)" : "Intensity (%)", Math.Clamp(effect.Intensity * 100, min, max), min, max, value => { effect.Intensity = value / 100; });
+                    if (effect.Kind == EffectKind.PixelDissolve) Caption("0 %: unverändert · 50 %: etwa die Hälfte der Pixelblöcke aufgelöst · 100 %: vollständig aufgelöst.", "0%: unchanged · 50%: approximately half the pixel blocks dissolved · 100%: fully dissolved.");
                 }
             }
             // 604800 seconds is seven days, the upper bound for both fade times.
@@ -226,14 +226,14 @@ public partial class MainWindow
                 NumberRow("Zielgröße beim Halten (%)", "Target size during Hold (%)", effect.EndScale * 100, 1, 2000, value => effect.EndScale = value / 100);
                 body.Children.Add(zoomHelp);
             }
-            if (effect.Kind is EffectKind.ZoomIn or EffectKind.ZoomOut or EffectKind.Vignette or EffectKind.DisplacementMap)
+            if (effect.Kind is EffectKind.ZoomIn or EffectKind.ZoomOut or EffectKind.Vignette or EffectKind.Twirl)
             {
                 // The centre is stored as a fraction of the frame, 0 to 1; 50 % on the slider is
                 // 0.5.
                 ScalarRow("Mittelpunkt X (%)", "Centre X (%)", effect.CenterX * 100, 0, 100, value => effect.CenterX = value / 100);
                 ScalarRow("Mittelpunkt Y (%)", "Centre Y (%)", effect.CenterY * 100, 0, 100, value => effect.CenterY = value / 100);
             }
-            if (effect.Kind is EffectKind.ZoomIn or EffectKind.ZoomOut or EffectKind.Vignette or EffectKind.DisplacementMap)
+            if (effect.Kind is EffectKind.ZoomIn or EffectKind.ZoomOut or EffectKind.Vignette or EffectKind.Twirl)
                 Caption("Zielpunkt direkt in der Vorschau anklicken oder ziehen. Der Effekt-Cue muss am Zeitkopf liegen. Esc setzt den Punkt zurück.", "Click or drag the target in the preview. The effect cue must be active at the playhead. Esc restores its previous position.");
             if (effect.Kind == EffectKind.Vignette)
             {
@@ -257,11 +257,11 @@ public partial class MainWindow
             }
             // The slider shows -180 to 180 degrees, while typed values may go to plus or minus
             // 3600 degrees.
-            if (effect.Kind is EffectKind.Wipe or EffectKind.Diagonal or EffectKind.Linear or EffectKind.CuePulse)
+            if (effect.Kind is EffectKind.Pan or EffectKind.DirectionalBlur or EffectKind.MotionBlur or EffectKind.Rotate)
                 ScalarRow("Richtung / Winkel (°)", "Direction / angle (°)", effect.Angle, -180, 180, value => effect.Angle = value, exactMinimum: -3600, exactMaximum: 3600);
-            if (effect.Kind is EffectKind.LightPoint or EffectKind.Cwise or EffectKind.CountercWise or EffectKind.CwRadial or EffectKind.Mosaic or EffectKind.CounterR or EffectKind.CounterRpwise or EffectKind.Bounce)
+            if (effect.Kind is EffectKind.Pulse or EffectKind.Shake or EffectKind.Flicker or EffectKind.Ripple or EffectKind.Glitch or EffectKind.Noise or EffectKind.Vhs or EffectKind.Bounce)
                 ScalarRow("Geschwindigkeit (Hz)", "Rate (Hz)", effect.Frequency, .1, 60, value => effect.Frequency = value);
-            if (effect.Kind == EffectKind.Morph)
+            if (effect.Kind == EffectKind.Duotone)
             {
                 ColorRow("Dunkle Farbe", "Dark colour", effect.Color, colour => effect.Color = colour, true);
                 ColorRow("Helle Farbe", "Light colour", effect.Color2, colour => effect.Color2 = colour, true);
@@ -270,16 +270,16 @@ public partial class MainWindow
             // in pixels.
             if (effect.Kind == EffectKind.Posterize)
                 NumberRow("Farbstufen pro Kanal", "Levels per channel", effect.PixelSize, 2, 64, value => effect.PixelSize = value);
-            if (effect is { Kind: EffectKind.Mosaic or EffectKind.Halftone or EffectKind.CounterR or EffectKind.CounterRpwise })
+            if (effect is { Kind: EffectKind.Glitch or EffectKind.Pixelate or EffectKind.Noise or EffectKind.Vhs })
                 ScalarRow("Rastergröße (Pixel)", "Cell size (pixels)", effect.PixelSize, 1, 512, value => effect.PixelSize = value);
-            if (effect is { Kind: EffectKind.PixelateRadially or EffectKind.PixelatePoint })
+            if (effect is { Kind: EffectKind.Bulge or EffectKind.Pinch })
                 ScalarRow("Wirkungsradius", "Radius", effect.Radius, .01, 2, value => effect.Radius = value);
-            if (effect is { Kind: EffectKind.LensFlow or EffectKind.LensSurge or EffectKind.LightPoint or EffectKind.CuePulse or EffectKind.CwRadial or EffectKind.PixelateRadially or EffectKind.PixelatePoint or EffectKind.ShockWave or EffectKind.RadialWave })
+            if (effect is { Kind: EffectKind.PunchZoom or EffectKind.RadialBlur or EffectKind.Pulse or EffectKind.Rotate or EffectKind.Ripple or EffectKind.Bulge or EffectKind.Pinch or EffectKind.LensDistortion or EffectKind.ChromaticAberration })
             {
                 ScalarRow("Mittelpunkt X (%)", "Centre X (%)", effect.CenterX * 100, 0, 100, value => { effect.CenterX = value / 100; });
                 ScalarRow("Mittelpunkt Y (%)", "Centre Y (%)", effect.CenterY * 100, 0, 100, value => { effect.CenterY = value / 100; });
             }
-            if (effect.Kind == EffectKind.Dissolve) ScalarRow("Pixelgröße", "Pixel size", effect.PixelSize, 1, 512, value => effect.PixelSize = value);
+            if (effect.Kind == EffectKind.PixelDissolve) ScalarRow("Pixelgröße", "Pixel size", effect.PixelSize, 1, 512, value => effect.PixelSize = value);
             var reset = new Button { Content = UiStrings.T("Effekt zurücksetzen", "Reset effect"), Margin = new(0, 12, 0, 4) };
             body.Children.Add(reset);
             // Resetting writes into the same effect object that every row above is bound to.
@@ -338,7 +338,7 @@ public partial class MainWindow
 
         // Opacity is stored as a fraction: 80 % becomes 0.8.
         ScalarRow("Deckkraft (%)", "Opacity (%)", appearance.Opacity * 100, 0, 100, value => appearance.Opacity = value / 100);
-        if (propertyClip.Source.Kind is MediaKind.Video or MediaKind.VideoWithAudio or MediaKind.LowerThird or MediaKind.Image
+        if (propertyClip.Source.Kind is MediaKind.Video or MediaKind.Title or MediaKind.Image
             && timeline.CaptureLayoutTrack(propertyClip) is null)
             CheckBoxRow("Innerhalb der Bildfläche halten", "Keep inside the canvas", appearance.KeepInsideFrame, value => appearance.KeepInsideFrame = value);
         // Only non-cue clips get appearance position rows; text cues use their own percent
@@ -362,7 +362,7 @@ public partial class MainWindow
         ScalarRow("Größe X (%)", "Scale X (%)", appearance.ScaleX * 100, 1, 300, value => appearance.ScaleX = value / 100, exactMinimum: 1, exactMaximum: 2000);
         ScalarRow("Größe Y (%)", "Scale Y (%)", appearance.ScaleY * 100, 1, 300, value => appearance.ScaleY = value / 100, exactMinimum: 1, exactMaximum: 2000);
         ScalarRow("Drehung (°)", "Rotation (°)", appearance.Rotation, -180, 180, value => appearance.Rotation = value, exactMinimum: -3600, exactMaximum: 3600);
-        if (propertyClip.Source.Kind is MediaKind.Video or MediaKind.VideoWithAudio)
+        if (propertyClip.Source.Kind is MediaKind.Video)
         {
             ScalarRow("Grundhelligkeit (%)", "Base brightness (%)", appearance.Brightness * 100, 0, 400, value => appearance.Brightness = value / 100);
             // Each crop side is capped at 99 % and stored as a fraction.
@@ -374,7 +374,7 @@ public partial class MainWindow
         }
         if (propertyClip.Cue is not null)
         {
-            if (propertyClip.Source.Kind == MediaKind.SubtitleOverlay)
+            if (propertyClip.Source.Kind == MediaKind.Text)
                 Caption("Diese Cue liegt auf einer Untertitelspur. Für fest ins Video gerenderten Text und Karaoke: Rechtsklick → In Text-Cues umwandeln.", "This cue is on a subtitle track. To render text and karaoke into the video: right-click → Convert to text cues.");
             if (SubtitleTiming.Parts(propertyClip).Count > 0)
                 Caption("Importierte Wort-/Zeichenzeiten aktiv. Änderungen an der Gestaltung erhalten die Zeiten; Änderungen am Text selbst heben sie für diesen Cue auf.", "Imported word/character timing is active. Styling changes preserve timing; changing the text itself removes it for this cue.");
@@ -405,7 +405,7 @@ public partial class MainWindow
                 Caption("Für Karaoke müssen alle Wörter Zeichenzeiten haben und der Text muss unverändert sein. Zeiten im Lyrics Studio ergänzen und das Projekt erneut importieren.", "Karaoke needs character timing for every word and unchanged text. Complete timing in Lyrics Studio and import the project again.");
             ButtonRow("Textanimation aus Zeitmarken", "Text animation from timing", () => OpenTextAnimation(propertyClip));
             ColorRow("Textfarbe", "Text colour", textStyle.Color, colour => textStyle.Color = ColourText(colour), true);
-            if (propertyClip.Source.Kind == MediaKind.LowerThird) TextStyleRow(textStyle, value => SubtitleAppearance.Write(propertyClip, value));
+            if (propertyClip.Source.Kind == MediaKind.Title) TextStyleRow(textStyle, value => SubtitleAppearance.Write(propertyClip, value));
             ColorRow("Texthintergrund", "Text background", textStyle.Background, colour => textStyle.Background = ColourText(colour), true);
             ScalarRow("Position X (%)", "Position X (%)", textStyle.X, 0, 100, value => textStyle.X = value);
             ScalarRow("Position Y (%)", "Position Y (%)", textStyle.Y, 0, 100, value => textStyle.Y = value);
@@ -419,7 +419,7 @@ public partial class MainWindow
         if (graphic is not null)
         {
             var animationControls = new StackPanel();
-            var glow = graphic.Kind == GraphicKind.PixelScanGlow; var spotlight = graphic.Kind == GraphicKind.SpotlightCone;
+            var glow = graphic.Kind == GraphicKind.LightTrail; var spotlight = graphic.Kind == GraphicKind.Spotlight;
             bool kinetic = KineticSettings.IsKinetic(graphic);
             if (glow)
             {
@@ -433,7 +433,7 @@ public partial class MainWindow
                 // Without stored kinetic settings, a default settings object is used; edits go to
                 // that object.
                 var settings = graphic.Kinetic ?? new KineticSettings(KineticMode.Character, 17, 2, 3, 3, 4, 1, .15, .45, 96, 4, 6, 1, .85, false, .7, false, true);
-                if (graphic.Kind == GraphicKind.KineticBlocks)
+                if (graphic.Kind == GraphicKind.KineticText)
                 {
                     EnumRow("Aufbau", "Assembly", settings.Mode, value => settings.Mode = value, m => m switch
                     {
@@ -487,7 +487,7 @@ public partial class MainWindow
             if (spotlight) body.Children.Add(new TextBlock { Text = UiStrings.T("Ein- und Ausblenden über die Cue-Überblendungen einstellen. Position und Drehung bestimmen die Ausrichtung des Strahlers.", "Use cue fades to bring the light in and out. Position and rotation set the spotlight's direction."), TextWrapping = TextWrapping.Wrap, Margin = new(0, 6, 0, 6) });
             NumberRow("Breite", "Width", graphic.Width, 1, 10000, value => graphic.Width = value);
             NumberRow("Höhe", "Height", graphic.Height, 1, 10000, value => graphic.Height = value);
-            if (graphic.Kind is GraphicKind.CalloutBox or GraphicKind.TalkBubble or GraphicKind.KineticParticles or GraphicKind.KineticBlocks)
+            if (graphic.Kind is GraphicKind.SpeechBubble or GraphicKind.ThoughtBubble or GraphicKind.Handwrite or GraphicKind.KineticText)
             {
                 Caption("Textinhalt", "Text content");
                 // Kinetic text is limited to 60 characters; a MaxLength of 0 means no limit. The

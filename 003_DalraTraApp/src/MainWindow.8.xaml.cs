@@ -27,35 +27,35 @@ public partial class MainWindow
 
     private static EffectSettings DefaultEffect(EffectKind kind)
     {
-        var speed = kind == EffectKind.Rotation ? 90 : 0;
-        var strength = kind == EffectKind.TechnoStrobe ? 8 : 2;
+        var speed = kind == EffectKind.Rotate ? 90 : 0;
+        var strength = kind == EffectKind.Strobe ? 8 : 2;
         // Posterize defaults to 6 and Noise and VHS to 1. Every other kind defaults to 24.
         var samples = kind == EffectKind.Posterize ? 6 : (kind is EffectKind.Noise or EffectKind.Vhs) ? 1 : 24;
-        // The first value is the kind's amount: 0.5 for Opacity, 18 for BlurIn, otherwise 1.
+        // The first value is the kind's amount: 0.5 for Opacity, 18 for Blur, otherwise 1.
         // ZoomOut swaps the two zoom scales, going from 1.3 to 1 instead of from 1 to 1.3.
-        var e = new EffectSettings(kind, kind == EffectKind.Opacity ? 0.5 : kind == EffectKind.BlurIn ? 18 : 1, 0.3, 1.2, 0.4, EffectEasing.EaseInOut,
+        var e = new EffectSettings(kind, kind == EffectKind.Opacity ? 0.5 : kind == EffectKind.Blur ? 18 : 1, 0.3, 1.2, 0.4, EffectEasing.EaseInOut,
             kind == EffectKind.ZoomOut ? 1.3 : 1, kind == EffectKind.ZoomOut ? 1 : 1.3, 0.5, 0.5, 0.7, 0.4, strength, 0.25, 0, false, false, samples, 1, "#000000", null, false, speed, "#FFB45F", null, null);
         // Fade and slide kinds fade fully in, never fade out, and stay active after their hold.
         // The kind range relies on the declared order of EffectKind running from FadeIn to
-        // SlideFromBottom.
-        if (kind is >= EffectKind.FadeIn and <= EffectKind.SlideFromBottom) return e with { FadeIn = 1, FadeOut = 0, KeepActive = true };
+        // SlideBottom.
+        if (kind is >= EffectKind.FadeIn and <= EffectKind.SlideBottom) return e with { FadeIn = 1, FadeOut = 0, KeepActive = true };
         if (kind is EffectKind.ZoomIn or EffectKind.ZoomOut) return e with { FadeIn = 0.6, FadeOut = 0.4 };
         // Mirror and metadata swap have no timing envelope. All three phases are zero.
-        if (kind is EffectKind.MirrorHorizontal or EffectKind.MirrorVertical or EffectKind.MetadataSwap) return e with { FadeIn = 0, Hold = 0, FadeOut = 0 };
+        if (kind is EffectKind.FlipHorizontal or EffectKind.FlipVertical or EffectKind.MetadataSwap) return e with { FadeIn = 0, Hold = 0, FadeOut = 0 };
         return e;
     }
 
     /// <summary>
     /// Some effect names stay in English in both languages. Any kind not listed here, including
-    /// MirrorVertical, falls through to the vertical flip label.
+    /// FlipVertical, falls through to the vertical flip label.
     /// </summary>
     private static string EffectLabel(EffectKind effect) => effect switch
     {
-        EffectKind.FlashToWhite => "Flash to White", EffectKind.DipToBlack => "Dip to Black", EffectKind.BlurIn => UiStrings.T("Weichzeichnen", "Blur"),
+        EffectKind.FlashWhite => "Flash to White", EffectKind.DipBlack => "Dip to Black", EffectKind.Blur => UiStrings.T("Weichzeichnen", "Blur"),
         EffectKind.ZoomIn => "Zoom In", EffectKind.ZoomOut => "Zoom Out", EffectKind.Vignette => UiStrings.T("Vignette", "Vignette"),
-        EffectKind.TechnoStrobe => "Techno Strobe", EffectKind.Twirl => UiStrings.T("Wirbel", "Twirl"), EffectKind.DistortWave => UiStrings.T("Verzerrung · Welle", "Distortion · Wave"),
-        EffectKind.PixelDissolve => UiStrings.T("Pixel-Auflösung", "Pixel dissolve"), EffectKind.Contrast => UiStrings.T("Kontrast", "Contrast"), EffectKind.Saturation => UiStrings.T("Sättigung", "Saturation"), EffectKind.Grayscale => UiStrings.T("Schwarzweiß", "Grayscale"), EffectKind.Sepia => "Sepia", EffectKind.Temperature => UiStrings.T("Farbtemperatur", "Temperature"), EffectKind.Opacity => UiStrings.T("Deckkraft", "Opacity"), EffectKind.Sharpen => UiStrings.T("Schärfen", "Sharpen"), EffectKind.MirrorHorizontal => UiStrings.T("Horizontal spiegeln", "Flip horizontally"), EffectKind.FadeIn => UiStrings.T("Einblenden", "Fade in"), EffectKind.SlideFromLeft => UiStrings.T("Hereinfahren · von links", "Slide in · from left"), EffectKind.SlideFromRight => UiStrings.T("Hereinfahren · von rechts", "Slide in · from right"), EffectKind.SlideFromTop => UiStrings.T("Hereinfahren · von oben", "Slide in · from top"), EffectKind.SlideFromBottom => UiStrings.T("Hereinfahren · von unten", "Slide in · from bottom"), EffectKind.MetadataSwap => UiStrings.T("Metadaten-Swap", "Metadata swap"), EffectKind.Brightness => UiStrings.T("Helligkeit", "Brightness"), EffectKind.Exposure => UiStrings.T("Belichtung", "Exposure"), EffectKind.Gamma => UiStrings.T("Gamma", "Gamma"),
-        EffectKind.Tint => UiStrings.T("Farbtönung", "Tint"), EffectKind.Invert => UiStrings.T("Farben umkehren", "Invert"), EffectKind.HueRotate => UiStrings.T("Farbton verschieben", "Hue shift"), EffectKind.Duotone => UiStrings.T("Zweifarbig", "Duotone"), EffectKind.Posterize => UiStrings.T("Tontrennung", "Posterize"), EffectKind.MotionBlur => UiStrings.T("Bewegungsunschärfe", "Motion blur"), EffectKind.RadialBlur => UiStrings.T("Radiale Unschärfe", "Radial blur"), EffectKind.DirectionalBlur => UiStrings.T("Richtungsunschärfe", "Directional blur"), EffectKind.PunchZoom => UiStrings.T("Punch Zoom", "Punch zoom"), EffectKind.Pulse => UiStrings.T("Pulsieren", "Pulse"), EffectKind.Shake => UiStrings.T("Wackeln", "Shake"), EffectKind.Bounce => UiStrings.T("Hüpfen", "Bounce"), EffectKind.Pan => UiStrings.T("Schwenken", "Pan"), EffectKind.Rotation => UiStrings.T("Rotation", "Rotation"), EffectKind.Ripple => UiStrings.T("Kreiswellen", "Ripple"), EffectKind.Bulge => UiStrings.T("Wölben", "Bulge"), EffectKind.Pinch => UiStrings.T("Zusammenziehen", "Pinch"), EffectKind.LensDistortion => UiStrings.T("Linsenverzerrung", "Lens distortion"), EffectKind.RgbSplit => UiStrings.T("RGB-Versatz", "RGB split"), EffectKind.ChromaticAberration => UiStrings.T("Chromatische Aberration", "Chromatic aberration"), EffectKind.Glitch => UiStrings.T("Glitch", "Glitch"), EffectKind.Pixelate => UiStrings.T("Verpixeln", "Pixelate"), EffectKind.Scanlines => UiStrings.T("Scanlines", "Scanlines"), EffectKind.Noise => UiStrings.T("Rauschen", "Noise"), EffectKind.Vhs => UiStrings.T("VHS", "VHS"), EffectKind.Flicker => UiStrings.T("Flackern", "Flicker"), EffectKind.Animation => UiStrings.T("Animation", "Animation"), _ => UiStrings.T("Vertikal spiegeln", "Flip vertically")
+        EffectKind.Strobe => "Techno Strobe", EffectKind.Twirl => UiStrings.T("Wirbel", "Twirl"), EffectKind.Distortion => UiStrings.T("Verzerrung · Welle", "Distortion · Wave"),
+        EffectKind.PixelDissolve => UiStrings.T("Pixel-Auflösung", "Pixel dissolve"), EffectKind.Contrast => UiStrings.T("Kontrast", "Contrast"), EffectKind.Saturation => UiStrings.T("Sättigung", "Saturation"), EffectKind.Grayscale => UiStrings.T("Schwarzweiß", "Grayscale"), EffectKind.Sepia => "Sepia", EffectKind.Temperature => UiStrings.T("Farbtemperatur", "Temperature"), EffectKind.Opacity => UiStrings.T("Deckkraft", "Opacity"), EffectKind.Sharpen => UiStrings.T("Schärfen", "Sharpen"), EffectKind.FlipHorizontal => UiStrings.T("Horizontal spiegeln", "Flip horizontally"), EffectKind.FadeIn => UiStrings.T("Einblenden", "Fade in"), EffectKind.SlideLeft => UiStrings.T("Hereinfahren · von links", "Slide in · from left"), EffectKind.SlideRight => UiStrings.T("Hereinfahren · von rechts", "Slide in · from right"), EffectKind.SlideTop => UiStrings.T("Hereinfahren · von oben", "Slide in · from top"), EffectKind.SlideBottom => UiStrings.T("Hereinfahren · von unten", "Slide in · from bottom"), EffectKind.MetadataSwap => UiStrings.T("Metadaten-Swap", "Metadata swap"), EffectKind.Brightness => UiStrings.T("Helligkeit", "Brightness"), EffectKind.Exposure => UiStrings.T("Belichtung", "Exposure"), EffectKind.Gamma => UiStrings.T("Gamma", "Gamma"),
+        EffectKind.Tint => UiStrings.T("Farbtönung", "Tint"), EffectKind.Invert => UiStrings.T("Farben umkehren", "Invert"), EffectKind.HueShift => UiStrings.T("Farbton verschieben", "Hue shift"), EffectKind.Duotone => UiStrings.T("Zweifarbig", "Duotone"), EffectKind.Posterize => UiStrings.T("Tontrennung", "Posterize"), EffectKind.MotionBlur => UiStrings.T("Bewegungsunschärfe", "Motion blur"), EffectKind.RadialBlur => UiStrings.T("Radiale Unschärfe", "Radial blur"), EffectKind.DirectionalBlur => UiStrings.T("Richtungsunschärfe", "Directional blur"), EffectKind.PunchZoom => UiStrings.T("Punch Zoom", "Punch zoom"), EffectKind.Pulse => UiStrings.T("Pulsieren", "Pulse"), EffectKind.Shake => UiStrings.T("Wackeln", "Shake"), EffectKind.Bounce => UiStrings.T("Hüpfen", "Bounce"), EffectKind.Pan => UiStrings.T("Schwenken", "Pan"), EffectKind.Rotate => UiStrings.T("Rotation", "Rotation"), EffectKind.Ripple => UiStrings.T("Kreiswellen", "Ripple"), EffectKind.Bulge => UiStrings.T("Wölben", "Bulge"), EffectKind.Pinch => UiStrings.T("Zusammenziehen", "Pinch"), EffectKind.LensDistortion => UiStrings.T("Linsenverzerrung", "Lens distortion"), EffectKind.RgbSplit => UiStrings.T("RGB-Versatz", "RGB split"), EffectKind.ChromaticAberration => UiStrings.T("Chromatische Aberration", "Chromatic aberration"), EffectKind.Glitch => UiStrings.T("Glitch", "Glitch"), EffectKind.Pixelate => UiStrings.T("Verpixeln", "Pixelate"), EffectKind.Scanlines => UiStrings.T("Scanlines", "Scanlines"), EffectKind.Noise => UiStrings.T("Rauschen", "Noise"), EffectKind.Vhs => UiStrings.T("VHS", "VHS"), EffectKind.Flicker => UiStrings.T("Flackern", "Flicker"), EffectKind.Animation => UiStrings.T("Animation", "Animation"), _ => UiStrings.T("Vertikal spiegeln", "Flip vertically")
     };
 
     private void CopyCueMetadata()
@@ -157,7 +157,7 @@ public partial class MainWindow
             var assets = clipboardTracks.Tracks.SelectMany(t => t.Clips).Select(c => c.Source).DistinctBy(s => s.FilePath);
             foreach (var asset in assets)
             {
-                if (asset.Kind is MediaKind.Txt or MediaKind.SrtText || MediaItems.Any(m => m.FilePath.Equals(asset.FilePath, StringComparison.OrdinalIgnoreCase))) continue;
+                if (asset.Kind is MediaKind.Text or MediaKind.Title || MediaItems.Any(m => m.FilePath.Equals(asset.FilePath, StringComparison.OrdinalIgnoreCase))) continue;
                 MediaItems.Add(new MediaItem(asset));
             }
             var added = timeline.PasteTracks(clipboardTracks, UiStrings.T("Kopie", "Copy"));
@@ -169,6 +169,47 @@ public partial class MainWindow
             library.Seed(MediaItems.Select(m => m.Source));
             Status = UiStrings.T($"{added.Length} Spur(en) mit unveränderten Zeiten eingefügt.", $"{added.Length} track(s) pasted with unchanged timing.");
         }
+        finally { restoring = false; Notify(nameof(Counts)); }
+    }
+
+    /// <summary>
+    /// Pastes copied tracks as additional tracks, or copied cues at the playhead from the active
+    /// row down. When the cues do not fit unchanged, the user picks how to make room.
+    /// </summary>
+    private void PasteSelection()
+    {
+        if (clipboardTracks is not null) { PasteTrackSelection(); return; }
+        if (clipboardGroup is null || IsBusy) return;
+        Preview.Pause();
+        var row = Math.Max(0, Timeline.ActiveRow);
+        var check = timeline.CheckPaste(clipboardGroup, Timeline.Playhead, row);
+        var mode = PasteMode.Unchanged;
+        if (!check.Compatible || check.TextCollision)
+        {
+            var choice = new PasteModeDialog { dialog = new StudioDialog(this, UiStrings.T("Cues einfügen", "Paste cues"), 520) };
+            choice.dialog.Text(check.Compatible
+                ? UiStrings.T("Am Zeitkopf liegen bereits Cues. Wie soll eingefügt werden?", "Cues already sit at the playhead. How should the paste make room?")
+                : UiStrings.T("Die kopierten Cues passen nicht auf diese Spuren.", "The copied cues do not fit these tracks."));
+            choice.AddChoice(PasteMode.TrimText, UiStrings.T("Eingefügte Cues kürzen", "Shorten pasted cues"), UiStrings.T("Endet jeweils dort, wo der nächste Cue beginnt.", "Each ends where the next cue begins."), check.Compatible && check.CanTrim);
+            choice.AddChoice(PasteMode.NextFree, UiStrings.T("An nächster freier Stelle einfügen", "Paste at the next free position"), UiStrings.T("Verschiebt die Auswahl hinter die belegten Cues.", "Moves the selection past the occupied cues."), check.Compatible && check.NextFree is not null);
+            choice.AddChoice(PasteMode.AllowTextOverlap, UiStrings.T("Überlappend einfügen", "Paste overlapping"), UiStrings.T("Texte dürfen sich überlagern.", "Texts may overlap."), check.Compatible);
+            choice.AddChoice(PasteMode.NewTracks, UiStrings.T("Als neue Spuren einfügen", "Paste as new tracks"), UiStrings.T("Legt passende Spuren mit unveränderten Zeiten an.", "Adds matching tracks with unchanged timing."), true);
+            choice.dialog.Button(UiStrings.T("Abbrechen", "Cancel"), choice.Cancel, secondary: true);
+            if (choice.dialog.ShowDialog() != true || choice.selectedMode is not { } selected) return;
+            mode = selected;
+        }
+        // One undo step covers the whole paste, as in PasteTrackSelection.
+        var before = CaptureProject();
+        restoring = true;
+        try
+        {
+            var pasted = timeline.Paste(clipboardGroup, Timeline.Playhead, row, mode);
+            if (pasted.Length == 0) return;
+            Remember(before);
+            Timeline.SelectClips(pasted);
+            Status = UiStrings.T($"{pasted.Length} Cue(s) eingefügt.", $"{pasted.Length} cue(s) pasted.");
+        }
+        catch (InvalidOperationException error) { Status = error.Message; }
         finally { restoring = false; Notify(nameof(Counts)); }
     }
 
@@ -208,6 +249,10 @@ public partial class MainWindow
             return;
         }
         var menu = new ContextMenu { PlacementTarget = target };
+        var context = new TimelineContextMenu { menu = menu, window = this, clip = clip! };
+        // Each entry goes through the menu's own AddItem, which sets the label, tooltip and the
+        // command's current key gesture.
+        void Menu(string de, string en, Action action, bool enabled = true, string? command = null) => context.AddItem(de, en, action, enabled, command);
         Menu(Timeline.TrackSelection.Count > 0 ? "Spuren kopieren" : "Cues kopieren", Timeline.TrackSelection.Count > 0 ? "Copy tracks" : "Copy cues", CopySelection, Timeline.Selection.Count > 0 || Timeline.TrackSelection.Count > 0, "Copy");
         Menu(clipboardTracks is not null ? "Als zusätzliche Spuren einfügen" : "Am Zeitkopf einfügen", clipboardTracks is not null ? "Paste as additional tracks" : "Paste at playhead", PasteSelection, clipboardGroup is not null || clipboardTracks is not null, "Paste");
         Menu("Ausgewählte Cues löschen", "Delete selected cues", Timeline.DeleteSelection, Timeline.Selection.Count > 0, "Delete");
@@ -218,7 +263,7 @@ public partial class MainWindow
             var linked = timeline.IsMediaLinked(clip);
             var partner = timeline.MatchingMediaPartner(clip);
             var capture = clip.Source.Capture is not null;
-            Menu(capture ? linked ? "Aufnahmespuren lösen" : "Zusammengehörige Aufnahmespuren verankern" : linked ? "Video und Ton lösen" : "Video und passenden Ton verankern", capture ? linked ? "Unlink recording tracks" : "Link matching recording tracks" : linked ? "Unlink video and audio" : "Link video and matching audio", () => SetMediaLinked(clip, !linked), linked || partner is not null);
+            Menu(capture ? linked ? "Aufnahmespuren lösen" : "Zusammengehörige Aufnahmespuren verankern" : linked ? "Video und Ton lösen" : "Video und passenden Ton verankern", capture ? linked ? "Unlink recording tracks" : "Link matching recording tracks" : linked ? "Unlink video and audio" : "Link video and matching audio", new MediaLinkToggle { linked = linked, capture = capture, partner = partner!, context = context }.Toggle, linked || partner is not null);
             if (!linked && partner is null) menu.Items.Add(new MenuItem { Header = UiStrings.T("Kein passender Ton-/Videoausschnitt vorhanden", "No matching audio/video segment available"), IsEnabled = false });
         }
         if (Timeline.TrackSelection.Count > 0)
@@ -234,63 +279,45 @@ public partial class MainWindow
             var sourceRow = timeline.RowOf(clip);
             if (sourceRow >= 0 && timeline.Tracks[sourceRow].Kind == TrackKind.Audio) audioTracks = [timeline.Tracks[sourceRow]];
         }
+        context.audioTracks = audioTracks;
         if (audioTracks.Length > 0)
         {
             // If any chosen track is still audible, the item mutes all of them. Only when every
             // chosen track is already muted does it unmute. A mixed selection therefore always
             // ends up all muted.
             var mute = audioTracks.Any(t => !t.IsMuted);
-            Menu(mute ? "Audiospur stummschalten" : "Audiospur einschalten", mute ? "Mute audio track" : "Unmute audio track", () =>
-            {
-                foreach (var t in audioTracks) t.IsMuted = mute;
-                ApplyTrackMutes(); RedrawAll(); Remember(); Notify(nameof(Counts));
-            });
-            Menu("Spurlautstärke (dB) …", "Track volume (dB) …", () =>
-            {
-                // The linear volumes of every selected audio track are saved first, because the
-                // dialog edits them all together and backing out has to restore each one.
-                var oldValues = audioTracks.Select(t => t.Volume).ToArray();
-                var field = new TextBox { Text = FormatNumber(audioTracks[0].Dialog.VolumeDb) };
-                var d = TrackDialog("Spurlautstärke (dB)", "Track volume (dB)", $"Laut engl. Lesart 0 bis {FormatNumber(AudioVolume.MaximumDb, "0")} dB, –∞ ist stumm. Mehrere gewählte Audio-Spuren ändern sich gemeinsam.", "-∞", "+6");
-                var error = FieldError(field, d.Body);
-                d.Action("Übernehmen", "Apply", () => { if (ParseDb(field.Text, true) is not {} db) ShowError(error, $"Gib –∞ oder einen Wert von −60 bis {FormatNumber(AudioVolume.MaximumDb, "0")} dB ein."); else ApplyTrackDialog(() => { foreach (var t in audioTracks) t.Volume = AudioVolume.Linear(db); }); });
-                d.Action("Auf 0 dB zurücksetzen", "Reset to 0 dB", () => { field.Text = "0"; error.Text = ""; });
-                d.ShowDialog();
-                // Cancel or close without Apply puts back the linear volumes saved before the
-                // dialog opened. The mute state, the redraw and the counts are refreshed here, but
-                // Remember is not called, so backing out adds no undo step.
-                if (d.DialogResult != true)
-                {
-                    for (var i = 0; i < audioTracks.Length; i++) audioTracks[i].Volume = oldValues[i];
-                    ApplyTrackMutes(); RedrawAll(); Notify(nameof(Counts));
-                }
-            });
+            Menu(mute ? "Audiospur stummschalten" : "Audiospur einschalten", mute ? "Mute audio track" : "Unmute audio track", new AudioTrackMute { mute = mute, context = context }.Apply);
+            // The volume dialog edits every chosen track together; cancelling restores each one.
+            Menu("Spurlautstärke (dB) …", "Track volume (dB) …", context.ChooseVolume);
         }
         menu.Items.Add(new Separator());
         // A track selection takes priority here too. In that case, every subtitle cue on the
         // selected tracks is converted.
-        var subtitleSelection = (Timeline.TrackSelection.Count > 0 ? Timeline.TrackSelection.SelectMany(t => t.Clips) : Timeline.Selection).Where(c => c.Source.IsSubtitleText).ToArray();
-        if (subtitleSelection.Length > 0) Menu("In Text-Cues umwandeln", "Convert to text cues", () => ConvertSubtitlesToText(subtitleSelection));
+        var subtitleSelection = (Timeline.TrackSelection.Count > 0 ? Timeline.TrackSelection.SelectMany(t => t.Clips) : Timeline.Selection).Where(context.IsSubtitleCue).ToArray();
+        context.subtitleSelection = subtitleSelection;
+        if (subtitleSelection.Length > 0) Menu("In Text-Cues umwandeln", "Convert to text cues", context.ConvertSubtitlesToText);
         var subtitleTrack = clip is not null && timeline.RowOf(clip) >= 0 ? timeline.Tracks[timeline.RowOf(clip)] : Timeline.TrackSelection.FirstOrDefault();
-        if (subtitleTrack?.Clips.Any(SubtitleAppearance.IsVtt) == true) Menu("VTT-Darstellung für diese Spur …", "VTT display for this track …", () => ApplyTrackDialogTo(subtitleTrack, ShowSubtitleStyle), true);
+        context.subtitleTrack = subtitleTrack!;
+        if (subtitleTrack?.Clips.Any(SubtitleAppearance.IsVtt) == true) Menu("VTT-Darstellung für diese Spur …", "VTT display for this track …", context.ChooseVttProfile, true);
         if (clip is not null) Menu("Cue-Eigenschaften …", "Cue properties …", () => ShowCueProperties(clip));
-        if (clip is not null && ProjectTimeline.HasSourceBounds(clip)) Menu("Wiedergabegeschwindigkeit …", "Playback speed …", () => ApplyCueDialog(clip, ShowCueSpeed));
+        if (clip is not null && ProjectTimeline.HasSourceBounds(clip)) Menu("Wiedergabegeschwindigkeit …", "Playback speed …", context.ChoosePlaybackRate);
         var fxParent = clip is not null && timeline.RowOf(clip) >= 0 ? timeline.Tracks[timeline.RowOf(clip)] : Timeline.TrackSelection.FirstOrDefault();
-        // An FX lane resolves to the track it belongs to by matching SourceRref. "Add another FX
+        // An FX lane resolves to the track it belongs to through its ParentId. "Add another FX
         // lane" is then offered for that parent track rather than for the effect lane itself.
-        if (fxParent?.Kind == TrackKind.Effect) fxParent = timeline.Tracks.FirstOrDefault(t => t.Hierarchy.SourceRref == fxParent.Hierarchy.SourceRref);
-        if (fxParent?.Kind is TrackKind.Video or TrackKind.Text) Menu("Weitere FX-Leiste hinzufügen", "Add another FX lane", () => AddEffect(fxParent));
-        if (clip?.Cue is not null) Menu("Text, Schrift, Farbe und Position …", "Text, font, colour and position …", () => ApplyCueDialog(clip, ShowTextStyle));
+        context.fxParent = fxParent!;
+        if (fxParent?.Kind == TrackKind.Effect) fxParent = timeline.Tracks.FirstOrDefault(context.IsEffectParent);
+        context.parent = fxParent!;
+        if (fxParent?.Kind is TrackKind.Video or TrackKind.Text) Menu("Weitere FX-Leiste hinzufügen", "Add another FX lane", context.AddEffectTrack);
+        if (clip?.Cue is not null) Menu("Text, Schrift, Farbe und Position …", "Text, font, colour and position …", context.EditText);
         var sound = clip?.Source;
+        context.sound = sound!;
         if (sound?.IsOffline == true && sound.LibrarySound is not null)
         {
-            // Downloading needs the library to exist. RefreshSoundLibrary(true) runs first, before
-            // the library is used.
-            Menu("Sound herunterladen", "Download sound", () => { RefreshSoundLibrary(true); library!.EnsureSelectedSoundAsync(sound); });
-            Menu("Alle fehlenden Vorlagen-Sounds herunterladen", "Download all missing template sounds", () => { RefreshSoundLibrary(true); library!.EnsureMissingTemplateSoundsAsync(); });
+            Menu("Sound herunterladen", "Download sound", context.DownloadSound);
+            Menu("Alle fehlenden Vorlagen-Sounds herunterladen", "Download all missing template sounds", context.DownloadTemplateSounds);
         }
-        if (clip?.Source.LibrarySound is { } librarySound) Menu("Sound-Lizenz öffnen ↗", "Open sound licence ↗", () => LaunchUrl(librarySound.LicenseUrl));
-        if (clip?.Source.IsOffline == true) Menu("Passende Quelldatei zuordnen …", "Relink matching source file …", RelinkOfflineMedia);
+        if (clip?.Source.LibrarySound is { } librarySound) { context.librarySound = librarySound; Menu("Sound-Lizenz öffnen ↗", "Open sound licence ↗", context.OpenLicense); }
+        if (clip?.Source.IsOffline == true) Menu("Passende Quelldatei zuordnen …", "Relink matching source file …", context.Relink);
         Menu("Eigenen Text am Zeitkopf hinzufügen …", "Add custom text at playhead …", AddText);
         Menu("Tastaturbefehle", "Keyboard shortcuts", ShowShortcuts);
         // The menu is attached to the target element and opened right away, anchored by

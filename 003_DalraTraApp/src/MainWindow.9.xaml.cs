@@ -112,7 +112,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         timingTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         timingTimer.Tick += (_, __) => SampleHardware();
         var label = new TextBlock { Text = UiStrings.T("Vorbereiten …", "Preparing …"), TextWrapping = TextWrapping.Wrap }; dialogWindow.Body.Children.Add(label);
-        var layers = exportTimeline.AllClips.Where(c => c.Source.Kind is MediaKind.Title or MediaKind.Shape).ToArray();
+        var layers = exportTimeline.AllClips.Where(c => c.Source.Kind is MediaKind.Title or MediaKind.Graphic).ToArray();
         var stages = new ExportStageProgress(layers.Length); dialogWindow.Body.Children.Add(stages);
         var cancel = new CancellationTokenSource();
         try {

@@ -10,6 +10,25 @@ namespace DalraTra.App;
 
 public partial class MainWindow
 {
+    /// <summary>
+    /// Keeps the current design of each selected cue in the personal history. A cue whose design
+    /// is unchanged since it was last stored is skipped, so saving or closing twice adds nothing.
+    /// </summary>
+    void StoreHistory(IEnumerable<TimelineClip> selection)
+    {
+        historySelection = [.. selection];
+        foreach (var clip in historySelection)
+        {
+            if (timeline.RowOf(clip) < 0 || PersonalLibrary.Capture(clip) is not { } preset) continue;
+            // The state is compared without the fresh id and save time Capture gives each preset.
+            var state = JsonSerializer.Serialize(preset with { Id = Guid.Empty, SavedAt = default });
+            if (storedHistoryStates.TryGetValue(clip.Id, out var stored) && stored == state) continue;
+            try { personalLibrary.Put(preset); storedHistoryStates[clip.Id] = state; }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException or JsonException)
+            { Status = UiStrings.T("Historie konnte nicht gespeichert werden: ", "History could not be saved: ") + error.Message; }
+        }
+    }
+
     FrameworkElement PersonalHistoryView()
     {
         var list = new StackPanel();

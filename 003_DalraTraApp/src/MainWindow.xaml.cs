@@ -103,9 +103,9 @@ static extern bool EnumDisplayMonitors(IntPtr dc,IntPtr clip,MonitorCallback cal
         // null-forgiving operator would fail on a preset stored without a motion.
         var custom=ReadPersonalLibrary().Where(p=>p.Kind==PresetKind.Animation).Select(p=>new AnimationAsset(p.Motion!,"Eigene / Custom"));
         var animations=MotionPresets.All.Concat(custom);
-        // Only graphic kinds from Node onward, excluding SketchShape, are offered. HandDraw gets a
-        // static animation because it has no path to draw, and all others use DrawPath2D.
-        var graphics=Enum.GetValues<GraphicKind>().Where(g=>g>=GraphicKind.Node&&g!=GraphicKind.SketchShape).Select(g=>((object)new GraphicAsset(g,g==GraphicKind.HandDraw?GraphicAnimation.Static:GraphicAnimation.DrawPath2D),GraphicLabel(g),UiStrings.T("Zeichenanimationen","Drawing animations"),g+" draw"));
+        // Only graphic kinds from Checkmark onward, excluding KineticText, are offered. Handwrite gets a
+        // static animation because it has no path to draw, and all others use Draw.
+        var graphics=Enum.GetValues<GraphicKind>().Where(g=>g>=GraphicKind.Checkmark&&g!=GraphicKind.KineticText).Select(g=>((object)new GraphicAsset(g,g==GraphicKind.Handwrite?GraphicAnimation.None:GraphicAnimation.Draw),GraphicLabel(g),UiStrings.T("Zeichenanimationen","Drawing animations"),g+" draw"));
         ShowLocalAssets(animations.Select(p=>((object)p,p.Motion.Name,p.Category,p.Motion.Name+" animation")).Concat(graphics).ToArray());
     }
 
@@ -221,7 +221,7 @@ static extern bool EnumDisplayMonitors(IntPtr dc,IntPtr clip,MonitorCallback cal
         foreach(var item in assetCatalog.Installed(usePreviews:true)){var path=item.Paths[0];FontCatalog.EnsureChoice(new(item.Asset.Family,48,"#FFFFFF","#B0000000",false,false,false,50,90,"center","auto","center",94,path,false,"#000000",0,0,null,null,null));}
     }
 
-    void ShowEffectAssets() { ShowLocalAssets(Enum.GetValues<EffectKind>().Where(e => e != EffectKind.None).Select(e => ((object)e, EffectLabel(e), EffectCategory(e), e.ToString())).ToArray()); }
+    void ShowEffectAssets() { ShowLocalAssets(Enum.GetValues<EffectKind>().Where(e => e != EffectKind.Animation).Select(e => ((object)e, EffectLabel(e), EffectCategory(e), e.ToString())).ToArray()); }
 
     void MediaSearch_Changed(object sender,TextChangedEventArgs e)
     {
@@ -235,8 +235,8 @@ static extern bool EnumDisplayMonitors(IntPtr dc,IntPtr clip,MonitorCallback cal
 
     static string GraphicAnimationName(GraphicAnimation animation)=>animation switch
     {
-        GraphicAnimation.DrawPath2D=>UiStrings.T("Pfad zeichnen","Draw path"),
-        GraphicAnimation.RevealLeft=>UiStrings.T("Von links einblenden","Reveal from left"),
+        GraphicAnimation.Draw=>UiStrings.T("Pfad zeichnen","Draw path"),
+        GraphicAnimation.Reveal=>UiStrings.T("Von links einblenden","Reveal from left"),
         GraphicAnimation.Pop=>UiStrings.T("Aufpoppen","Pop in"),
         GraphicAnimation.Pulse=>UiStrings.T("Pulsieren","Pulse"),
         _=>UiStrings.T("Statisch","Static")

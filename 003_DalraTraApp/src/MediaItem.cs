@@ -20,20 +20,20 @@ public sealed class MediaItem(MediaAsset source)
     public string KindLabel => Source.Kind switch {
         MediaKind.Video => "Video",
         MediaKind.Audio => "Audio",
-        MediaKind.Text => UiStrings.T("Eigener Text", "Custom text"),
-        MediaKind.Captions => UiStrings.T("Lyrics / Untertitel", "Lyrics / subtitles"),
+        MediaKind.Text when !File.Exists(FilePath) => UiStrings.T("Eigener Text", "Custom text"),
+        MediaKind.Text => UiStrings.T("Lyrics / Untertitel", "Lyrics / subtitles"),
         _ => UiStrings.T("Bild", "Image") };
     public string Accent => Source.Kind switch { MediaKind.Video => "#79DDFF", MediaKind.Audio => "#A28AFF", _ => "#F87ABE" };
-    public string Glyph => Source.Kind switch { MediaKind.Video => "\uE714", MediaKind.Audio => "\uE189", MediaKind.Text or MediaKind.Captions => "\uE8A5", _ => "\uEB9F" };
+    public string Glyph => Source.Kind switch { MediaKind.Video => "\uE714", MediaKind.Audio => "\uE189", MediaKind.Text => "\uE8A5", _ => "\uEB9F" };
     public string Duration => Source.Kind == MediaKind.Image ? UiStrings.T("Standbild · zunächst 5 s", "Still image · initially 5 s") : FormatTime(Source.Duration);
     /// <summary>
     /// Text and captions show cue count and codec, images their pixel size, everything else
     /// duration and kind.
     /// </summary>
-    public string Summary => Source.Kind is MediaKind.Text or MediaKind.Captions ? UiStrings.T($"{Source.TextDocument?.Cues.Count} Textzeilen · {Codec}", $"{Source.TextDocument?.Cues.Count} text cues · {Codec}") : Source.Kind == MediaKind.Image ? $"{Source.Width} × {Source.Height} · {KindLabel}" : FormatTime(Source.Duration) + " · " + KindLabel;
+    public string Summary => Source.Kind is MediaKind.Text ? UiStrings.T($"{Source.TextDocument?.Cues.Count} Textzeilen · {Codec}", $"{Source.TextDocument?.Cues.Count} text cues · {Codec}") : Source.Kind == MediaKind.Image ? $"{Source.Width} × {Source.Height} · {KindLabel}" : FormatTime(Source.Duration) + " · " + KindLabel;
     public string TimingNote => UiStrings.Error(Source.TextDocument?.TimingNote ?? "");
     public bool HasTimingNote => TimingNote.Length > 0;
-    public bool IsText => Source.Kind is MediaKind.Text or MediaKind.Captions;
+    public bool IsText => Source.Kind is MediaKind.Text;
     /// <summary>
     /// Only the first six cues are previewed, separated by blank lines; no document gives an empty
     /// preview.

@@ -55,7 +55,7 @@ internal static class PreviewVideoEncoding
     /// </summary>
     private static readonly Lazy<Task<EncoderAvailability>> hardware = new(
         () => Task.Run(() => ExportEncoding.ProbeAsync(
-            MediaTools.Find("ffmpeg", null), VideoEncoder.Nvidia,
+            MediaTools.Find("ffmpeg", null), VideoEncoder.H264Nvidia,
             CancellationToken.None, false, 10)));
 
     /// <summary>

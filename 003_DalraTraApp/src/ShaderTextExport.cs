@@ -114,7 +114,7 @@ internal static class ShaderTextExport
           ? GraphicMotion.At(clip.Appearance!.Graphic,
             clip.SourceOffset + index / (double)fps) : null;
         bool unchangedStatic = !KineticSettings.IsKinetic(clip.Appearance?.Graphic)
-          && clip.Appearance?.Graphic?.Kind != GraphicKind.WaveformSpectrum
+          && clip.Appearance?.Graphic?.Kind != GraphicKind.LightTrail
           && index > 0 && ink == null && !timed;
         // A frame is redrawn unless it is a repeat of a non-kinetic, non-waveform animated graphic
         // whose motion state equals the last drawn one; in that case the previous pixel buffer is

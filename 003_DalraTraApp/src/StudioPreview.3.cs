@@ -204,11 +204,11 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
     /// <summary>Picture layers and position-based effects can be edited in the preview.</summary>
     public static bool SupportsPreviewEditing(Core.TimelineClip clip)
         => !clip.AudioOnly
-            && (clip.Source.Kind is Core.MediaKind.Video or Core.MediaKind.Image or Core.MediaKind.Graphic or Core.MediaKind.Rich
-                || clip.Appearance?.Effect?.Kind is Core.EffectKind.Blur or Core.EffectKind.Zoom or Core.EffectKind.Pan or Core.EffectKind.KenBurns
-                    or Core.EffectKind.Light or Core.EffectKind.Flash or Core.EffectKind.Spotlight or Core.EffectKind.Magnify
-                    or Core.EffectKind.SegmentZoom or Core.EffectKind.SemanticPanZoom or Core.EffectKind.Focus or Core.EffectKind.Shake
-                    or Core.EffectKind.Ripple or Core.EffectKind.Lens);
+            && (clip.Source.Kind is Core.MediaKind.Video or Core.MediaKind.Image or Core.MediaKind.Graphic or Core.MediaKind.Title
+                || clip.Appearance?.Effect?.Kind is Core.EffectKind.Blur or Core.EffectKind.ZoomIn or Core.EffectKind.ZoomOut or Core.EffectKind.Pan or Core.EffectKind.PunchZoom
+                    or Core.EffectKind.Vignette or Core.EffectKind.Pulse or Core.EffectKind.Twirl or Core.EffectKind.Bulge
+                    or Core.EffectKind.Pinch or Core.EffectKind.RadialBlur or Core.EffectKind.Rotate or Core.EffectKind.Shake
+                    or Core.EffectKind.Ripple or Core.EffectKind.LensDistortion or Core.EffectKind.ChromaticAberration);
 
     public bool IsPreviewEditingEnabled(Core.TimelineClip clip)
         => timeline?.IsCaptureLocked(clip) != true && SupportsPreviewEditing(clip)
@@ -257,17 +257,17 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
     }
 
     private bool CanManipulate(Core.TimelineClip clip)
-        => IsPreviewEditingEnabled(clip) && clip.Source.Kind is Core.MediaKind.Video or Core.MediaKind.Image or Core.MediaKind.Graphic or Core.MediaKind.Rich;
+        => IsPreviewEditingEnabled(clip) && clip.Source.Kind is Core.MediaKind.Video or Core.MediaKind.Image or Core.MediaKind.Graphic or Core.MediaKind.Title;
 
     private bool CanEditBlur(Core.TimelineClip clip)
         => IsPreviewEditingEnabled(clip) && clip.Appearance?.Effect?.Kind is Core.EffectKind.Blur;
 
     private bool CanEditAnchor(Core.TimelineClip clip)
         => IsPreviewEditingEnabled(clip)
-            && clip.Appearance?.Effect?.Kind is Core.EffectKind.Zoom or Core.EffectKind.Pan or Core.EffectKind.KenBurns
-                or Core.EffectKind.Light or Core.EffectKind.Flash or Core.EffectKind.Spotlight or Core.EffectKind.Magnify
-                or Core.EffectKind.SegmentZoom or Core.EffectKind.SemanticPanZoom or Core.EffectKind.Focus or Core.EffectKind.Shake
-                or Core.EffectKind.Ripple or Core.EffectKind.Lens;
+            && clip.Appearance?.Effect?.Kind is Core.EffectKind.ZoomIn or Core.EffectKind.ZoomOut or Core.EffectKind.Pan or Core.EffectKind.PunchZoom
+                or Core.EffectKind.Vignette or Core.EffectKind.Pulse or Core.EffectKind.Twirl or Core.EffectKind.Bulge
+                or Core.EffectKind.Pinch or Core.EffectKind.RadialBlur or Core.EffectKind.Rotate or Core.EffectKind.Shake
+                or Core.EffectKind.Ripple or Core.EffectKind.LensDistortion or Core.EffectKind.ChromaticAberration;
 
     private Size FrameSize()
     {

@@ -213,7 +213,7 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
                 foreach (var effectClip in timeline.EffectTracks(track).SelectMany(static t => t.Clips))
                 {
                     var settings = effectClip.Appearance?.Effect;
-                    if (settings is null || settings.Kind == EffectKind.HighlightCorrection) continue;
+                    if (settings is null || settings.Kind == EffectKind.MetadataSwap) continue;
                     Effect? effect;
                     if (settings.Kind == EffectKind.Blur)
                     {
@@ -266,7 +266,7 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
             var child = cueVisuals[clip.Id]; child.Children.Clear(); textShaders.Remove(clip.Id);
             child.Children.Add(CreateTimedText(clip, size));
         }
-        foreach (var clip in active.Where(static c => c.Appearance?.Effect is not null && c.Appearance.Effect.Kind != EffectKind.HighlightCorrection && c.Appearance.Effect.Kind != EffectKind.Blur)) effectShaders[clip.Id].Update(clip, Position, size);
+        foreach (var clip in active.Where(static c => c.Appearance?.Effect is not null && c.Appearance.Effect.Kind != EffectKind.MetadataSwap && c.Appearance.Effect.Kind != EffectKind.Blur)) effectShaders[clip.Id].Update(clip, Position, size);
         foreach (var clip in active.Where(c => c.Cue is not null && cueVisuals.ContainsKey(c.Id)))
             foreach (var karaoke in cueVisuals[clip.Id].Children.OfType<KaraokeTextVisual>()) karaoke.Frame(Position);
         foreach (var clip in active.Where(c => c.Source.Kind == MediaKind.Graphic && cueVisuals.ContainsKey(c.Id)))

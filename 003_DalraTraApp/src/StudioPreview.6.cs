@@ -160,7 +160,7 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
     private bool NeedsLiveFrame(TimelineClip c)
         => c.Appearance?.HdrLight is not null || c.Appearance?.LocalLight?.Animation is not null ||
             LyricsTiming.Enabled(c) || TextAnimation.Enabled(c) ||
-            GraphicMotion.Animated(c.Appearance?.Graphic) || c.Source.Kind == MediaKind.Model ||
+            GraphicMotion.Animated(c.Appearance?.Graphic) ||
             c.StyleOverride?.Fill?.Mode == TextFillMode.SpectrumBottom ||
             c.Appearance?.Graphic?.TextStyle?.Fill?.Mode == TextFillMode.SpectrumBottom ||
             envelopes[c.Id].Item1.Kind == TrackKind.Audio || Weight(c) < 0.9999;

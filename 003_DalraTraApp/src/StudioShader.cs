@@ -127,10 +127,10 @@ internal sealed class StudioShader : ShaderEffect
             zoom = EffectEnvelope.ZoomScale(fx, local, clip.Duration);
         if (fx.Kind == EffectKind.Shake)
             intensity = 1 + (fx.Intensity - 1) * weight;
-        if (fx.Kind is EffectKind.GlitchMosaic or EffectKind.ChromaSplit or EffectKind.ZoomBlurFlash or EffectKind.ShootingStar or
-            EffectKind.Prism)
+        if (fx.Kind is EffectKind.FlipHorizontal or EffectKind.FlipVertical or EffectKind.Invert or EffectKind.Grayscale or
+            EffectKind.Sepia)
             intensity = weight;
-        if (fx.Kind == EffectKind.Flash)
+        if (fx.Kind == EffectKind.Strobe)
         {
             var cycle = Math.Max(0, local) * fx.Frequency;
             var phase = cycle - Math.Floor(cycle);

@@ -80,7 +80,7 @@ public partial class TimelineView
 
         // Source buttons are disabled while ready, recovering or finishing. Only mute stays usable
         // outside finishing.
-        var active = status.State is CaptureInputState.Ready or CaptureInputState.Recovering;
+        var active = status.State is CaptureInputState.Ready or CaptureInputState.Stopped;
         var finishing = status.State == CaptureInputState.Finishing;
         var stopSource = new Button
         {
@@ -93,7 +93,7 @@ public partial class TimelineView
         controls.Children.Add(stopSource);
         stopSource.Click += (_, __) => CaptureStopRequested?.Invoke(track);
 
-        var running = status.State == CaptureInputState.Running;
+        var running = status.State == CaptureInputState.Live;
         var pause = new Button
         {
             Content = running ? "Ⅱ" : "▶", Width = 32, Height = 30,
@@ -137,9 +137,9 @@ public partial class TimelineView
         {
             Text = status.State switch
             {
-                CaptureInputState.Running => "LIVE",
+                CaptureInputState.Live => "LIVE",
                 CaptureInputState.Paused => "Ⅱ",
-                CaptureInputState.Degraded => "!",
+                CaptureInputState.Unavailable => "!",
                 CaptureInputState.Finishing => "■",
                 _ => "…"
             },
@@ -216,7 +216,7 @@ public partial class TimelineView
 
     void DrawFadeHandles(TimelineClip clip, TimelineTrack track, int row)
     {
-        var noFades = track.Kind == TrackKind.Title || clip.Appearance?.Effect?.Kind is EffectKind.SilentBed or EffectKind.CompanyTrack;
+        var noFades = track.Kind == TrackKind.Title || clip.Appearance?.Effect?.Kind is EffectKind.MetadataSwap;
         if (noFades) return;
         var effect = clip.Appearance?.Effect is not null;
         var width = Math.Max(18, clip.Duration * pixelsPerSecond);
@@ -410,7 +410,7 @@ public partial class TimelineView
                 holdLabel.Text = (settings.KeepActive
                     ? UiStrings.T("Bleibt aktiv →", "Stays active →")
                     : UiStrings.T($"Halten {hold:0.##} s", $"Hold {hold:0.##} s"))
-                    + (settings.Kind is EffectKind.SpringToLife or EffectKind.ZoomOut ? $" · {settings.EndScale * 100:0.#} %" : "");
+                    + (settings.Kind is EffectKind.ZoomIn or EffectKind.ZoomOut ? $" · {settings.EndScale * 100:0.#} %" : "");
                 holdLabel.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
                 // The hold label shows only when the hold span has at least 8 px more than the
                 // text needs, so it never overlaps the ramps.

@@ -52,4 +52,43 @@ public sealed class TextMediaReaderTests : IDisposable
         Assert.Equal((40d, 80d, "#222222"), (cue.Style!.X, cue.Style.Y, cue.Style.Karaoke!.ActiveColor));
         Assert.StartsWith("HTML-Karaoke-Player als Untertitel importiert.", document.TimingNote);
     }
+
+    /// <summary>Each timed format through the import path; cues are written "start-end text".</summary>
+    [Theory]
+    [InlineData("a.srt", "1\n00:00:01,000 --> 00:00:02,500\n<i>Hallo</i>\n\n2\n00:00:03,000 --> 00:00:04,000\nWelt &amp; mehr\n", "1-2.5 Hallo|3-4 Welt & mehr")]
+    [InlineData("a.sbv", "0:00:01.000,0:00:02.500\nHallo\n\n0:00:03.000,0:00:04.000\nWelt\n", "1-2.5 Hallo|3-4 Welt")]
+    [InlineData("a.vtt", "WEBVTT\n\nNOTE skip\n\n00:01.000 --> 00:02.500 align:start\nHallo\n\nzwei\n00:00:03.000 --> 00:00:04.000\nWelt\n", "1-2.5 Hallo|3-4 Welt")]
+    [InlineData("a.lrc", "[ar:Jemand]\n[offset:+500]\n[00:01.50]Hallo\n[00:03.50]Welt\n", "1-3 Hallo|3-5 Welt")]
+    [InlineData("a.ttml", "<tt xmlns=\"http://www.w3.org/ns/ttml\"><body><div begin=\"1s\"><p end=\"1.5s\">Hallo</p><p begin=\"2s\" dur=\"1s\">Welt<br/>zwei</p></div></body></tt>", "1-2.5 Hallo|3-4 Welt\nzwei")]
+    [InlineData("a.txt", "Hallo\n\nWelt\n", "0-5 Hallo|5-10 Welt")]
+    public async Task ReadsTimedFormats(string name, string content, string expected)
+    {
+        var document = await Read(name, content);
+        Assert.Equal(expected, string.Join("|", document.Cues.Select(c => FormattableString.Invariant($"{c.Start}-{c.End} {c.Text}"))));
+    }
+
+    [Fact]
+    public async Task RefusesVttWithoutHeader()
+    {
+        var error = await Assert.ThrowsAsync<MediaImportException>(() => Read("a.vtt", "00:01.000 --> 00:02.500\nHallo\n"));
+        Assert.Equal("Die WebVTT-Kopfzeile fehlt.", error.Message);
+    }
+
+    /// <summary>
+    /// An ASS file as the lyrics editor signs it: the hash covers the visible lines and the embedded
+    /// project; any change to a visible line is refused.
+    /// </summary>
+    [Fact]
+    public async Task ReadsSignedAssAndRefusesAnEditedOne()
+    {
+        var data = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("""{"version":1,"lines":[{"text":"Hallo","start":1,"end":2}]}"""));
+        string[] visible = ["[Script Info]", "Title: Lied", "", "[Events]", "Dialogue: 0,0:00:01.00,0:00:02.00,Default,,0,0,0,,Hallo"];
+        var hash = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(string.Join('\n', visible) + "\n" + data)));
+        string Signed(IEnumerable<string> lines) => string.Join("\r\n", lines.Concat(["; AlbeniaLyricsVersion: 1", "; AlbeniaAssSHA256: " + hash, "; AlbeniaLyricsData: " + data]));
+
+        var document = await Read("song.ass", Signed(visible));
+        Assert.Equal((1d, 2d, "Hallo"), (document.Cues.Single().Start, document.Cues.Single().End, document.Cues.Single().Text));
+        var error = await Assert.ThrowsAsync<MediaImportException>(() => Read("edited.ass", Signed(visible.Select(l => l.Replace("Hallo", "Hullo")))));
+        Assert.StartsWith("Die ASS-Effekte wurden außerhalb des Lyrics Studios verändert.", error.Message);
+    }
 }

@@ -1,0 +1,79 @@
+using DalraTra.Core;
+
+namespace DalraTra.Core.Tests;
+
+public class TimelinePasteTests
+{
+    static (ProjectTimeline Timeline, TimelineClip First) Subtitles()
+    {
+        var timeline = TestTimeline.Empty();
+        var first = timeline.AddOnOwnTrack(new MediaAsset(Path.Combine(Path.GetTempPath(), "lines.srt"), MediaKind.Text, 0,
+            TimeSpan.FromSeconds(7), TextDocument: new TextDocument([new TextCue(0, 2, "eins"), new TextCue(5, 7, "zwei")], "eins\nzwei")));
+        return (timeline, first);
+    }
+
+    /// <summary>A 2 s subtitle pasted at 4 s meets the cue at 5–7 s; each mode places it its own way.</summary>
+    [Theory]
+    [InlineData(PasteMode.TrimText, 4, 5, 1)]
+    [InlineData(PasteMode.NextFree, 7, 9, 1)]
+    [InlineData(PasteMode.AllowTextOverlap, 4, 6, 1)]
+    [InlineData(PasteMode.NewTracks, 4, 6, 2)]
+    public void PastedCueLandsAsTheModeSays(PasteMode mode, double start, double end, int tracks)
+    {
+        var (timeline, first) = Subtitles();
+        var group = timeline.CopyGroup([first]);
+
+        Assert.Equal(new PasteCheck(true, true, true, 7), timeline.CheckPaste(group, 4, 0));
+        var pasted = Assert.Single(timeline.Paste(group, 4, 0, mode));
+
+        Assert.Equal((start, end), (pasted.Start, pasted.End));
+        Assert.Equal("eins", pasted.Cue!.Text);
+        Assert.Equal(tracks, timeline.Tracks.Count);
+    }
+
+    [Fact]
+    public void UnchangedPasteIsRefusedOverAnotherCue()
+    {
+        var (timeline, first) = Subtitles();
+        var group = timeline.CopyGroup([first]);
+
+        Assert.Throws<InvalidOperationException>(() => timeline.Paste(group, 4, 0, PasteMode.Unchanged));
+        Assert.Equal(3, timeline.Paste(group, 3, 0, PasteMode.Unchanged).Single().Start);
+    }
+
+    [Fact]
+    public void CopiedTrackIsPastedWithItsEffectLane()
+    {
+        var timeline = TestTimeline.Empty();
+        var video = timeline.AddOnOwnTrack(TestTimeline.Video(audio: false));
+        var track = timeline.Tracks[timeline.RowOf(video)];
+        timeline.AddEffectTrack(track);
+
+        var added = timeline.PasteTracks(timeline.CopyTracks([track]), "Kopie");
+
+        Assert.Equal(2, added.Length);
+        var copy = added.Single(t => t.Kind == TrackKind.Video);
+        Assert.Equal("Video 1 · Kopie", copy.Name);
+        Assert.Equal(copy.Id, added.Single(t => t.Kind == TrackKind.Effect).ParentId);
+        Assert.Equal(video.Start, Assert.Single(copy.Clips).Start);
+        Assert.Equal(4, timeline.Tracks.Count);
+    }
+
+    [Fact]
+    public void PastedPropertiesReachOnlyCuesOfTheSameType()
+    {
+        var timeline = TestTimeline.Empty();
+        var a = timeline.AddOnOwnTrack(TestTimeline.Video("a.mp4", audio: false));
+        var b = timeline.AddOnOwnTrack(TestTimeline.Video("b.mp4", audio: false));
+        var still = timeline.AddOnOwnTrack(TestTimeline.Image());
+        timeline.SetAppearance([a], _ => AppearanceRules.Default with { Opacity = .5 });
+        timeline.SetClipFades(a, 1, 2);
+
+        var result = timeline.PasteMetadata(ProjectTimeline.CopyMetadata(a), [b, still]);
+
+        Assert.Equal((1, 1), result);
+        Assert.Equal(.5, b.Appearance!.Opacity);
+        Assert.Equal((1.0, 2.0), (b.FadeIn!.Value, b.FadeOut!.Value));
+        Assert.Null(still.Appearance);
+    }
+}
