@@ -5,9 +5,14 @@ using Vortice.DXGI;
 
 namespace DalraTra.Gpu;
 
-internal sealed class GpuHardware : IDisposable
+/// <summary>
+/// One Direct3D 11 device with its immediate context on a hardware adapter. Layers that render
+/// through their own renderer still receive one, so the adapter they report and the device's
+/// lifetime belong to the layer.
+/// </summary>
+public sealed class GpuHardware : IDisposable
 {
-    public GpuHardware(ID3D11Device device, ID3D11DeviceContext context, GpuAdapter adapter)
+    internal GpuHardware(ID3D11Device device, ID3D11DeviceContext context, GpuAdapter adapter)
     {
         Device = device;
         Context = context;
@@ -16,9 +21,9 @@ internal sealed class GpuHardware : IDisposable
 
     internal ID3D11Device Device { get; }
     internal ID3D11DeviceContext Context { get; }
-    internal GpuAdapter Adapter { get; }
+    public GpuAdapter Adapter { get; }
 
-    internal static GpuHardware Open(uint? requiredVendor, nint? monitor = null)
+    public static GpuHardware Open(uint? requiredVendor, nint? monitor = null)
     {
         using IDXGIFactory6 factory = DXGI.CreateDXGIFactory1<IDXGIFactory6>();
         // Adapters come in high-performance order, so the first one that passes every filter and

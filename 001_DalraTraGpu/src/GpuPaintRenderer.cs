@@ -25,8 +25,23 @@ public sealed class GpuPaintRenderer : IDisposable {
     public static GpuPaintRenderer Create(int width, int height, IReadOnlyList<GpuPaintTile> tiles, uint? requiredVendor = null, bool highPrecision = false) {
         var renderer = new GpuPaintRenderer(width, height, tiles, highPrecision);
         // A failed GPU setup disposes whatever was already owned before the exception propagates.
-        try { renderer.Initialize(tiles, requiredVendor); return renderer; }
+        try { renderer.Initialize(tiles, renderer.Own(GpuHardware.Open(requiredVendor))); return renderer; }
         catch { renderer.Dispose(); throw; }
+    }
+    /// <summary>
+    /// Builds the renderer on a device its caller opened and keeps owning, so a prepared layer and
+    /// its renderer share one device; a GPU that cannot take the tiles gives its reason instead of
+    /// throwing, as GpuTextRenderer.TryCreate does.
+    /// </summary>
+    public static bool TryCreate(GpuHardware device, int width, int height, IReadOnlyList<GpuPaintTile> tiles,
+        [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out GpuPaintRenderer? renderer,
+        [System.Diagnostics.CodeAnalysis.NotNullWhen(false)] out string? reason, bool highPrecision = false) {
+        try {
+            renderer = new GpuPaintRenderer(width, height, tiles, highPrecision);
+            try { renderer.Initialize(tiles, device); reason = null; return true; }
+            catch { renderer.Dispose(); throw; }
+        }
+        catch (Exception ex) when (ex is SharpGen.Runtime.SharpGenException or NotSupportedException or DllNotFoundException or InvalidDataException) { renderer = null; reason = ex.Message; return false; }
     }
     private GpuPaintRenderer(int width, int height, IReadOnlyList<GpuPaintTile> input, bool highPrecision) {
         if (width is < 1 or > 8192 || height is < 1 or > 8192 || input.Count > TileLimit) throw new NotSupportedException("GPU paint size/count limit exceeded.");
@@ -46,8 +61,8 @@ public sealed class GpuPaintRenderer : IDisposable {
     /// </summary>
     private T Own<T>(T resource) where T : IDisposable { resources.Add(resource); return resource; }
     private Format OutputFormat => highPrecision ? Format.R16G16B16A16_Float : Format.B8G8R8A8_UNorm;
-    private void Initialize(IReadOnlyList<GpuPaintTile> input, uint? vendor) {
-        hardware = Own(GpuHardware.Open(vendor)); var device = hardware.Device; var context = hardware.Context;
+    private void Initialize(IReadOnlyList<GpuPaintTile> input, GpuHardware owner) {
+        hardware = owner; var device = hardware.Device; var context = hardware.Context;
         var inputFormat = Format.B8G8R8A8_UNorm;
         foreach (var t in input) {
             var tex = Own(device.CreateTexture2D(new(inputFormat, (uint)t.Width, (uint)t.Height, 1, 1, BindFlags.ShaderResource)));
@@ -63,9 +78,9 @@ public sealed class GpuPaintRenderer : IDisposable {
         target = Own(device.CreateRenderTargetView(output));
         straightTarget = Own(device.CreateRenderTargetView(straight));
         outputView = Own(device.CreateShaderResourceView(output));
-        var vs = Own(device.CreateVertexShader(GpuShaderCompiler.Compile(VertexShader, "vs_5_0")));
-        paintShader = Own(device.CreatePixelShader(GpuShaderCompiler.Compile(PaintShader, "ps_5_0", ShaderFlags.IeeeStrictness)));
-        straightShader = Own(device.CreatePixelShader(GpuShaderCompiler.Compile(highPrecision ? StraightWideShader : StraightShader, "ps_5_0", ShaderFlags.IeeeStrictness)));
+        var vs = Own(device.CreateVertexShader(Direct3D11ShaderCompiler.Compile(VertexShader, "vs_5_0")));
+        paintShader = Own(device.CreatePixelShader(Direct3D11ShaderCompiler.Compile(PaintShader, "ps_5_0", ShaderFlags.IeeeStrictness)));
+        straightShader = Own(device.CreatePixelShader(Direct3D11ShaderCompiler.Compile(highPrecision ? StraightWideShader : StraightShader, "ps_5_0", ShaderFlags.IeeeStrictness)));
         blend = Own(device.CreateBlendState(BlendDescription.AlphaBlend)); opaque = Own(device.CreateBlendState(BlendDescription.Opaque));
         constants = Own(device.CreateBuffer(new((uint)System.Runtime.CompilerServices.Unsafe.SizeOf<Parameters>(), BindFlags.ConstantBuffer)));
         // Shared pipeline state is bound once here, and each render relies on it staying bound.

@@ -161,10 +161,10 @@ public sealed class GpuTextRenderer : IDisposable
         // The text shader is also compiled against the legacy ps_2_0 wrapper, and the bytecode is
         // thrown away. This rejects shaders that the legacy path could not run, even though only
         // the ps_5_0 build is used.
-        GpuShaderCompiler.Compile($"{LegacyHeader}{shader}{LegacyFooter}", "ps_2_0", 0);
+        Direct3D11ShaderCompiler.Compile($"{LegacyHeader}{shader}{LegacyFooter}", "ps_2_0", 0);
         // High precision removes the 8-bit rounding step by exact text replacement. If that Footer
         // line is edited, the replacement silently stops matching.
-        byte[] pixelBytecode = GpuShaderCompiler.Compile($"{Header}{shader}{(highPrecision ? Footer.Replace("combined = floor(saturate(combined) * 255 + 0.5) / 255;", "") : Footer)}", "ps_5_0", ShaderFlags.IeeeStrictness);
+        byte[] pixelBytecode = Direct3D11ShaderCompiler.Compile($"{Header}{shader}{(highPrecision ? Footer.Replace("combined = floor(saturate(combined) * 255 + 0.5) / 255;", "") : Footer)}", "ps_5_0", ShaderFlags.IeeeStrictness);
         using var factory = DXGI.CreateDXGIFactory1<IDXGIFactory6>();
         // Adapters are tried in high-performance order. The first hardware adapter that reaches
         // feature level 11.0 and matches any required vendor wins.
@@ -189,7 +189,7 @@ public sealed class GpuTextRenderer : IDisposable
             : "No hardware adapter supports Direct3D feature level 11.0.");
         // The vertex shader draws a single oversized triangle from SV_VertexID alone, so no vertex
         // or index buffer is bound. Draw(3, 0) covers the whole viewport.
-        var vertex = Own(device.CreateVertexShader(GpuShaderCompiler.Compile(VertexShader, "vs_5_0", ShaderFlags.None)));
+        var vertex = Own(device.CreateVertexShader(Direct3D11ShaderCompiler.Compile(VertexShader, "vs_5_0", ShaderFlags.None)));
         pixelShader = Own(device.CreatePixelShader(pixelBytecode));
         var inkTexture = Create(BindFlags.ShaderResource, source: true);
         var backgroundTexture = Create(BindFlags.ShaderResource, source: true);
@@ -212,7 +212,7 @@ public sealed class GpuTextRenderer : IDisposable
     }
 
     public unsafe void Render(double time, double duration, Span<byte> pixels, CancellationToken token = default,
-        double? clipRight = null, bool straightAlpha = false)
+        double? revealEdge = null, bool straightAlpha = false)
     {
         ObjectDisposedException.ThrowIf(disposed, this);
         // The device context is bound to the thread that built the renderer. Render and Dispose
@@ -225,7 +225,7 @@ public sealed class GpuTextRenderer : IDisposable
         // The destination is sized by the output stride, so it needs 8 bytes per pixel in
         // high-precision mode despite the BGRA8 wording.
         if (pixels.Length != stride * height) throw new ArgumentException("Expected a complete BGRA8 destination.");
-        if (clipRight is { } limit && (!double.IsFinite(limit) || Math.Abs(limit) > float.MaxValue)) throw new ArgumentOutOfRangeException(nameof(clipRight));
+        if (revealEdge is { } limit && (!double.IsFinite(limit) || Math.Abs(limit) > float.MaxValue)) throw new ArgumentOutOfRangeException(nameof(revealEdge));
         // Cooperative cancellation is sampled before any GPU command is queued.
         token.ThrowIfCancellationRequested();
         Parameters parameters = new()
@@ -235,7 +235,7 @@ public sealed class GpuTextRenderer : IDisposable
             Origin = new(region.X, region.Y, 0, 0),
             SampleX = new(sampling.M11, sampling.M21, sampling.M31, 0),
             SampleY = new(sampling.M12, sampling.M22, sampling.M32, 0),
-            Clip = new((float)(clipRight ?? 0), clipRight is null ? 0 : 1, 0, 0)
+            Clip = new((float)(revealEdge ?? 0), revealEdge is null ? 0 : 1, 0, 0)
         };
         context.UpdateSubresource(ref parameters, constants);
         // Bindings are restored on every frame because an earlier straight-alpha pass leaves
@@ -252,7 +252,7 @@ public sealed class GpuTextRenderer : IDisposable
                 straightOutput = Own(device.CreateTexture2D(new Texture2DDescription(OutputFormat, (uint)width, (uint)height,
                     1, 1, BindFlags.RenderTarget)));
                 straightTarget = Own(device.CreateRenderTargetView(straightOutput));
-                straightShader = Own(device.CreatePixelShader(GpuShaderCompiler.Compile(highPrecision ? StraightWideShader : StraightShader,
+                straightShader = Own(device.CreatePixelShader(Direct3D11ShaderCompiler.Compile(highPrecision ? StraightWideShader : StraightShader,
                     "ps_5_0", ShaderFlags.IeeeStrictness)));
             }
             // Binding straightTarget replaces output as the render target before output is read

@@ -44,7 +44,14 @@ public sealed class CaptureStorageBuffer : IAsyncDisposable
                     open.Count(f => !f.Copied),
                     open.Sum(f => progress.TryGetValue(f.Source, out var p) ? f.Copied ? p.Copied : f.Closed ? p.Closed : p.Position : 0),
                     open.Sum(f => progress.TryGetValue(f.Source, out var p) ? p.Copied : 0),
-                    error, finished, finished ? journal.Files.Count(f => !f.Closed && !f.Released) : 0);
+                    error, finished, finished ? journal.Files.Count(f => !f.Closed && !f.Released) : 0,
+                    // Live streams still being copied come first, then closed originals under
+                    // verification, then copied files waiting for their release.
+                    open.Length == 0 ? CaptureStorageTransferPhase.None
+                    : !available && error is not null ? CaptureStorageTransferPhase.Failed
+                    : open.Any(f => !f.Copied && !f.Closed) ? CaptureStorageTransferPhase.Moving
+                    : open.Any(f => !f.Copied) ? CaptureStorageTransferPhase.Confirming
+                    : CaptureStorageTransferPhase.Finalizing);
             }
         }
     }

@@ -8,6 +8,9 @@ public sealed record ProjectSaveOptions(
     bool Images = true,
     bool History = true)
 {
+    /// <summary>A plain project file (no package) with every flag set, as an unsaved project is saved.</summary>
+    public static ProjectSaveOptions Default { get; } = new(false);
+
     /// <summary>
     /// Title and Text are never included (their cues live in the project, and opening a package
     /// extracts neither), and nothing is included unless Package is set;

@@ -90,7 +90,8 @@ public sealed partial class ProjectTimeline
     public IReadOnlyList<TimelineTrack> Tracks => tracks.AsReadOnly();
     public VideoAspectRatio AspectRatio { get; private set; } = VideoAspectRatio.Auto;
     public ExportColorMode? ColorMode { get; private set; }
-    public double SdrReferenceWhiteNits { get; private set; }
+    /// <summary>Starts at 203 nits, the reference white a new project file also carries.</summary>
+    public double SdrReferenceWhiteNits { get; private set; } = 203;
 
     public void SetColorMode(ExportColorMode? mode)
         => SetColorSettings(mode, SdrReferenceWhiteNits);
@@ -323,6 +324,20 @@ public sealed partial class ProjectTimeline
         return true;
     }
 
+    /// <summary>
+    /// Removes the track with its effect tracks and every clip on them, once the user has seen
+    /// TrackRemovalClips; false when capture locks any of them or the track is gone.
+    /// </summary>
+    public bool RemoveTrackReviewed(TimelineTrack track)
+    {
+        var scope = TrackRemovalScope(track);
+        if (!tracks.Contains(track) || !CanEditCapture(scope)) return false;
+        Changing?.Invoke(this, EventArgs.Empty);
+        tracks.RemoveAll(t => scope.Contains(t));
+        PublishChange();
+        return true;
+    }
+
     public void Remove(TimelineClip clip)
     {
         if (!CanEditCapture([clip])) return;
@@ -334,6 +349,40 @@ public sealed partial class ProjectTimeline
             PublishChange();
             break;
         }
+    }
+
+    /// <summary>
+    /// The project state Restore reads back: every track and clip, with each clip pointing at its
+    /// source by index. Sources are the given ones in order, then any clip source whose path none
+    /// of them has (paths compared without case). The version is 7 unless a kinetic graphic needs
+    /// format 12, 13 or 14.
+    /// </summary>
+    public StudioProject Capture(string name, MediaAsset[] sources)
+    {
+        var all = sources.Concat(AllClips.Select(c => c.Source))
+            .DistinctBy(s => s.FilePath, StringComparer.OrdinalIgnoreCase).ToArray();
+        var index = all.Select((s, i) => (s.FilePath, i))
+            .ToDictionary(s => s.FilePath, s => s.i, StringComparer.OrdinalIgnoreCase);
+        var projected = tracks.Select(track => new ProjectTrack(track.Kind, track.Name,
+            track.Clips.Select(c => new ProjectClip(index[c.Source.FilePath], c.Start, c.Duration,
+                c.Cue is { } cue ? CueIndex(c.Source, cue) : null,
+                c.Id, c.SourceOffset, c.TextOverride, c.StyleOverride, c.Number, c.FadeIn, c.FadeOut, c.AudioOnly,
+                c.VttProfile, c.Appearance, c.SyncGroupId, c.CaptureSessionId, c.CaptureTimeOrigin, c.Still)).ToArray(),
+            track.Id, track.Height, track.FadeIn, track.FadeOut, track.IsMuted, track.VolumeDb, track.ParentId,
+            track.EffectOrder, track.LinkId)).ToArray();
+        var graphics = AllClips.Select(c => c.Appearance?.Graphic).ToArray();
+        var version = graphics.Any(KineticSettings.RequiresVersion14) ? 14
+            : graphics.Any(KineticSettings.RequiresVersion13) ? 13
+            : graphics.Any(KineticSettings.RequiresVersion12) ? 12 : 7;
+        // A cue is found by identity in its own clip's document, the list Restore took it from.
+        static int? CueIndex(MediaAsset source, TextCue cue)
+        {
+            var cues = source.TextDocument?.Cues ?? [];
+            for (var i = 0; i < cues.Count; i++) if (ReferenceEquals(cues[i], cue)) return i;
+            return null;
+        }
+        return new StudioProject(version, name, all, projected, AspectRatio: AspectRatio, CaptureSessions: [.. captureSessions],
+            ColorMode: ColorMode, SdrReferenceWhiteNits: SdrReferenceWhiteNits);
     }
 
     public void Restore(StudioProject project)

@@ -163,7 +163,7 @@ public sealed partial class ProjectTimeline
     {
         // Negative or non-finite fade lengths are ignored without an error.
         if (!double.IsFinite(seconds) || seconds < 0) return;
-        SetAppearance(selection.Where(GeneratedHdr.IsGenerated), c =>
+        SetAppearance(selection.Where(c => c.Kind == MediaKind.Effect || GeneratedHdr.IsGenerated(c)), c =>
         {
             var appearance = c.Appearance ?? AppearanceRules.Default;
             var effect = (appearance.Effect is { } settings

@@ -31,7 +31,9 @@ public sealed record StudioPreferences(
     CaptureOptions? Capture = null,
     CaptureConfiguration? CaptureSources = null,
     int CapturePreviewFps = 10,
-    bool AutosaveEnabled = true)
+    bool AutosaveEnabled = true,
+    /// <summary>The legal documents' version the user last acknowledged; null before the first.</summary>
+    string? LegalVersion = null)
 {
     /// <summary>Die Werte eines frischen Scratch-Projekts.</summary>
     public static StudioPreferences Default { get; } = new();

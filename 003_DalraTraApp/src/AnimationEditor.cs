@@ -60,7 +60,7 @@ internal static class AnimationEditor
             Name = string.IsNullOrWhiteSpace(name.Text) ? motion.Name : name.Text.Trim(),
             Repeat = (MotionRepeat)Math.Max(0, repeat.SelectedIndex),
             Reverse = reverse.IsChecked == true,
-            Easing = easing.SelectedItem as EffectEasing? ?? EffectEasing.SmoothStep
+            Easing = easing.SelectedItem as EffectEasing? ?? EffectEasing.Smooth
         };
         void StopPlayback() { playing = false; playbackWatch.Reset(); }
         // The pose under the cursor is shown in raw timeline time, ignoring speed, repeat and

@@ -76,7 +76,7 @@ internal static class AudioLightEditor
             graph.Curve = displayCurve;
             graph.Time = cursor.Value;
             graph.InvalidateVisual();
-            light.Frame(nits);
+            light.Frame(nits, 1, 1, 1);
             stamp.Text = UiStrings.T(
                 $"Projektzeit {start + cursor.Value:0.000} s · {nits:0.##} Nits",
                 $"Project time {start + cursor.Value:0.000} s · {nits:0.##} nits");
@@ -273,7 +273,7 @@ internal static class AudioLightEditor
             stamp.Text = "";
             // The preview returns to resting brightness because Render does nothing without a
             // candidate.
-            light.Frame(settings.MinimumNits);
+            light.Frame(settings.MinimumNits, 1, 1, 1);
             notice.Text = UiStrings.T("Neue Auswahl · bitte lokal analysieren.", "Selection changed · analyze locally.");
         }
         bool moving = false;

@@ -128,7 +128,7 @@ internal sealed class CaptureAudioChoice : StackPanel {
     /// Builds a temporary window source so that an app picked from the list goes through the same
     /// conversion as the picture's own window.
     /// </summary>
-    internal static CaptureInput FromWindow(CaptureWindow target) => FromPicture(new(Guid.NewGuid(), CaptureInputKind.Window, target.Title, "window:" + target.Handle, target.Options(), null, [target.Handle],
+    internal static CaptureInput FromWindow(CaptureWindow target) => FromPicture(new(Guid.NewGuid(), CaptureInputKind.Window, target.Title, "window:" + target.Handle, target.Options(30, false), null, [target.Handle],
         [new(target.Handle, target.ProcessId)], CaptureDesktop.SuggestedApplications(target.ExecutablePath)));
 
     /// <summary>One user-facing audio choice.</summary>

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using Core = DalraTra.Core;
@@ -73,9 +74,9 @@ internal sealed class CaptureLayoutEditor : StackPanel, IDisposable
 	internal void SetSources(IReadOnlyList<Core.CaptureInput> sources, Core.ProjectTimeline project)
 	{
 		var ratio = project.AspectRatio;
-		// A concrete orientation is chosen from a 1080-based frame, so an Original project becomes
-		// Vertical when taller than wide and Horizontal otherwise.
-		if (ratio is Core.VideoAspectRatio.Original) { var frame = Core.VideoExport.FrameSize(project, Core.VideoAspectRatio.Original, 1080); ratio = frame.Height > frame.Width ? Core.VideoAspectRatio.Vertical : Core.VideoAspectRatio.Horizontal; }
+		// A concrete orientation is chosen from a 1080-based frame, so an Auto project becomes
+		// Portrait when taller than wide and Landscape otherwise.
+		if (ratio is Core.VideoAspectRatio.Auto) { var frame = Core.VideoExport.FrameSize(project, Core.VideoAspectRatio.Auto, 1080); ratio = frame.Height > frame.Width ? Core.VideoAspectRatio.Portrait : Core.VideoAspectRatio.Landscape; }
 		var capture = sources.Where(s => !s.IsAudio).ToArray();
 		Visibility = capture.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
 		var selected = SourceId(selection.SelectedItem as Core.TimelineTrack);
@@ -204,7 +205,7 @@ internal sealed class CaptureLayoutEditor : StackPanel, IDisposable
 		// The cue spans 7 × 86 400 s = 7 days, matching the asset's duration, so the title stays
 		// visible on the canvas.
 		var cue = new Core.TextCue(0, 7 * 86_400, text, null, null, null, input.TitleStyle ?? MediaTitleDialog.DefaultStyle);
-		var asset = new Core.MediaAsset(Path.Combine(Path.GetTempPath(), "title-layout-" + input.Id + ".txt"), Core.MediaKind.Text, 0, TimeSpan.FromDays(7), Text: new Core.TextDocument([cue], text));
+		var asset = new Core.MediaAsset(Path.Combine(Path.GetTempPath(), "title-layout-" + input.Id + ".txt"), Core.MediaKind.Text, 0, TimeSpan.FromDays(7), TextDocument: new Core.TextDocument([cue], text));
 		var clip = timeline!.AddOnOwnTrack(asset);
 		var track = timeline.Tracks.Single(t => t.Clips.Contains(clip));
 		timeline.RenameTrack(track, input.Name); titleClips[input.Id] = clip; titleTracks[track.Id] = input.Id;

@@ -370,7 +370,7 @@ internal static class CaptureSourceDialog
         // Defaults for a new source: high quality, 8 Mbit/s target, GPU encoding on, SDR, GPU HDR
         // processing.
         var videoSettings = previous?.VideoSettings ?? new CaptureVideoSettings(CaptureVideoQuality.High, 8, true, CaptureColorMode.Sdr, CaptureHdrProcessing.Gpu);
-        var audioSettings = previous?.AudioSettings ?? new CaptureAudioSettings(CaptureAudioFormat.WavDevice, 48_000, 192);
+        var audioSettings = previous?.AudioSettings ?? new CaptureAudioSettings(CaptureAudioFormat.WaveFloat, 48_000, 192);
         var isAudio = processAudio || kind is CaptureInputKind.Microphone or CaptureInputKind.SystemAudio;
         if (!isAudio)
         {
@@ -447,7 +447,7 @@ internal static class CaptureSourceDialog
                 Margin = new(0, 0, 0, 12)
             };
             dialog.Body.Children.Add(quality);
-            var bitrate = new StackPanel { Visibility = videoSettings.Quality == CaptureVideoQuality.Custom ? Visibility.Visible : Visibility.Collapsed, Margin = new(0, 8, 0, 8) };
+            var bitrate = new StackPanel { Visibility = videoSettings.Quality == CaptureVideoQuality.Bitrate ? Visibility.Visible : Visibility.Collapsed, Margin = new(0, 8, 0, 8) };
             bitrate.Children.Add(new TextBlock { Text = UiStrings.T("Zielbitrate (Mbit/s · 0,25–200)", "Target bitrate (Mbit/s · 0.25–200)") });
             bitrate.Children.Add(LiveNumberInput.Create(videoSettings.Megabits, 0.25, 200,
                 v => videoSettings = videoSettings with { Megabits = v }, () => { }));
@@ -456,7 +456,7 @@ internal static class CaptureSourceDialog
             {
                 videoSettings = videoSettings with { Quality = (CaptureVideoQuality)quality.SelectedIndex };
                 // Index 3 is the custom entry and must stay last and in line with
-                // CaptureVideoQuality.Custom.
+                // CaptureVideoQuality.Bitrate.
                 bitrate.Visibility = quality.SelectedIndex == 3 ? Visibility.Visible : Visibility.Collapsed;
             };
             var hardware = new CheckBox { Content = UiStrings.T("GPU-Encoding verwenden, wenn NVIDIA verfügbar ist", "Use GPU encoding when NVIDIA is available"), IsChecked = videoSettings.Hardware, Margin = new(0, 8, 0, 8) };
@@ -492,10 +492,10 @@ internal static class CaptureSourceDialog
                 bits.Visibility = bitLabel.Visibility = audioSettings.Format == CaptureAudioFormat.Aac ? Visibility.Visible : Visibility.Collapsed;
                 // The device format keeps the device's own sample rate, so the rate choice only
                 // applies to the converted formats.
-                rate.IsEnabled = audioSettings.Format != CaptureAudioFormat.WavDevice;
+                rate.IsEnabled = audioSettings.Format != CaptureAudioFormat.WaveFloat;
                 // Worked figure: 32 bits × 48,000 Hz × 2 channels = 3,072,000 bit/s, i.e. 3,072
                 // kbit/s.
-                info.Text = audioSettings.Format == CaptureAudioFormat.WavDevice
+                info.Text = audioSettings.Format == CaptureAudioFormat.WaveFloat
                     ? UiStrings.T("Unkomprimiertes Geräteformat: keine verlustbehaftete Bitrate. Beispielsweise benötigen 32-bit Float bei 48 kHz und zwei Kanälen 3.072 kbit/s. Der Pegel wird während der Aufnahme angezeigt.", "Uncompressed device format: no lossy bitrate. For example, 32-bit float at 48 kHz with two channels requires 3,072 kbit/s. The signal level is shown while recording.")
                     : UiStrings.T("WAV/FLAC verwenden Bit-Tiefe und Abtastrate; AAC verwendet die gewählte Bitrate. Die Zieldatei wird beim Beenden des Abschnitts erzeugt. Bis dahin bleibt die verlustfreie Aufnahme erhalten.", "WAV/FLAC use bit depth and sample rate; AAC uses the selected bitrate. The target file is created when the segment ends. Until then, the lossless recording is retained.");
             }
@@ -541,7 +541,7 @@ internal static class CaptureSourceDialog
                             ? approved.Append(window).SelectMany(w => CaptureDesktop.SuggestedApplications(w.ExecutablePath))
                                 .Concat(extraApplications).Distinct(StringComparer.OrdinalIgnoreCase).ToArray()
                             : null,
-                        ApplicationPath: window.ExecutablePath);
+                        SelectedApplicationPath: window.ExecutablePath);
                 }
                 else if (devices.SelectedItem is CaptureDevice device && formats.SelectedItem is CaptureFormat format)
                     input = new CaptureInput(id, kind, device.Name, device.Address, null, format);
@@ -594,7 +594,7 @@ internal static class CaptureSourceDialog
                         CaptureAudioRules.Message(conflict, false), CaptureAudioRules.Message(conflict, true)));
                 // Tone mapping and GPU HDR processing need a support check first; it may take a
                 // while, so closing during it discards the result.
-                if (input.VideoSettings?.ColorMode == CaptureColorMode.ForceSdr ||
+                if (input.VideoSettings?.ColorMode == CaptureColorMode.HdrToSdr ||
                     input.VideoSettings is { ColorMode: CaptureColorMode.PreserveHdr, HdrProcessing: CaptureHdrProcessing.Gpu })
                 {
                     status.Text = UiStrings.T("HDR-Farbverarbeitung wird geprüft …", "Checking HDR colour processing …");

@@ -85,6 +85,39 @@ public static partial class FontCatalog
         }
         catch (Exception ex) when (ex is IOException or FileFormatException or UnauthorizedAccessException or ArgumentException or NotSupportedException or InvalidOperationException) { return new(false, null, UiStrings.T("Die Schrift kann nicht geprüft werden: ", "The font could not be checked: ") + ex.Message); }
     }
+    /// <summary>
+    /// The family a style draws with: its own font file when that exists, an installed family of that
+    /// name, or the bundled copy of Lato or PT Serif. Any other font shows as Lato until it is added,
+    /// as the text editor tells the user. Families are kept, since text is laid out on every frame.
+    /// </summary>
+    public static FontFamily Resolve(CueStyle style)
+    {
+        if (style.FontFile is { } file && File.Exists(file))
+        {
+            var full = Path.GetFullPath(file);
+            // A family inside one file is addressed as "./File.ttf#Family" relative to its folder.
+            return Resolved.GetOrAdd("file:" + full + "#" + style.Font, _ =>
+                new FontFamily(new Uri(Path.GetDirectoryName(full)! + Path.DirectorySeparatorChar), "./" + Path.GetFileName(full) + "#" + style.Font));
+        }
+        if (Installed.Value.TryGetValue(style.Font, out var installed)) return installed;
+        var name = BundledFolder(style.Font) is null ? "Lato" : style.Font;
+        return Resolved.GetOrAdd("bundled:" + name, _ =>
+            new FontFamily(new Uri(Path.Combine(BundledDirectory, BundledFolder(name)!) + Path.DirectorySeparatorChar), "./#" + name));
+    }
+
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, FontFamily> Resolved = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>The font name behind the text a font box shows: the matching catalog entry's name, or
+    /// the text itself.</summary>
+    internal static string NameFor(string text) => ChoiceFor(text)?.Name ?? text.Trim();
+
+    /// <summary>The font file behind the text a font box shows; null for a font known by name only.</summary>
+    internal static string? FileNameFor(string text) => ChoiceFor(text)?.File;
+
+    // A custom font shows as "Name · Custom font", so entries are matched by what they display first.
+    private static StudioFont? ChoiceFor(string text) =>
+        Choices.FirstOrDefault(f => f.ToString() == text) ?? Choices.FirstOrDefault(f => f.Name == text.Trim());
+
     public static string BundledDirectory =>
         Path.Combine(AppContext.BaseDirectory, "Assets", "Fonts");
 

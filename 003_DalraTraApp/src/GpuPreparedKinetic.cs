@@ -6,20 +6,23 @@ namespace DalraTra.App;
 internal static class GpuPreparedKinetic
 {
     public static GpuFrameSession? Create(KineticDrawing motion, List<Rect> boxes, Gpu.GpuPaintPlacement[] placements,
-        System.Windows.Media.Matrix transform, VideoFrameSize frame, Action<LayerRenderBackend>? report, bool straight = false)
+        System.Windows.Media.Matrix transform, VideoFrameSize frame, Action<LayerRenderBackend>? report, bool straight = false,
+        uint? requiredVendor = null, bool highPrecision = false)
     {
         // Per-part opacity buffer reused on every frame to avoid allocating during playback.
         var alpha = new float[boxes.Count];
-        return new Gpu.GpuPreparedLayerFrame(new Gpu.GpuPrepareRequest(Id: "kinetic-paint", Usage: "preview-cache"),
+        // Each part is drawn once into its box; the placements move and scale it every frame.
+        var tiles = motion.Parts.Select((part, index) => GpuLayerTiles.Box(part.Drawing, boxes[index])).ToArray();
+        return GpuFrameSession.Prepare(new Gpu.GpuPrepareRequest(Id: "kinetic-paint", Usage: "preview-cache"),
             (device, _) =>
             {
-                if (!Gpu.GpuPaintRenderer.TryCreate(out var r, out var reason))
+                if (!Gpu.GpuPaintRenderer.TryCreate(device, frame.Width, frame.Height, tiles, out var r, out var reason))
                 {
                     report?.Invoke(new LayerRenderBackend(false, UiStrings.T($"GPU-Bildsystem im Fallback: {reason}", $"Falling back GPU paint system: {reason}"), true));
                     return null;
                 }
                 return new Gpu.SharedLayerTexture(device, frame.Width, frame.Height,
-                    null, (time, _, pixels, token) =>
+                    (time, _, pixels, token) =>
                     {
                         // Assumes motion.Parts, boxes and placements share one order and at least
                         // boxes.Count entries.
@@ -35,8 +38,10 @@ internal static class GpuPreparedKinetic
                             var scaleY = target.Height / source.Height;
                             // Keeps each box at the same offset from its part, scaled with the
                             // part; e.g. offset 10 under scale 2 becomes 20 from the new origin.
-                            placements[index] = new Gpu.GpuPaintPlacement((float)(target.X + (box.X - source.X) * scaleX),
-                                (float)(target.Y + (box.Y - source.Y) * scaleY), (float)(box.Width * scaleX), (float)(box.Height * scaleY));
+                            // The layout then scales and moves the placed box onto the output.
+                            var placed = Rect.Transform(new Rect(target.X + (box.X - source.X) * scaleX,
+                                target.Y + (box.Y - source.Y) * scaleY, box.Width * scaleX, box.Height * scaleY), transform);
+                            placements[index] = new Gpu.GpuPaintPlacement((float)placed.X, (float)placed.Y, (float)placed.Width, (float)placed.Height);
                             alpha[index] = current.Opacity;
                         }
                         // placements is overwritten in place each frame, so the caller's array
@@ -45,6 +50,6 @@ internal static class GpuPreparedKinetic
                         catch (SharpGen.Runtime.SharpGenException exception) { throw new GpuRenderUnavailableException($"Direct3D: {exception.ResultCode}", exception); }
                     },
                     () => { r.Dispose(); device.Dispose(); });
-            });
+            }, report, requiredVendor, highPrecision);
     }
 }

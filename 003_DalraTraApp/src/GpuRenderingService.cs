@@ -33,6 +33,40 @@ internal sealed class GpuFrameSession : IDisposable
         this.report = report;
     }
 
+    /// <summary>
+    /// A prepared layer's session: opens a GPU device on the calling thread, which is the thread
+    /// that renders (Direct3D contexts are thread-affine), and lets create build the layer on it.
+    /// Null when no device opens or create declines; the layer is then drawn on the CPU. Widened
+    /// sessions hand 8-bit frames on as 16-bit RGBA, the form a high-precision export pipes.
+    /// </summary>
+    internal static GpuFrameSession? Prepare(Gpu.GpuPrepareRequest request,
+        Func<Gpu.GpuHardware, Gpu.GpuPrepareRequest, Gpu.SharedLayerTexture?> create, Action<LayerRenderBackend>? report = null,
+        uint? requiredVendor = null, bool widen = false)
+    {
+        Gpu.GpuHardware device;
+        try { device = Gpu.GpuHardware.Open(requiredVendor); }
+        catch (Exception exception) when (exception is NotSupportedException or SharpGen.Runtime.SharpGenException or DllNotFoundException)
+        {
+            report?.Invoke(new(false, UiStrings.T($"GPU-Ebene {request.Id} im Fallback: ", $"Falling back GPU layer {request.Id}: ") + exception.Message));
+            return null;
+        }
+        Gpu.SharedLayerTexture? layer;
+        try { layer = create(device, request); }
+        catch { device.Dispose(); throw; }
+        // A declined layer never took the device, so it is released here.
+        if (layer is null) { device.Dispose(); return null; }
+        report?.Invoke(new(true, layer.Adapter, false));
+        if (!widen) return new GpuFrameSession(layer.Adapter, layer.Render, layer.Dispose, report);
+        // The paint renderer's wide output is half floats, so the layer renders 8-bit and is widened
+        // like the CPU path's WPF frames.
+        var narrow = new byte[layer.Width * layer.Height * 4];
+        return new GpuFrameSession(layer.Adapter, (time, duration, pixels, token) =>
+        {
+            layer.Render(time, duration, narrow, token);
+            ExportPixels.ToRgba64(narrow, pixels);
+        }, layer.Dispose, report);
+    }
+
     internal bool TryRender(double time, double duration, byte[] pixels, CancellationToken token)
     {
         // Cancellation is checked before the disposed test, so a cancelled token throws even after

@@ -4,6 +4,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using System.Runtime.CompilerServices;
 using System.Globalization;
+using System.IO;
 using DalraTra.Core;
 
 namespace DalraTra.App;
@@ -20,7 +21,7 @@ sealed class KineticDrawing
         // Unit scales design sizes from a 1080-pixel reference, e.g. a 1280x720 frame gives
         // 720/1080 = 0.667.
         this.width = width; this.height = height; unit = Math.Min(width, height) / 1080.0; graphic = clip.Appearance.Graphic;
-        settings = graphic.Kinetic ?? new(KineticMode.Scatter, 17, 2, 3, 3, 4, 1, .15, .45, 96, 4, 6, 1, .85, false, .7, false, true);
+        settings = graphic.Kinetic ?? new(KineticMode.Assemble, 17, 2, 3, 3, 4, 1, .15, .45, 96, 4, 6, 1, .85, false, .7, false, true);
         // The graphic box is capped at 94% of the width and 85% of the height so scaled designs
         // never exceed the frame.
         double bw = Math.Min(width * .94, graphic.Width * unit), bh = Math.Min(height * .85, graphic.Height * unit);
@@ -114,10 +115,10 @@ sealed class KineticDrawing
                         if (part.Bounds.IsEmpty) continue;
                         var g = new DrawingGroup();
                         using (var dc = g.Open()) dc.DrawGeometry(gleamBrush, null, part);
-                        // The index is taken before adding, so a Blocks square shares its
+                        // The index is taken before adding, so a FlyAndAssemble square shares its
                         // fragment's index and therefore its delay and direction.
                         g.Freeze(); int index = result.Count; result.Add(new(g, g.Bounds, index));
-                        if (settings.Mode == KineticMode.Blocks)
+                        if (settings.Mode == KineticMode.FlyAndAssemble)
                         {
                             var sq = new DrawingGroup();
                             using (var dc = sq.Open())
@@ -136,7 +137,7 @@ sealed class KineticDrawing
         // cost.
         if (result.Count > 1024) throw new InvalidDataException("Too many kinetic fragments.");
         Parts = result;
-        if (graphic.Kind == GraphicKind.KineticText && settings.Mode == KineticMode.Flight) Flight = new(result, graphic, width, height);
+        if (graphic.Kind == GraphicKind.KineticText && settings.Mode == KineticMode.PixelStream3D) Flight = new(result, graphic, width, height);
     }
 
     internal State At(Part part, double elapsed)
@@ -173,13 +174,13 @@ sealed class KineticDrawing
         // last 25%.
         double arrival = settings.BuildStart + delay * settings.BuildDuration * .75;
         double progress = Math.Clamp((eased - arrival) / (settings.BuildDuration * .25), 0, 1);
-        if (settings.Mode == KineticMode.Scatter)
+        if (settings.Mode == KineticMode.Assemble)
         {
             if (eased < arrival) return new(start, 0);
             double eject = Math.Pow(1 - progress, 3), angle = direction * Math.PI * 2;
             return new(new(start.X + Math.Cos(angle) * 100 * unit * eject * settings.Travel, start.Y + Math.Sin(angle) * 70 * unit * eject * settings.Travel, start.Width, start.Height), 1);
         }
-        // Blocks squares show until 82% progress, then the matching glyph fragment takes over; in
+        // FlyAndAssemble squares show until 82% progress, then the matching glyph fragment takes over; in
         // other modes Pixel is false, so fragments appear from 82%.
         if (part.Pixel != progress < .82) return new(start, 0);
         double settling = Math.Min(eased, arrival), pass = (settling - settings.FirstPass) / settings.PassInterval;

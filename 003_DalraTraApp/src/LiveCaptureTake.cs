@@ -93,7 +93,7 @@ internal sealed class LiveCaptureTake : IAsyncDisposable
             if (options.Screen is not null || options.Camera is not null || options.Microphone is not null)
             {
                 bool livePreview = options.Screen is not null || options.Camera is not null;
-                bool hdr = options.VideoSettings?.ColorMode == CaptureColorMode.Hdr;
+                bool hdr = options.VideoSettings?.ColorMode == CaptureColorMode.PreserveHdr;
                 var encoderProbe = hdr ? hdrHardware : hardware;
                 // Camera-less, screen-less takes still start a session for the microphone but
                 // never probe the GPU; availability then stays null and encoding counts as CPU.
@@ -122,9 +122,9 @@ internal sealed class LiveCaptureTake : IAsyncDisposable
                     && options.Microphone is null
                     && (options.Screen is not null) != (options.Camera is not null);
                 if (shared && options.Screen is not null
-                    && options.VideoSettings?.ColorMode == CaptureColorMode.Hdr)
+                    && options.VideoSettings?.ColorMode == CaptureColorMode.PreserveHdr)
                     take.EncodingNotice += options.VideoSettings.HdrProcessing ==
-                        CaptureHdrProcessing.Preserve
+                        CaptureHdrProcessing.Cpu
                             ? UiStrings.T(" · HDR-Farben: CPU", " · HDR colour: CPU")
                             : UiStrings.T(" · HDR-Farben: GPU", " · HDR colour: GPU");
                 take.UsesSharedPreview = shared;

@@ -31,9 +31,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     static string PresetCategory(PresetKind kind) => kind switch
     {
         PresetKind.Text => UiStrings.T("Texte", "Text"),
-        PresetKind.Effect => UiStrings.T("Videoeffekte", "Video effects"),
-        PresetKind.Audio => UiStrings.T("Audioeffekte", "Audio effects"),
-        PresetKind.Motion => UiStrings.T("Eigene Animationen", "Custom animations"),
+        PresetKind.VideoEffect => UiStrings.T("Videoeffekte", "Video effects"),
+        PresetKind.AudioEffect => UiStrings.T("Audioeffekte", "Audio effects"),
+        PresetKind.Animation => UiStrings.T("Eigene Animationen", "Custom animations"),
         PresetKind.Graphic => UiStrings.T("Grafiken", "Graphics"),
         _ => UiStrings.T("Bildgestaltung", "Visual appearance")
     };
@@ -65,7 +65,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 DockPanel content = new(); row.Child = content;
                 // After applying, the new selection is stored again so the history reflects the
                 // design that was just placed.
-                Button use = Button(preset.Name + " · " + preset.SavedAt.ToLocalTime().ToString("g"), () => { ApplyPersonalPreset(preset, Preview.PlaybackTime, Timeline.TargetTrack); StoreHistory(Timeline.Selection); });
+                Button use = Button(preset.Name + " · " + preset.SavedAt.ToLocalTime().ToString("g"), () => { ApplyPersonalPreset(preset, Preview.Position, Timeline.TargetTrack); StoreHistory(Timeline.Selection); });
                 use.ToolTip = PresetCategory(preset.Kind) + " · " + string.Join(", ", preset.Tags);
                 content.Children.Add(use);
                 Button save = Button(UiStrings.T("Speichern", "Save"), () =>
@@ -146,7 +146,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         switch (preset.Kind)
         {
             case PresetKind.Text:
-                MediaAsset title = new("title://" + Guid.NewGuid().ToString("N"), MediaKind.Text, 0, Duration: TimeSpan.FromSeconds(preset.Duration ?? 5), Text: new TextDocument([new(0, preset.Duration ?? 5, preset.Text)], "albenia-history"));
+                MediaAsset title = new("title://" + Guid.NewGuid().ToString("N"), MediaKind.Text, 0, Duration: TimeSpan.FromSeconds(preset.Duration ?? 5), TextDocument: new TextDocument([new(0, preset.Duration ?? 5, preset.Text)], "albenia-history"));
                 TimelineClip clip = timeline.AddOnOwnTrack(title);
                 // Moves the new clip so it starts at the playhead; the row offset is the distance
                 // from the track it was created on to the chosen text track, or 0 when no text
@@ -162,13 +162,13 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 if (target?.Kind != TrackKind.Graphic) target = timeline.AddGraphicTrack();
                 Timeline.SelectClips([timeline.AddGenerated(target!, time, preset.Duration ?? 5, preset.Appearance, preset.Text)]);
                 break;
-            case PresetKind.Effect:
-            case PresetKind.Motion:
+            case PresetKind.VideoEffect:
+            case PresetKind.Animation:
                 // An effect track cannot hold another effect layer, so its parent track is used
                 // instead.
                 if (target?.Kind == TrackKind.Effect) target = timeline.Tracks.First(t => t.Id == target.ParentId);
-                if (target is null || target.Kind is TrackKind.Audio or TrackKind.Adjustment) throw new InvalidOperationException(UiStrings.T("Eine Video-, Text- oder Grafikspur auswählen.", "Select a video, text or graphic track."));
-                EffectSettings effect = preset.Kind == PresetKind.Motion
+                if (target is null || target.Kind is TrackKind.Audio or TrackKind.Subtitle) throw new InvalidOperationException(UiStrings.T("Eine Video-, Text- oder Grafikspur auswählen.", "Select a video, text or graphic track."));
+                EffectSettings effect = preset.Kind == PresetKind.Animation
                     ? new(EffectKind.Animation, 1, 0, 1.2, 0, EffectEasing.Smooth, 1, 1.3, 0.5, 0.5, 0.7, 0.4, 8, 0.25, 0, false, false, 24, 1, "#000000", null, preset.Motion.Repeat == MotionRepeat.Loop, 0, "#FFFFFF", preset.Motion)
                     : preset.Appearance.Effect;
                 TimelineTrack layer = timeline.AddEffectTrack(target);
@@ -184,14 +184,14 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     .Where(c => timeline.RowOf(c) >= 0 && timeline.Tracks[timeline.RowOf(c)] == target).ToArray();
                 if (selected.Length == 0 && target is not null)
                     selected = target.Clips.Where(c => c.Start <= time && time < c.End).ToArray();
-                selected = selected.Where(c => preset.Kind == PresetKind.Audio
+                selected = selected.Where(c => preset.Kind == PresetKind.AudioEffect
                     ? ProjectTimeline.HasAudio(c)
                     : c.Source.Kind is MediaKind.Video or MediaKind.Image).ToArray();
                 if (selected.Length == 0) throw new InvalidOperationException(UiStrings.T("Passende Audio- oder Bild-/Video-Cues auf der Zielspur auswählen.", "Select compatible audio or image/video cues on the target track."));
                 // Visual presets keep each clip's own playback settings. Audio presets keep the
                 // clip's appearance and take the preset audio, but rate and reverse stay the
                 // clip's own so timing never changes.
-                timeline.SetAppearance(selected, c => preset.Kind != PresetKind.Audio
+                timeline.SetAppearance(selected, c => preset.Kind != PresetKind.AudioEffect
                     ? preset.Appearance with { Playback = c.Appearance?.Playback }
                     : (c.Appearance ?? AppearanceRules.Default) with { Playback = preset.Audio with { Rate = c.PlaybackRate, Reverse = c.IsReversed } });
                 Timeline.SelectClips(selected);

@@ -79,12 +79,12 @@ public partial class MainWindow : Window
         dialog.Text(UiStrings.T(
             "Es befinden sich noch Cues auf dieser Spur. Möchtest du die komplette Spur entfernen? Die aufgelisteten Cues und zugehörigen Effektspuren werden mit entfernt. Originaldateien und andere Spuren bleiben erhalten.",
             "This track still contains cues. Remove the entire track? The listed cues and dependent effect tracks will also be removed. Original files and other tracks are kept."));
-        var list = new ListBox { DisplayMemberPath = "Label", MaxHeight = Math.Max(160, dialog.MaxHeight - 270), Margin = new Thickness(0, 4, 0, 10) };
+        var list = new ListBox { DisplayMemberPath = "Name", MaxHeight = Math.Max(160, dialog.MaxHeight - 270), Margin = new Thickness(0, 4, 0, 10) };
         var text = new FrameworkElementFactory(typeof(TextBlock));
-        text.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding("Label"));
+        text.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding("Name"));
         text.SetValue(TextBlock.TextWrappingProperty, TextWrapping.Wrap);
         text.SetValue(MarginProperty, new Thickness(5));
-        // The item template below shows Label with wrapping. DisplayMemberPath must be cleared,
+        // The item template below shows Name with wrapping. DisplayMemberPath must be cleared,
         // because WPF does not allow it together with an ItemTemplate.
         list.DisplayMemberPath = "";
         list.ItemTemplate = new DataTemplate { VisualTree = text };
@@ -100,15 +100,15 @@ public partial class MainWindow : Window
             if (reviewing) return;
             // The selection is kept by Id, because every refresh rebuilds the items, so the same
             // clip can come back as a new object.
-            var selected = (list.SelectedItem as Core.ProjectClip)?.Id;
+            var selected = (list.SelectedItem as Core.TimelineClip)?.Id;
             reviewing = true;
             var items = timeline.TrackRemovalClips(track);
             list.ItemsSource = items;
             if (items.FirstOrDefault(c => c.Id == selected) is { } review) list.SelectedItem = review;
-            if (list.SelectedItem is Core.ProjectClip)
+            if (list.SelectedItem is Core.TimelineClip shown)
             {
-                var pos = timeline.Position;
-                position.Text = pos is null ? UiStrings.T("Ausgewählter Clip ist momentan nicht unter der Playhead-Position.", "The selected clip is not at the playhead position.") : UiStrings.T("Playhead steht bei ", "Playhead is at ") + pos.Value.TotalSeconds.ToString("0.###", CultureInfo.InvariantCulture) + " s.";
+                double? pos = Timeline.Playhead >= shown.Start && Timeline.Playhead < shown.End ? Timeline.Playhead : null;
+                position.Text = pos is null ? UiStrings.T("Ausgewählter Clip ist momentan nicht unter der Playhead-Position.", "The selected clip is not at the playhead position.") : UiStrings.T("Playhead steht bei ", "Playhead is at ") + pos.Value.ToString("0.###", CultureInfo.InvariantCulture) + " s.";
             }
             else position.Text = "";
             reviewing = false;
@@ -116,19 +116,19 @@ public partial class MainWindow : Window
         list.SelectionChanged += (_, _) =>
         {
             if (reviewing) return;
-            if (list.SelectedItem is not Core.ProjectClip clip) return;
-            var current = timeline.Position;
-            // The clip is selected in place when the playhead is already within [StartTimeMs,
-            // EndTimeMs). The end is excluded, so a clip ending at 5000 ms and another starting at
-            // 5000 ms do not both match. Otherwise the timeline seeks to the clip.
-            if (current is not null && clip.StartTimeMs <= current.Value.TotalMilliseconds && clip.EndTimeMs > current.Value.TotalMilliseconds) timeline.SelectClip(clip);
-            else timeline.SeekToClip(clip);
+            if (list.SelectedItem is not Core.TimelineClip clip) return;
+            var current = Timeline.Playhead;
+            // The clip is selected in place when the playhead is already within [Start,
+            // End). The end is excluded, so a clip ending at 5 s and another starting at
+            // 5 s do not both match. Otherwise the preview also seeks to the clip's start.
+            Timeline.SelectClips([clip]);
+            if (clip.Start > current || clip.End <= current) Preview.Seek(clip.Start);
             Preview.Pause(); Refresh();
         };
         // reviewing is set before Close, so the timeline change caused by the removal does not
         // refresh the list of a dialog that is closing.
         var remove = dialog.Button(UiStrings.T("Ja, entfernen", "Yes, remove"), () => { reviewing = true; dialog.Close(); timeline.RemoveTrackReviewed(track); }, null, true);
-        var next = dialog.Button(UiStrings.T("Zum nächsten Clip springen", "Jump to next clip"), () => { timeline.SeekNextRemovalClip(track); Preview.Pause(); Refresh(); }, null, true);
+        var next = dialog.Button(UiStrings.T("Zum nächsten Clip springen", "Jump to next clip"), () => { var removal = timeline.TrackRemovalClips(track); if ((removal.FirstOrDefault(c => c.Start > Timeline.Playhead) ?? removal.FirstOrDefault()) is { } following) { Timeline.SelectClips([following]); Preview.Seek(following.Start); } Preview.Pause(); Refresh(); }, null, true);
         var cancel = dialog.Button(UiStrings.T("Abbrechen", "Cancel"), dialog.Close, null, true);
         dialog.FixedActions(remove, next, cancel);
         // The dialog is modeless, so it listens to timeline changes until it closes. The handler

@@ -267,21 +267,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             if (loading) showPreparation(FindResource("UiPausedFrameLoading")?.ToString(), null);
             else if (!Preview.Preparing) showPreparation(null, null);
         };
-        // Timestamps alone left a frozen picture and a counting clock indistinguishable.
-        double lastDisplayedTime = double.NegativeInfinity;
-        bool lastPlaying = false;
-        Preview.PositionChanged += (time, playing) =>
-        {
-            UpdatePlayTime(time);
-            if (playing != lastPlaying)
-                PreviewPlayStateText.Text = FindResource(playing ? "UiPlaying" : "UiPaused")?.ToString() ?? "";
-            // The play-state text updates on every change of state, but the playhead moves only
-            // when time or state really changed.
-            if (playing == lastPlaying && time == lastDisplayedTime) return;
-            lastDisplayedTime = time;
-            lastPlaying = playing;
-            Timeline.SetPlayhead(time);
-        };
+        Preview.PositionChanged += new PlaybackDisplay(this).ShowPlayback;
         timeline.Changing += BeforeTimelineChange;
         timeline.Changed += (_, _) => { UpdatePlayTime(Preview.Position); RefreshFrameNavigation(); Notify(nameof(Counts)); Notify(nameof(ProjectFormatLabel)); Notify(nameof(ProjectResolutionLabel)); NotifyHistory(); RefreshCueInspector(); };
         Timeline.SelectedMedia += asset => SelectedItem = MediaItems.FirstOrDefault(m => m.Source.FilePath == asset.FilePath);

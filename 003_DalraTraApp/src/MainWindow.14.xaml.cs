@@ -257,7 +257,7 @@ public partial class MainWindow : System.Windows.Window, INotifyPropertyChanged
         // A startup project opens only when recovery left nothing busy and the user has settled
         // unsaved changes; it is not saved first.
         if (Program.StartupProjectPath is { } startup && !IsBusy && await ConfirmUnsavedAsync())
-            await LoadProjectPathAsync(startup, saveFirst: false);
+            await LoadProjectPathAsync(startup);
         // IsVisible is checked after the awaits because the window may have closed meanwhile.
         if (IsVisible && preferences.CheckUpdatesOnStartup)
             await CheckUpdatesAsync(false);

@@ -14,18 +14,18 @@ namespace DalraTra.App {
 public partial class MainWindow : Window, INotifyPropertyChanged {
     static string KaraokeModeLabel(KaraokeMode mode) => mode switch
     {
-        KaraokeMode.Off => UiStrings.T("Aus · zeitgesteuertes Erscheinen", "Off · timed reveal"),
-        KaraokeMode.Block => UiStrings.T("Block unter den Buchstaben", "Block below letters"),
-        KaraokeMode.StrikeThrough => UiStrings.T("Buchstaben durchstreichen", "Strike through letters"),
+        KaraokeMode.None => UiStrings.T("Aus · zeitgesteuertes Erscheinen", "Off · timed reveal"),
+        KaraokeMode.Under => UiStrings.T("Block unter den Buchstaben", "Block below letters"),
+        KaraokeMode.Through => UiStrings.T("Buchstaben durchstreichen", "Strike through letters"),
         KaraokeMode.Background => UiStrings.T("Hintergrund füllen", "Fill background"),
-        KaraokeMode.FillUnderline => UiStrings.T("Buchstaben füllen + Unterbalken", "Fill letters + underline bar"),
+        KaraokeMode.FillUnder => UiStrings.T("Buchstaben füllen + Unterbalken", "Fill letters + underline bar"),
         _ => UiStrings.T("Buchstaben füllen", "Fill letters")
     };
 
     static string KineticModeLabel(KineticMode mode) => mode switch
     {
-        KineticMode.RandomFragments => UiStrings.T("Zufällige Fragmente", "Random fragments"),
-        KineticMode.PixelStream => UiStrings.T("Räumlicher Pixelschweif", "Spatial pixel stream"),
+        KineticMode.Assemble => UiStrings.T("Zufällige Fragmente", "Random fragments"),
+        KineticMode.PixelStream3D => UiStrings.T("Räumlicher Pixelschweif", "Spatial pixel stream"),
         _ => UiStrings.T("Pixelflug und Aufbau", "Pixel flight and assembly")
     };
 
@@ -188,7 +188,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged {
                                 colours.Add(restored.Name + ": " + (adjusted.VideoSettings?.ColorMode switch
                                 {
                                     CaptureColorMode.HdrToSdr => "HDR → SDR",
-                                    CaptureColorMode.Hdr10 => "HDR · 10 Bit",
+                                    CaptureColorMode.PreserveHdr => "HDR · 10 Bit",
                                     _ => "SDR"
                                 }));
                             else if (!hdr.Enabled.HasValue)
@@ -216,6 +216,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged {
         {
             owner.RunCaptureAction(() => AddSourceAsync(kind));
         }
+
+        internal Task AddSourceAsync(CaptureInputKind kind) => new SourceAdder { kind = kind, setup = this }.AddSourceAsync();
+
+        internal Task EditSourceAsync(CaptureInput source) => new SourceReplacer { setup = this, source = source }.ReplaceSourceAsync();
 
         internal void TestAudio()
         {
@@ -263,7 +267,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged {
                 // message in the dialog. The fallback path is resolved only when protection is on.
                 var configuration = new CaptureConfiguration(
                     Path.GetFullPath(folder.Text),
-                    CapturePerformance.Quality,
+                    CapturePerformance.Normal,
                     sources.ToArray(),
                     previewSettings.PreviewFps,
                     previewSettings.PreviewHeight,
@@ -297,10 +301,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged {
                     storage.Start();
                 }
                 owner.Preview.Pause();
-                // The current preview height is saved so it can be restored later; Quality keeps
+                // The current preview height is saved so it can be restored later; Normal keeps
                 // it, other modes derive a reduced height from it.
                 owner.capturePreviousHeight = owner.Preview.PreviewHeight;
-                owner.Preview.SetPreviewHeight(configuration.Performance == CapturePerformance.Quality
+                owner.Preview.SetPreviewHeight(configuration.Performance == CapturePerformance.Normal
                     ? owner.capturePreviousHeight
                     : configuration.PreviewHeight(owner.capturePreviousHeight));
                 // The project is remembered before the timeline enters a capture session and gets

@@ -7,40 +7,46 @@ using System.Windows.Media;
 namespace DalraTra.App;
 public partial class MainWindow
 {
-    private sealed partial class fr
+    /// <summary>
+    /// Replaces one source of the capture setup through the source picker (its row's "Settings …").
+    /// </summary>
+    private sealed class SourceReplacer
     {
+        public CaptureSetupSession setup=null!;
+        public DalraTra.Core.CaptureInput source=null!;
+
         public async Task ReplaceSourceAsync()
         {
             // Guard against a second capture picker opening while one is still pending; the same
             // flag is checked in AddSourceAsync, so adding and replacing cannot overlap.
-            if(cde.ccj.choosingCaptureSource)return;
-            cde.ccj.choosingCaptureSource=true;
+            if(setup.owner.choosingCaptureSource)return;
+            setup.owner.choosingCaptureSource=true;
             // The flag is cleared in finally, so a failing or cancelled picker never leaves source
             // selection locked.
             try
             {
-                DalraTra.Core.CaptureInput? current=cde.sources.FirstOrDefault(s=>s.Id==source.Id);
-                CaptureSourceSelection?selected=await CaptureSourceDialog.PickSelectionAsync(cde.dialog,source.Kind,
-                    current,cde.sources);
+                DalraTra.Core.CaptureInput? current=setup.sources.FirstOrDefault(s=>s.Id==source.Id);
+                CaptureSourceSelection?selected=await CaptureSourceDialog.PickSelectionAsync(setup.dialog,source.Kind,
+                    current,setup.sources);
                 // The index is looked up after the await because the list can change while the
                 // picker is open; a negative index means the source was removed meanwhile.
-                int index=cde.sources.FindIndex(s=>s.Id==source.Id);
+                int index=setup.sources.FindIndex(s=>s.Id==source.Id);
                 // A null selection, a vanished source or a dialog closed during picking all
                 // discard the result without changes.
-                if(selected is null||index<0||!cde.dialog.IsVisible)return;
+                if(selected is null||index<0||!setup.dialog.IsVisible)return;
                 // The source being replaced is left out of the duplicate check, so re-picking the
                 // same device is allowed.
-                if(cde.sources.Any(s=>s.Id!=source.Id&&selected.Source.Duplicates(s))){cde.feedback.ShowError(UiStrings.T("Diese Quelle ist bereits ausgewählt.","This source is already selected."));return;}
+                if(setup.sources.Any(s=>s.Id!=source.Id&&selected.Source.Duplicates(s))){setup.feedback.ShowError(UiStrings.T("Diese Quelle ist bereits ausgewählt.","This source is already selected."));return;}
                 // The old layout is carried over to the replacement; if the source was no longer
                 // found it becomes null.
-                cde.sources[index]=selected.Source with{Layout=current?.Layout};
+                setup.sources[index]=selected.Source with{Layout=current?.Layout};
                 // Audio entries named by the selection are removed before NewAudio runs, so
                 // NewAudio sees the list without them.
-                cde.sources.RemoveAll(s=>selected.RemoveAudio?.Contains(s.Id)==true);
-                cde.sources.AddRange(selected.NewAudio(cde.sources));
-                cde.cco();
+                setup.sources.RemoveAll(s=>selected.RemoveAudio?.Contains(s.Id)==true);
+                setup.sources.AddRange(selected.NewAudio(setup.sources));
+                setup.RefreshRows();
             }
-            finally{cde.ccj.choosingCaptureSource=false;}
+            finally{setup.owner.choosingCaptureSource=false;}
         }
     }
 
@@ -56,12 +62,12 @@ public partial class MainWindow
     private sealed class SourceAdder
     {
         public DalraTra.Core.CaptureInputKind kind;
-        public fn setup=null!;
+        public CaptureSetupSession setup=null!;
 
         public async Task AddSourceAsync()
         {
-            if(setup.ccj.choosingCaptureSource)return;
-            setup.ccj.choosingCaptureSource=true;
+            if(setup.owner.choosingCaptureSource)return;
+            setup.owner.choosingCaptureSource=true;
             try
             {
                 // The picker is pre-filled with a suggestion based on the kind and the current
@@ -75,8 +81,8 @@ public partial class MainWindow
                 setup.sources.RemoveAll(s=>selected.RemoveAudio?.Contains(s.Id)==true);
                 setup.sources.Add(newSource);
                 setup.sources.AddRange(selected.NewAudio(setup.sources));
-                setup.cco();
-            }finally{setup.ccj.choosingCaptureSource=false;}
+                setup.RefreshRows();
+            }finally{setup.owner.choosingCaptureSource=false;}
         }
     }
 

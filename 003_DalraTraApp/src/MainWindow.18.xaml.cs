@@ -52,7 +52,7 @@ public partial class MainWindow
                 new HdrLightKeyframe(end / 2d, Math.Max(white, 1000d)),
                 new HdrLightKeyframe(end, white),
             },
-            1d, MotionRepeat.None, false, EffectEasing.Smooth);
+            1d, MotionRepeat.Once, false, EffectEasing.Smooth);
         // A null result means the editor was cancelled, and the cue is then left as it was.
         HdrLightAnimation? chosen = HdrLightEditor.Show(Window.GetWindow(curveButton) ?? this, current, clip.SourceOffset, clip.Duration);
         if (chosen is null)
@@ -62,7 +62,7 @@ public partial class MainWindow
         UpdateAppearance(clip, c => c with { HdrLight = chosen });
         // The HDR controls are refreshed later through the dispatcher rather than during this
         // handler.
-        body.Dispatcher.BeginInvoke(new Action(RefreshHdrControls));
+        body.Dispatcher.BeginInvoke(new Action(RefreshCueInspector));
     }
 
     /// <summary>Switches the cue's HDR white level between 1000 nits and the default.</summary>
@@ -81,7 +81,7 @@ public partial class MainWindow
         UpdateEffect(clip, f => f with { KeepActive = lifetime.SelectedIndex == 1 });
         // The rebuild is queued on the dispatcher so the controls are not replaced while this
         // combo box's own event is still running.
-        body.Dispatcher.BeginInvoke(new Action(RebuildEffectControls));
+        body.Dispatcher.BeginInvoke(new Action(RefreshCueInspector));
     }
 
     /// <summary>Keeps the timing hints current while they are shown.</summary>
@@ -245,45 +245,49 @@ public partial class MainWindow
         Render();
     }
 
-    private void ShowAudioLevels(AudioEffects extra)
+    /// <summary>The audio effect rows of one cue; each slider edits the cue's AudioEffects.</summary>
+    private sealed partial class CuePanelBuilder
     {
-        SliderField("Cue-Lautstärke (dB)", "Cue gain (dB)", extra.GainDb, -60d, 24d, SetCueGain);
+    internal void ShowAudioLevels(AudioEffects extra)
+    {
+        AddSlider("Cue-Lautstärke (dB)", "Cue gain (dB)", extra.GainDb, -60d, 24d, SetCueGain);
         // Pan and stereo width are kept as fractions and shown as percentages. For example, a pan
         // of -0.5 shows as -50 and a width of 1.2 shows as 120.
-        SliderField("Balance · links / rechts (%)", "Balance · left / right (%)", extra.Pan * 100d, -100d, 100d, SetPan);
-        SliderField("Stereobreite (%)", "Stereo width (%)", extra.StereoWidth * 100d, 0d, 200d, SetStereoWidth);
+        AddSlider("Balance · links / rechts (%)", "Balance · left / right (%)", extra.Pan * 100d, -100d, 100d, SetPan);
+        AddSlider("Stereobreite (%)", "Stereo width (%)", extra.StereoWidth * 100d, 0d, 200d, SetStereoWidth);
     }
 
-    private void ShowAudioDynamics(AudioEffects extra)
+    internal void ShowAudioDynamics(AudioEffects extra)
     {
-        ToggleField("Kompressor", "Compressor", extra.Compressor, SetCompressor);
-        SliderField("Kompressor-Schwelle (dB)", "Compressor threshold (dB)", extra.CompressorThresholdDb, -60d, 0d, SetCompressorThreshold);
-        SliderField("Kompression (Verhältnis)", "Compression ratio", extra.CompressorRatio, 1d, 20d, SetCompressorRatio);
-        ToggleField("Noise Gate", "Noise gate", extra.Gate, SetGate);
-        SliderField("Gate-Schwelle (dB)", "Gate threshold (dB)", extra.GateThresholdDb, -80d, 0d, SetGateThreshold);
-        ToggleField("Limiter", "Limiter", extra.Limiter, SetLimiter);
-        SliderField("Maximalpegel (dB)", "Peak ceiling (dB)", extra.LimiterCeilingDb, -24d, 0d, SetLimiterCeiling);
-        SliderField("Attack (ms)", "Attack (ms)", extra.AttackMs, 0.1, 80d, SetAttack);
-        SliderField("Release (ms)", "Release (ms)", extra.ReleaseMs, 1d, 2000d, SetRelease);
+        Check("Kompressor", "Compressor", extra.Compressor, SetCompressor);
+        AddSlider("Kompressor-Schwelle (dB)", "Compressor threshold (dB)", extra.CompressorThresholdDb, -60d, 0d, SetCompressorThreshold);
+        AddSlider("Kompression (Verhältnis)", "Compression ratio", extra.CompressorRatio, 1d, 20d, SetCompressorRatio);
+        Check("Noise Gate", "Noise gate", extra.Gate, SetGate);
+        AddSlider("Gate-Schwelle (dB)", "Gate threshold (dB)", extra.GateThresholdDb, -80d, 0d, SetGateThreshold);
+        Check("Limiter", "Limiter", extra.Limiter, SetLimiter);
+        AddSlider("Maximalpegel (dB)", "Peak ceiling (dB)", extra.LimiterCeilingDb, -24d, 0d, SetLimiterCeiling);
+        AddSlider("Attack (ms)", "Attack (ms)", extra.AttackMs, 0.1, 80d, SetAttack);
+        AddSlider("Release (ms)", "Release (ms)", extra.ReleaseMs, 1d, 2000d, SetRelease);
     }
 
-    private void ShowAudioCleanup(AudioEffects extra)
+    internal void ShowAudioCleanup(AudioEffects extra)
     {
-        SliderField("Rauschminderung (%)", "Noise reduction (%)", extra.Denoise * 100d, 0d, 100d, SetDenoise);
-        SliderField("Zischlaute mindern (%)", "De-esser (%)", extra.DeEsser * 100d, 0d, 100d, SetDeEsser);
+        AddSlider("Rauschminderung (%)", "Noise reduction (%)", extra.Denoise * 100d, 0d, 100d, SetDenoise);
+        AddSlider("Zischlaute mindern (%)", "De-esser (%)", extra.DeEsser * 100d, 0d, 100d, SetDeEsser);
         // A cutoff of 0 turns the filter off, so the slider range starts at 0 rather than at an
         // audible frequency.
-        SliderField("Hochpass (Hz) · 0 = aus", "High-pass (Hz) · 0 = off", extra.HighPassHz, 0d, 20000d, SetHighPass);
-        SliderField("Tiefpass (Hz) · 0 = aus", "Low-pass (Hz) · 0 = off", extra.LowPassHz, 0d, 20000d, SetLowPass);
-        ComboField("Klangcharakter", "Character", extra.Character, SetCharacter, CharacterLabel);
+        AddSlider("Hochpass (Hz) · 0 = aus", "High-pass (Hz) · 0 = off", extra.HighPassHz, 0d, 20000d, SetHighPass);
+        AddSlider("Tiefpass (Hz) · 0 = aus", "Low-pass (Hz) · 0 = off", extra.LowPassHz, 0d, 20000d, SetLowPass);
+        Select("Klangcharakter", "Character", extra.Character, SetCharacter, CharacterLabel);
     }
 
-    private void ShowAudioSpace(AudioEffects extra)
+    internal void ShowAudioSpace(AudioEffects extra)
     {
-        SliderField("Kurzer Raumhall (%)", "Short room reverb (%)", extra.Reverb * 100d, 0d, 100d, SetReverb);
-        SliderField("Raumgröße", "Room size", extra.RoomSize, 0.25, 4d, SetRoomSize);
-        SliderField("Delay (%)", "Delay (%)", extra.Delay * 100d, 0d, 100d, SetDelay);
-        SliderField("Delay-Zeit (s)", "Delay time (s)", extra.DelaySeconds, 0.01, 2d, SetDelayTime);
+        AddSlider("Kurzer Raumhall (%)", "Short room reverb (%)", extra.Reverb * 100d, 0d, 100d, SetReverb);
+        AddSlider("Raumgröße", "Room size", extra.RoomSize, 0.25, 4d, SetRoomSize);
+        AddSlider("Delay (%)", "Delay (%)", extra.Delay * 100d, 0d, 100d, SetDelay);
+        AddSlider("Delay-Zeit (s)", "Delay time (s)", extra.DelaySeconds, 0.01, 2d, SetDelayTime);
+    }
     }
 
     /// <summary>Keeps a slider and its number box in step; changes preview at once and are committed on release.</summary>

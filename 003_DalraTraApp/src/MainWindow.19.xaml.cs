@@ -11,16 +11,19 @@ public partial class MainWindow : Window
 {
     private sealed partial class AudioEffectSliders
     {
+        public CuePanelBuilder panel = null!;
+        public AudioEffects extra = null!;
+
         internal void AddModulationSliders()
         {
             // Stored effect amounts are 0 to 1 and shown as 0 to 100 percent; modulation rate is
             // in hertz on its own 0.1 to 2 scale.
-            cvn.AddSlider("Chorus (%)", "Chorus (%)", extra.Chorus * 100d, 0d, 100d, cvn.SetChorus, null, null);
-            cvn.AddSlider("Flanger (%)", "Flanger (%)", extra.Flanger * 100d, 0d, 100d, cvn.SetFlanger, null, null);
-            cvn.AddSlider("Phaser (%)", "Phaser (%)", extra.Phaser * 100d, 0d, 100d, cvn.SetPhaser, null, null);
-            cvn.AddSlider("Modulationsgeschwindigkeit (Hz)", "Modulation rate (Hz)", extra.ModulationHz, 0.1, 2d, cvn.SetModulationRate, null, null);
-            cvn.AddSlider("Overdrive (%)", "Overdrive (%)", extra.Overdrive * 100d, 0d, 100d, cvn.SetOverdrive, null, null);
-            cvn.AddSlider("Bitcrusher (%)", "Bitcrusher (%)", extra.Bitcrusher * 100d, 0d, 100d, cvn.SetBitcrusher, null, null);
+            panel.AddSlider("Chorus (%)", "Chorus (%)", extra.Chorus * 100d, 0d, 100d, panel.SetChorus, null, null);
+            panel.AddSlider("Flanger (%)", "Flanger (%)", extra.Flanger * 100d, 0d, 100d, panel.SetFlanger, null, null);
+            panel.AddSlider("Phaser (%)", "Phaser (%)", extra.Phaser * 100d, 0d, 100d, panel.SetPhaser, null, null);
+            panel.AddSlider("Modulationsgeschwindigkeit (Hz)", "Modulation rate (Hz)", extra.ModulationHz, 0.1, 2d, panel.SetModulationRate, null, null);
+            panel.AddSlider("Overdrive (%)", "Overdrive (%)", extra.Overdrive * 100d, 0d, 100d, panel.SetOverdrive, null, null);
+            panel.AddSlider("Bitcrusher (%)", "Bitcrusher (%)", extra.Bitcrusher * 100d, 0d, 100d, panel.SetBitcrusher, null, null);
         }
     }
 
@@ -39,7 +42,7 @@ public partial class MainWindow : Window
         public CueStyle style;
         public Button button;
         public Action<CueStyle> apply;
-        public ClipEditorScope editor;
+        public CuePanelBuilder editor;
 
         internal void OnClick(object sender, RoutedEventArgs e)
         {
@@ -101,13 +104,13 @@ public partial class MainWindow : Window
         public LocalHdrLight local;
         public Button mark;
         public Button curve;
-        public ClipEditorScope editor;
+        public CuePanelBuilder editor;
 
         internal void UpdateLight(Func<LocalHdrLight, LocalHdrLight> update)
         {
             // When the clip has no local light yet, the light held by this control is the starting
             // point for the update.
-            editor.ApplyAppearance(appearance => appearance with { LocalLight = update(appearance.LocalLight ?? local) });
+            editor.ModifyAppearance(appearance => appearance with { LocalLight = update(appearance.LocalLight ?? local) });
         }
 
         internal void OnMarkClick(object sender, RoutedEventArgs e)
@@ -165,7 +168,7 @@ public partial class MainWindow : Window
                     new HdrLightKeyframe(0d, light.WhiteNits),
                     new HdrLightKeyframe(length / 2d, Math.Max(light.WhiteNits, 1500d)),
                     new HdrLightKeyframe(length, light.WhiteNits)
-                ], 1d, MotionRepeat.None, false, EffectEasing.EaseInOut);
+                ], 1d, MotionRepeat.Once, false, EffectEasing.Smooth);
             // The editor gets the source window of the clip, starting at the offset and as long as
             // duration times rate.
             var chosen = HdrLightEditor.Show(Window.GetWindow(curve) ?? editor.owner, animation,
@@ -189,7 +192,7 @@ public partial class MainWindow : Window
     private sealed class TrackMixControls
     {
         public TimelineTrack track;
-        public ClipEditorScope editor;
+        public CuePanelBuilder editor;
 
         internal void SetVolume(double value)
         {
@@ -205,19 +208,19 @@ public partial class MainWindow : Window
     private sealed class PositionControls
     {
         public VideoFrameSize frame;
-        public ClipEditorScope editor;
+        public CuePanelBuilder editor;
 
         internal void SetX(double value)
         {
             // Slider 0 to 100 maps to an offset from the frame centre: 50 is centre, 0 and 100 are
             // half a frame to either side. At width 1920, a value of 75 gives X = 480.
-            editor.ApplyAppearance(appearance => appearance with { X = (value - 50d) * frame.Width / 100d });
+            editor.ModifyAppearance(appearance => appearance with { X = (value - 50d) * frame.Width / 100d });
         }
 
         internal void SetY(double value)
         {
             // Same mapping as X, using frame height. At height 1080, a value of 25 gives Y = -270.
-            editor.ApplyAppearance(appearance => appearance with { Y = (value - 50d) * frame.Height / 100d });
+            editor.ModifyAppearance(appearance => appearance with { Y = (value - 50d) * frame.Height / 100d });
         }
     }
 
@@ -459,6 +462,7 @@ public partial class MainWindow : Window
         }
     }
 
+#if LEGACY_ASSET_BROWSER // Repeats InitializeAssetBrowser for the older asset browser in MainWindow.2.xaml.cs.
     private sealed partial class AssetPageTabs
     {
         public MainWindow window;
@@ -498,12 +502,12 @@ public partial class MainWindow : Window
 
         internal void ShowRemoteSoundEffects()
         {
-            window.ShowRemoteAssets(CatalogKind.SoundEffects);
+            window.ShowRemoteAssets(CatalogKind.Sounds);
         }
 
         internal void ShowRemoteMusic()
         {
-            window.ShowRemoteAssets(CatalogKind.Music);
+            window.ShowRemoteAssets(CatalogKind.Sounds);
         }
 
         internal void OnMediaMouseDown(object sender, MouseButtonEventArgs e)
@@ -519,4 +523,5 @@ public partial class MainWindow : Window
             }
         }
     }
+#endif
 }

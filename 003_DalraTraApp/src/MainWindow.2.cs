@@ -194,6 +194,36 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
 		try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch(System.ComponentModel.Win32Exception error) { ShowProjectError(error); }
 	}
 
+	/// <summary>
+	/// The timeline draws brightness handles only while the preference is on, so the cues are
+	/// drawn again after it changes.
+	/// </summary>
+	private void UpdateHandleLayers()
+	{
+		Timeline.ShowBrightnessHandles = preferences.ShowBrightnessHandles;
+		Timeline.RefreshLabels();
+	}
+
+	/// <summary>
+	/// FFmpeg runs as separate programs from the tools folder beside the studio, under its own
+	/// licence; the libraries built into the studio are listed with theirs.
+	/// </summary>
+	private void ShowMediaToolsInformation()
+	{
+		var dialog = new StudioDialog(this, UiStrings.T("FFmpeg und Lizenzen", "FFmpeg and licenses"), 620);
+		dialog.Text(UiStrings.T("Import, Vorschau, Aufnahme und Export verwenden FFmpeg und FFprobe. Beide werden als eigenständige Programme aus dem Ordner „tools\\ffmpeg“ neben dem Studio gestartet und stehen unter der Lizenz ihres FFmpeg-Builds (LGPL oder GPL); Lizenztexte und Quellangaben liegen dem Build bei.",
+			"Import, preview, capture and export use FFmpeg and FFprobe. Both run as separate programs from the “tools\\ffmpeg” folder beside the studio and are covered by the license of their FFmpeg build (LGPL or GPL); license texts and source information come with the build."));
+		string tools = Path.Combine(AppContext.BaseDirectory, "tools", "ffmpeg");
+		try { dialog.Text(UiStrings.T("Gefunden: ", "Found: ") + MediaTools.Find("ffmpeg") + "\n" + MediaTools.Find("ffprobe")); }
+		catch (FileNotFoundException) { dialog.Text(UiStrings.Error(MediaTools.MissingMessage)); }
+		dialog.Text(UiStrings.T("Im Studio enthaltene Bibliotheken: NAudio (MIT), Vortice.Windows (MIT), Velopack (MIT).", "Libraries included in the studio: NAudio (MIT), Vortice.Windows (MIT), Velopack (MIT)."));
+		var folder = dialog.Button(UiStrings.T("Werkzeugordner öffnen", "Open tools folder"), () => OpenLink(tools), null, Directory.Exists(tools));
+		var legal = dialog.Button(UiStrings.T("FFmpeg-Lizenzhinweise ↗", "FFmpeg license notes ↗"), () => OpenLink("https://ffmpeg.org/legal.html"));
+		var close = dialog.Button(UiStrings.T("Schließen", "Close"), dialog.Close);
+		dialog.FixedActions(folder, legal, close);
+		dialog.ShowDialog();
+	}
+
 	private void ChangeLanguage(bool english)
 	{
 		// Every bound label that shows translated text is refreshed, because changing the language

@@ -104,6 +104,10 @@ public partial class MainWindow : INotifyPropertyChanged
         Show();
     }
 
+    /// <summary>An asset button carries its asset in Tag; a click places it at the playhead.</summary>
+    private void AddAsset_Click(object sender, RoutedEventArgs e) =>
+        AddAssetAt(((FrameworkElement)sender).Tag, Timeline.Playhead, Timeline.ActiveRow);
+
     private static void WireAssetDrag(FrameworkElement source, object data)
     {
         // The press point is remembered so a drag starts only after the pointer moves at least 6
@@ -130,9 +134,10 @@ public partial class MainWindow : INotifyPropertyChanged
         };
     }
 
+#if LEGACY_ASSET_BROWSER // An older asset browser, written against a catalog API that stands nowhere; ShowCatalog is the live one.
     private void ShowRemoteAssets(bool fonts)
     {
-        ShowRemoteAssets(fonts ? CatalogKind.Fonts : CatalogKind.Animations);
+        ShowRemoteAssets(fonts ? CatalogKind.Fonts : CatalogKind.Sounds);
     }
 
     private void ShowRemoteAssets(CatalogKind kind)
@@ -159,10 +164,10 @@ public partial class MainWindow : INotifyPropertyChanged
         side.Children.Add(refresh);
         var info = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new(0, 0, 0, 8), FontSize = 11 };
         side.Children.Add(info);
-        if (kind is CatalogKind.Intros or CatalogKind.Transitions)
+        if (kind is CatalogKind.Templates)
         {
             var help = new Button { Content = UiStrings.T("Intro-Anleitung mit Bildern ↗", "Illustrated intro guide ↗"), Margin = new(0, 0, 0, 8) };
-            help.Click += (_, _) => OpenExternal("https://docs.example/DalraTra/OPENING_CREDITS_GUIDE.de.md");
+            help.Click += (_, _) => OpenLink("https://docs.example/DalraTra/OPENING_CREDITS_GUIDE.de.md");
             side.Children.Add(help);
         }
         StackPanel list = new();
@@ -264,6 +269,7 @@ public partial class MainWindow : INotifyPropertyChanged
                     $"{remoteCount} shown · {manifest.Count()} available · {localCount} present on this computer · {local.Message}");
         }
     }
+#endif
 
     private static string GraphicLabel(GraphicKind kind)
     {
@@ -337,8 +343,8 @@ public partial class MainWindow : INotifyPropertyChanged
             {
                 if (range.IsChecked == true)
                 {
-                    start = TimelineClip.ParseSeconds(from.Text);
-                    end = TimelineClip.ParseSeconds(to.Text);
+                    start = double.Parse(from.Text, NumberStyles.Float, CultureInfo.CurrentCulture);
+                    end = double.Parse(to.Text, NumberStyles.Float, CultureInfo.CurrentCulture);
                 }
                 // Start and end must form a non-empty span. A parse error and an inverted or equal
                 // range both take the catch path, which marks both boxes.
@@ -398,6 +404,14 @@ public partial class MainWindow : INotifyPropertyChanged
         // The staging name is random per run, so parallel or leftover exports in the same folder
         // never share a path.
         string staging = Path.Combine(root, ".albenia-audio-" + Guid.NewGuid().ToString("N"));
+        int formatIndex = format.SelectedIndex;
+        // Removal is confirmed or reported as an error, so a message never claims a deleted
+        // partial file that is still there.
+        async Task DiscardStagingAsync()
+        {
+            if (!await ExportTemporaryFiles.RemoveAsync(root, staging))
+                throw new IOException(UiStrings.T("Temporärer Exportordner konnte nicht entfernt werden: ", "Temporary export folder could not be removed: ") + staging);
+        }
         StudioDialog progressDialog = new(this, UiStrings.T("Audiomix exportieren", "Export audio mix"), 600);
         TextBlock text = new() { Text = UiStrings.T("Vorbereiten …", "Preparing …"), TextWrapping = TextWrapping.Wrap };
         progressDialog.Body.Children.Add(text);
@@ -450,62 +464,52 @@ public partial class MainWindow : INotifyPropertyChanged
                 // The worker returns true for a cancelled export and false for a published file. A
                 // failure is rethrown, so the outer catch clauses choose the message from whether
                 // cancellation was requested.
-                if (await Task.Run(() =>
+                if (await Task.Run(async () =>
                 {
                     try
                     {
-                        int partition = delivery.CreatePartition();
-                        string partitionRoot = delivery.FolderOf(partition);
-                        switch (new AudioMixRenderer().Export(copy, staging, Path.GetFileName(final), extension,
-                            updates, cancel.Token, start, end))
-                        {
-                            case AudioMixRenderer.Result.Succeeded:
-                                // The reported file name is switched to the partition folder
-                                // before publishing, so the final message names where the copy
-                                // lands rather than the path picked in the dialog.
-                                final = Path.Combine(partitionRoot, Path.GetFileName(final));
-                                delivery.PublishCopy(staging, partition);
-                                return false;
-                            case AudioMixRenderer.Result.Cancelled:
-                                AuthoritativeExportCleanup.Discard(staging, cancel.Token);
-                                return true;
-                            default:
-                                AuthoritativeExportCleanup.Discard(staging, cancel.Token);
-                                throw new InvalidOperationException("Audio export failed");
-                        }
+                        // FFmpeg renders the mix into the staging folder from the filter script the
+                        // plan describes; only a finished file is moved to the chosen name, and a
+                        // file it replaces is kept in the staging folder until then.
+                        Directory.CreateDirectory(staging);
+                        // The mix plan reads media only forwards, so reversed clips with sound are
+                        // rendered into the staging folder first.
+                        await PrepareReverseExportAsync(copy.AllClips.Where(ProjectTimeline.HasAudio), staging, cancel.Token,
+                            (message, fraction) => progressDialog.Dispatcher.InvokeAsync(() => { text.Text = message; progress.Value = fraction * 100; }));
+                        string script = Path.Combine(staging, "audio-mix.filter");
+                        ExportPlan plan = AudioMix.Plan(copy, (AudioExportFormat)formatIndex, start, end, script, Path.Combine(staging, Path.GetFileName(final)));
+                        await File.WriteAllTextAsync(script, plan.Filter, cancel.Token);
+                        await VideoExport.RunAsync(MediaTools.Find("ffmpeg"), plan, updates, cancel.Token);
+                        delivery.Publish(staging, Path.Combine(staging, "replaced"));
+                        await ExportTemporaryFiles.RemoveAsync(root, staging);
+                        return false;
                     }
                     catch (Exception) when (cancel.IsCancellationRequested)
                     {
-                        AuthoritativeExportCleanup.Discard(staging, cancel.Token);
+                        await DiscardStagingAsync();
                         return true;
                     }
                     catch
                     {
-                        AuthoritativeExportCleanup.Discard(staging, cancel.Token);
+                        // A publish whose rollback could not restore a replaced file leaves that
+                        // file in the staging folder, so the folder is kept then.
+                        if (!delivery.RecoveryRequired) await DiscardStagingAsync();
                         throw;
-                    }
-                    finally
-                    {
-                        // Disposal runs on every path, including cancel and failure, so the
-                        // delivery is released once the worker ends.
-                        delivery.Dispose();
                     }
                 }))
                 {
-                    NoteExportCommitFailure();
                     StudioDialog.Info(progressDialog, UiStrings.T("Exportiert", "Exported"), UiStrings.T("Audioexport abgebrochen. Löschung der Teildatei ist bestätigt.", "Audio export cancelled. Deletion of the incomplete file is confirmed."));
                 }
                 else
                 {
-                    StudioDialog.Info(progressDialog, UiStrings.T("Exportiert", "Exported"), UiStrings.T($"Format: {extension.ToUpperInvariant()}\nDatei: {Path.GetFileName(final)}\nDirigent: {PublicationReport.Note(root)}", $"Format: {extension.ToUpperInvariant()}\nFile: {Path.GetFileName(final)}\nConductor: {PublicationReport.Note(root)}"));
+                    StudioDialog.Info(progressDialog, UiStrings.T("Exportiert", "Exported"), UiStrings.T($"Format: {extension.ToUpperInvariant()}\nDatei: {Path.GetFileName(final)}", $"Format: {extension.ToUpperInvariant()}\nFile: {Path.GetFileName(final)}"));
                 }
             }
             catch (Exception) when (cancel.IsCancellationRequested)
             {
                 try
                 {
-                    AuthoritativeExportCleanup.Discard(staging, cancel.Token);
-                    NoteExportCommitFailure();
+                    await DiscardStagingAsync();
                     StudioDialog.Info(progressDialog, UiStrings.T("Exportiert", "Exported"), UiStrings.T("Audioexport abgebrochen. Löschung der Teildatei ist bestätigt.", "Audio export cancelled. Deletion of the incomplete file is confirmed."));
                 }
                 catch (Exception cleanupError)
@@ -529,7 +533,6 @@ public partial class MainWindow : INotifyPropertyChanged
                 // the generic catch cancels the token itself, the dialog closes without a result.
                 if (cancelled || !cancel.IsCancellationRequested)
                     progressDialog.DialogResult = true;
-                AllowClose(progressDialog);
                 // Closing is queued at Background priority so the Loaded handler unwinds first and
                 // any pending progress updates drain before the window goes away.
                 progressDialog.Dispatcher.InvokeAsync(progressDialog.Close, System.Windows.Threading.DispatcherPriority.Background);
@@ -591,12 +594,12 @@ public partial class MainWindow : INotifyPropertyChanged
         {
             Microsoft.Win32.SaveFileDialog save = new()
             {
-                Filter = "DalraTra Preferences JSON|*.json", DefaultExt = ".json", AddExtension = true,
-                FileName = "DalraTra-Einstellungen.json", InitialDirectory = ExistingFolder(preferences.ExportFolder)
+                Filter = "DalraTra studio backup|*.zip", DefaultExt = ".zip", AddExtension = true,
+                FileName = "DalraTra-Einstellungen.zip", InitialDirectory = ExistingFolder(preferences.ExportFolder)
             };
             if (save.ShowDialog(this) == true)
             {
-                PreferenceStore.Export(save.FileName, preferences);
+                StudioBackup.Export(SettingsDirectory, save.FileName);
                 StudioDialog.Info(dialog, "Video Studio", UiStrings.T("Studio-Einstellungen wurden gesichert.", "Studio settings were backed up."));
             }
         }, null, true);
@@ -605,6 +608,34 @@ public partial class MainWindow : INotifyPropertyChanged
             null, !IsBusy && armedCapture == null);
         dialog.Button(UiStrings.T("Schließen", "Close"), dialog.Close, null, true);
         dialog.ShowDialog();
+    }
+
+    /// <summary>
+    /// The whole backup is checked before the user confirms. Shortcuts, font favourites and
+    /// history are merged into the current ones; the restored files are then read again, because
+    /// this session loaded its settings at start.
+    /// </summary>
+    private void RestoreStudioBackup()
+    {
+        Microsoft.Win32.OpenFileDialog open = new() { Filter = "DalraTra studio backup|*.zip", InitialDirectory = ExistingFolder(preferences.ExportFolder) };
+        if (open.ShowDialog(this) != true) return;
+        try
+        {
+            var manifest = StudioBackup.Inspect(open.FileName);
+            if (StudioDialog.Choose(this, UiStrings.T("Studio-Einstellungen wiederherstellen", "Restore studio settings"),
+                UiStrings.T($"Sicherung vom {manifest.Created.LocalDateTime:g} · {manifest.Files.Length} Dateien. Tastaturbelegung, Schriftfavoriten und Historie werden mit den vorhandenen zusammengeführt; Einstellungen und Sprache werden ersetzt.",
+                    $"Backup from {manifest.Created.LocalDateTime:g} · {manifest.Files.Length} files. Shortcuts, font favourites and history are merged with the current ones; settings and language are replaced."),
+                UiStrings.T("Wiederherstellen", "Restore"), UiStrings.T("Abbrechen", "Cancel")) != 0) return;
+            StudioBackup.Restore(open.FileName, SettingsDirectory);
+            preferences = StudioPreferences.Load(Path.Combine(SettingsDirectory, "preferences.json"));
+            StudioAccent.Apply(preferences.Accent);
+            LoadKeymap();
+            UiStrings.LoadPreference();
+            ChangeLanguage(UiStrings.English);
+            StudioDialog.Info(this, "Video Studio", UiStrings.T("Studio-Einstellungen wurden wiederhergestellt.", "Studio settings were restored.")
+                + (manifest.OfficialAssetIds.Length == 0 ? "" : "\n" + UiStrings.T("Erneut herunterzuladende Bibliotheksdateien: ", "Library files to download again: ") + string.Join(", ", manifest.OfficialAssetIds)));
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException or System.Text.Json.JsonException) { ShowProjectError(error); }
     }
 
     private void CaptureProblem(CaptureSlot slot, string message)

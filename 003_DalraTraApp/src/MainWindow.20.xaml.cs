@@ -28,8 +28,13 @@ namespace DalraTra.App
 {
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
-        private sealed partial class oh
+        /// <summary>The asset browser's media list drag and sample playback handlers.</summary>
+        private sealed partial class AssetBrowserHandlers
         {
+            public MainWindow window = null!;
+            /// <summary>Where the left button went down in the media list; null when no drag may start.</summary>
+            public System.Windows.Point? mediaDown;
+
             internal void MediaMouseMove(object a, MouseEventArgs e)
             {
                 // Releasing the button drops the pending press so that a later move cannot start a
@@ -37,26 +42,26 @@ namespace DalraTra.App
                 if (e.LeftButton != MouseButtonState.Pressed) { mediaDown = null; return; }
                 // A drag starts only after the pointer has moved at least 6 units from the press
                 // point, and not while busy or with nothing selected.
-                if (mediaDown is not { } down || (e.GetPosition(czt.MediaList) - down).Length < 6 || czt.SelectedItem == null || czt.IsBusy) return;
+                if (mediaDown is not { } down || (e.GetPosition(window.MediaList) - down).Length < 6 || window.SelectedItem == null || window.IsBusy) return;
                 // Cleared before DoDragDrop, which blocks until the drop, so moves during the drag
                 // don't start another one.
                 mediaDown = null;
-                DragDrop.DoDragDrop(czt.MediaList, new DataObject(AssetDragFormat, czt.SelectedItem!.Source), DragDropEffects.Move);
+                DragDrop.DoDragDrop(window.MediaList, new DataObject(AssetDragFormat, window.SelectedItem!.Source), DragDropEffects.Move);
             }
-            internal void SoundPreviewEnded(object a, EventArgs b) => czt.StopSoundPreview();
-            internal void SoundPreviewClosed(object a, EventArgs b) => czt.StopSoundPreview();
-            internal void SoundPreviewFailed(object a, ExceptionEventArgs e) { czt.StopSoundPreview(); czt.Status = UiStrings.T("Hörprobe konnte nicht abgespielt werden: ", "Could not play sample: ") + e.ErrorException.Message; }
+            internal void SoundPreviewEnded(object a, EventArgs b) => window.StopSoundPreview();
+            internal void SoundPreviewClosed(object a, EventArgs b) => window.StopSoundPreview();
+            internal void SoundPreviewFailed(object a, ExceptionEventArgs e) { window.StopSoundPreview(); window.Status = UiStrings.T("Hörprobe konnte nicht abgespielt werden: ", "Could not play sample: ") + e.ErrorException.Message; }
         }
 
         private sealed class SoundPreviewHandlers
         {
             public System.Action open;
-            public MainWindow.oh preview;
+            public MainWindow.AssetBrowserHandlers preview;
             public SoundPreviewHandlers() { }
             /// <summary>
             /// The running sample is stopped before the open action runs.
             /// </summary>
-            internal void OpenClicked(object a, RoutedEventArgs b) { preview.czt.StopSoundPreview(); open.Invoke(); }
+            internal void OpenClicked(object a, RoutedEventArgs b) { preview.window.StopSoundPreview(); open.Invoke(); }
         }
 
 
@@ -168,7 +173,7 @@ namespace DalraTra.App
             {
                 // Size is entered as a percentage and only 17–625 is accepted; the stored size is
                 // that value times 0.48, so 100 % becomes 48.
-                if (!MainWindow.ajc(size, out double sizePercent) || sizePercent < 17 || sizePercent > 625)
+                if (!MainWindow.TryParseNumber(size, out double sizePercent) || sizePercent < 17 || sizePercent > 625)
                     return false;
                 if (font.SelectedItem is not StudioFont chosen) return false;
                 try
@@ -221,7 +226,7 @@ namespace DalraTra.App
                 // A clip's own duration wins; otherwise the entered duration is used when it lies
                 // in (0, 604800] seconds (one week), and 5 seconds otherwise.
                 double fillDuration = clip?.Duration
-                    ?? (duration != null && MainWindow.ajc(duration, out double enteredDuration)
+                    ?? (duration != null && MainWindow.TryParseNumber(duration, out double enteredDuration)
                         && enteredDuration > 0 && enteredDuration <= 604800 ? enteredDuration : 5);
                 var choice = TextFillEditor.Show(dialog, style, content.Text,
                     fillPreview ??= PreviewFill,
@@ -245,7 +250,7 @@ namespace DalraTra.App
                 // ApplyStyle runs first so the style saved below reflects the fields exactly as
                 // they are at confirmation.
                 if (!ApplyStyle() || string.IsNullOrWhiteSpace(content.Text)
-                    || (duration != null && (!MainWindow.ajc(duration, out double d) || d <= 0 || d > 604800)))
+                    || (duration != null && (!MainWindow.TryParseNumber(duration, out double d) || d <= 0 || d > 604800)))
                 {
                     StudioDialog.Info(dialog, "Video Studio",
                         UiStrings.T("Bitte gültigen Text, Farben, Größe (17–625 %) und Dauer eingeben.",
@@ -337,7 +342,7 @@ namespace DalraTra.App
 
             internal void UpdateTiming()
             {
-                timing.Text = UiStrings.T("Vergangen: ", "Elapsed: ") + MainWindow.ajd(elapsed.Elapsed.TotalSeconds);
+                timing.Text = UiStrings.T("Vergangen: ", "Elapsed: ") + MainWindow.FormatDuration(elapsed.Elapsed.TotalSeconds);
                 if (finished) return;
                 if (finalizing) { timing.Text += UiStrings.T(" · Videodatei wird fertiggestellt …", " · Finalizing video file …"); return; }
                 // A remaining time of exactly zero means "finishing", null means "still
@@ -345,7 +350,7 @@ namespace DalraTra.App
                 double? remaining = phaseProgress == null ? null : ExportMetrics.RemainingSeconds(phaseProgress);
                 timing.Text += remaining != null && remaining != 0
                     ? UiStrings.T(preparingLayer ? " · Diese Ebene bei aktuellem Tempo noch ca. " : " · Videobilder bei aktuellem Tempo noch ca. ",
-                        preparingLayer ? " · This layer at current speed: about " : " · Video frames at current speed: about ") + MainWindow.ajd(remaining.Value) + UiStrings.T("", " remaining")
+                        preparingLayer ? " · This layer at current speed: about " : " · Video frames at current speed: about ") + MainWindow.FormatDuration(remaining.Value) + UiStrings.T("", " remaining")
                     : remaining == 0 ? UiStrings.T(" · Phase wird abgeschlossen …", " · Finishing stage …")
                     : UiStrings.T(" · Restdauer wird berechnet …", " · Calculating remaining time …");
             }
@@ -498,11 +503,11 @@ namespace DalraTra.App
             internal void ReportVerification(long read, long length) { entry.group.session.stages.SourceVerification(entry.i + 1, entry.group.sources.Length, Path.GetFileName(source.FilePath), length > 0 ? (double)read / length : 1); }
 
         }
-        private sealed partial class ot
+        private sealed partial class AnimatedLayerProgressHandler
         {
             public TimelineClip clip;
             public MainWindow.ExportSources group;
-            public ot() { }
+            public AnimatedLayerProgressHandler() { }
 
         }
     }

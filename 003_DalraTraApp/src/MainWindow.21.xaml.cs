@@ -17,7 +17,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
     {
         public bool aiFinished;
         public string aiPhase;
-        public op export;
+        public ExportSources export;
         public AiUpscaleProgressHandler()
         {
         }
@@ -27,7 +27,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             // Progress can arrive after the export has been cancelled, is being cleaned up, has
             // finished, or after the AI pass is marked done; such late reports must not overwrite
             // the activity UI, so they are dropped here.
-            if (export.dcr.cancel.IsCancellationRequested || export.dcr.cleaning || export.dcr.finished || aiFinished)
+            if (export.session.cancel.IsCancellationRequested || export.session.cleaning || export.session.finished || aiFinished)
             {
                 return;
             }
@@ -38,8 +38,8 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             if (!object.Equals(aiPhase, a))
             {
                 aiPhase = a;
-                export.dcr.phaseProgress = null;
-                export.dcr.dbu();
+                export.session.phaseProgress = null;
+                export.session.RestartPhase();
             }
             bool b = value.Stage == "hdr-measuring";
             if (value.Stage == "processing" || b)
@@ -48,41 +48,41 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
                 // While HDR levels are being measured, the frame total comes from Detail, not from
                 // the timeline. If Detail is not a number, the export's totalFrames is used
                 // instead.
-                c = b && long.TryParse(value.Detail, out d) ? d : export.dcr.totalFrames;
+                c = b && long.TryParse(value.Detail, out d) ? d : export.session.totalFrames;
                 // A total of zero or less would divide by zero, so the fraction is then 0.
                 // Otherwise it is clamped to 0..1; for example 450 of 300 frames shows 100%, not
                 // 150%.
                 double e = c > 0L ? Math.Clamp((double)value.Frames / (double)c, 0d, 1d) : 0d;
-                export.dcr.dby(new ExportProgress(value.Frames, c, 0d, e));
-                export.dcr.stages.Render.IsIndeterminate = false;
-                export.dcr.stages.Render.Value = e * 100d;
-                export.dcr.stages.RenderLabel.Text = UiStrings.T(b ? "HDR-Helligkeit prüfen" : "KI-Upscaling", b ? "Check HDR light levels" : "AI upscaling") + $" · {e:P0}";
-                export.dcr.label.Text = export.dcr.stages.RenderLabel.Text;
+                export.session.ReportProgress(new ExportProgress(value.Frames, c, 0d, e));
+                export.session.stages.Render.IsIndeterminate = false;
+                export.session.stages.Render.Value = e * 100d;
+                export.session.stages.RenderLabel.Text = UiStrings.T(b ? "HDR-Helligkeit prüfen" : "KI-Upscaling", b ? "Check HDR light levels" : "AI upscaling") + $" · {e:P0}";
+                export.session.label.Text = export.session.stages.RenderLabel.Text;
             }
             else
             {
                 // Stages other than processing and hdr-measuring carry no frame count, so the
                 // render bar switches to indeterminate instead of keeping the last percentage.
-                export.dcr.stages.Render.IsIndeterminate = true;
-                export.dcr.label.Text = value.Stage switch
+                export.session.stages.Render.IsIndeterminate = true;
+                export.session.label.Text = value.Stage switch
                 {
                     "loading" => UiStrings.T("KI-Upscaling wird vorbereitet …", "Preparing AI upscaling …"),
                     "hdr-metadata" => UiStrings.T("HDR-Metadaten werden gespeichert und geprüft …", "Saving and checking HDR metadata …"),
                     _ => UiStrings.T("KI-Ausgabe wird geprüft …", "Checking AI output …")
                 };
-                export.dcr.stages.RenderLabel.Text = export.dcr.label.Text;
+                export.session.stages.RenderLabel.Text = export.session.label.Text;
             }
             // Only the complete stage may replace the backend explanation, and only when it brings
             // a non-null Detail. A null Detail keeps the earlier explanation.
             if (value.Stage == "complete" && value.Detail is not null)
             {
-                export.dcr.backendNotice.Explanation.Text = value.Detail;
+                export.session.backendNotice.Explanation.Text = value.Detail;
             }
             if (b)
             {
                 // The nvdec-cpu backend decodes on the GPU and measures on the CPU. Every other
                 // backend is reported as a CPU-only measurement.
-                export.dcr.backendNotice.StatusLine.Text = value.Backend == "nvdec-cpu"
+                export.session.backendNotice.StatusLine.Text = value.Backend == "nvdec-cpu"
                     ? UiStrings.T("HDR-Prüfung · GPU-Decodierung / CPU-Messung", "HDR check · GPU decoding / CPU measurement")
                     : UiStrings.T("HDR-Helligkeitsmessung · CPU", "HDR light-level measurement · CPU");
             }
@@ -95,20 +95,20 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         {
             // Once completion or cancellation begins, stale callbacks must not
             // modify the activity UI.
-            if (dcv.dcr.cancel.IsCancellationRequested || dcv.dcr.cleaning || dcv.dcr.finished)
+            if (group.session.cancel.IsCancellationRequested || group.session.cleaning || group.session.finished)
             {
                 return;
             }
             // The overall progress is recorded first, then the layer stage bar is advanced, then
             // the label is set.
-            dcv.dcr.dby(value);
-            dcv.dcr.stages.ReportLayer(value.Fraction);
-            dcv.dcr.label.Text = UiStrings.T("Animierte Ebene vorbereiten: ", "Preparing animated layer: ") + clip.Name + $" · {value.Frame:N0} / {value.TotalFrames:N0}";
+            group.session.ReportProgress(value);
+            group.session.stages.ReportLayer(value.Fraction);
+            group.session.label.Text = UiStrings.T("Animierte Ebene vorbereiten: ", "Preparing animated layer: ") + clip.Name + $" · {value.Frame:N0} / {value.TotalFrames:N0}";
             // At a fraction of 1 or more, the frame-count label is replaced by the finishing text,
             // so 300 / 300 is never left showing while the layer is being finalised.
             if (value.Fraction >= 1)
             {
-                dcv.dcr.label.Text = UiStrings.T("Animierte Ebene abschließen: ", "Finishing animated layer: ") + clip.Name;
+                group.session.label.Text = UiStrings.T("Animierte Ebene abschließen: ", "Finishing animated layer: ") + clip.Name;
             }
         }
     }
@@ -248,7 +248,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         {
             // Index 3 picks Spotify Canvas directly. Index 0 follows the timeline, so it means
             // Spotify Canvas only when the timeline's own aspect ratio is Spotify.
-            return aspect.SelectedIndex == 3 || aspect.SelectedIndex == 0 && window.timeline.AspectRatio == VideoAspectRatio.Spotify;
+            return aspect.SelectedIndex == 3 || aspect.SelectedIndex == 0 && window.timeline.AspectRatio == VideoAspectRatio.SpotifyCanvas;
         }
 
         internal void UpdateResolutionHints()
@@ -305,10 +305,10 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             {
                 // Positioning applies only to WebVTT output, and only when the project has
                 // subtitles.
-                var old = hasSubtitles && subtitleFormat.SelectedIndex is (int)SubtitleOutput.WebVtt or (int)SubtitleOutput.WebVttAndTxt;
+                var old = hasSubtitles && subtitleFormat.SelectedIndex is (int)SubtitleOutput.Vtt or (int)SubtitleOutput.Both;
                 control.Visibility = old ? Visibility.Visible : Visibility.Collapsed;
             }
-            positioningHelp.Text = positioning.SelectedIndex == (int)VttExportProfile.YouTubeBetaOrFallback
+            positioningHelp.Text = positioning.SelectedIndex == (int)VttExportProfile.YouTube
                 ? UiStrings.T("Export für YouTube: Die ursprünglichen Ankerwerte bleiben erhalten. Die Studio-Vorschau zeigt diese im Modus „YouTube VTT · Beta“ passend an. Den Vorschaumodus wählst du per Rechtsklick auf die Untertitelspur → „VTT-Darstellung für diese Spur …“; „Automatisch erkennen“ nutzt ihn bei erkannter YouTube-VTT. VLC und andere Player interpretieren die Werte nach ihren WebVTT-Regeln und können den Text deshalb anders platzieren. Für solche Player wähle hier im Export „Studio-Darstellung · WebVTT für Player“, um die im Studio berechneten Positionen zu übertragen.", "YouTube export preserves the original anchors. The studio preview interprets them in “YouTube VTT · Beta” mode. Choose this via right-click on the subtitle track → “VTT display for this track …”; “Detect automatically” uses it for recognised YouTube VTT. VLC and other players interpret the values using their own WebVTT rules and may place text differently. For those players, select “Studio appearance · WebVTT for players” here in the export dialog to transfer the positions calculated by the studio.")
                 : UiStrings.T("Überträgt die berechneten Positionen der Studio-Vorschau, auch aus dem YouTube-Vorschaumodus, in Standard-WebVTT. Player unterscheiden sich in ihrer Unterstützung für Layout und Schrift.", "Converts the calculated studio preview positions, including YouTube preview mode, to standard WebVTT. Layout and font support varies between players.");
         }
@@ -374,7 +374,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
                 estimate.Text = "";
                 return;
             }
-            var estimateOptions = new VideoExportOptions(rate.SelectedIndex == 1 ? 60 : 30, value, embed.IsChecked == true, SelectedEncoder(), (EncodingSpeed)speed.SelectedIndex, (SubtitleOutput)subtitleFormat.SelectedIndex, positioning.SelectedIndex == (int)VttExportProfile.YouTubeBetaOrFallback ? VttExportProfile.YouTubeBetaOrFallback : VttExportProfile.StudioVtt, (VideoAspectRatio)aspect.SelectedIndex, resolution.SelectedIndex == 1 ? 2160 : 1080, IsHdr() ? ExportColorMode.Hdr10 : ExportColorMode.Sdr, SelectedDepth(), (VideoScalingFilter)scaling.SelectedIndex);
+            var estimateOptions = new VideoExportOptions(rate.SelectedIndex == 1 ? 60 : 30, value, embed.IsChecked == true, SelectedEncoder(), (EncodingSpeed)speed.SelectedIndex, (SubtitleOutput)subtitleFormat.SelectedIndex, positioning.SelectedIndex == (int)VttExportProfile.YouTube ? VttExportProfile.YouTube : VttExportProfile.WebVtt, (VideoAspectRatio)aspect.SelectedIndex, resolution.SelectedIndex == 1 ? 2160 : 1080, IsHdr() ? ExportColorMode.Hdr : ExportColorMode.Sdr, SelectedDepth(), (VideoScalingFilter)scaling.SelectedIndex);
             double duration = window.timeline.End;
             if (IsSpotifyCanvas())
             {
@@ -392,7 +392,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
                 }
                 // The estimate applies the same overrides that Confirm applies, so it matches what
                 // will actually be exported.
-                estimateOptions = estimateOptions with { AspectRatio = VideoAspectRatio.Spotify, Resolution = 1080, Encoder = VideoEncoder.H264 };
+                estimateOptions = estimateOptions with { AspectRatio = VideoAspectRatio.SpotifyCanvas, Resolution = 1080, Encoder = VideoEncoder.H264 };
             }
             var size = ExportMetrics.Estimate(duration, estimateOptions);
             estimate.Text = UiStrings.T("Grobe Größenschätzung: ", "Rough size estimate: ") + MainWindow.FormatSize(size.MinimumBytes) + " – " + MainWindow.FormatSize(size.MaximumBytes) + UiStrings.T(" (inhaltabhängig, keine feste Zielgröße).", " (content-dependent; not a fixed target size).") + Environment.NewLine + ExportMetrics.Frames(duration, estimateOptions.FramesPerSecond).ToString("N0") + UiStrings.T(" Bilder insgesamt", " total frames");
@@ -479,7 +479,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
                 StudioDialog.Info(dialog, UiStrings.T("Qualität", "Quality"), UiStrings.T("Bitte eine ganze Zahl von 1 bis ", "Enter an integer from 1 to ") + ExportEncoding.MaximumQualityValue(SelectedEncoder()) + ".");
                 return;
             }
-            result = new VideoExportOptions(rate.SelectedIndex == 1 ? 60 : 30, quality, embed.IsChecked == true, SelectedEncoder(), (EncodingSpeed)speed.SelectedIndex, (SubtitleOutput)subtitleFormat.SelectedIndex, positioning.SelectedIndex == (int)VttExportProfile.YouTubeBetaOrFallback ? VttExportProfile.YouTubeBetaOrFallback : VttExportProfile.StudioVtt, (VideoAspectRatio)aspect.SelectedIndex, resolution.SelectedIndex == 1 ? 2160 : 1080, IsHdr() ? ExportColorMode.Hdr10 : ExportColorMode.Sdr, SelectedDepth(), (VideoScalingFilter)scaling.SelectedIndex);
+            result = new VideoExportOptions(rate.SelectedIndex == 1 ? 60 : 30, quality, embed.IsChecked == true, SelectedEncoder(), (EncodingSpeed)speed.SelectedIndex, (SubtitleOutput)subtitleFormat.SelectedIndex, positioning.SelectedIndex == (int)VttExportProfile.YouTube ? VttExportProfile.YouTube : VttExportProfile.WebVtt, (VideoAspectRatio)aspect.SelectedIndex, resolution.SelectedIndex == 1 ? 2160 : 1080, IsHdr() ? ExportColorMode.Hdr : ExportColorMode.Sdr, SelectedDepth(), (VideoScalingFilter)scaling.SelectedIndex);
             // The AI settings are added afterwards, because the positional constructor has no
             // parameters for them.
             result = WithAiSettings(result);

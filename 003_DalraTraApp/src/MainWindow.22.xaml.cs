@@ -12,14 +12,14 @@ namespace DalraTra.App;
 
 public partial class MainWindow : Window, INotifyPropertyChanged
 {
-    private sealed partial class ox
+    private sealed partial class ExportOptionsDialog
     {
         internal void RefreshEncoderChoices()
         {
-            depthLabel.Visibility = depth.Visibility = ddd() ? Visibility.Visible : Visibility.Collapsed;
-            whiteLabel.Visibility = referenceWhite.Visibility = whiteHint.Visibility = ddd() ? Visibility.Visible : Visibility.Collapsed;
-            depth.IsEnabled = encodersReady && ddd() && !ddf();
-            colourHint.Text = ddd()
+            depthLabel.Visibility = depth.Visibility = IsHdr() ? Visibility.Visible : Visibility.Collapsed;
+            whiteLabel.Visibility = referenceWhite.Visibility = whiteHint.Visibility = IsHdr() ? Visibility.Visible : Visibility.Collapsed;
+            depth.IsEnabled = encodersReady && IsHdr() && !UsesAi();
+            colourHint.Text = IsHdr()
                 ? UiStrings.T("HDR10: 10 Bit, PQ/ST 2084 und BT.2020. Auch reine SDR-Projekte sind möglich. SDR-Bilder, Videos, Texte und Grafiken verwenden das SDR-Referenzweiß; eigene Lichtwerte haben Vorrang. 12 Bit wird nur für geeignete Projekte und nach erfolgreicher HEVC-CPU-Prüfung angeboten; NVIDIA verwendet 10 Bit. Kein Dolby Vision. HDR-Farbgestaltung bitte im HDR-Player prüfen.", "HDR10: 10 bits, PQ/ST 2084 and BT.2020. SDR-only projects are supported. SDR images, video, text and graphics use the SDR reference white; custom light levels take precedence. 12 bits is offered only for eligible projects after a successful HEVC CPU check; NVIDIA uses 10 bits. No Dolby Vision. Check HDR colour styling in an HDR player.")
                 : UiStrings.T(
                     hasHdr ? "HDR-Quellen werden für SDR mit Tone Mapping umgerechnet." : "SDR-Ausgabe in BT.709. HDR kann unabhängig von den Quelldateien oben ausgewählt werden.",
@@ -31,16 +31,16 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 return;
             }
 
-            // The depth to check is forced to 10 when ddf() holds, comes from dde() when ddd()
+            // The depth to check is forced to 10 when UsesAi() holds, comes from SelectedDepth() when IsHdr()
             // holds, and is 8 otherwise.
-            int bits = ddf() ? 10 : ddd() ? dde() : 8;
+            int bits = UsesAi() ? 10 : IsHdr() ? SelectedDepth() : 8;
             foreach ((VideoEncoder encoder, ComboBoxItem item) in choices)
             {
                 // A missing (encoder, depth) entry gives null, so any combination that was never
                 // probed counts as unavailable.
                 EncoderAvailability? found = availability.GetValueOrDefault((encoder, bits));
                 bool enabled = found?.Available ?? false;
-                if (enabled && ddf())
+                if (enabled && UsesAi())
                 {
                     // In this mode only the two NVIDIA encoders can stay enabled, and both also
                     // need NVIDIA HEVC to have passed at this depth, so a failed HEVC check
@@ -50,7 +50,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 }
 
                 item.IsEnabled = enabled;
-                item.Content = aje(encoder) + (item.IsEnabled ? "" : UiStrings.T(" · nicht verfügbar", " · unavailable"));
+                item.Content = EncoderDescription(encoder) + (item.IsEnabled ? "" : UiStrings.T(" · nicht verfügbar", " · unavailable"));
                 item.ToolTip = !item.IsEnabled
                     ? found?.Detail ?? UiStrings.T("Diese Kombination aus Encoder und Farbtiefe wird nicht unterstützt.", "This encoder and bit-depth combination is not supported.")
                     : UiStrings.T("Encoder und Farbtiefe erfolgreich geprüft.", "Encoder and bit depth checked successfully.");
@@ -67,7 +67,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             }
 
             next.IsEnabled = codec.SelectedItem is ComboBoxItem current && current.IsEnabled;
-            ddt();
+            UpdateQuality();
         }
 
         internal ComboBoxItem ChoiceFor(VideoEncoder encoder) => choices[encoder];
@@ -89,13 +89,13 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             updatingAi = true;
             try
             {
-                ai.IsEnabled = !ddh();
-                if (ddh())
+                ai.IsEnabled = !IsSpotifyCanvas();
+                if (IsSpotifyCanvas())
                 {
                     ai.IsChecked = false;
                 }
 
-                if (ddf())
+                if (UsesAi())
                 {
                     // These fixed values are applied before RefreshEncoderChoices, so the check
                     // below already runs at 10 bits.
@@ -105,11 +105,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     depth.SelectedItem = 10;
                 }
 
-                resolution.IsEnabled = !ddf();
-                aiSettings.Visibility = ddf() ? Visibility.Visible : Visibility.Collapsed;
+                resolution.IsEnabled = !UsesAi();
+                aiSettings.Visibility = UsesAi() ? Visibility.Visible : Visibility.Collapsed;
                 RefreshEncoderChoices();
-                ddi();
-                dds();
+                UpdateResolutionHints();
+                UpdateEstimate();
             }
             finally
             {
@@ -140,7 +140,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 foreach (VideoEncoder encoder in Enum.GetValues<VideoEncoder>())
                 {
                     // The first pass stores each result under depth 8. These entries are what
-                    // RefreshEncoderChoices reads when neither ddd() nor ddf() holds.
+                    // RefreshEncoderChoices reads when neither IsHdr() nor UsesAi() holds.
                     EncoderAvailability result = await ExportEncoding.ProbeAsync(executable, encoder, token, false, 10);
                     availability[(encoder, 8)] = result;
                     // Cancellation is checked after every await, so once the window has closed no
@@ -148,7 +148,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     token.ThrowIfCancellationRequested();
                     ComboBoxItem item = choices[encoder];
                     item.IsEnabled = result.Available;
-                    item.Content = aje(encoder) + (result.Available ? "" : UiStrings.T(" · nicht verfügbar", " · unavailable"));
+                    item.Content = EncoderDescription(encoder) + (result.Available ? "" : UiStrings.T(" · nicht verfügbar", " · unavailable"));
                     item.ToolTip = result.Available
                         ? UiStrings.T("Encoderprüfung erfolgreich.", "Encoder check passed.")
                         : UiStrings.T("FFmpeg, Grafikkarte oder Treiber unterstützen diesen Encoder aktuell nicht.\n", "FFmpeg, the graphics card or its driver currently cannot use this encoder.\n") + result.Detail;
@@ -179,10 +179,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     codec.SelectedItem = choices[saved.Encoder];
                 }
 
-                quality.SelectedIndex = ddb.preferences.QualityPreset;
-                ddt();
+                quality.SelectedIndex = window.preferences.QualityPreset;
+                UpdateQuality();
                 qualityValue.Text = saved.Quality.ToString(CultureInfo.InvariantCulture);
-                dds();
+                UpdateEstimate();
                 // The flag must be set before RefreshEncoderChoices is called, or that method
                 // would return early and skip the per-depth update.
                 encodersReady = true;
@@ -191,7 +191,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 // This is based on the states just recomputed, so the message below reflects the
                 // depth-specific results.
                 next.IsEnabled = choices.Values.Any(item => item.IsEnabled);
-                ddo();
+                UpdateSubtitleControls();
                 detection.Text = next.IsEnabled
                     ? UiStrings.T("Prüfung abgeschlossen. Nicht verfügbare Optionen sind ausgegraut.", "Check complete. Unavailable options are disabled.")
                     : UiStrings.T("Kein verwendbarer Encoder gefunden. Details stehen im Hinweis der jeweiligen Option.", "No usable encoder found. See each option's tooltip for details.");
@@ -459,7 +459,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         }
     }
 
-    private sealed partial class pk
+    /// <summary>The command row of the personal history page.</summary>
+    private sealed class PersonalHistoryCommands
     {
         public MainWindow owner;
         public WrapPanel commands;
@@ -468,7 +469,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
         internal void AddCommand(string label, Action action)
         {
-            pl handler = new() { dge = this, action = action };
             Button button = new()
             {
                 Content = label,
@@ -476,7 +476,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 Margin = new Thickness(2),
                 Padding = new Thickness(5)
             };
-            button.Click += handler.dgf;
+            button.Click += (_, _) => action();
             commands.Children.Add(button);
         }
     }

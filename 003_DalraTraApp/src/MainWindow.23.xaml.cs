@@ -25,41 +25,50 @@ public partial class MainWindow
     /// <summary>One card of the online library: its actions use, import and play a sample of its asset.</summary>
     private sealed class CatalogCard
     {
-    private async void Use(object sender, RoutedEventArgs e)
+        public MainWindow window = null!;
+        public CatalogKind kind;
+        public CatalogAsset asset = null!;
+        public InstalledAsset[] local = [];
+        public TextBlock info = null!;
+
+        /// <summary>The installed copy of this card's asset; an older version counts as not installed.</summary>
+        private InstalledAsset? InstalledCatalogAsset() => local.FirstOrDefault(l => l.Asset.Id == asset.Id && l.Asset.Version == asset.Version);
+
+    internal async void Use(object sender, RoutedEventArgs e)
     {
         var installed = InstalledCatalogAsset();
         if (installed is not null)
-            await UseCatalogContentAsync(installed, kind);
+            await window.UseCatalogContentAsync(installed, kind);
     }
-    private async void Import(object sender, RoutedEventArgs e)
+    internal async void Import(object sender, RoutedEventArgs e)
     {
         var installed = InstalledCatalogAsset();
         if (installed is not null)
-            await ImportFilesAsync([installed.Paths[0]]);
+            await window.ImportFilesAsync([installed.Paths[0]]);
     }
-    private async void Preview(object sender, RoutedEventArgs e)
+    internal async void Preview(object sender, RoutedEventArgs e)
     {
         var play = (Button)sender;
         // Captured before StopSoundPreview resets playingSampleButton; a second click on the
         // playing button only stops playback and starts nothing.
-        var same = ReferenceEquals(playingSampleButton, play);
-        StopSoundPreview();
+        var same = ReferenceEquals(window.playingSampleButton, play);
+        window.StopSoundPreview();
         // The request counter is read after stopping so a preview started by a later click can be
         // told apart once the await returns.
-        var request = soundRequest;
+        var request = window.soundRequest;
         if (same) return;
         play.IsEnabled = false;
         try
         {
             // An installed asset plays from its first local path; otherwise a preview file is
             // fetched and cancelled with the update lifetime.
-            var file = InstalledCatalogAsset()?.Paths[0] ?? await assetCatalog.PreviewAsync(asset, updateLifetime.Token);
+            var file = InstalledCatalogAsset()?.Paths[0] ?? await window.assetCatalog.PreviewAsync(asset, window.updateLifetime.Token);
             // A newer click arrived during the download, so this result is dropped; a downloaded
             // preview file is deleted, while an installed asset's file is left in place.
-            if (request != soundRequest) { if (InstalledCatalogAsset() is null) assetCatalog.DeletePreview(file); return; }
+            if (request != window.soundRequest) { if (InstalledCatalogAsset() is null) window.assetCatalog.DeletePreview(file); return; }
             // Only a downloaded preview is remembered in soundPreviewPath; an installed asset's
             // own file is never recorded there.
-            if (InstalledCatalogAsset() is null) soundPreviewPath = file; soundPreview.Open(new Uri(file)); soundPreview.Play(); play.Content = "■"; playingSampleButton = play;
+            if (InstalledCatalogAsset() is null) window.soundPreviewPath = file; window.soundPreview.Open(new Uri(file)); window.soundPreview.Play(); play.Content = "■"; window.playingSampleButton = play;
         }
         catch (Exception ex) when (ex is IOException or HttpRequestException or OperationCanceledException or InvalidOperationException)
         { info.Text = UiStrings.T("Hörprobe nicht verfügbar: ", "Sample unavailable: ") + ex.Message; }

@@ -22,28 +22,33 @@ namespace DalraTra.App;
 
 public partial class MainWindow : Window, INotifyPropertyChanged
 {
-    private sealed partial class rq {
+    /// <summary>Follows the preview position in the time text, the playhead and the play button.</summary>
+    private sealed class PlaybackDisplay(MainWindow window) {
+        double lastDisplayedTime = double.NegativeInfinity;
+        bool lastPlaying;
         internal void ShowPlayback(double time, bool playing) {
-            doo.Timeline.SetPlayhead(time, false);
+            window.Timeline.SetPlayhead(time, false);
             // Paused or seeking always refreshes the time text and frame navigation; while playing
             // they refresh only after 0.1 s of movement. For example, from 2.00 s the next refresh
             // comes at 2.10 s, not on every tick.
             if (!playing || System.Math.Abs(time - lastDisplayedTime) >= 0.1) {
-                doo.UpdatePlayTime(time);
-                doo.RefreshFrameNavigation();
+                window.UpdatePlayTime(time);
+                window.RefreshFrameNavigation();
                 lastDisplayedTime = time;
             }
             // The button glyph and timeline running state change only when the playing flag flips,
             // so they are not reset on every position update.
             if (playing != lastPlaying) {
-                doo.PlayButton.Content = playing ? "⏸" : "▶";
-                doo.Timeline.SetPlaybackRunning(playing);
+                // Timestamps alone left a frozen picture and a counting clock indistinguishable.
+                window.PreviewPlayStateText.Text = window.FindResource(playing ? "UiPlaying" : "UiPaused")?.ToString() ?? "";
+                window.PlayButton.Content = playing ? "⏸" : "▶";
+                window.Timeline.SetPlaybackRunning(playing);
                 lastPlaying = playing;
             }
             // Auto-centering is skipped while the timeline is being interacted with, so playback
             // does not pull the view away from the user.
-            if (playing && !doo.Timeline.IsInteracting) {
-                doo.Timeline.CenterPlayhead();
+            if (playing && !window.Timeline.IsInteracting) {
+                window.Timeline.CenterPlayhead();
             }
         }
     }

@@ -11,6 +11,7 @@ using System.Windows.Interop;
 using DalraTra.Core;
 using DalraTra.Gpu;
 using Numerics = System.Numerics;
+using Path = System.IO.Path;
 
 namespace DalraTra.App;
 
@@ -33,7 +34,7 @@ public partial class MainWindow
         if (sources.Length == 0) { timeline.RemoveGroup(selection); return true; }
         try
         {
-            var candidates = sources.Where(s => captureRegistry.IsLocalOriginal(s)).ToArray();
+            var candidates = sources.Where(s => !timeline.AllClips.Any(c => !selected.Contains(c) && c.Source.FilePath.Equals(s.FilePath, StringComparison.OrdinalIgnoreCase))).ToArray();
             var deletable = candidates.Where(captureRegistry.Owns).ToArray();
             var dialog = new StudioDialog(this, UiStrings.T("Live-Capture-Cues entfernen", "Remove live capture cues"), 680);
             var tracks = timeline.Tracks.Count(track => track.Clips.Any(clip => selected.Contains(clip)));
@@ -64,7 +65,7 @@ public partial class MainWindow
             var deleted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             try
             {
-                await Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
+                await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
                 foreach (var source in deletable)
                 {
                     // Only owned sources are renamed or deleted; sources outside deletable keep

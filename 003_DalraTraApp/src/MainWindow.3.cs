@@ -171,7 +171,6 @@ public partial class MainWindow
                     primary.Visibility = Visibility.Visible;
                     bar.Visibility = Visibility.Collapsed;
                     label.Text = $"{UiStrings.T("Download fehlgeschlagen", "Download failed")}: {exception.Message}";
-                    ReportBackgroundException(exception);
                     StudioDialog.Info(dialog, UiStrings.T("Rollback fehlgeschlagen", "Rollback failed"), label.Text);
                 }
             };
@@ -230,8 +229,8 @@ public partial class MainWindow
         if (IsBusy || armedCapture != null) return;
         Preview.Pause();
         var at = Timeline.Playhead;
-        var selectedVideos = Timeline.Selection.Where(item => item.Source.Type == MediaKind.Video).ToArray();
-        var trackVideos = timeline.AllClips.Where(item => item.Source.Type == MediaKind.Video).ToArray();
+        var selectedVideos = Timeline.Selection.Where(item => item.Source.Kind == MediaKind.Video).ToArray();
+        var trackVideos = timeline.AllClips.Where(item => item.Source.Kind == MediaKind.Video).ToArray();
         // Uses the single selected video clip. With nothing selected it falls back to the only
         // video clip on the timeline. Any other combination is ambiguous and yields null.
         var video = selectedVideos.Length == 1 ? selectedVideos[0] : selectedVideos.Length == 0 && trackVideos.Length == 1 ? trackVideos[0] : null;
@@ -253,13 +252,13 @@ public partial class MainWindow
         dialog.Body.Children.Add(LiveNumberInput.Create(duration, .001, 3600, value => duration = value, () => { }, null));
         // Matched audio comes from the capture source of audio assets; exactly one match
         // preselects that track, otherwise "no audio track" stays selected.
-        var matches = timeline.StillAudioCandidates(video, at, asset => asset.Type == MediaKind.Audio ? (CaptureInputKind?)asset.CaptureSource : null);
+        var matches = timeline.StillAudioCandidates(video, at, asset => asset.Kind == MediaKind.Audio ? (CaptureInputKind?)asset.CaptureSource : null);
         var choices = new[] { new StillAudioChoice(null, UiStrings.T("Keine Tonspur verschieben", "Do not move an audio track")) }
             .Concat(timeline.Tracks.Where(t => t.Kind == TrackKind.Audio && t.Clips.Count > 0 && !t.Clips.Any(c => c.Source.CaptureSource == CaptureSource.Microphone))
                                      .Select(t => new StillAudioChoice(t, t.Name))).ToArray();
         dialog.Text(UiStrings.T("Zugehöriger Anwendungston / Videoton", "Associated app / video audio"));
         var audioPicker = new ComboBox { ItemsSource = choices, DisplayMemberPath = nameof(StillAudioChoice.Label), Margin = new Thickness(0, 4, 0, 12) };
-        audioPicker.SelectedItem = matches.Length == 1 ? choices.First(choice => choice.Track?.Id == matches[0].Track.Id) : choices[0];
+        audioPicker.SelectedItem = matches.Length == 1 ? choices.First(choice => choice.Track?.Id == matches[0].Id) : choices[0];
         dialog.Body.Children.Add(audioPicker);
         dialog.Text(matches.Length == 1
             ? UiStrings.T("Diese Tonspur wurde eindeutig zugeordnet. Während des Standbilds entsteht dort eine Pause; der folgende Ton bleibt zum Video synchron.",
@@ -435,6 +434,14 @@ public partial class MainWindow
         dialog.Button(UiStrings.T("Schließen", "Close"), dialog.Close, null, true);
         dialog.ShowDialog();
     }
+
+    /// <summary>
+    /// Explains, below a VTT profile choice, how the YouTube profile places cues; the rules are
+    /// those SubtitleAppearance applies to the preview.
+    /// </summary>
+    private static void YouTubeAnchorHelp(StudioDialog dialog) => dialog.Text(UiStrings.T(
+        "YouTube VTT · Beta: YouTube liest Positionen auf einem Raster aus 32 Spalten und 15 Zeilen und richtet jeden Cue links, mittig oder rechts sowie oben, mittig oder unten aus. Cues ohne „line“ und „position“ erscheinen unten mittig.",
+        "YouTube VTT · Beta: YouTube reads positions on a grid of 32 columns and 15 rows and anchors each cue left, centre or right and top, middle or bottom. Cues without “line” and “position” appear bottom centre."));
 
     /// <summary>Choose how WebVTT positional parameters are interpreted for one subtitle lane.</summary>
     private void ChooseVttProfile(TimelineTrack track)

@@ -75,7 +75,7 @@ public partial class MainWindow
         };
         captureHealth.Tick += async (_, _) => await CheckCaptureHealthAsync().ConfigureAwait(true);
         capturePreview.Tick += async (_, _) => await RefreshCapturePreviewAsync().ConfigureAwait(true);
-        Timeline.DeleteRequested += clips => DeleteCuesAsync(clips);
+        Timeline.DeleteRequested += clips => RemoveCaptureCuesAsync(clips);
         timeline.CaptureEditBlocked += (_, _) => Status = UiStrings.T(
             "Dieser Capture-Cue ist bis zum Ende der Live-Capture-Session gesperrt.",
             "This capture cue is locked until the live capture session ends.");
@@ -239,8 +239,8 @@ public partial class MainWindow
             : new Dictionary<Guid, CaptureFiles>();
         // All slots in one call share a single clock origin, so their offsets stay comparable.
         var clock = origin ?? captureClock!.At(captureClock.Elapsed);
-        await Task.WhenAll(slots.Select(slot => StartSourceAsync(slot, files.GetValueOrDefault(slot.Input.Id),
-            clock, beforeTransport, token, resolved?.GetValueOrDefault(slot.Input.Id)))).ConfigureAwait(true);
+        await Task.WhenAll(slots.Select(slot => StartCaptureSlotAsync(slot, token, clock, beforeTransport,
+            resolved?.GetValueOrDefault(slot.Input.Id), files.GetValueOrDefault(slot.Input.Id)!))).ConfigureAwait(true);
     }
 
     private static void RequestSourceStop(CaptureSlot slot, double end)
@@ -353,7 +353,7 @@ public partial class MainWindow
                     : change.Window is null || change.Window.Handle != change.Slot.Input.Screen!.WindowHandle ||
                     !change.Slot.Input.IsProcessAudio && (change.Window.Width != change.Slot.Input.Screen.Width ||
                         change.Window.Height != change.Slot.Input.Screen.Height)).ToArray();
-            await FollowCaptureWindowsAsync(changes);
+            await ApplyRegionTargetsAsync(changes);
             foreach (var slot in captureSlots.ToArray())
             {
                 // Slots already handled by window following are not checked a second time in this
@@ -371,7 +371,7 @@ public partial class MainWindow
                     var successor = slot.Input.FollowsWindow ? CaptureDesktop.ResolveWindow(slot.Input) : null;
                     var follow = successor is not null && successor.Handle != slot.Input.Screen?.WindowHandle;
                     if (slot.Input.FollowsWindow && (follow || successor is null) && slot.ResumeWithTransport && Preview.IsTransportRunning)
-                        await FollowCaptureWindowsAsync([(slot, successor!)]);
+                        await ApplyRegionTargetsAsync([(slot, successor!)]);
                     else
                     {
                     bool follows = slot.Input.FollowsWindow;

@@ -85,7 +85,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             // normal save runs only when the primary is reachable.
             if (completedStorage is not null)
             {
-                await SaveRecoveryAsync(interactive: true);
+                await SaveRecoveryAsync(force: true);
                 var protectedProject = CaptureRecoveryProject();
                 string protectedPath = Path.Combine(completedStorage.BufferFolder, "Aufnahme-Projekt.palkasvideo.json");
                 await Task.Run(() => ProjectRecovery.SaveAsync(protectedPath, protectedProject));

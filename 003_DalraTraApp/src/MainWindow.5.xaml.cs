@@ -333,27 +333,27 @@ public partial class MainWindow
             // ToArray is needed because finished entries are removed from panels inside this loop.
             foreach ((CaptureStorageBuffer storage, TextBlock text, ProgressBar bar) in panels.ToArray())
             {
-                CaptureStorageStatus progress = storage.Progress;
+                CaptureStorageStatus progress = storage.Status;
                 bar.Value = progress.PercentComplete;
                 text.Text = progress.Phase switch
                 {
                     CaptureStorageTransferPhase.Moving => UiStrings.T(
-                        $"Kopiere geschützten Puffer: {progress.PercentComplete}% · {FormatBytes(progress.CopiedBytes)} von {FormatBytes(progress.TotalBytes)}",
-                        $"Copying protected buffer: {progress.PercentComplete}% · {FormatBytes(progress.CopiedBytes)} of {FormatBytes(progress.TotalBytes)}"),
+                        $"Kopiere geschützten Puffer: {progress.PercentComplete}% · {FormatSize(progress.ReadyBytes)} von {FormatSize(progress.TotalBytes)}",
+                        $"Copying protected buffer: {progress.PercentComplete}% · {FormatSize(progress.ReadyBytes)} of {FormatSize(progress.TotalBytes)}"),
                     CaptureStorageTransferPhase.Confirming => UiStrings.T(
-                        $"Prüfe kopierte Dateien: {progress.PercentComplete}% · {FormatBytes(progress.CopiedBytes)} von {FormatBytes(progress.TotalBytes)}",
-                        $"Verifying copied files: {progress.PercentComplete}% · {FormatBytes(progress.CopiedBytes)} of {FormatBytes(progress.TotalBytes)}"),
+                        $"Prüfe kopierte Dateien: {progress.PercentComplete}% · {FormatSize(progress.ReadyBytes)} von {FormatSize(progress.TotalBytes)}",
+                        $"Verifying copied files: {progress.PercentComplete}% · {FormatSize(progress.ReadyBytes)} of {FormatSize(progress.TotalBytes)}"),
                     CaptureStorageTransferPhase.Finalizing => UiStrings.T(
                         $"Schließe Schutzeinträge ab: {progress.PercentComplete}%", $"Finalizing protected entries: {progress.PercentComplete}%"),
                     CaptureStorageTransferPhase.Failed =>
                         UiStrings.T("Übertragung gestoppt. ", "Transfer stopped. ")
-                        + progress.AuthoritativeLoss,
+                        + progress.Error,
                     _ => UiStrings.T("Keine Übertragung ausstehend.", "No transfer pending.")
                 };
                 // A buffer with no transfer in progress is dropped from the list and disposed, and
                 // its panel shows a finished message.
                 if (!progress.Active && storage != storages.LastOrDefault(candidate =>
-                    candidate.Progress.Active))
+                    candidate.Status.Active))
                 {
                     captureTransfers.Remove(storage);
                     panels.Remove((storage, text, bar));
@@ -441,7 +441,7 @@ public partial class MainWindow
     /// imports it.
     /// </summary>
     private Task UseCatalogContentAsync(InstalledAsset installed, CatalogKind kind) =>
-        timeline.HasClips ? ImportTemplateAndReplaceTimelineAsync(installed, kind)
+        timeline.ClipCount > 0 ? ImportTemplateAndReplaceTimelineAsync(installed, kind)
             : ImportCatalogContentAsync(installed, kind);
 
     private async Task DownloadTemplateSoundsAsync()

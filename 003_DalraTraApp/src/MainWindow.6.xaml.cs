@@ -39,22 +39,21 @@ namespace DalraTra.App
             {
                 LibrarySoundReference.Validate(source);
                 // Progress is clamped to 0..1 because the bar's range is fixed to that span.
-                var installed = await assetCatalog.DownloadAsync(reference.Asset, CatalogKind.LibrarySound, new Progress<double>(value => bar.Value = Math.Clamp(value, 0, 1)), cancellation.Token);
-                // Only the file whose role is the primary role is wired into the cue; if the
+                var installed = await assetCatalog.DownloadAsync(reference.Asset, CatalogKind.Sounds, new Progress<double>(value => bar.Value = Math.Clamp(value, 0, 1)), cancellation.Token);
+                // Only the file the reference names is wired into the cue; if the
                 // catalog entry has no such file, FindIndex returns -1 and the indexer throws,
                 // which none of the catch filters take.
-                string path = installed.Paths[Array.FindIndex(installed.Asset.Files, file => file.Role == LibrarySoundReference.PrimaryRole)];
+                string path = installed.Paths[Array.FindIndex(installed.Asset.Files, file => file.Name == reference.FileName)];
                 var restored = ProjectStorage.MapSources(CaptureSession(), delegate (MediaAsset item)
                 {
                     // Only this exact source is replaced, and only while it is still a library
                     // sound with the same reference and no capture; any other item passes through
                     // untouched.
-                    if (item != source || item.Capture != null || !LibrarySoundReference.Equal(item.LibrarySound, reference)) return item;
-                    var replacement = item.WithLibrarySound(reference);
-                    // File time and length are read from the installed file so media info matches
-                    // what is now on disk, and ReadProperties asks for the properties to be read
-                    // again.
-                    return replacement with { FilePath = path, MediaInfo = replacement.MediaInfo with { FilePath = path, FileWriteTime = File.GetLastWriteTimeUtc(path), FileLength = new FileInfo(path).Length, ReadProperties = true } };
+                    if (item != source || item.Capture != null || item.LibrarySound != reference) return item;
+                    var replacement = item with { LibrarySound = reference };
+                    // The length is read from the installed file so the source matches what is now on
+                    // disk, and the source is online again.
+                    return replacement with { FilePath = path, FileSize = new FileInfo(path).Length, IsOffline = false };
                 });
                 RestoreProject(restored);
                 // The undo and redo stacks are taken from the rebuilt session rather than the live
@@ -207,7 +206,7 @@ namespace DalraTra.App
             if (use > 0 && item.Source.Capture != null)
             {
                 var affected = timeline.AllClips.Where(c => c.Source.FilePath.Equals(item.FilePath, StringComparison.OrdinalIgnoreCase)).ToArray();
-                if (!await DeleteCuesAsync(affected)) return;
+                if (!await RemoveCaptureCuesAsync(affected)) return;
                 var aggregate = MediaItems.FirstOrDefault(m => m.Source.Capture == item.Source.Capture && m.Source.Kind == item.Source.Kind && (item.Source.CaptureInputId == null || m.Source.CaptureInputId == item.Source.CaptureInputId));
                 if (aggregate == null) return;
                 item = aggregate; use = 0;
@@ -236,17 +235,13 @@ namespace DalraTra.App
         {
             var dialog = new StudioDialog(this, UiStrings.T("Spurblenden · ", "Track fades · ") + track.Name, 600);
             dialog.Text(UiStrings.T("Diese Ein-/Ausblendung gilt an freien Cue-Anfängen und -Enden der Spur. An Überlappungen wird der automatische Übergang verwendet.", "Apply fades at free cue starts and ends on this track. Overlaps use automatic crossfades."));
-            var input = Number("Fade-In (s)", track.FadeIn); var output = Number("Fade-Out (s)", track.FadeOut);
-            dialog.Button(UiStrings.T("Übernehmen", "Apply"), delegate
-            {
-                // Both fades are clamped to 0..30 seconds before being compared or stored.
-                double fadeIn = System.Math.Clamp(input.Value, 0, 30), fadeOut = System.Math.Clamp(output.Value, 0, 30);
-                // Differences of 0.001 s or less are treated as no change, so no history entry is
-                // made and no status is shown.
-                if (Math.Abs(track.FadeIn - fadeIn) > .001 || Math.Abs(track.FadeOut - fadeOut) > .001) { track.FadeIn = fadeIn; track.FadeOut = fadeOut; Changed(); Status = UiStrings.T("Spurblenden angepasst.", "Track fades changed."); }
-                dialog.Close();
-            }, null, true);
-            dialog.Button(UiStrings.T("Abbrechen", "Cancel"), dialog.Close, null, true); dialog.ShowDialog();
+            // The fade dialog checks both durations and stores them on the track; the track height
+            // stays as it is.
+            var fades = new TrackFadeDialog { dialog = dialog, window = this, track = track };
+            fades.input = fades.AddNumberBox("Fade-In (s)", track.FadeIn); fades.output = fades.AddNumberBox("Fade-Out (s)", track.FadeOut);
+            dialog.Button(UiStrings.T("Übernehmen", "Apply"), fades.Apply, null, true);
+            dialog.Button(UiStrings.T("Abbrechen", "Cancel"), dialog.Close, null, true);
+            if (dialog.ShowDialog() == true) Status = UiStrings.T("Spurblenden angepasst.", "Track fades changed.");
         }
     }
 }

@@ -33,7 +33,7 @@ public partial class MainWindow
         var samples = kind == EffectKind.Posterize ? 6 : (kind is EffectKind.Noise or EffectKind.Vhs) ? 1 : 24;
         // The first value is the kind's amount: 0.5 for Opacity, 18 for Blur, otherwise 1.
         // ZoomOut swaps the two zoom scales, going from 1.3 to 1 instead of from 1 to 1.3.
-        var e = new EffectSettings(kind, kind == EffectKind.Opacity ? 0.5 : kind == EffectKind.Blur ? 18 : 1, 0.3, 1.2, 0.4, EffectEasing.EaseInOut,
+        var e = new EffectSettings(kind, kind == EffectKind.Opacity ? 0.5 : kind == EffectKind.Blur ? 18 : 1, 0.3, 1.2, 0.4, EffectEasing.Smooth,
             kind == EffectKind.ZoomOut ? 1.3 : 1, kind == EffectKind.ZoomOut ? 1 : 1.3, 0.5, 0.5, 0.7, 0.4, strength, 0.25, 0, false, false, samples, 1, "#000000", null, false, speed, "#FFB45F", null, null);
         // Fade and slide kinds fade fully in, never fade out, and stay active after their hold.
         // The kind range relies on the declared order of EffectKind running from FadeIn to
@@ -72,7 +72,7 @@ public partial class MainWindow
         // The paste changes only cues of a matching type. The result counts the changed cues and
         // the skipped ones.
         var r = timeline.PasteMetadata(metadataClipboard, Timeline.Selection);
-        Status = UiStrings.T($"Eigenschaften: {r.Applied} passende Cues; {r.Skipped} unpassende Cues unverändert.", $"Properties: {r.Applied} matching cues; {r.Skipped} incompatible cues unchanged.");
+        Status = UiStrings.T($"Eigenschaften: {r.Edited} passende Cues; {r.Skipped} unpassende Cues unverändert.", $"Properties: {r.Edited} matching cues; {r.Skipped} incompatible cues unchanged.");
     }
 
     private void RenameTrack(TimelineTrack track)
@@ -86,9 +86,8 @@ public partial class MainWindow
             // An empty name or an unchanged name closes the dialog without editing, redrawing or
             // adding an undo step.
             if (name.Length == 0 || name == track.Name) { d.Close(); return; }
-            track.Name = name;
-            Timeline.Redraw();
-            Remember();
+            // The timeline records the undo step and redraws the track header.
+            timeline.RenameTrack(track, name);
             Status = UiStrings.T($"Spur umbenannt: {name}", $"Track renamed: {name}");
             d.Close();
         });
@@ -268,7 +267,7 @@ public partial class MainWindow
         }
         if (Timeline.TrackSelection.Count > 0)
         {
-            Menu("Spur umbenennen …", "Rename track …", () => RenameTrack(Timeline.TrackSelection[0]), Timeline.TrackSelection.Count == 1);
+            Menu("Spur umbenennen …", "Rename track …", context.RenameSelectedTrack, Timeline.TrackSelection.Count == 1);
             Menu("Spuren verankern / lösen", "Link / unlink tracks", ToggleSelectedTrackLinks, true, "LinkTracks");
         }
         var audioTracks = Timeline.TrackSelection.Where(t => t.Kind == TrackKind.Audio).ToArray();

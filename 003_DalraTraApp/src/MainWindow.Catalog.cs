@@ -1,3 +1,5 @@
+using System.IO;
+using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -15,15 +17,15 @@ public partial class MainWindow
 
     private async Task ShowCatalog(CatalogKind kind, string title)
     {
-        var manifest = new AssetManifest(Array.Empty<CatalogAsset>());
+        var manifest = new AssetManifest(1, Array.Empty<CatalogAsset>());
         var local = assetCatalog.Installed(kind);
         var categories = new ComboBox();
         var items = new StackPanel();
         var query = new TextBox { Margin = new Thickness(0, 6, 0, 6) };
-        // The font view is used only for the asset catalog and only when the "included-fonts"
+        // The font view is used only for the font catalog and only when the "included-fonts"
         // override is set. It decides the sample lines, the included badges and the empty-list
         // text.
-        var fonts = kind == CatalogKind.Assets &&
+        var fonts = kind == CatalogKind.Fonts &&
             CatalogOverride.Enabled(SettingsStore.Load(), "included-fonts");
         var info = new TextBlock { Foreground = (System.Windows.Media.Brush)FindResource("StudioMuted"), TextWrapping = TextWrapping.Wrap };
         var refresh = new Button { Content = UiStrings.T("Bibliothek aktualisieren", "Refresh library"), Width = 132, VerticalAlignment = VerticalAlignment.Center, ToolTip = UiStrings.T("Serverkatalog laden; bestehende Downloads bleiben erhalten.", "Refresh the server catalog; existing downloads remain intact.") };
@@ -61,6 +63,8 @@ public partial class MainWindow
                 // counts as not installed. That disables the use, play-to-add and drag actions
                 // until the new version is downloaded.
                 var installed = local.FirstOrDefault(l => l.Asset.Id == asset.Id && l.Asset.Version == asset.Version);
+                // The card's own actions use, import and play a sample of this asset.
+                var catalogCard = new CatalogCard { window = this, kind = kind, asset = asset, local = local, info = info };
                 var card = new StackPanel { Margin = new Thickness(0, 0, 0, 8) };
                 var border = new Border { Padding = new Thickness(9), CornerRadius = new CornerRadius(7),
                     Background = (Brush)FindResource("StudioRaised"), Child = card, Margin = new Thickness(0, 0, 0, 5) };
@@ -106,24 +110,26 @@ public partial class MainWindow
                     } catch (Exception ex) when (ex is IOException or HttpRequestException or OperationCanceledException or UnauthorizedAccessException or InvalidDataException)
                     { info.Text = UiStrings.T("Download fehlgeschlagen: ", "Download failed: ")+ex.Message; download.IsEnabled = true; }
                 };
-                if ((kind is CatalogKind.Generators or CatalogKind.Presets) && installed is not null && supported) {
-                    var use = new Button { Content = UiStrings.T(kind == CatalogKind.Generators ? "Als neues Projekt öffnen" : "Voreinstellungen anzeigen", kind == CatalogKind.Generators ? "Open as new project" : "Show presets"), Margin = new Thickness(4, 0, 0, 0) };
+                if ((kind is CatalogKind.Templates or CatalogKind.Presets) && installed is not null && supported) {
+                    var use = new Button { Content = UiStrings.T(kind == CatalogKind.Templates ? "Als neues Projekt öffnen" : "Voreinstellungen anzeigen", kind == CatalogKind.Templates ? "Open as new project" : "Show presets"), Margin = new Thickness(4, 0, 0, 0) };
                     actions.Children.Add(use);
-                    use.Click += (_, _) => OpenPreset(installed);
+                    // A preset pack lists its presets; a generator is used as the project's content.
+                    if (kind == CatalogKind.Presets) use.Click += (_, _) => OpenPreset(installed);
+                    else use.Click += catalogCard.Use;
                 }
-                if (kind == CatalogKind.Audio)
+                if (kind == CatalogKind.Sounds)
                 {
                     var play = new Button { Content = "▶", Width = 30, Padding = new Thickness(2), Margin = new Thickness(4, 0, 0, 0), ToolTip = UiStrings.T("Hörprobe abspielen / stoppen", "Play / stop sample") };
                     actions.Children.Add(play);
-                    // The play button is added even when nothing is installed, and its handler
-                    // dereferences installed when clicked.
-                    play.Click += (_, _) => SoundPreview.Toggle(installed!.Paths[0]);
+                    // The play button is added even when nothing is installed; the sample then comes
+                    // from the library and is deleted again after playing.
+                    play.Click += catalogCard.Preview;
                     if (installed is not null)
                     {
                         var add = new Button { Content = "+", Width = 30, Padding = new Thickness(2), Margin = new Thickness(4, 0, 0, 0),
                             ToolTip = UiStrings.T("Als Audiospur hinzufügen oder in die Zeitleiste ziehen", "Add audio track or drag into timeline") };
                         actions.Children.Add(add);
-                        add.Click += (_, _) => AddAssetAudioToTimeline(installed);
+                        add.Click += catalogCard.Import;
                         WireAssetDrag(border, installed.Paths[0]);
                     }
                 }
@@ -149,5 +155,33 @@ public partial class MainWindow
         // Modal is called before the refresh is awaited, so locally installed items show straight
         // away while the server catalog loads.
         await RefreshCatalog();
+    }
+
+    /// <summary>
+    /// An installed preset pack opens as the list of its presets on the asset page; picking one
+    /// places it like a personal preset.
+    /// </summary>
+    private void OpenPreset(InstalledAsset installed)
+    {
+        var rows = new PresetRows { installed = installed };
+        try { ShowLocalAssets(installed.Paths.SelectMany(PersonalLibrary.ReadFile).Select(rows.ToRow).ToArray()); }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException or System.Text.Json.JsonException)
+        { Status = UiStrings.T("Voreinstellungen konnten nicht gelesen werden: ", "Could not read presets: ") + error.Message; }
+    }
+
+    /// <summary>
+    /// Shows the content in an owned dialog without waiting for it to close, so the caller can
+    /// go on filling it. With labels, text blocks in the content wrap like dialog text.
+    /// </summary>
+    private void Modal(string title, FrameworkElement[] content, bool labels = false)
+    {
+        var dialog = new StudioDialog(this, title, 620);
+        foreach (var element in content)
+        {
+            if (labels && element is TextBlock label) { label.TextWrapping = TextWrapping.Wrap; label.Margin = new Thickness(0, 0, 0, 10); }
+            dialog.Body.Children.Add(element);
+        }
+        dialog.FixedActions(dialog.Button(UiStrings.T("Schließen", "Close"), dialog.Close));
+        dialog.Show();
     }
 }

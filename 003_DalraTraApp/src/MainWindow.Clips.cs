@@ -11,9 +11,9 @@ public partial class MainWindow
 {
     private void ToggleSelectedTrackLinks()
     {
-        // Media tracks are left out, because their video/audio cues are unlinked through the clip
+        // Video tracks are left out, because their video/audio cues are unlinked through the clip
         // context menu instead.
-        var chosen = Timeline.TrackSelection.Where(t => t.Kind != DalraTra.Core.TrackKind.Media).ToArray();
+        var chosen = Timeline.TrackSelection.Where(t => t.Kind != DalraTra.Core.TrackKind.Video).ToArray();
         if (chosen.Length == 0)
         {
             Status = UiStrings.T("Dieser Befehl gilt für am Spurnamen ausgewählte Spuren. Video/Ton-Cues lösen: Rechtsklick → Video und Ton lösen.",
@@ -39,7 +39,10 @@ public partial class MainWindow
     {
         var style = clip is not null ? DalraTra.Core.SubtitleAppearance.Read(clip, true) : new DalraTra.Core.CueStyle();
         var dialog = new StudioDialog(this, UiStrings.T("Text gestalten", "Style text"), 740);
-        var design = new TextDesignView
+        // The editor holds the dialog's controls and keeps the style and the design view in step
+        // with them.
+        var editor = new TextClipEditor { dialog = dialog, style = style, owner = this, clip = clip };
+        var design = editor.design = new TextDesignView
         {
             FrameSource = Preview,
             CueAppearance = style,
@@ -54,7 +57,7 @@ public partial class MainWindow
         if (clip is not null && DalraTra.Core.SubtitleAppearance.UsesYouTube(clip))
             dialog.Text(UiStrings.T("Änderungen an Gestaltung oder Position werden als freies WebVTT gespeichert. Die ursprünglichen YouTube-Anker lassen sich danach für diesen Cue nicht unverändert exportieren.",
                 "Style or position edits are saved as free WebVTT. This cue can no longer export its original YouTube anchors unchanged."));
-        var content = new TextBox
+        var content = editor.content = new TextBox
         {
             Text = clip?.TextOverride ?? clip?.Cue?.Text ?? "",
             AcceptsReturn = true,
@@ -68,7 +71,7 @@ public partial class MainWindow
                 "This VTT contains word/character timing. Styling and position changes preserve it; changing the actual text removes progressive reveal for this cue."));
         dialog.Body.Children.Add(content);
         var currentFont = FontCatalog.EnsureChoice(style);
-        var font = new ComboBox
+        var font = editor.font = new ComboBox
         {
             ItemsSource = FontCatalog.ChoicesFor(currentFont),
             SelectedItem = currentFont,
@@ -76,93 +79,71 @@ public partial class MainWindow
             Margin = new(0, 4, 0, 4)
         };
         dialog.Body.Children.Add(font);
-        dialog.Button(UiStrings.T("Schriften durchsuchen …", "Browse fonts …"), BrowseFonts, null, true);
+        dialog.Button(UiStrings.T("Schriften durchsuchen …", "Browse fonts …"), editor.BrowseFonts, null, true);
         if (style.FontFile is null && !FontCatalog.Available(style.Font))
             dialog.Text(UiStrings.T("„" + style.Font + "“ ist nicht installiert. Bis du diese Schrift hinzufügst, wird Lato als Ersatz angezeigt.",
                 "‘" + style.Font + "’ is not installed. Lato is displayed until you add this font."));
-        dialog.Button(UiStrings.T("Eigene Schriftart laden …", "Load custom font …"), AddCustom, null, true);
+        dialog.Button(UiStrings.T("Eigene Schriftart laden …", "Load custom font …"), editor.LoadFontFile, null, true);
         dialog.Text(UiStrings.T("Mitgeliefert: Lato und PT Serif (SIL OFL). Für eigene Schriftdateien musst du die benötigten Nutzungsrechte selbst sicherstellen.",
             "Included: Lato and PT Serif (SIL OFL). You are responsible for the required usage rights for custom font files."));
-        dialog.Button(UiStrings.T("Weitere Informationen zur Verwendung von Schriftarten", "More information about using fonts"), FontHelp, null, true);
+        dialog.Button(UiStrings.T("Weitere Informationen zur Verwendung von Schriftarten", "More information about using fonts"), editor.ShowFontInfo, null, true);
         // Size is stored in points against a 48 pt base and shown as a percentage, so 24 pt
         // appears as 50 and 72 pt as 150. Apply converts it back with percent / 100 * 48.
-        var size = Field(UiStrings.T("Schriftgröße (%)", "Font size (%)"), (style.Size / 48 * 100).ToString("0.#", System.Globalization.CultureInfo.CurrentCulture));
-        var color = Field(UiStrings.T("Textfarbe (#RRGGBB)", "Text colour (#RRGGBB)"), style.Color);
+        var size = editor.size = editor.AddField(UiStrings.T("Schriftgröße (%)", "Font size (%)"), (style.Size / 48 * 100).ToString("0.#", System.Globalization.CultureInfo.CurrentCulture));
+        var color = editor.color = editor.AddField(UiStrings.T("Textfarbe (#RRGGBB)", "Text colour (#RRGGBB)"), style.Color);
         // Background is stored as #RRGGBBAA; the colour field shows RGB only and Opacity
         // is separate. Falls back to transparent when the token is unreadable.
         Color backgroundColour;
         try { backgroundColour = (Color)ColorConverter.ConvertFromString(style.Background)!; }
         catch { backgroundColour = Colors.Transparent; }
-        var background = Field(UiStrings.T("Hintergrundfarbe (#RRGGBB)", "Background colour (#RRGGBB)"),
+        var background = editor.background = editor.AddField(UiStrings.T("Hintergrundfarbe (#RRGGBB)", "Background colour (#RRGGBB)"),
             $"#{backgroundColour.R:X2}{backgroundColour.G:X2}{backgroundColour.B:X2}");
-        var bgEnabled = new CheckBox { Content = UiStrings.T("Texthintergrund verwenden", "Use text background"), IsChecked = backgroundColour.A > 0, Margin = new(0, 10, 0, 5) };
+        var bgEnabled = editor.bgEnabled = new CheckBox { Content = UiStrings.T("Texthintergrund verwenden", "Use text background"), IsChecked = backgroundColour.A > 0, Margin = new(0, 10, 0, 5) };
         dialog.Body.Children.Add(bgEnabled);
         // Opacity is the alpha (0..100) combined with the background RGB on save.
-        var opacity = new Slider { Minimum = 0, Maximum = 100, Value = backgroundColour.A / 255.0 * 100, TickFrequency = 1, IsSnapToTickEnabled = true, ToolTip = UiStrings.T("Deckkraft 0–100 %", "Opacity 0–100%") };
-        var opacityLabel = new TextBlock();
+        var opacity = editor.opacity = new Slider { Minimum = 0, Maximum = 100, Value = backgroundColour.A / 255.0 * 100, TickFrequency = 1, IsSnapToTickEnabled = true, ToolTip = UiStrings.T("Deckkraft 0–100 %", "Opacity 0–100%") };
+        var opacityLabel = editor.opacityLabel = new TextBlock();
         dialog.Body.Children.Add(opacity);
         dialog.Body.Children.Add(opacityLabel);
-        AddPicker(color, "Textfarbe auswählen …", "Choose text colour …", false);
-        AddPicker(background, "Hintergrundfarbe auswählen …", "Choose background colour …", true);
-        TextBox? duration = clip is null ? Field(UiStrings.T("Dauer in Sekunden", "Duration in seconds"), "5") : null;
+        editor.AddColorButton(color, "Textfarbe auswählen …", "Choose text colour …", false);
+        editor.AddColorButton(background, "Hintergrundfarbe auswählen …", "Choose background colour …", true);
+        TextBox? duration = editor.duration = clip is null ? editor.AddField(UiStrings.T("Dauer in Sekunden", "Duration in seconds"), "5") : null;
 
-        var options = new WrapPanel { Margin = new(0, 10, 0, 10) };
-        var bold = Check("Fett", "Bold", style.Bold);
-        var italic = Check("Kursiv", "Italic", style.Italic);
-        var underline = Check("Unterstrichen", "Underline", style.Underline);
+        var options = editor.options = new WrapPanel { Margin = new(0, 10, 0, 10) };
+        var bold = editor.bold = editor.AddOption("Fett", "Bold", style.Bold);
+        var italic = editor.italic = editor.AddOption("Kursiv", "Italic", style.Italic);
+        var underline = editor.underline = editor.AddOption("Unterstrichen", "Underline", style.Underline);
         dialog.Body.Children.Add(options);
         foreach (var field in new[] { content, size, color, background })
-            field.TextChanged += Design;
+            field.TextChanged += editor.ContentChanged;
         foreach (var box in new[] { bgEnabled, bold, italic, underline })
         {
-            box.Checked += Design;
-            box.Unchecked += Design;
+            box.Checked += editor.OptionChecked;
+            box.Unchecked += editor.OptionUnchecked;
         }
-        opacity.ValueChanged += DesignUpdate;
-        font.SelectionChanged += DesignUpdate;
+        opacity.ValueChanged += editor.OpacityChanged;
+        font.SelectionChanged += editor.FontChanged;
         // Text fill has its own page; it is offered for new text and for text clips.
         if (clip is null || clip.Source.Kind == DalraTra.Core.MediaKind.Text)
         {
-            dialog.Button(UiStrings.T("Textfüllung · Verlauf, Buchstaben, Shader …", "Text fill · gradient, letters, shader …"), OpenTextFillPage, null, true);
+            dialog.Button(UiStrings.T("Textfüllung · Verlauf, Buchstaben, Shader …", "Text fill · gradient, letters, shader …"), editor.EditFill, null, true);
         }
 
-        design.PositionChanged += (_, _) => TextDesign();
-        (string Text, DalraTra.Core.CueStyle Style, double Seconds)? result = null;
-        var apply = dialog.Button(UiStrings.T("Übernehmen", "Apply"), () =>
-        {
-            if (!string.IsNullOrWhiteSpace(content.Text)
-                && double.TryParse(size.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out var percent) && percent > 0 && percent <= 300
-                && DalraTra.Core.CueStyle.HexColor(color.Text) is { } normalized
-                && DalraTra.Core.CueStyle.HexColor(background.Text) is { } normalizedBackground
-                && double.TryParse(duration?.Text ?? "5", NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds) && seconds > 0 && seconds <= 604800)
-            {
-                var alpha = (int)Math.Round(opacity.Value / 100 * 255);
-                result = (content.Text.Trim(), style with
-                    {
-                        Font = FontCatalog.NameFor(font.Text),
-                        Size = percent / 100 * 48,
-                        Color = normalized,
-                        Background = true == bgEnabled.IsChecked ? normalizedBackground[..7] + alpha.ToString("X2") : "#00000000",
-                        Bold = true == bold.IsChecked,
-                        Italic = true == italic.IsChecked,
-                        Underline = true == underline.IsChecked,
-                        FontFile = FontCatalog.FileNameFor(font.Text)
-                    },
-                    // seconds only matters when adding; editing ignores it.
-                    seconds);
-                dialog.Close();
-                return;
-            }
-            StudioDialog.Info(this, "Video Studio", UiStrings.T("Text, Zahlenwerte für Größe/Position und eine Dauer zwischen 1 Sekunde und 7 Tage sind erforderlich.", "Text, numeric size/position values and a duration from 1 second to 7 days are required."));
-        }, null, true);
+        // Dragging the text in the preview moves its centre to the dropped position.
+        design.PositionChanged += editor.MoveTo;
+        // Apply checks the fields, keeps the edited style and closes the dialog with a result.
+        var apply = dialog.Button(UiStrings.T("Übernehmen", "Apply"), editor.Confirm, null, true);
         var cancel = dialog.Button(UiStrings.T("Abbrechen", "Cancel"), dialog.Close, null, true);
         dialog.InlineActions(apply, cancel);
-        TextDesign();
+        editor.ApplyStyle();
         // A null result means the user cancelled or the input never validated. In both cases the
         // caller does nothing.
-        try { return dialog.ShowDialog() == true ? result : null; }
+        try { return dialog.ShowDialog() == true ? editor.result : null; }
         finally { Preview.SuppressedClipId = null; Preview.InvalidateVisual(); }
     }
+
+    /// <summary>Font usage and licences are explained on the handbook's text page.</summary>
+    private void ShowFontInformation(Window owner) => StudioHelp.Open(owner, "text");
 
     private void EditText(DalraTra.Core.TimelineClip clip)
     {
@@ -196,16 +177,16 @@ public partial class MainWindow
             File.WriteAllText(path, t.Text);
             var cue = new DalraTra.Core.TextCue(0, t.Seconds, t.Text);
             var asset = new DalraTra.Core.MediaAsset(path, DalraTra.Core.MediaKind.Text, new FileInfo(path).Length,
-                TimeSpan.FromSeconds(t.Seconds), null, null, null, "TEXT", Document: new DalraTra.Core.TextDocument([cue], t.Text));
+                TimeSpan.FromSeconds(t.Seconds), null, null, null, "TEXT", TextDocument: new DalraTra.Core.TextDocument([cue], t.Text));
             // The restoring flag is set while the media list and timeline are being changed, and
             // the finally block always resets it, even when writing the file fails.
             restoring = true;
             MediaItems.Add(new MediaItem(asset));
-            var group = new DalraTra.Core.ClipGroup(new DalraTra.Core.GroupClip(asset, cue, 0, t.Seconds, 0, 0, DalraTra.Core.TrackKind.Subtitle, t.Text, t.Style));
+            var group = new DalraTra.Core.ClipGroup([new DalraTra.Core.GroupClip(asset, cue, 0, t.Seconds, 0, 0, DalraTra.Core.TrackKind.Subtitle, t.Text, t.Style)]);
             // The clip goes on the first subtitle track. If there is none (index -1), paste
             // creates new compatible tracks above instead.
             var target = timeline.Tracks.ToList().FindIndex(track => track.Kind == DalraTra.Core.TrackKind.Subtitle);
-            var created = timeline.Paste(group, Timeline.Playhead, target, target < 0 ? DalraTra.Core.PasteMode.NewTracksAboveCompatible : DalraTra.Core.PasteMode.UseTargetTrack);
+            var created = timeline.Paste(group, Timeline.Playhead, target, target < 0 ? DalraTra.Core.PasteMode.NewTracks : DalraTra.Core.PasteMode.Unchanged);
             Remember(before);
             Timeline.SelectClips(created);
             SelectedItem = MediaItems.Last();

@@ -1,6 +1,8 @@
 using System.IO;
 using System.Threading;
 using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using DalraTra.Core;
 
 namespace DalraTra.App;
@@ -24,5 +26,30 @@ public partial class MainWindow
             await ReverseMedia.RenderAsync(clip, path, 0, token, output, keepHdr);
             ReverseMedia.UsePreparedSource(clip, path, keepHdr);
         }
+    }
+
+    /// <summary>
+    /// Draws a text or graphic layer at the export canvas, already in place. A layer whose picture
+    /// never changes becomes one PNG, which Core loops as a still; every other layer is rendered
+    /// frame by frame, cropped to its visible region. The region is null for a PNG.
+    /// </summary>
+    private static async Task<(string Path, VideoLayerRegion? Region)> PrepareLayerAsync(TimelineClip clip, VideoFrameSize frame, int fps,
+        string path, CueAppearance layout, Action<ExportProgress> progress, CancellationToken token, bool preferGpu,
+        Action<LayerRenderBackend> backend, bool highPrecision)
+    {
+        // The same test ShaderTextExport applies: no text shader, no graphic motion, no timed text.
+        var root = TextInkVisual.Create(clip, frame.Width, frame.Height, out var ink);
+        if (ink is null && !GraphicMotion.Animated(clip.Appearance?.Graphic!) && !LyricsTiming.Animated(clip))
+        {
+            var bitmap = new RenderTargetBitmap(frame.Width, frame.Height, 96, 96, PixelFormats.Pbgra32);
+            bitmap.Render(TextInkVisual.Position(root, layout, frame));
+            // WPF draws premultiplied alpha; PNG stores straight alpha.
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(new FormatConvertedBitmap(bitmap, PixelFormats.Bgra32, null, 0)));
+            await using (var file = new FileStream(path + ".png", FileMode.CreateNew)) encoder.Save(file);
+            return (path + ".png", null);
+        }
+        return (path + ".mkv", await ShaderTextExport.RenderAsync(clip, frame, fps, path + ".mkv", progress, token, layout,
+            cropTransparent: true, preferGpu: preferGpu, backend: backend, highPrecision: highPrecision));
     }
 }

@@ -26,7 +26,7 @@ public partial class MainWindow
                 path,
                 Path.Combine(SettingsDirectory, "ProjectMedia"),
                 progress: progress.Progress,
-                resolve: source => assetCatalog.Resolve(captureRegistry.Resolve(source))));
+                resolveSource: source => assetCatalog.Resolve(captureRegistry.Resolve(source))));
             // A load-progress record with no counts marks the switch from reading files to
             // rebuilding the window.
             progress.Update(new("restore", null, 0, 0, 0, 0));

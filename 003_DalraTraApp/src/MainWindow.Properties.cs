@@ -79,7 +79,7 @@ public partial class MainWindow
             // Everything below edits the existing light, so it is built only while one is set.
             if (local is null) return;
             System.Windows.Controls.Button mark = new() { Content = UiStrings.T("Lichtbereich in Vorschau markieren", "Mark light area in preview"), Margin = new System.Windows.Thickness(0, 6, 0, 4) };
-            mark.Click += (_, _) => owner.Preview.BeginLightRegionSelection();
+            mark.Click += (_, _) => owner.Preview.BeginLightRegionSelection(clip);
             body.Children.Add(mark);
             System.Windows.Controls.Button done = new() { Content = UiStrings.T("Markieren beenden · Objekt bearbeiten", "Finish marking · edit object"), Margin = new System.Windows.Thickness(0, 4, 0, 4) };
             done.Click += (_, _) => owner.Preview.EndLightRegionSelection();
@@ -127,5 +127,164 @@ public partial class MainWindow
         /// A clip without audio effects starts from AudioEffects.Default before the edit.
         /// </summary>
         private void ModifyMusic(Func<AudioEffects, AudioEffects> edit) => ModifyPlayback(s => s with { Effects = edit(s.Effects ?? AudioEffects.Default) });
+
+        internal void AddButton(string de, string en, Action click)
+        {
+            System.Windows.Controls.Button button = new() { Content = UiStrings.T(de, en), Margin = new System.Windows.Thickness(0, 6, 0, 4) };
+            button.Click += (_, _) => click();
+            body.Children.Add(button);
+        }
+
+        /// <summary>
+        /// Rebuilds only the light section, which lives in its own dialog. The appearance is read
+        /// again, so a light area switched on or off shows or hides its controls.
+        /// </summary>
+        internal void RefreshLight() => body.Dispatcher.BeginInvoke((Action)(() => { appearance = clip.Appearance ?? AppearanceRules.Default; body.Children.Clear(); LightSection(); }));
+
+        // The audio effect sliders show percentages where AudioEffects stores fractions.
+        internal void SetCueGain(double v) => ModifyMusic(e => e with { GainDb = v });
+        internal void SetPan(double v) => ModifyMusic(e => e with { Pan = v / 100 });
+        internal void SetStereoWidth(double v) => ModifyMusic(e => e with { StereoWidth = v / 100 });
+        internal void SetCompressor(bool v) => ModifyMusic(e => e with { Compressor = v });
+        internal void SetCompressorThreshold(double v) => ModifyMusic(e => e with { CompressorThresholdDb = v });
+        internal void SetCompressorRatio(double v) => ModifyMusic(e => e with { CompressorRatio = v });
+        internal void SetGate(bool v) => ModifyMusic(e => e with { Gate = v });
+        internal void SetGateThreshold(double v) => ModifyMusic(e => e with { GateThresholdDb = v });
+        internal void SetLimiter(bool v) => ModifyMusic(e => e with { Limiter = v });
+        internal void SetLimiterCeiling(double v) => ModifyMusic(e => e with { LimiterCeilingDb = v });
+        internal void SetAttack(double v) => ModifyMusic(e => e with { AttackMs = v });
+        internal void SetRelease(double v) => ModifyMusic(e => e with { ReleaseMs = v });
+        internal void SetDenoise(double v) => ModifyMusic(e => e with { Denoise = v / 100 });
+        internal void SetDeEsser(double v) => ModifyMusic(e => e with { DeEsser = v / 100 });
+        internal void SetHighPass(double v) => ModifyMusic(e => e with { HighPassHz = v });
+        internal void SetLowPass(double v) => ModifyMusic(e => e with { LowPassHz = v });
+        internal void SetCharacter(AudioCharacter v) => ModifyMusic(e => e with { Character = v });
+        internal void SetReverb(double v) => ModifyMusic(e => e with { Reverb = v / 100 });
+        internal void SetRoomSize(double v) => ModifyMusic(e => e with { RoomSize = v });
+        internal void SetDelay(double v) => ModifyMusic(e => e with { Delay = v / 100 });
+        internal void SetDelayTime(double v) => ModifyMusic(e => e with { DelaySeconds = v });
+        internal void SetChorus(double v) => ModifyMusic(e => e with { Chorus = v / 100 });
+        internal void SetFlanger(double v) => ModifyMusic(e => e with { Flanger = v / 100 });
+        internal void SetPhaser(double v) => ModifyMusic(e => e with { Phaser = v / 100 });
+        internal void SetModulationRate(double v) => ModifyMusic(e => e with { ModulationHz = v });
+        internal void SetOverdrive(double v) => ModifyMusic(e => e with { Overdrive = v / 100 });
+        internal void SetBitcrusher(double v) => ModifyMusic(e => e with { Bitcrusher = v / 100 });
+
+        private static string CharacterLabel(AudioCharacter character) => character switch
+        {
+            AudioCharacter.Natural => UiStrings.T("Natürlich", "Natural"),
+            AudioCharacter.Telephone => UiStrings.T("Telefon", "Telephone"),
+            AudioCharacter.Radio => UiStrings.T("Radio", "Radio"),
+            _ => character.ToString()
+        };
     }
+
+    /// <summary>
+    /// One row's edit gesture. Live changes are applied without undo steps of their own; Commit
+    /// records a single step for the whole gesture when the project really changed.
+    /// </summary>
+    private sealed class UndoableEdit
+    {
+        public CuePanelBuilder panel = null!;
+        public Action<double> apply = null!;
+        public StudioProject? before;
+
+        internal void Change(double value)
+        {
+            var owner = panel.owner;
+            // The snapshot is taken at the first change of a gesture, before anything moved.
+            before ??= owner.CaptureProject();
+            var wasRestoring = owner.restoring;
+            owner.restoring = true;
+            try { apply(value); }
+            finally { owner.restoring = wasRestoring; }
+        }
+
+        internal void Commit()
+        {
+            var owner = panel.owner;
+            if (before is null) return;
+            // An outer operation that holds the restoring flag records its own step.
+            if (!owner.restoring && ProjectContent.Signature(before) != ProjectContent.Signature(owner.CaptureProject())) owner.Remember(before);
+            before = null;
+        }
+    }
+
+    /// <summary>Applies an appearance change to the cue and every compatible selected cue.</summary>
+    private void UpdateAppearance(TimelineClip clip, Func<CueAppearance, CueAppearance> change) =>
+        timeline.SetAppearance(CompatibleSelection(clip), c => change(c.Appearance ?? AppearanceRules.Default));
+
+    private void UpdateEffect(TimelineClip clip, Func<EffectSettings, EffectSettings> change) =>
+        UpdateAppearance(clip, a => a with { Effect = change(a.Effect!) });
+
+    private void UpdateGraphic(TimelineClip clip, Func<GraphicSettings, GraphicSettings> change) =>
+        UpdateAppearance(clip, a => a with { Graphic = change(a.Graphic!) });
+
+    /// <summary>Applies a text style change to the cue and every compatible selected cue.</summary>
+    private void Cue(TimelineClip clip, Func<CueStyle, CueStyle> change) =>
+        timeline.SetTextStyles(CompatibleSelection(clip), change);
+
+    /// <summary>A property dialog for one cue whose rows are built by the panel builder.</summary>
+    private void OpenCueDialog(TimelineClip clip, string de, string en, Action<CuePanelBuilder> rows)
+    {
+        var dialog = new StudioDialog(this, UiStrings.T(de, en), 460);
+        rows(new CuePanelBuilder { owner = this, body = dialog.Body, clip = clip, appearance = clip.Appearance ?? AppearanceRules.Default });
+        dialog.FixedActions(dialog.Button(UiStrings.T("Schließen", "Close"), dialog.Close));
+        dialog.ShowDialog();
+    }
+
+    private void OpenLevelAndStereo(TimelineClip clip, AudioEffects extra) => OpenCueDialog(clip, "Lautstärke und Stereo", "Level and stereo", panel => panel.ShowAudioLevels(extra));
+    private void OpenDynamics(TimelineClip clip, AudioEffects extra) => OpenCueDialog(clip, "Dynamik", "Dynamics", panel => panel.ShowAudioDynamics(extra));
+    private void OpenSpeechAndFilters(TimelineClip clip, AudioEffects extra) => OpenCueDialog(clip, "Sprache und Filter", "Speech and filters", panel => panel.ShowAudioCleanup(extra));
+    private void OpenRoomAndDelay(TimelineClip clip, AudioEffects extra) => OpenCueDialog(clip, "Raum und Delay", "Room and delay", panel => panel.ShowAudioSpace(extra));
+    private void OpenModulation(TimelineClip clip, AudioEffects extra) => OpenCueDialog(clip, "Modulation und Klangverfremdung", "Modulation and sound design", panel => new AudioEffectSliders { panel = panel, extra = extra }.AddModulationSliders());
+
+    /// <summary>The local HDR light area has its own dialog, closed while the area is marked in the preview.</summary>
+    private void ChooseLocalHdrArea(TimelineClip clip) => OpenCueDialog(clip, "HDR-Lichtbereich", "HDR light area", panel => panel.LightSection());
+
+    /// <summary>Brightness of a generated HDR light: fixed white level, light curve, or a curve from audio.</summary>
+    private void OpenGeneratedHdrPanel(TimelineClip clip) => OpenCueDialog(clip, "HDR-Lichthelligkeit", "HDR light brightness", panel =>
+    {
+        panel.Check("Helles HDR-Weiß · 1000 Nits", "Bright HDR white · 1000 nits", clip.Appearance?.HdrWhiteNits is not null, v => SetHdrWhite(clip, v));
+        System.Windows.Controls.Button curve = new() { Content = UiStrings.T("Lichtkurve bearbeiten …", "Edit light curve …"), Margin = new Thickness(0, 6, 0, 4) };
+        curve.Click += (_, _) => EditHdrLight(clip, panel.body, curve);
+        panel.body.Children.Add(curve);
+        AddAudioLightButton(panel.body, clip, false, RefreshCueInspector);
+    });
+
+    /// <summary>Light trail graphics are shaped in their own editor; cancelling keeps the trail.</summary>
+    private void OpenLightTrail(TimelineClip clip)
+    {
+        if (clip.Appearance?.Graphic is not { } graphic) return;
+        if (LightTrailEditor.Show(this, graphic) is { } edited) UpdateGraphic(clip, _ => edited);
+    }
+
+    /// <summary>Keys out one background colour of a video cue; tolerance and soft edge are stored as fractions.</summary>
+    private void SelectOrKeyBackground(TimelineClip clip) => OpenCueDialog(clip, "Hintergrund entfernen (experimentell)", "Remove background (experimental)", panel =>
+    {
+        var removal = panel.appearance.BackgroundRemoval ?? new BackgroundRemoval();
+        BackgroundRemoval Current(CueAppearance a) => a.BackgroundRemoval ?? removal;
+        panel.Check("Hintergrundfarbe entfernen", "Remove background colour", panel.appearance.BackgroundRemoval is not null, v => panel.ModifyAppearance(a => a with { BackgroundRemoval = v ? Current(a) : null }));
+        panel.ColorPick("Hintergrundfarbe", "Background colour", removal.Color, colour => panel.ModifyAppearance(a => a with { BackgroundRemoval = Current(a) with { Color = colour } }), false);
+        panel.AddSlider("Toleranz (%)", "Tolerance (%)", removal.Tolerance * 100, 0, 100, v => panel.ModifyAppearance(a => a with { BackgroundRemoval = Current(a) with { Tolerance = v / 100 } }));
+        panel.AddSlider("Weicher Rand (%)", "Soft edge (%)", removal.Softness * 100, .1, 100, v => panel.ModifyAppearance(a => a with { BackgroundRemoval = Current(a) with { Softness = v / 100 } }));
+    });
+
+    /// <summary>Text animation driven by the cue's timing; word and character levels need matching lyrics timing.</summary>
+    private void OpenTextAnimation(TimelineClip clip) => OpenCueDialog(clip, "Textanimation aus Zeitmarken", "Text animation from timing", panel =>
+    {
+        var animation = TextAnimation.Read(clip) ?? new TextAnimation();
+        TextAnimation Current(CueStyle s) => s.TimingAnimation ?? animation;
+        panel.Select("Animation", "Animation", animation.Kind, kind => Cue(clip, s => s with { TimingAnimation = Current(s) with { Kind = kind } }));
+        panel.Select("Einheit", "Unit", animation.Level, level => Cue(clip, s => s with { TimingAnimation = Current(s) with { Level = level } }), level => level switch
+        {
+            TextAnimationLevel.Line => UiStrings.T("Zeile", "Line"),
+            TextAnimationLevel.Word => UiStrings.T("Wort", "Word"),
+            _ => UiStrings.T("Zeichen", "Character")
+        });
+        panel.AddSlider("Stärke (%)", "Strength (%)", animation.Strength * 100, 0, 100, v => Cue(clip, s => s with { TimingAnimation = Current(s) with { Strength = v / 100 } }));
+        panel.ColorPick("Akzentfarbe", "Accent colour", animation.Color, colour => Cue(clip, s => s with { TimingAnimation = Current(s) with { Color = colour } }), false);
+        if (!TextAnimation.Ready(clip, animation.Level))
+            panel.AddLabel("Wort- und Zeichenanimation brauchen passende Zeitmarken aus dem Lyrics Studio.", "Word and character animation need matching timing from Lyrics Studio.");
+    });
 }

@@ -56,6 +56,16 @@ public partial class MainWindow
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Status = UiStrings.T("Automatische Sicherung nicht verfügbar: ", "Automatic backup unavailable: ") + ex.Message; }
     }
 
+    /// <summary>
+    /// The recovery timer runs only while autosave is on, and only after the startup recovery scan
+    /// has started it once.
+    /// </summary>
+    private void StartAutosave()
+    {
+        if (recoveryReady && preferences.AutosaveEnabled) recoveryTimer.Start();
+        else recoveryTimer.Stop();
+    }
+
     private StudioProject CaptureRecoveryProject()
     {
         var project = CaptureSession() with
@@ -101,11 +111,28 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// With no lease, no writer is passed, so the pause cannot write a recovery file.
+    /// Autosave pauses for the whole export. Changes since the last backup are written first; with
+    /// no lease nothing can be written, and a failed write is not hidden either: the user then
+    /// decides whether to export without a current backup. A null pause stops the export.
     /// </summary>
-    private Task<RecoveryCheckpoint.Pause?> ConfirmExportCheckpointAsync()
+    private async Task<RecoveryCheckpoint.Pause?> ConfirmExportCheckpointAsync()
     {
-        return recoveryCheckpoint.PauseAsync(recoveryLease is not null ? WriteRecoveryAsync : null);
+        var pause = await recoveryCheckpoint.PauseAsync();
+        var project = CaptureRecoveryProject();
+        if (!recoveryCheckpoint.HasChanges(project, savedSignature)) return pause;
+        try
+        {
+            if (recoveryLease is not null) { await pause.SaveAsync(project, WriteRecoveryAsync); return pause; }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
+        {
+            Status = UiStrings.T("Automatische Sicherung: ", "Automatic backup: ") + ex.Message;
+        }
+        if (StudioDialog.Choose(this, UiStrings.T("Ohne aktuelle Sicherung exportieren?", "Export without a current backup?"),
+            UiStrings.T("Die Änderungen seit der letzten automatischen Sicherung konnten nicht gesichert werden. Während des Exports pausiert die automatische Sicherung.", "Changes since the last automatic backup could not be saved. Automatic backup pauses during the export."),
+            UiStrings.T("Trotzdem exportieren", "Export anyway"), UiStrings.T("Abbrechen", "Cancel")) == 0) return pause;
+        pause.Dispose();
+        return null;
     }
 
     private async Task MirrorRecoveryAsync(string path, StudioProject project)
@@ -188,15 +215,15 @@ public partial class MainWindow
             bool selected = closed.IsChecked == true || unrecovered.IsChecked == true;
             // Delete is enabled only when an option is ticked, no scan or delete is running, and
             // at least one backup can be removed.
-            remove.IsEnabled = selected && !clearing && backups.Any(RecoveryBackupFiles.CanRemove);
+            remove.IsEnabled = selected && !clearing && backups.Any(b => !b.Active);
         }
         async Task ScanAsync()
         {
             clearing = true; UpdateActions(); status.Text = UiStrings.T("Sicherungen werden geprüft …", "Scanning backups …");
             var files = RecoveryFiles();
             backups = await Task.Run(files.Scan);
-            var removable = backups.Where(RecoveryBackupFiles.CanRemove).ToArray();
-            long size = removable.Sum(b => b.Size);
+            var removable = backups.Where(b => !b.Active).ToArray();
+            long size = removable.Sum(b => b.Bytes);
             clearing = false;
             closed.Content = UiStrings.T($"Im Hintergrund beendete Sitzungen löschen ({removable.Count(b => b.Closed)})", $"Delete closed background sessions ({removable.Count(b => b.Closed)})");
             unrecovered.Content = UiStrings.T($"Zusätzlich nicht wiederhergestellte Sicherungen löschen ({removable.Count(b => !b.Closed)})", $"Also delete unrecovered backups ({removable.Count(b => !b.Closed)})");
@@ -211,9 +238,9 @@ public partial class MainWindow
         {
             clearing = true; UpdateActions(); status.Text = UiStrings.T("Ausgewählte Sicherungen werden gelöscht …", "Deleting selected backups …");
             bool removeClosed = closed.IsChecked == true, removeUnrecovered = unrecovered.IsChecked == true;
-            // Closed and unrecovered backups follow their own checkbox; CanRemove is checked again
+            // Closed and unrecovered backups follow their own checkbox; Clear checks the lease again
             // for every file just before it is deleted.
-            int deleted = await Task.Run(() => backups.Count(b => RecoveryBackupFiles.CanRemove(b) && (b.Closed ? removeClosed : removeUnrecovered) && RecoveryBackupFiles.TryRemove(b.Path)));
+            int deleted = await Task.Run(() => RecoveryFiles().Clear(backups.Where(b => !b.Active && (b.Closed ? removeClosed : removeUnrecovered)), removeUnrecovered).removed);
             status.Text = UiStrings.T($"{deleted} Sicherung(en) gelöscht. Aktuelle und laufende Sitzungen bleiben geschützt.", $"{deleted} backup(s) deleted. Current and running sessions remain protected.");
             await ScanAsync();
         };

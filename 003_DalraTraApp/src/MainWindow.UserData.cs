@@ -16,8 +16,7 @@ public partial class MainWindow
     /// </summary>
     void StoreHistory(IEnumerable<TimelineClip> selection)
     {
-        historySelection = [.. selection];
-        foreach (var clip in historySelection)
+        foreach (var clip in selection)
         {
             if (timeline.RowOf(clip) < 0 || PersonalLibrary.Capture(clip) is not { } preset) continue;
             // The state is compared without the fresh id and save time Capture gives each preset.
@@ -27,6 +26,17 @@ public partial class MainWindow
             catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException or JsonException)
             { Status = UiStrings.T("Historie konnte nicht gespeichert werden: ", "History could not be saved: ") + error.Message; }
         }
+    }
+
+    /// <summary>
+    /// The timeline view also changes on scrolling and zooming; only a changed selection stores
+    /// the designs of the cues being left.
+    /// </summary>
+    void UpdatePersonalHistorySelection()
+    {
+        if (historySelection.SequenceEqual(Timeline.Selection)) return;
+        StoreHistory(historySelection);
+        historySelection = [.. Timeline.Selection];
     }
 
     FrameworkElement PersonalHistoryView()
@@ -126,12 +136,24 @@ public partial class MainWindow
         return panel;
     }
 
+    static string MediaCategory(MediaAsset asset) => new MediaItem(asset).KindLabel;
+
+    static string AssetDetail(MediaAsset asset) => new MediaItem(asset).Summary;
+
+    static string PlainDuration(double? seconds) => MediaItem.FormatTime(seconds is { } value ? TimeSpan.FromSeconds(value) : null);
+
+    /// <summary>
+    /// Media kinds come first, in the order the media list labels them; preset categories follow.
+    /// </summary>
+    static int MediaCategoryOrder(string category) =>
+        Array.IndexOf(new[] { "Video", "Audio", UiStrings.T("Bild", "Image"), UiStrings.T("Lyrics / Untertitel", "Lyrics / subtitles"), UiStrings.T("Eigener Text", "Custom text") }, category) is var index and >= 0 ? index : 5;
+
     FrameworkElement MediaLibraryView()
     {
         // Only sources of clips already on the timeline are listed, each once; effect presets are
         // left out because this browser only offers items that can be placed as media.
-        var assets = Timeline.Clips.Select(c => c.Source).Distinct().Select(asset => (Payload: (object)asset, Title: asset.DisplayName, Category: MediaCategory(asset), Detail: AssetDetail(asset)))
-            .Concat(ReadPersonalLibrary().Where(item => item.Kind != PresetKind.Effect).Select(preset => (Payload: (object)preset, Title: preset.Name, Category: PresetCategory(preset.Kind), Detail: $"{preset.Width}×{preset.Height} · {PlainDuration(preset.Duration)}")))
+        var assets = Timeline.Clips.Select(c => c.Source).Distinct().Select(asset => (Payload: (object)asset, Title: new MediaItem(asset).Name, Category: MediaCategory(asset), Detail: AssetDetail(asset)))
+            .Concat(ReadPersonalLibrary().Where(item => item.Kind != PresetKind.VideoEffect).Select(preset => (Payload: (object)preset, Title: preset.Name, Category: PresetCategory(preset.Kind), Detail: $"{preset.Appearance?.Graphic?.Width}×{preset.Appearance?.Graphic?.Height} · {PlainDuration(preset.Duration)}")))
             .OrderBy(item => MediaCategoryOrder(item.Category)).ThenBy(item => item.Title).ToArray();
         var list = new StackPanel { MinWidth = 360 };
         var query = new TextBox { Margin = new Thickness(0, 0, 0, 6) };
@@ -172,12 +194,28 @@ public partial class MainWindow
         return panel;
     }
 
+    /// <summary>The studio dialog still open above the window, if any, so a tool opened from it stays in front of it.</summary>
+    static StudioDialog? FindOwnedDialog(Window owner) => owner.OwnedWindows.OfType<StudioDialog>().LastOrDefault(window => window.IsVisible);
+
+    StudioDialog Dialog(string title) => new(this, title, 520);
+
+    /// <summary>
+    /// Shows the dialog as a child of the dialog it was opened from, or of the studio, and hands
+    /// its content back once it has closed.
+    /// </summary>
+    FrameworkElement ShowOwnedChild(StudioDialog? opener, Window dialog, FrameworkElement content)
+    {
+        dialog.Owner = opener ?? (Window)this;
+        dialog.ShowDialog();
+        return content;
+    }
+
     public void ShowPreviewCache(StudioDialog? opener = null)
     {
         opener ??= FindOwnedDialog(this);
         // The limit is shown in whole megabytes using integer division, so 300 MiB plus 512 KiB
         // reads as "300 MB".
-        var dialog = Dialog(UiStrings.T($"{GpuSettings.FrameCacheLimitBytes / 1024L / 1024L} MB Vorschau-Bildcache", $"{GpuSettings.FrameCacheLimitBytes / 1024L / 1024L} MB preview image cache"));
+        var dialog = Dialog(UiStrings.T($"{Preview.FrameCacheUsage.Limit / 1024L / 1024L} MB Vorschau-Bildcache", $"{Preview.FrameCacheUsage.Limit / 1024L / 1024L} MB preview image cache"));
         var status = new TextBlock { TextWrapping = TextWrapping.Wrap };
         bool clearing = false;
         void Refresh()

@@ -45,22 +45,30 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         Project("Lyrics Studio", UiStrings.T("Untertitel und Texte synchronisieren, positionieren und gestalten.", "Synchronize, position and style subtitles and text."), $"https://lyrics.{domain}/");
         Project("Overlap Studio", UiStrings.T("Mehrere Stimmen und überlappende Untertitel auf mehreren Spuren bearbeiten.", "Edit multiple voices and overlapping subtitles across tracks."), $"https://lyrics.{domain}/overlap/");
         Project("SRT Sync", UiStrings.T("Browser-Erweiterung für DistroKid-Nutzer: SRT-Zeitmarken übertragen und Lyrics synchronisieren.", "Browser extension for DistroKid users: transfer SRT timing and synchronize lyrics."), $"https://sync.{domain}/");
-        Button homepage = dialog.Button("Brightfield Media · Homepage ↗", () => OpenExternalUrl($"https://brightfield-{(UiStrings.English ? "com" : "de")}.example"), UiStrings.T("Meine Homepage im Browser öffnen", "Open my homepage in your browser"), true);
-        Button support = dialog.Button(UiStrings.T("♡ Freiwillig unterstützen ↗", "♡ Support voluntarily ↗"), () => OpenExternalUrl("https://www.paypal.com/paypalme/brightfieldmedia"), UiStrings.T("Freiwillige Spende über PayPal · Das Studio bleibt kostenlos", "Optional donation through PayPal · The studio remains free"), true);
+        Button homepage = dialog.Button("Brightfield Media · Homepage ↗", () => OpenLink($"https://brightfield-{(UiStrings.English ? "com" : "de")}.example"), UiStrings.T("Meine Homepage im Browser öffnen", "Open my homepage in your browser"), true);
+        Button support = dialog.Button(UiStrings.T("♡ Freiwillig unterstützen ↗", "♡ Support voluntarily ↗"), () => OpenLink("https://www.paypal.com/paypalme/brightfieldmedia"), UiStrings.T("Freiwillige Spende über PayPal · Das Studio bleibt kostenlos", "Optional donation through PayPal · The studio remains free"), true);
         // Homepage and support are created first and then placed side by side on one row by
         // InlineActions.
         dialog.InlineActions(homepage, support);
         var contactLink = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new(4, 12, 0, 10) };
         contactLink.Inlines.Add(ExternalTextLink("feedback@brightfield.example", "mailto:feedback@brightfield.example?subject=Video%20Studio%20Feedback", UiStrings.T("Feedback, Ideen oder Fehler per E-Mail melden", "Send feedback, ideas or bug reports by email")));
         dialog.Body.Children.Add(contactLink);
-        dialog.Button(UiStrings.T("Video Studio · Changelog ↗", "Video Studio · Changelog ↗"), () => OpenExternalUrl("https://github.com/brightfield-media/video-studio/blob/main/CHANGELOG.md"), null, true);
-        Button privacy = dialog.Button(UiStrings.T("Datenschutzerklärung ↗", "Privacy notice ↗"), () => OpenExternalUrl("https://brightfield-de.example/datenschutz.html"), null, true);
-        Button disclaimer = dialog.Button(UiStrings.T("Haftungsausschluss ↗", "Disclaimer ↗"), () => OpenExternalUrl("https://brightfield-de.example/haftungsausschluss.html"), null, true);
+        dialog.Button(UiStrings.T("Video Studio · Changelog ↗", "Video Studio · Changelog ↗"), () => OpenLink("https://github.com/brightfield-media/video-studio/blob/main/CHANGELOG.md"), null, true);
+        Button privacy = dialog.Button(UiStrings.T("Datenschutzerklärung ↗", "Privacy notice ↗"), () => OpenLink("https://brightfield-de.example/datenschutz.html"), null, true);
+        Button disclaimer = dialog.Button(UiStrings.T("Haftungsausschluss ↗", "Disclaimer ↗"), () => OpenLink("https://brightfield-de.example/haftungsausschluss.html"), null, true);
         // Privacy and disclaimer are paired on one row the same way.
         dialog.InlineActions(privacy, disclaimer);
         // Close is the only button with centred content.
         dialog.Button(UiStrings.T("Schließen", "Close"), dialog.Close, null, true).HorizontalContentAlignment = System.Windows.HorizontalAlignment.Center;
         dialog.ShowDialog();
+    }
+
+    /// <summary>A link inside running text that opens its address in the browser.</summary>
+    private System.Windows.Documents.Hyperlink ExternalTextLink(string text, string url, string tooltip)
+    {
+        var link = new System.Windows.Documents.Hyperlink(new System.Windows.Documents.Run(text)) { ToolTip = tooltip };
+        link.Click += (_, _) => OpenLink(url);
+        return link;
     }
 
     /// <summary>Rebuilds the format-specific property fields.</summary>

@@ -39,7 +39,7 @@ public partial class MainWindow
     bool recoveryReady;Task? recoveryMirror,completedCaptureBackup;string? recoveryWarning;
     bool checkingRollback;
     bool measuringStorage;
-    StorageVolume storageVolume=new(null,null);
+    StorageVolume? storageVolume=null;
     bool checkingUpdates;
     Velopack.UpdateManager? updateManager;
     Velopack.UpdateInfo? availableUpdate;
@@ -142,7 +142,7 @@ static extern bool EnumDisplayMonitors(IntPtr dc,IntPtr clip,MonitorCallback cal
     {
         // The starting motion has two identical keyframes at 0 and 1 over one second, a neutral
         // loop that the editor then reshapes.
-        Preview.Pause();var start=new MotionAnimation(UiStrings.T("Eigene Bewegung","Custom motion"),[new(0,0,0,1,1,0,1,1,0,1),new(1,0,0,1,1,0,1,1,0,1)],1,MotionRepeat.Loop,false,EffectEasing.BothFloat);
+        Preview.Pause();var start=new MotionAnimation(UiStrings.T("Eigene Bewegung","Custom motion"),[new(0,0,0,1,1,0,1,1,0,1),new(1,0,0,1,1,0,1,1,0,1)],1,MotionRepeat.Loop,false,EffectEasing.Smooth);
         var edited=AnimationEditor.Show(this,start,SaveAnimationPreset,Preview.AnimationSample(clip));
         // A recorded motion is placed as a new custom animation at the clip's start on the clip's
         // own row; cancelling the editor adds nothing.
@@ -169,34 +169,35 @@ static extern bool EnumDisplayMonitors(IntPtr dc,IntPtr clip,MonitorCallback cal
         var tabs=new WrapPanel{Margin=new(4)};
         DockPanel.SetDock(tabs,Dock.Top);host.Children.Add(tabs);host.Children.Add(assetPage);
         MediaPanel.Child=host;assetPage.Content=original;
+        var handlers=new AssetBrowserHandlers{window=this};
+        // Switching to another page stops a sample that is still playing.
         void AddTab(string german,string english,Action show)
         {
             var button=new Button{Content=UiStrings.T(german,english)};
-            button.Click+=(_,_)=>show();tabs.Children.Add(button);
+            button.Click+=new SoundPreviewHandlers{open=show,preview=handlers}.OpenClicked;tabs.Children.Add(button);
         }
         AddTab("Medien","Media",()=>assetPage.Content=original);
         AddTab("Effekte","Effects",ShowEffectAssets);
         AddTab("Animationen","Animations",ShowAnimationAssets);
         AddTab("Grafiken","Graphics",ShowGraphicAssets);
-        AddTab("Sounds","Sounds",ShowSoundAssets);
-        AddTab("Fonts","Fonts",ShowFontAssets);
-        AddTab("Vorlagen","Templates",ShowTemplateAssets);
-        AddTab("Extras","Extras",ShowExtraAssets);
+        AddTab("Sounds","Sounds",async()=>await ShowCatalog(CatalogKind.Sounds,"Sounds"));
+        AddTab("Fonts","Fonts",async()=>await ShowCatalog(CatalogKind.Fonts,"Fonts"));
+        AddTab("Vorlagen","Templates",async()=>await ShowCatalog(CatalogKind.Templates,UiStrings.T("Vorlagen","Templates")));
+        AddTab("Extras","Extras",async()=>await ShowCatalog(CatalogKind.Presets,"Extras"));
         AddTab("Historie","History",ShowPersonalHistory);
         Timeline.ViewChanged+=UpdatePersonalHistorySelection;
         assetCatalog.RemoveStalePreviews();RegisterLocalFonts();
         // The press position is captured here and passed to the move handler, which needs it to
         // decide when movement is large enough to begin a drag.
-        System.Windows.Point? mediaDown=null;
-        MediaList.PreviewMouseLeftButtonDown+=(_,e)=>mediaDown=e.GetPosition(MediaList);
-        MediaList.PreviewMouseMove+=(_,e)=>MediaList_PreviewMouseMove(e,mediaDown);
+        MediaList.PreviewMouseLeftButtonDown+=(_,e)=>handlers.mediaDown=e.GetPosition(MediaList);
+        MediaList.PreviewMouseMove+=handlers.MediaMouseMove;
         Timeline.AssetDropped += AddAssetAt;
         Timeline.CueDoubleClicked += ShowCueProperties;
         // Disposal order on close: preview media and its temp file first, then capture sources and
         // storage buffers, then block until the recovery mirror and capture backup finish so no
         // draft write is cut off. The mirror is awaited only when it is a different task from the
         // backup, so the same task is not waited on twice. Update work is cancelled last.
-        Closed += (_, _) => { soundPreview.Close(); assetCatalog.DeletePreview(soundPreviewPath); captureRegistry.Dispose(); activeCaptureStorage?.Dispose(); foreach(var retired in captureTransfers)retired.Dispose(); captureTransfers.Clear(); if(!ReferenceEquals(recoveryMirror,completedCaptureBackup))recoveryMirror?.GetAwaiter().GetResult(); completedCaptureBackup?.GetAwaiter().GetResult(); updateLifetime.Cancel(); };
+        Closed += (_, _) => { soundPreview.Close(); assetCatalog.DeletePreview(soundPreviewPath); activeCaptureStorage?.DisposeAsync().AsTask().GetAwaiter().GetResult(); foreach(var retired in captureTransfers)retired.DisposeAsync().AsTask().GetAwaiter().GetResult(); captureTransfers.Clear(); if(!ReferenceEquals(recoveryMirror,completedCaptureBackup))recoveryMirror?.GetAwaiter().GetResult(); completedCaptureBackup?.GetAwaiter().GetResult(); updateLifetime.Cancel(); };
         // Both natural end and failure route through StopSoundPreview so the temp preview file is
         // removed and the button reset in every case.
         soundPreview.MediaEnded += (_, _) => StopSoundPreview();
@@ -218,7 +219,7 @@ static extern bool EnumDisplayMonitors(IntPtr dc,IntPtr clip,MonitorCallback cal
         catch(Exception error) when(error is IOException or ArgumentException or NotSupportedException){}
         // Installed catalog fonts register their first path only; every font choice uses the same
         // default style values as the local fonts above.
-        foreach(var item in assetCatalog.Installed(usePreviews:true)){var path=item.Paths[0];FontCatalog.EnsureChoice(new(item.Asset.Family,48,"#FFFFFF","#B0000000",false,false,false,50,90,"center","auto","center",94,path,false,"#000000",0,0,null,null,null));}
+        foreach(var item in assetCatalog.Installed(CatalogKind.Fonts)){var path=item.Paths[0];FontCatalog.EnsureChoice(new(item.Asset.Family,48,"#FFFFFF","#B0000000",false,false,false,50,90,"center","auto","center",94,path,false,"#000000",0,0,null,null,null));}
     }
 
     void ShowEffectAssets() { ShowLocalAssets(Enum.GetValues<EffectKind>().Where(e => e != EffectKind.Animation).Select(e => ((object)e, EffectLabel(e), EffectCategory(e), e.ToString())).ToArray()); }

@@ -37,7 +37,7 @@ internal sealed class PixelFlightScene
             return new(brush.Color.R / 255f, brush.Color.G / 255f, brush.Color.B / 255f);
         }
         this.parts = parts;
-        settings = graphic.Kinetic ?? new(KineticMode.PixelFlight, 17, 2, 3, 3, 4, 1, .15, .45, 96, 4, 6, 1, .85, false, .7, false, true);
+        settings = graphic.Kinetic ?? new(KineticMode.PixelStream3D, 17, 2, 3, 3, 4, 1, .15, .45, 96, 4, 6, 1, .85, false, .7, false, true);
         rate = graphic.AnimationRate;
         this.width = width;
         this.height = height;

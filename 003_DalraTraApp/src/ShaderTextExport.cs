@@ -45,14 +45,12 @@ internal static class ShaderTextExport
       {
         gpu = animated
           ? GpuPreparedGraphic.TryCreate(clip, frame, region, root, ink, layout,
-              backend, requiredGpuVendor, allowWaitingForSlot: true,
-              cancellation: token, highPrecision)
+              backend, requiredGpuVendor, cancellation: token, highPrecision)
           : timed ? GpuPreparedTimedText.TryCreate(clip, frame, region, layout,
-              backend, requiredGpuVendor, allowWaitingForSlot: true,
-              cancellation: token, highPrecision)
+              backend, requiredGpuVendor, cancellation: token, highPrecision)
           : GpuPreparedText.TryCreate(clip, frame, region, root, ink,
               layout, backend, requiredGpuVendor,
-              allowWaitingForSlot: true, highPrecision: highPrecision);
+              highPrecision: highPrecision);
       }
       catch (Exception error) when (error is DllNotFoundException
                                            or FileNotFoundException or BadImageFormatException)

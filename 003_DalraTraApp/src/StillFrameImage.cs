@@ -20,7 +20,7 @@ static class StillFrameImage
         var at = !(time >= clip.End) ? time : Math.Max(clip.Start, clip.End - 1.0 / Math.Clamp(clip.Source.FrameRate ?? 30, 1, 240) / clip.PlaybackRate);
         // The cache snaps the source time to a cached frame time, so the still matches the frame
         // the paused preview shows.
-        var seconds = PausedFrameCache.For(clip.Source, PausedVideoFrame.SourceTime(clip, at)).Time;
+        var seconds = PausedFrameCache.For(clip.Source, PausedVideoFrame.SourceTime(clip, at), 0).Time;
         if (clip.Source.Color?.IsHdr == true) return await CreateHdrAsync(clip.Source, seconds, path, token);
         var bitmap = await PausedVideoFrame.ReadAsync(clip.Source, seconds, 0, token);
         token.ThrowIfCancellationRequested();
@@ -34,7 +34,7 @@ static class StillFrameImage
         }
         // The hash is taken from the written file after the stream is closed.
         var hash = await ProjectStorage.HashAsync(path, token);
-        return new MediaAsset(path, MediaKind.Image, new FileInfo(path).Length, default, bitmap.PixelWidth, bitmap.PixelHeight, default, "png", default, default, default, default, hash, Recovered: false);
+        return new MediaAsset(path, MediaKind.Image, new FileInfo(path).Length, default, bitmap.PixelWidth, bitmap.PixelHeight, default, "png", default, default, default, default, hash, IsOffline: false);
     }
 
     // One frame, PQ in 16-bit RGB at full range: the VideoColor returned
@@ -113,8 +113,8 @@ static class StillFrameImage
                     default,
                     "png",
                     Color: color,
-                    Sha256: await ProjectStorage.HashAsync(path, token),
-                    Recovered: false
+                    ContentHash: await ProjectStorage.HashAsync(path, token),
+                    IsOffline: false
                 );
             }
             finally

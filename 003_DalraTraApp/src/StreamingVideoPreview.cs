@@ -2,6 +2,7 @@ using System.Buffers;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using DalraTra.Core;
 namespace DalraTra.App;
 /// <summary>Decodes video frames into exactly one bounded internal preview buffer.</summary>

@@ -1,4 +1,5 @@
 using DalraTra.Core;
+using System.IO;
 using System.Windows;
 using System.Windows.Media;
 

@@ -85,7 +85,7 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
     private void InvalidateFrameIfNeeded(Core.TimelineClip[] active)
     {
         var key = FrameContentKey(active, Position);
-        var animated = active.Any(IsAnimated);
+        var animated = active.Any(NeedsLiveFrame);
         if (presentationActive && (!CaptureTransport || CapturePreviewVisible) &&
             (key != lastFrameKey || animated || lastAnimated)) InvalidateVisual();
         lastFrameKey = key;
@@ -271,7 +271,7 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
 
     private Size FrameSize()
     {
-        var size = Core.VideoExport.FrameSize(timeline, Core.VideoAspectRatio.Source, 1080);
+        var size = Core.VideoExport.FrameSize(timeline, Core.VideoAspectRatio.Auto, 1080);
         return new Size(size.Width, size.Height);
     }
 
@@ -364,7 +364,7 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
 
     private Core.TimelineClip? HitOverlay(Point pointer, Size frame)
     {
-        foreach (var track in timeline!.Tracks.Where(t => t.Kind == Core.TrackKind.Media).Concat(timeline.Tracks.Where(t => t.Kind is Core.TrackKind.Text or Core.TrackKind.Fade)).Reverse())
+        foreach (var track in timeline!.Tracks.Where(t => t.Kind == Core.TrackKind.Video).Concat(timeline.Tracks.Where(t => t.Kind is Core.TrackKind.Text or Core.TrackKind.Graphic)).Reverse())
         {
             Core.TimelineClip[] candidates = CaptureTransport && liveCaptureImages.ContainsKey(track.Id) && timeline.CaptureLayout(track) is { } layout
                 ? [layout]

@@ -236,6 +236,8 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
 		InvalidateVisual();
 	}
 
+	public bool IsSelectingLightRegion => lightRegionSelection is not null;
+
 	private bool CanEditLight(TimelineClip clip) =>
 		lightRegionSelection == clip.Id && IsPreviewEditingEnabled(clip) && clip.Appearance?.LocalLight is not null;
 
@@ -282,6 +284,12 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
 
 	internal (long Bytes, long Limit, int Count) FrameCacheUsage =>
 		(pausedCache.Bytes, pausedCache.Limit, pausedCache.Count);
+	/// <summary>Empties the frame buffer at once. The frames on screen are bitmaps of their own and stay.</summary>
+	internal void ClearFrameCache()
+	{
+		StopSeekWarmup();
+		pausedCache.Clear();
+	}
 	internal bool HasPausedFrame(Guid clip) => pausedFrames.ContainsKey(clip);
 	internal double? PausedFrameTime(Guid clip) =>
 		pausedFrames.TryGetValue(clip, out var value) ? value.Time : null;
@@ -416,7 +424,7 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
 			// meanwhile; a stale result is neither cached nor shown.
 			if (request != generation || !videos.Any(c => c.Id == clip.Id && c.Source.FilePath == source.FilePath)) return;
 			// Only newly decoded frames are stored; a cache hit is not stored again.
-			if (cached is null && decoded is not null) pausedCache.Store(key, decoded);
+			if (cached is null && decoded is not null) pausedCache.Add(key, decoded);
 			var frame = cached ?? pausedCache.Get(key);
 			if (frame is not null) pausedFrames[clip.Id] = new PausedFrame(source.FilePath, time, height, frame, key);
 		}));
@@ -436,7 +444,7 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
 				try { TrimSeekReaders(true); }
 				finally { frameGate.Release(); }
 			long before = pausedCache.Bytes;
-			pausedCache.RefreshBudget(allowGrowth: true);
+			pausedCache.RefreshBudget(force: true);
 			// A forced collection runs only when the budget refresh released at least 128 MiB, so
 			// small trims do not pay for a full blocking GC.
 			if (before - pausedCache.Bytes < 128 * 1024 * 1024) return;

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -100,17 +101,17 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
             textShaders.Clear();
             hdrShaders.Clear();
             retainedSceneKey = stateKey;
-            // Background and media tracks are stacked first and overlay, subtitle and graphic
+            // Video tracks are stacked first and text, subtitle and graphic
             // tracks come after them. This way the later tracks are always painted on top,
             // whatever their order in the timeline.
-            foreach (var track in timeline.Tracks.Where(t => t.Kind is TrackKind.Background or TrackKind.Media).Concat(timeline.Tracks.Where(t => t.Kind is TrackKind.Overlay or TrackKind.Subtitle or TrackKind.Graphic)))
+            foreach (var track in timeline.Tracks.Where(t => t.Kind is TrackKind.Video).Concat(timeline.Tracks.Where(t => t.Kind is TrackKind.Text or TrackKind.Subtitle or TrackKind.Graphic)))
             {
                 var canvas = new DrawingVisual();
                 // The transparent full-frame rectangle gives the visual fixed bounds that cover
                 // the whole frame. Without it, effects and clips would be measured only on the
                 // drawn content.
                 using (var brush = canvas.RenderOpen()) brush.DrawRectangle(Brushes.Transparent, null, new Rect(0, 0, size.Width, size.Height));
-                foreach (var clip in track.Clips.Where(c => c.EnabledVideo).OrderBy(c => c.Start))
+                foreach (var clip in track.Clips.Where(c => c.IsEnabled && !c.AudioOnly).OrderBy(c => c.Start))
                 {
                     var displayed = contents.GetValueOrDefault(clip.Id, clip);
                     var child = new DrawingVisual();
@@ -240,20 +241,21 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
         // The frame is scaled uniformly to fit the control and centred in it, which letterboxes
         // the result. The visual tree itself stays in frame pixels.
         var matrix = Matrix.Identity; matrix.Scale(scaleFactor, scaleFactor); matrix.Translate((ActualWidth - size.Width * scaleFactor) / 2, (ActualHeight - size.Height * scaleFactor) / 2); scene.Transform = new MatrixTransform(matrix);
+        ShowAssetSample();
         DrawCaptureFrames(size);
         foreach (var track in timeline.Tracks)
         {
-            var ordered = track.Clips.Where(clip => clip.EnabledVideo).OrderBy(clip => clip.Start).ToArray();
+            var ordered = track.Clips.Where(clip => clip.IsEnabled && !clip.AudioOnly).OrderBy(clip => clip.Start).ToArray();
             double total = 0;
             foreach (var clip in ordered)
             {
-                var weight = track.Kind == TrackKind.Overlay ? 1 : Weight(clip);
+                var weight = track.Kind == TrackKind.Text ? 1 : Weight(clip);
                 total += weight;
-                // On a background track with more than one clip, each clip's opacity is its weight
+                // On a video track with more than one clip, each clip's opacity is its weight
                 // divided by the running total of weights. For example, weights 1 and 1 give the
-                // first clip 1 and the second 0.5, which cross-fades them. Overlay tracks always
+                // first clip 1 and the second 0.5, which cross-fades them. Text tracks always
                 // use weight 1.
-                cueVisuals[clip.Id].Opacity = (clip.Appearance?.Opacity ?? 1) * (track.Kind == TrackKind.Background && ordered.Length > 1 ? (total > 0 ? weight / total : 0) : weight);
+                cueVisuals[clip.Id].Opacity = (clip.Appearance?.Opacity ?? 1) * (track.Kind == TrackKind.Video && ordered.Length > 1 ? (total > 0 ? weight / total : 0) : weight);
             }
         }
         foreach (var clip in active.Where(static c => c.Kind == MediaKind.Text))
@@ -299,6 +301,18 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
             else new TextOverlay(clip.TextOverride ?? clip.Cue!.Text, SubtitleAppearance.Read(clip, true), canvas.Width, canvas.Height, length).Draw(drawing);
             return child;
         }
+    }
+    /// <summary>
+    /// Reads the frame at <paramref name="time"/> through the shared reader of the source. Every frame
+    /// the reader passes on the way is retained in the paused-frame cache, and the reader stays open
+    /// for the warmup that reads on from there.
+    /// </summary>
+    async Task<PreviewPreload.Frame> ReadSeekFrameAsync(MediaAsset source, PausedFrameCache.Key key, double time, CancellationToken token)
+    {
+        var state = ReaderFor(source, key);
+        await state.Gate.WaitAsync(token);
+        try { return await state.Reader.ReadAsync(time, (frame, previous) => RetainSeekFrame(state, frame, previous), token); }
+        finally { state.Gate.Release(); }
     }
     SeekReaderState ReaderFor(MediaAsset source, PausedFrameCache.Key key)
     {

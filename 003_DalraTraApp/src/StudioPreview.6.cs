@@ -114,7 +114,7 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
             cancel.Dispose();
         }
     }
-    internal async Task ClearFrameMemoryAsync()
+    internal async Task ClearFrameCacheAsync()
     {
         // The frames on screen are copied first because the release empties pausedFrames, and they
         // are put back afterwards so the preview does not go blank.
@@ -161,14 +161,19 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
         => c.Appearance?.HdrLight is not null || c.Appearance?.LocalLight?.Animation is not null ||
             LyricsTiming.Enabled(c) || TextAnimation.Enabled(c) ||
             GraphicMotion.Animated(c.Appearance?.Graphic) ||
-            c.StyleOverride?.Fill?.Mode == TextFillMode.SpectrumBottom ||
-            c.Appearance?.Graphic?.TextStyle?.Fill?.Mode == TextFillMode.SpectrumBottom ||
+            c.StyleOverride?.Fill?.Mode == TextFillMode.Shader ||
+            c.Appearance?.Graphic?.TextStyle?.Fill?.Mode == TextFillMode.Shader ||
             envelopes[c.Id].Item1.Kind == TrackKind.Audio || Weight(c) < 0.9999;
     private bool FitsPreloadBudget(long bytes, long? maximumBytes)
         => pausedCache.CanPreload(bytes) &&
            !(bytes > Math.Min(pausedCache.Limit, maximumBytes ?? long.MaxValue) - pausedCache.Bytes);
-    private PreloadResult PreloadOutcome(bool full, bool cancelled, int skipped, int decoded)
-        => new(full, cancelled, pausedCache.Count, pausedCache.Bytes, skipped, decoded);
+    /// <summary>A maximum only capped the cache for this preload, so the automatic budget returns when
+    /// it ends.</summary>
+    private PreloadResult PreloadOutcome(bool full, bool cancelled, long? maximumBytes, int skipped, int decoded)
+    {
+        if (maximumBytes is not null) pausedCache.RefreshBudget(true);
+        return new(full, cancelled, pausedCache.Count, pausedCache.Bytes, skipped, decoded);
+    }
     internal sealed record PreloadProgress(int Frames, long Bytes, long Limit, string Source, bool Gpu);
     internal sealed record PreloadResult(bool Full, bool Cancelled, int Frames, long Bytes, int Skipped, int DecodedFrames);
     private sealed record PausedFrame(string Path, double Time, int Height, BitmapSource Image, PausedFrameCache.Key Key);

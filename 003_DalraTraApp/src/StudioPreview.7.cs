@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.IO;
 using System.Windows;
 using DalraTra.Core;
 
@@ -7,6 +8,25 @@ namespace DalraTra.App;
 public sealed partial class StudioPreview : FrameworkElement, IDisposable
 {
     private sealed partial record SeekReaderState;
+
+    /// <summary>
+    /// Preloads the frames from <paramref name="from"/> to <paramref name="to"/> seconds around the
+    /// playhead for the preview-buffer dialog. The plan reaches equally far either side, so the wider
+    /// side decides. Progress carries the buffer's fill in percent and a status line; a stop ends in
+    /// an OperationCanceledException.
+    /// </summary>
+    internal async Task PreloadRegionAsync(double from, double to, CancellationToken token, IProgress<(double, string)> progress)
+    {
+        static double Percent(long bytes, long limit) => limit > 0 ? Math.Min(100, 100d * bytes / limit) : 0;
+        static string Size(long bytes) => (bytes / 1048576d).ToString("0.#", System.Globalization.CultureInfo.CurrentCulture) + " MiB";
+        var result = await PreloadAsync(Math.Max(Math.Max(-from, to), 0), null, null, p => progress.Report((Percent(p.Bytes, p.Limit),
+            UiStrings.T($"{p.Frames:N0} Bilder · {Size(p.Bytes)} · {p.Source} · {(p.Gpu ? "GPU" : "CPU")}", $"{p.Frames:N0} frames · {Size(p.Bytes)} · {p.Source} · {(p.Gpu ? "GPU" : "CPU")}"))), token);
+        if (result.Cancelled) throw new OperationCanceledException(token);
+        var skipped = result.Skipped > 0 ? UiStrings.T($" · {result.Skipped} Quelle(n) ohne Bildgröße übersprungen", $" · {result.Skipped} source(s) without frame size skipped") : "";
+        progress.Report((Percent(result.Bytes, pausedCache.Limit), (result.Full
+            ? UiStrings.T($"Vorgeladen: {result.Frames:N0} Bilder · {Size(result.Bytes)}", $"Preloaded: {result.Frames:N0} frames · {Size(result.Bytes)}")
+            : UiStrings.T($"Bildpuffer voll: {result.Frames:N0} Bilder · {Size(result.Bytes)}", $"Frame buffer full: {result.Frames:N0} frames · {Size(result.Bytes)}")) + skipped));
+    }
 
     internal async Task<PreloadResult> PreloadAsync(double? windowSeconds, long? maximumBytes, bool? forceGpu,
         Action<PreloadProgress> report, CancellationToken token)
@@ -52,7 +72,7 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
                 // Reserves the size of one frame at 4 bytes per pixel before decoding; 1920×1080
                 // gives 8,294,400 bytes. If the budget cannot take it, the run ends as out of
                 // budget.
-                if (!ReservePreloadBytes((long)placeholder.Width * placeholder.Height * 4L, maximumBytes))
+                if (!FitsPreloadBudget((long)placeholder.Width * placeholder.Height * 4L, maximumBytes))
                     return PreloadOutcome(false, false, maximumBytes, skipped, decoded);
                 bool gpu = StreamingVideoPreview.CanUseGpu(source) &&
                     (forceGpu ?? (await PreviewVideoEncoding.Availability(work.Token)).Available);
@@ -68,10 +88,9 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
                         {
                             work.Token.ThrowIfCancellationRequested();
                             decoded++;
-                            var key = identity;
-                            key.Time = PausedFrameCache.SourceTime(source, frame.Time);
+                            var key = identity with { Time = PausedFrameCache.SourceTime(source, frame.Time) };
                             if (!pausedCache.Contains(key) &&
-                                !(ReservePreloadBytes(frame.Pixels.Length, maximumBytes) &&
+                                !(FitsPreloadBudget(frame.Pixels.Length, maximumBytes) &&
                                   pausedCache.AddPreloaded(key, frame.Pixels, frame.Width, frame.Height,
                                       source.Capture is null ? previous : null)))
                                 return PreloadOutcome(false, false, maximumBytes, skipped, decoded);

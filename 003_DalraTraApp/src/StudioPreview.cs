@@ -47,7 +47,7 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
     internal BitmapSource? AnimationSample(TimelineClip clip)
     {
         if (timeline is null || !cueVisuals.TryGetValue(clip.Id, out var visual)) return null;
-        var rendered = VideoExport.FrameSize(timeline);
+        var rendered = VideoExport.FrameSize(timeline, VideoAspectRatio.Auto);
         // Fits the project frame inside 720×480 while keeping its aspect ratio; a 1920×1080
         // project gives scale 0.375 and a 720×405 sample.
         var scale = Math.Min(720d / rendered.Width, 480d / rendered.Height);
@@ -185,7 +185,7 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
     public bool Muted { get; private set; } = false;
     public int PreviewHeight { get; private set; } = 0;
     public VideoFrameSize ProjectCanvas => timeline is null
-        ? new VideoFrameSize(1920, 1080) : VideoExport.FrameSize(timeline);
+        ? new VideoFrameSize(1920, 1080) : VideoExport.FrameSize(timeline, VideoAspectRatio.Auto);
     public bool IsPlaying { get; private set; }
     public double Position => clock.Position;
     internal IReadOnlyDictionary<Guid, PreviewPlayer> PlaybackPlayers => players;
@@ -208,6 +208,14 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
     internal void ReleasePlayers()
     { Pause(); StopPausedFrames(); CloseSeekReaders(); foreach (var player in players.Values) player.Close(); players.Clear(); playerSources.Clear(); sceneRevision++; InvalidateVisual(); }
     public Guid? PreparingClipId { get; private set; }
+    /// <summary>A frame or playback request is still being prepared.</summary>
+    internal bool Preparing => preparing;
+    private PausedVideoSeek PausedVideoSeek { get; }
+
+    /// <summary>File names are shown in notices; control and format characters, such as bidirectional
+    /// overrides, are dropped so a name cannot reorder or break the message.</summary>
+    private static string CleanText(string? text) =>
+        string.Concat((text ?? "").Where(c => !char.IsControl(c) && char.GetUnicodeCategory(c) != UnicodeCategory.Format)).Trim();
 
     public TimelineClip? CancelCurrentPreparation()
     {
@@ -281,11 +289,11 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
                 // If the prepared file will not open, it is rebuilt through the fuller preparation
                 // path and opened once more; a second failure propagates. Cancellation is excluded
                 // so a user abort does not trigger a rebuild.
-                try { mediaPlayer = await OpenPlayer(path, video: true, token); }
+                try { mediaPlayer = await OpenPlayer(path, hasVideo: true, token); }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     path = mediaHeight == 0 ? await MediaPreviewProxy.PrepareOriginalVideoAsync(source, token, ProgressFor(clip, request, UiStrings.T("Originalvorschau wird vorbereitet", "Preparing original preview")), null, true) : await MediaPreviewProxy.PrepareAsync(source, token, ProgressFor(clip, request, UiStrings.T("Temporäre Vorschau wird vorbereitet", "Preparing temporary preview")));
-                    mediaPlayer = await OpenPlayer(path, video: true, token);
+                    mediaPlayer = await OpenPlayer(path, hasVideo: true, token);
                 }
                 player = new PreviewPlayer(mediaPlayer, clip.PlaybackRate);
             }
@@ -298,7 +306,7 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
         // Failures are marshalled to the UI thread and ignored unless this player still belongs to
         // the current generation and is among the playing players, so a late error from a replaced
         // player cannot pause newer playback.
-        player.Failed += _ => Dispatcher.Invoke(() => { if (disposed || request != generation || !playingPlayers.Contains(clip.Id)) return; Pause(); var error = player.LastError; Notice?.Invoke(UiStrings.MediaPlaybackFailed((CleanText(clip.Source.FileName) is { Length: > 0 } ? CleanText(clip.Source.FileName) : System.IO.Path.GetFileName(clip.Source.FilePath)) + "\n\n" + error + "\n" + (clip.Source.IsOffline ? UiStrings.T("Quelle derzeit nicht erreichbar. Indem du auf Verschieben klickst, kannst du also auch alle von ihr abhängigen Proxy-, Analyse-, Cache- und Dichteelemente mitnehmen. Dieser Vorgang kopiert nur Daten, die auf deinem Computer bereits vorhanden sind.", "Source is currently unreachable. Moving it will therefore also move all dependent proxy, analysis, cache and density elements. This process only copies data already available on your computer.") : UiStrings.T("Öffne den Proxy-Ordner im Source Inspector und entferne ihn oder räume den Medien-Cache auf, wenn die Vorschau weiterhin zurückgewiesen wird.", "Open the proxy folder in Source Inspector and remove it, or clean Media Cache, if playback is still rejected.")) + "\n[DIAG " + DateTimeOffset.UtcNow.ToString("O") + "] player mp4 state=" + player.Failure + " duration=" + player.NaturalDuration + " position=" + player.Position)); });
+        player.Failed += _ => Dispatcher.Invoke(() => { if (disposed || request != generation || !playingPlayers.Contains(clip.Id)) return; Pause(); var error = player.LastError; Notice?.Invoke(UiStrings.MediaPlaybackFailed((CleanText(clip.Source.LibrarySound?.FileName) is { Length: > 0 } ? CleanText(clip.Source.LibrarySound?.FileName) : System.IO.Path.GetFileName(clip.Source.FilePath)) + "\n\n" + error + "\n" + (clip.Source.IsOffline ? UiStrings.T("Quelle derzeit nicht erreichbar. Indem du auf Verschieben klickst, kannst du also auch alle von ihr abhängigen Proxy-, Analyse-, Cache- und Dichteelemente mitnehmen. Dieser Vorgang kopiert nur Daten, die auf deinem Computer bereits vorhanden sind.", "Source is currently unreachable. Moving it will therefore also move all dependent proxy, analysis, cache and density elements. This process only copies data already available on your computer.") : UiStrings.T("Öffne den Proxy-Ordner im Source Inspector und entferne ihn oder räume den Medien-Cache auf, wenn die Vorschau weiterhin zurückgewiesen wird.", "Open the proxy folder in Source Inspector and remove it, or clean Media Cache, if playback is still rejected.")) + "\n[DIAG " + DateTimeOffset.UtcNow.ToString("O") + "] player mp4 state=" + player.Failure + " duration=" + player.NaturalDuration + " position=" + player.Position)); });
         return player;
     }
 
@@ -344,6 +352,7 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
     public StudioPreview()
     {
         AddVisualChild(editOverlay);
+        PausedVideoSeek = new PausedVideoSeek(ReadSeekFrameAsync, pausedDecoders);
         Focusable = true;
         InitializeFrameMemory();
         visibilityClock.Tick += (_, _) => Tick();

@@ -76,7 +76,7 @@ public sealed class TextDesignView : FrameworkElement
             (ActualWidth - bounds.Width * scaleToPreview) / 2 - bounds.X * scaleToPreview,
             (ActualHeight - bounds.Height * scaleToPreview) / 2 - bounds.Y * scaleToPreview));
         dc.PushTransform(new ScaleTransform(scaleToPreview, scaleToPreview));
-        if (CueAppearance.Fill?.Mode == TextFillMode.ShaderAudioReactive)
+        if (CueAppearance.Fill?.Mode == TextFillMode.Shader)
         {
             // Shader fills need their visual built and advanced to ShaderTime before drawing; the
             // plain path draws directly.

@@ -34,7 +34,7 @@ public sealed class TextOverlay
         TextFillPainter.Letters(text,value,style);
         youtubeBox=style.YouTubeBox;
         if (youtubeBox) text.LineHeight=style.Size*unit*1.25;
-        if (style.Karaoke?.Mode is KaraokeMode.VerticalFill or KaraokeMode.LetterByLetter) text.LineHeight=style.Size*unit*1.6;
+        if (style.Karaoke?.Mode is KaraokeMode.Under or KaraokeMode.FillUnder) text.LineHeight=style.Size*unit*1.6;
         // Caption text wraps, so the drawable box follows the rendered lines.
         var width=Math.Min(text.MaxTextWidth,text.Width);
         var height=text.Height;
@@ -123,9 +123,9 @@ public sealed class TextOverlay
         {var cell=partText.Substring(offsets[i],offsets[i+1]-offsets[i]);
             // Line-break clusters have no ink to fill and would only skew the width weights.
             if(cell.Contains('\n')||cell.Contains('\r'))continue;
-            // Whitespace cells are kept only in WordByWord mode, where the boxed highlight covers
+            // Whitespace cells are kept only in Background mode, where the boxed highlight covers
             // the gap between words. Other modes skip them so spaces take no share of the fill.
-            if(string.IsNullOrWhiteSpace(cell)&&karaoke.Mode!=KaraokeMode.WordByWord)continue;
+            if(string.IsNullOrWhiteSpace(cell)&&karaoke.Mode!=KaraokeMode.Background)continue;
             var ink=text.BuildHighlightGeometry(Origin,part.Offset+offsets[i],offsets[i+1]-offsets[i]);
             if(ink is not null && !ink.Bounds.IsEmpty && ink.Bounds.Width>0)source.Add((ink,ink.Bounds));
             }
@@ -139,10 +139,10 @@ public sealed class TextOverlay
         var active=ColorBrush(karaoke.ActiveColor,Brushes.Orange);
         var sung=ColorBrush(karaoke.SungColor,Brushes.Cyan);
         if(background)DrawBackground(dc);
-            var boxed=karaoke.Mode==KaraokeMode.WordByWord;
-            var vertical=karaoke.Mode is KaraokeMode.VerticalFill or KaraokeMode.LetterByLetter;
-            var clipped=karaoke.Mode is KaraokeMode.Wipe or KaraokeMode.LetterByLetter;
-            if(karaoke.Mode is KaraokeMode.VerticalFill or KaraokeMode.HighlightBar or KaraokeMode.WordByWord or KaraokeMode.LetterByLetter)
+            var boxed=karaoke.Mode==KaraokeMode.Background;
+            var vertical=karaoke.Mode is KaraokeMode.Under or KaraokeMode.FillUnder;
+            var clipped=karaoke.Mode is KaraokeMode.Fill or KaraokeMode.FillUnder;
+            if(karaoke.Mode is KaraokeMode.Under or KaraokeMode.Through or KaraokeMode.Background or KaraokeMode.FillUnder)
         {
             // Cell highlights sit behind the caption inks.
             foreach(var cell in karaokeCells!)
@@ -160,7 +160,7 @@ public sealed class TextOverlay
             // boxed mode. Active and sung cells are then painted over it, clipped to each cell's
             // ink.
             dc.DrawGeometry(boxed?ColorBrush(style.Color,Brushes.White):pending,null,lettering);
-            // In WordByWord mode the letters sit on a filled box, so their colour is chosen to
+            // In Background mode the letters sit on a filled box, so their colour is chosen to
             // contrast with the box colour instead of matching it.
             var overlayInk=boxed?ContrastingInk(active):active;
             var overlaySung=boxed?ContrastingInk(sung):sung;
@@ -170,7 +170,7 @@ public sealed class TextOverlay
             if(!frame.Active&&!frame.Sung)continue;
             var progress=Math.Clamp((frame.Progress-cell.start)/cell.weight,0,1);
             dc.PushClip(cell.ink);
-            // Wipe, LetterByLetter and boxed modes reveal the sung colour left to right by the
+            // Fill, FillUnder and boxed modes reveal the sung colour left to right by the
             // cell's progress. The other modes recolour the whole cell at once.
             if(clipped||boxed)dc.PushClip(new RectangleGeometry(new(cell.bounds.X,cell.bounds.Y,cell.bounds.Width*progress,cell.bounds.Height)));
             dc.DrawGeometry(frame.Sung?overlaySung:overlayInk,null,lettering);
@@ -188,7 +188,7 @@ public sealed class TextOverlay
     internal DrawingVisual CreateVisual(int width,int height,out TextInkShader shader)
         =>TextInkVisual.Compose(dc=>DrawBackground(dc),DrawInk,style,Bounds,width,height,out shader);
     internal IReadOnlyList<TextAnimationPaint> PrepareTimedPaint(IReadOnlyList<LyricsSpan> parts,TextAnimation animation)
-    {if(animation.Kind is not(TextAnimationKind.Glow or TextAnimationKind.VerticalLightBar or TextAnimationKind.Fade))throw new
+    {if(animation.Kind is not(TextAnimationKind.Glow or TextAnimationKind.Color or TextAnimationKind.Reveal))throw new
             NotSupportedException("Moving glyphs need their vector rasterizer.");
             var layers=new List<TextAnimationPaint>();
             var background=Snapshot(dc=>DrawBackground(dc,false));
@@ -206,14 +206,14 @@ public sealed class TextOverlay
                             dc.DrawGeometry(null,new Pen(ColorBrush(animation.Color,Brushes.Orange),Math.Max(1,10*unit*animation.Strength)),lettering);
                     dc.Pop();}
                     dc.DrawDrawing(baseInk);
-                    if(active&&animation.Kind==TextAnimationKind.VerticalLightBar){dc.PushOpacity(animation.Strength);
+                    if(active&&animation.Kind==TextAnimationKind.Color){dc.PushOpacity(animation.Strength);
                         dc.DrawGeometry(ColorBrush(animation.Color,Brushes.Orange),null,lettering);dc.Pop();}
                         dc.Pop();
                     });
                 // Fade layers carry no active variant and are faded by the consumer instead. The
                 // other effects supply an active glyph to swap in.
-                layers.Add(new(Glyph(false),cell.span,animation.Kind==TextAnimationKind.Fade,
-                    animation.Kind==TextAnimationKind.Fade?null:Glyph(true)));
+                layers.Add(new(Glyph(false),cell.span,animation.Kind==TextAnimationKind.Reveal,
+                    animation.Kind==TextAnimationKind.Reveal?null:Glyph(true)));
             }
             return layers;
     }
@@ -235,14 +235,14 @@ public sealed class TextOverlay
             var motion=frame.Active?Math.Sin(Math.PI*frame.Progress):0;var scale=1.0;
             double x=0,y=0;var opacity=1.0;var strength=animation.Strength;
             var box=cell.bounds;var anchor=new Point(box.X+box.Width/2,box.Y+box.Height/2);
-            if(animation.Kind is TextAnimationKind.Move or TextAnimationKind.Pulse)
-                scale=1+motion*strength*(animation.Kind==TextAnimationKind.Move?.8:.35);
-            if(animation.Kind==TextAnimationKind.MoveRandom)
+            if(animation.Kind is TextAnimationKind.Pop or TextAnimationKind.Scale)
+                scale=1+motion*strength*(animation.Kind==TextAnimationKind.Pop?.8:.35);
+            if(animation.Kind==TextAnimationKind.Shake)
             {
                 x=Math.Sin(frame.Progress*Math.PI*8)*motion*strength*12*unit;
                 y=Math.Cos(frame.Progress*Math.PI*6)*motion*strength*6*unit;
             }
-            if(animation.Kind==TextAnimationKind.Fade) opacity=frame.Sung?1:frame.Active?frame.Progress:0;
+            if(animation.Kind==TextAnimationKind.Reveal) opacity=frame.Sung?1:frame.Active?frame.Progress:0;
                 // The pushes must match the four Pops at the end: translate, scale, opacity, clip.
                 // Glow and bar blocks balance their own pushes.
                 dc.PushTransform(new TranslateTransform(x,y));dc.PushTransform(new ScaleTransform(scale,scale,anchor.X,anchor.Y));
@@ -252,7 +252,7 @@ public sealed class TextOverlay
             dc.DrawGeometry(null,new Pen(ColorBrush(animation.Color,Brushes.Orange),Math.Max(1,10*unit*strength)),lettering);
         dc.Pop();}
         dc.DrawDrawing(ink);
-        if(animation.Kind==TextAnimationKind.VerticalLightBar&&motion>0)
+        if(animation.Kind==TextAnimationKind.Color&&motion>0)
         {lettering??=text.BuildGeometry(Origin);
             dc.PushOpacity(motion*strength);dc.DrawGeometry(ColorBrush(animation.Color,Brushes.Orange),null,lettering);dc.Pop();}
             dc.Pop();dc.Pop();dc.Pop();dc.Pop();

@@ -40,7 +40,7 @@ internal static class TextFillPainter
 
     internal static void Letters(FormattedText text, string value, CueStyle style)
     {
-        if (style.Fill is not { Mode: TextFillMode.PerLetterColor, Letters: { } colors }) return;
+        if (style.Fill is not { Mode: TextFillMode.Letters, Letters: { } colors }) return;
         // Indices are text elements, not UTF-16 units, so a surrogate pair or base plus combining
         // mark takes one colour. Out-of-range indices are skipped.
         var boundaries = StringInfo.ParseCombiningCharacters(value);

@@ -216,7 +216,7 @@ public partial class TimelineView
 
     void DrawFadeHandles(TimelineClip clip, TimelineTrack track, int row)
     {
-        var noFades = track.Kind == TrackKind.Title || clip.Appearance?.Effect?.Kind is EffectKind.MetadataSwap;
+        var noFades = track.Kind == TrackKind.Subtitle || clip.Appearance?.Effect?.Kind is EffectKind.MetadataSwap;
         if (noFades) return;
         var effect = clip.Appearance?.Effect is not null;
         var width = Math.Max(18, clip.Duration * pixelsPerSecond);
@@ -1342,6 +1342,8 @@ public partial class TimelineView
     }
 
     public IReadOnlyCollection<TimelineClip> Selection => selected;
+    /// <summary>Every clip of the attached timeline; empty before one is attached.</summary>
+    public IReadOnlyList<TimelineClip> Clips => timeline?.AllClips ?? [];
 
     public void RevealClip(TimelineClip clip)
     {
@@ -1381,6 +1383,8 @@ public partial class TimelineView
 
     public double Playhead { get; private set; }
     public int ActiveRow { get; private set; }
+    /// <summary>The track of the active row, where new material from the libraries goes.</summary>
+    public TimelineTrack? TargetTrack => timeline is { } project && ActiveRow >= 0 && ActiveRow < project.Tracks.Count ? project.Tracks[ActiveRow] : null;
     public event Action<double>? SeekRequested;
     public event Action? ViewChanged;
 
@@ -1510,7 +1514,7 @@ public partial class TimelineView
     internal void SelectCueAt(TimelineClip clip, bool ctrl, bool shift, double clickedTime, bool seek = true)
     {
         SelectCueForPointer(clip, ctrl, shift);
-        if (seek && StudioPointerBindings.CueAction(ctrl, shift) == CuePointerAction.SelectAndSeek)
+        if (seek && StudioPointerBindings.CueAction(ctrl, shift) == CuePointerAction.Seek)
             SetPlayhead(clickedTime, true);
         SelectedMedia?.Invoke(clip.Source);
         UpdateSelectionVisuals();
@@ -1535,13 +1539,13 @@ public partial class TimelineView
             if (!selected.Add(clip)) selected.Remove(clip);
             anchorClip = clip;
         }
-        else if (action == CuePointerAction.SelectAndSeek || !selected.Contains(clip))
+        else if (action == CuePointerAction.Seek || !selected.Contains(clip))
         {
             selected.Clear();
             selected.Add(clip);
             anchorClip = clip;
         }
-        if (action is CuePointerAction.Select or CuePointerAction.SelectAndSeek) anchorClip = clip;
+        if (action is CuePointerAction.Select or CuePointerAction.Seek) anchorClip = clip;
         selectedClip = selected.Contains(clip) ? clip : selected.FirstOrDefault();
         ActiveRow = timeline.RowOf(clip);
         UpdateSelectionVisuals();

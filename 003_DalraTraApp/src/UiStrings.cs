@@ -49,6 +49,9 @@ public static class UiStrings
     /// </summary>
     public static string T(string de, string en) => English ? en : de;
 
+    /// <summary>The notice of a preview player that failed; the detail names the file and the cause.</summary>
+    public static string MediaPlaybackFailed(string detail) => T("Wiedergabe fehlgeschlagen: ", "Playback failed: ") + detail;
+
     /// <summary>
     /// Needs a running Application, since Application.Current is used directly. Call it on the UI
     /// thread, because it writes to the shared resource dictionary.

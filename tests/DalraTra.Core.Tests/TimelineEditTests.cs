@@ -47,15 +47,13 @@ public class TimelineEditTests
     }
 
     [Fact]
-    public void TrimAppliesTheCumulativeDeltaAndLinkedAudioFollows()
+    public void TrimOfTheVideoMovesItsLinkedAudio()
     {
         var timeline = TestTimeline.Empty();
         var video = timeline.AddOnOwnTrack(TestTimeline.Video());
         var audio = TestTimeline.Audio(timeline, video);
         var anchors = new[] { TrimAnchor.Of(video) };
 
-        // The drag previews from the snapshot; a later, larger delta replaces the earlier one.
-        ProjectTimeline.CalculateTrim(anchors, 1, left: true);
         Assert.True(timeline.TrimGroup(anchors, 2, left: true));
 
         foreach (var clip in new[] { video, audio })

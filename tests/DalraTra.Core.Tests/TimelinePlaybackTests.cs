@@ -13,6 +13,8 @@ internal static class TestFfmpeg
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEndAsync();
         var errors = process.StandardError.ReadToEnd();
+        // A stuck run fails the test instead of holding up the suite.
+        if (!process.WaitForExit(TimeSpan.FromMinutes(2))) process.Kill(true);
         process.WaitForExit();
         output.Wait();
         return (process.ExitCode, errors);
@@ -21,7 +23,7 @@ internal static class TestFfmpeg
     /// <summary>Runs a filter graph with one input label [0:a] or [0:v] on a short generated source.</summary>
     public static void AssertFilterRuns(string graph, string output, bool video = false)
     {
-        var (code, errors) = Run("-f", "lavfi", "-i", video ? "testsrc2=size=320x180:rate=25:duration=0.4" : "sine=frequency=440:duration=0.5",
+        var (code, errors) = Run("-f", "lavfi", "-i", video ? "testsrc2=size=160x90:rate=25:duration=0.2" : "sine=frequency=440:duration=0.5",
             "-filter_complex", graph, "-map", "[" + output + "]", "-f", "null", "-");
         Assert.True(code == 0, graph + "\n" + errors[Math.Max(0, errors.Length - 1500)..]);
     }
@@ -62,7 +64,7 @@ public class TimelinePlaybackTests
         Assert.True(video.IsReversed);
         Assert.Null(still.Appearance);
         Assert.Equal((.5, 1.0), (audio.Appearance!.Playback!.Echo, audio.PlaybackRate));
-        Assert.Null(video.Appearance!.Playback!.Echo is 0 ? null : "echo");
+        Assert.Equal(0, video.Appearance!.Playback!.Echo);
     }
 
     /// <summary>The audio chain of one clip, with every effect on, runs in FFmpeg.</summary>

@@ -8,7 +8,7 @@ using SharpGen.Runtime;
 using Vortice.D3DCompiler;
 using Vortice.Direct3D;
 
-static class GpuShaderCompiler {
+static class Direct3D11ShaderCompiler {
   internal static unsafe byte[] Compile(string source, string profile, ShaderFlags flags = ShaderFlags.None) {
     byte[] sourceBytes = Encoding.UTF8.GetBytes(source);
     Blob? shaderCode = null;
