@@ -30,14 +30,13 @@ public sealed class CaptureCommandTests : IDisposable
     (CaptureOptions, CaptureFiles) Scenario(string name)
     {
         var id = Guid.NewGuid();
-        var hdr = new CaptureVideoSettings(ColorMode: name == "hdr-original" ? CaptureColorMode.PreserveHdr : CaptureColorMode.HdrToSdr);
+        var hdr = new CaptureVideoSettings(ColorMode: CaptureColorMode.PreserveHdr);
         switch (name)
         {
             case "display": return Window(new(id, CaptureInputKind.Monitor, "Bildschirm", "display1", Screen()));
             case "region": return Window(new(id, CaptureInputKind.Region, "Bereich", "display1", Screen(100, 50, region: true)));
             case "window": return Window(new(id, CaptureInputKind.Window, "Fenster", "window", Screen(100, 50, window: 4242)));
-            case "hdr-original":
-            case "hdr-to-sdr": return Window(new(id, CaptureInputKind.Monitor, "HDR", "display1", Screen(graphics: true), VideoSettings: hdr));
+            case "hdr-original": return Window(new(id, CaptureInputKind.Monitor, "HDR", "display1", Screen(graphics: true), VideoSettings: hdr));
             default:
                 var files = new CaptureRegistry(Path.Combine(folder, "captures.json"))
                     .Reserve(Path.Combine(folder, "rec"), "Test", camera: true, microphone: true, Path.Combine(folder, "preview"), 540);
@@ -75,7 +74,6 @@ public sealed class CaptureCommandTests : IDisposable
     [InlineData("window", "-offset_x 0|-offset_y 0|-i hwnd=4242")]
     [InlineData("camera", "-f dshow|-video_size 320x180|-pixel_format yuyv422|-i video=USB Kamera:audio=Mikrofon (USB)")]
     [InlineData("hdr-original", "-f lavfi|-tag:v hvc1|-color_trc smpte2084")]
-    [InlineData("hdr-to-sdr", "-f lavfi", Skip = "FFmpeg 5.1 here: zscale=p=bt709 fills no output transfer from its input (no path between colorspaces) and sidedata knows no DOVI_RPU_BUFFER")]
     public void CaptureCommandRecordsPlayableFilesWithStandInsForWindowsInputs(string scenario, string expected)
     {
         var (options, files) = Scenario(scenario);

@@ -39,7 +39,6 @@ public class EffectFilterTests
     [InlineData(EffectKind.Ripple, null, true)]
     [InlineData(EffectKind.RadialBlur, null, false)]
     [InlineData(EffectKind.Animation, "Pop In", false)]
-    [InlineData(EffectKind.Animation, "Draw / Reveal", false, Skip = "FFmpeg 5.1 here crashes (exit 139) in drawbox with replace=1 on rgba, even without sendcmd")]
     [InlineData(EffectKind.Animation, "Glow Pulse", true)]
     public void EffectFilterRunsInFfmpeg(EffectKind kind, string? variant, bool wide)
     {
