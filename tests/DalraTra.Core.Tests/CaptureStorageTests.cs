@@ -54,15 +54,22 @@ public sealed class CaptureStorageTests : IDisposable
             var files = registry.ReserveSources(storage.BufferFolder, "Konzert", [input], Path.Combine(root, "preview"), 540)[input.Id];
             storage.Track(files);
             await File.WriteAllBytesAsync(files.Microphone, Enumerable.Range(0, 100_000).Select(i => (byte)i).ToArray());
+            // The window's progress bar: a live take is moving, a closed one awaits confirmation,
+            // a copied one its release; only then is nothing active.
+            (CaptureStorageTransferPhase, int, bool) Shown() => (storage.Status.Phase, storage.Status.PercentComplete, storage.Status.Active);
+            Assert.Equal((CaptureStorageTransferPhase.Moving, 0, true), Shown());
             storage.CompleteFile(files.Microphone);
+            Assert.Equal((CaptureStorageTransferPhase.Confirming, 0, true), Shown());
             registry.Register(new MediaAsset(files.Microphone, MediaKind.Audio), files.Origin);
             // A second studio cannot take over a journal in use.
             Assert.ThrowsAny<IOException>(() => CaptureStorageBuffer.Open(storage.JournalPath));
 
             await storage.CopyPassAsync();
             var copied = Assert.Single(storage.Completed);
+            Assert.Equal((CaptureStorageTransferPhase.Finalizing, 100, true), Shown());
             Assert.True(registry.RelocateVerifiedCopy(copied.Source, copied.Target, copied.TargetModified));
             storage.Release(copied);
+            Assert.Equal((CaptureStorageTransferPhase.None, 100, false), Shown());
 
             Assert.Equal(Path.Combine(primary, Path.GetFileName(files.Microphone)), copied.Target);
             Assert.False(File.Exists(files.Microphone));

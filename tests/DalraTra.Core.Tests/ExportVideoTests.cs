@@ -46,9 +46,33 @@ public sealed class ExportVideoTests : IDisposable
         Assert.True(ExportMedia.PeakDb(output, 0.5, 1) > -30);
         var last = reports[^1];
         Assert.Equal((ExportStage.Finalizing, 120L, 120L, 1.0), (last.Stage, last.Frame, last.TotalFrames, last.Fraction));
+        // The progress display then shows the stage finishing at 100 %.
+        Assert.Equal((0.0, 100), (ExportMetrics.RemainingSeconds(last), ExportMetrics.RenderPercent(last)));
+        // The dialog's size range is rough (this easy picture encodes well below it); it promises
+        // only that the 192 kbit/s audio comes on top of the video's range.
+        var size = ExportMetrics.Estimate(timeline.End, options);
+        Assert.True(size.MinimumBytes > 192_000 * timeline.End / 8 && size.MaximumBytes > size.MinimumBytes);
         Assert.Contains("00:00:00,200 --> 00:00:01,800\nHallo", srt.ReplaceLineEndings("\n"));
         Assert.StartsWith("WEBVTT", vtt);
         Assert.Contains("00:00:00.200 --> 00:00:01.800", vtt);
+    }
+
+    /// <summary>
+    /// The export dialog's encoder check: libx264 (and x265 for 12-bit HDR) passes here, NVENC
+    /// needs an NVIDIA GPU this machine lacks, and a missing FFmpeg reads as unavailable. Every
+    /// preset's suggested quality passes the dialog's 1 to MaximumQualityValue check.
+    /// </summary>
+    [Fact]
+    public async Task EncoderCheckPassesX264AndNvencNeedsNvidiaHardware()
+    {
+        Assert.True((await ExportEncoding.ProbeAsync("ffmpeg", VideoEncoder.H264, default, false, 10)).Available);
+        Assert.True((await ExportEncoding.ProbeAsync("ffmpeg", VideoEncoder.H265, default, true, 12)).Available);
+        var nvenc = await ExportEncoding.ProbeAsync("ffmpeg", VideoEncoder.H264Nvidia, default, false, 10);
+        Assert.False(nvenc.Available);
+        Assert.NotEmpty(nvenc.Detail);
+        Assert.False((await ExportEncoding.ProbeAsync(Path.Combine(folder, "ffmpeg.exe"), VideoEncoder.H264, default, false, 10)).Available);
+        Assert.All(Enum.GetValues<VideoEncoder>(), encoder => Assert.All(Enumerable.Range(0, 5),
+            preset => Assert.InRange(ExportEncoding.SuggestedQuality(encoder, preset), 1, ExportEncoding.MaximumQualityValue(encoder))));
     }
 
     /// <summary>

@@ -11,8 +11,9 @@ public sealed class ProjectLifecycleTests : IDisposable
 
     /// <summary>
     /// The window's timeline starts as a fresh ProjectTimeline and adds tracks before anything is
-    /// restored; reset restores an empty project, and undo restores the state before it, after
-    /// which new tracks continue its numbering.
+    /// restored. Reset, as ResetProject does it, remembers Capture of the timeline and restores
+    /// Capture of a fresh one (which must pass validation); undo restores the remembered state
+    /// with its clips and cues, after which new tracks continue its numbering.
     /// </summary>
     [Fact]
     public void NewProjectStartsEmptyAndResetCanBeUndone()
@@ -29,11 +30,13 @@ public sealed class ProjectLifecycleTests : IDisposable
             Tracks = [new ProjectTrack(TrackKind.Video, "Video 3", [new ProjectClip(1, 2, 5, null, Guid.NewGuid())], Guid.NewGuid()), .. titled.Tracks],
         };
         timeline.Restore(saved);
-        timeline.Restore(new StudioProject(7, "Unbenanntes Projekt", [], []));
+        var remembered = timeline.Capture("Test", []);
+        timeline.Restore(new ProjectTimeline().Capture("Unbenanntes Projekt", []));
         Assert.Empty(timeline.Tracks);
-        timeline.Restore(saved);
+        timeline.Restore(remembered);
         Assert.Equal(saved.Tracks.Select(t => (t.Id, t.Clips.Single().Id, t.Clips.Single().Start)),
             timeline.Tracks.Select(t => (t.Id, t.Clips.Single().Id, t.Clips.Single().Start)));
+        Assert.Equal("Hallo", timeline.Tracks[1].Clips.Single().Cue?.Text);
         timeline.AddOnOwnTrack(image);
         Assert.Equal(["Video 3", "Video 4", "Text 1"], timeline.Tracks.Select(t => t.Name));
     }

@@ -62,11 +62,21 @@ public class TimelineTrackTests
     public void CollapsedTrackHidesItsEffectLaneAndRemovalTakesBoth()
     {
         var (timeline, video, effect) = VideoWithEffectLane();
+        var cue = timeline.AddGenerated(effect, 0, 2, AppearanceRules.Default with { Effect = new EffectSettings(EffectKind.Vignette) });
+        var still = timeline.Tracks[timeline.RowOf(timeline.AddOnOwnTrack(TestTimeline.Image()))];
 
         timeline.SetTrackCollapsed(video, true);
 
         Assert.Equal((32.0, 0.0), (timeline.DisplayHeight(video), timeline.DisplayHeight(effect)));
         Assert.Equal([video, effect], timeline.TrackRemovalScope(video).OrderBy(t => t.Kind));
+        Assert.Equal([cue, video.Clips.Single()], timeline.TrackRemovalClips(video));
+        // A track the running capture records stays; the reviewed removal takes the lane and its cue.
+        timeline.BeginCaptureSession();
+        var captured = timeline.AddCaptureSourceTrack(new CaptureInput(Guid.NewGuid(), CaptureInputKind.MediaTitle, "Titel", "window"));
+        Assert.False(timeline.RemoveTrackReviewed(captured));
+        Assert.True(timeline.RemoveTrackReviewed(video));
+        Assert.Equal([still, captured], timeline.Tracks.OrderBy(t => t.Kind));
+        Assert.False(timeline.RemoveTrackReviewed(video));
     }
 
     [Fact]
