@@ -7,7 +7,7 @@ public sealed class PreviewCacheFiles(string folder)
     /// Only cache names this pattern matches are counted or deleted, so other files in the folder
     /// are left alone.
     /// </summary>
-    static readonly Regex owned=new(@"^(?:[A-F0-9]{64}(?:-[A-F0-9]{64})?(?:-audio)?(?:-[a-f0-9]{32})?(?:-audio)?|capture-[a-f0-9]{32}(?:-screen|_(?:Camera|Screen)_[a-f0-9]{32})?)\.(mp4|m4a|wav)$",RegexOptions.CultureInvariant);
+    static readonly Regex owned=new(@"^(?:[A-F0-9]{64}(?:-[A-F0-9]{64})?(?:-audio)?(?:-[a-f0-9]{32})?(?:-audio)?|capture-[a-f0-9]{32}(?:-screen|_(?:Camera|Screen)_[a-f0-9]{32})?)\.(mp4|mkv|m4a|wav)$",RegexOptions.CultureInvariant);
     readonly string directory=Path.GetFullPath(folder);
     FileInfo[] OwnedFiles()
     {

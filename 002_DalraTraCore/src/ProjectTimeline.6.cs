@@ -58,15 +58,15 @@ public sealed partial class ProjectTimeline
 
         // Each distinct link id gets one fresh id, so clips linked in the source stay linked to
         // each other but not to the originals.
-        var links = group.Clips.Where(c => c.LinkId is not null).Select(c => c.LinkId!.Value).Distinct()
+        var links = group.Clips.Where(c => c.SyncGroupId is not null).Select(c => c.SyncGroupId!.Value).Distinct()
             .ToDictionary(l => l, _ => Guid.NewGuid());
         var ids = group.Clips.Select(c => (c, copy: new TimelineClip
         {
             Id = Guid.NewGuid(), Source = c.Source, Cue = c.Cue, Start = time + c.Offset, Duration = c.Duration,
             SourceOffset = c.SourceOffset, TextOverride = c.TextOverride, StyleOverride = c.StyleOverride,
             FadeIn = c.FadeIn, FadeOut = c.FadeOut, AudioOnly = c.AudioOnly, VttProfile = c.VttProfile,
-            Appearance = c.Appearance, LinkId = c.LinkId is { } l ? links[l] : null,
-            SyncGroupId = c.SyncGroupId, CaptureTimeOrigin = c.CaptureTimeOrigin
+            Appearance = c.Appearance, SyncGroupId = c.SyncGroupId is { } l ? links[l] : null,
+            CaptureTimeOrigin = c.CaptureTimeOrigin
         })).ToArray();
         // TrimText shortens each pasted video or subtitle cue to end where the cue it meets begins
         // (CheckPaste has made sure that leaves at least 0.04 s).
@@ -143,11 +143,11 @@ public sealed partial class ProjectTimeline
         var ids = group.Tracks.Where(t => t.Id is not null).ToDictionary(t => t.Id!.Value, _ => Guid.NewGuid());
         var links = group.Tracks.Where(t => t.LinkId is not null).Select(t => t.LinkId!.Value).Distinct()
             .ToDictionary(l => l, _ => Guid.NewGuid());
-        var cueLinks = group.Tracks.SelectMany(t => t.Clips).Where(c => c.LinkId is not null).Select(c => c.LinkId!.Value)
+        var cueLinks = group.Tracks.SelectMany(t => t.Clips).Where(c => c.SyncGroupId is not null).Select(c => c.SyncGroupId!.Value)
             .Distinct().ToDictionary(l => l, _ => Guid.NewGuid());
         var additions = group.Tracks.Select(src => new TimelineTrack(src.Kind, CopyName(src.Name, copySuffix),
             src.Clips.Select(c => c with { Row = 0, Id = Guid.NewGuid(),
-                LinkId = c.LinkId is { } l ? cueLinks[l] : null }),
+                SyncGroupId = c.SyncGroupId is { } l ? cueLinks[l] : null }),
             src.Height, src.FadeIn, src.FadeOut, src.IsMuted, src.VolumeDb,
             src.ParentId is { } p && ids.TryGetValue(p, out var parentCopy) ? parentCopy : null, src.EffectOrder, src.LinkId is { } lid ? links[lid] : null, src.Id is { } original ? ids[original] : null)).ToArray();
         // Checked before any change is made, so a failed paste leaves the timeline untouched.

@@ -216,7 +216,7 @@ public sealed partial class ProjectTimeline
     public TimelineTrack AddEffectTrack(TimelineTrack parent)
     {
         if (!CanEditCapture([parent])) throw new InvalidOperationException(CaptureLockMessage);
-        if (!tracks.Contains(parent) || parent.Kind is TrackKind.Audio or TrackKind.Text or TrackKind.Effect)
+        if (!tracks.Contains(parent) || parent.Kind is TrackKind.Audio or TrackKind.Subtitle or TrackKind.Effect)
             throw new InvalidOperationException("Diese Spur unterstützt keine visuellen Effekte.");
         // The new order is one more than the highest existing order, or 1 when there is none, so
         // orders are never reused while effect rows remain.
@@ -271,7 +271,7 @@ public sealed partial class ProjectTimeline
         if (!CanEditCapture([clip])) return;
         // Only graphic kinds that carry text can be edited, and setting the same text again does
         // nothing.
-        if (RowOf(clip) < 0 || clip.Appearance?.Graphic?.Kind is not (GraphicKind.Handwrite or GraphicKind.KineticText) || clip.TextOverride == text) return;
+        if (RowOf(clip) < 0 || clip.Appearance?.Graphic?.Kind is not (GraphicKind.SpeechBubble or GraphicKind.ThoughtBubble or GraphicKind.Handwrite or GraphicKind.KineticText) || clip.TextOverride == text) return;
         KineticSettings.ValidateText(clip.Appearance.Graphic, text);
         ChangeLive(() => { clip.TextOverride = text; clip.Appearance = ConstrainAppearance(clip, clip.Appearance); }, coalesce: false);
     }

@@ -80,7 +80,6 @@ public sealed class TimelineClip
     public MediaKind Kind => Source.Kind;
     /// <summary>Only a clip whose media is reachable can stand in for a partner.</summary>
     public bool IsEnabled => !Source.IsOffline;
-    /// <summary>Pasted copies of linked cues share one fresh id, apart from the originals.</summary>
     public Guid? LinkId { get; internal set; }
     public bool SupportsMediaLink => Source.Kind == MediaKind.Video || Source.Capture is not null;
     public bool IsCaptureCue => Source.Capture is not null;

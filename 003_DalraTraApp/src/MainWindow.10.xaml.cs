@@ -10,7 +10,7 @@ public partial class MainWindow
     private VideoExportOptions? ChooseExportOptions()
     {
         // These defaults apply only when no render preferences have been saved yet.
-        var saved = preferences.Render ?? new VideoExportOptions(30, 20, true, default, EncodingSpeed.Balanced, SubtitleOutput.None, null, VideoAspectRatio.Auto, 1080, ExportColorMode.Sdr, 10, VideoScalingFilter.Bicubic, false, 18u, .5f);
+        var saved = preferences.Render ?? new VideoExportOptions(30, 20, true, default, EncodingSpeed.Balanced, SubtitleOutput.None, null, VideoAspectRatio.Auto, 1080, ExportColorMode.Sdr, 10, VideoScalingFilter.Bicubic, false, 17u, .5f);
         // The aspect ratio is always reset to "follow project" here, whatever was saved. Later
         // code compares against saved.AspectRatio, so the stability review and its revert both
         // refer to FollowProject.
@@ -79,9 +79,9 @@ public partial class MainWindow
         dialog.Body.Children.Add(ai);
         var aiSettings = export.aiSettings = new System.Windows.Controls.StackPanel();
         dialog.Body.Children.Add(aiSettings);
-        // Profile items map by position to the AiQuality values 18, 19, 2 and 3. An unknown saved
+        // Profile items map by position to the AiQuality values 17, 18, 2 and 3. An unknown saved
         // value gives IndexOf = -1.
-        var aiProfile = export.aiProfile = new System.Windows.Controls.ComboBox { ItemsSource = new[] { UiStrings.T("Aufnahme / Gameplay · ausgewogen", "Recording / gameplay · balanced"), UiStrings.T("Aufnahme / Grafik · detailliert", "Recording / graphics · detailed"), UiStrings.T("Komprimiertes Video · ausgewogen", "Compressed video · balanced"), UiStrings.T("Komprimiertes Video · detailliert", "Compressed video · detailed") }, SelectedIndex = Array.IndexOf([18u, 19u, 2u, 3u], saved.AiQuality) };
+        var aiProfile = export.aiProfile = new System.Windows.Controls.ComboBox { ItemsSource = new[] { UiStrings.T("Aufnahme / Gameplay · ausgewogen", "Recording / gameplay · balanced"), UiStrings.T("Aufnahme / Grafik · detailliert", "Recording / graphics · detailed"), UiStrings.T("Komprimiertes Video · ausgewogen", "Compressed video · balanced"), UiStrings.T("Komprimiertes Video · detailliert", "Compressed video · detailed") }, SelectedIndex = Array.IndexOf([17u, 18u, 2u, 3u], saved.AiQuality) };
         // This catches the -1 from an unknown saved AiQuality and falls back to the first profile.
         if (aiProfile.SelectedIndex is < 0 or > 3) aiProfile.SelectedIndex = 0;
         aiSettings.Children.Add(aiProfile);

@@ -210,7 +210,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         // Any answer other than the first button, including closing the dialog, counts as cancel.
         if (shifts.Count > 0 && StudioDialog.Choose(owner, UiStrings.T("Platz für langsamere Wiedergabe", "Make room for slower playback"), UiStrings.T($"{shifts.Count} nachfolgende Cues werden um bis zu {shifts.Values.Max():0.###} s nach hinten verschoben. Fortfahren?", $"Move {shifts.Count} following cues later by up to {shifts.Values.Max():0.###} s?"), UiStrings.T("Verschieben", "Move"), UiStrings.T("Abbrechen", "Cancel")) != 0)
             return false;
-        timeline.SetPlaybackRate(selected, rate);
+        timeline.SetPlaybackRate(selected, rate, rippleConfirmed: true);
         return true;
     }
 
@@ -335,7 +335,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         dialog.InlineActions(remove, legacyBackups, close);
         // During clearing, choosing to keep the window cancels the close; the clearing itself is
         // not stopped.
-        dialog.Closing += (_, just) => { if (clearing && StudioDialog.Confirm(dialog, "Video Studio", UiStrings.T("Löschvorgang abbrechen?", "Cancel deletion?"), UiStrings.T("Fenster offen lassen", "Keep window open"), UiStrings.T("Löschen abbrechen", "Cancel deletion")) == 1) just.Cancel = true; };
+        dialog.Closing += (_, just) => { if (clearing && StudioDialog.Confirm(dialog, "Video Studio", UiStrings.T("Löschvorgang abbrechen?", "Cancel deletion?"), UiStrings.T("Fenster offen lassen", "Keep window open"), UiStrings.T("Löschen abbrechen", "Cancel deletion")) != 1) just.Cancel = true; };
         dialog.ShowDialog();
     }
 

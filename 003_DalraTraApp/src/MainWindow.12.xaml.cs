@@ -296,23 +296,7 @@ public partial class MainWindow : Window
     private void InitializeWorkspace()
     {
         Register("media", MediaPanel, 0); Register("preview", PreviewPanel, 2); Register("properties", PropertiesPanel, 4);
-        var state = preferences.Workspace; if (state is not null)
-        {
-            // Saved sizes are clamped to usable ranges. A timeline height that is NaN or infinite
-            // falls back to 252.
-            dockTimelineHeight = double.IsFinite(state.TimelineHeight) ? Math.Clamp(state.TimelineHeight, 224, 1000) : 252;
-            TimelineRow.Height = new GridLength(dockTimelineHeight);
-            LibraryColumn.Width = new GridLength(Math.Clamp(state.LibraryWidth, 200, 900));
-            InspectorColumn.Width = new GridLength(Math.Clamp(state.InspectorWidth, 220, 900));
-            foreach (var p in state.Panels ?? [])
-            {
-                // Saved entries for unknown panel keys are skipped. Saved floating bounds are at
-                // least 320×240 and are moved into a visible area.
-                if (!workspacePanels.TryGetValue(p.Key, out var panel)) continue;
-                panel.Visible = p.Visible; panel.Floating = p.Floating; panel.Collapsed = p.Collapsed;
-                panel.Bounds = SafeWindowBounds(new Rect(p.X, p.Y, Math.Max(320, p.Width), Math.Max(240, p.Height)));
-            }
-        }
+        ReadWorkspace();
         // The layout is saved before closingWorkspace is set. The floating windows' Closing
         // handlers then let them really close instead of only hiding.
         Closed += (_, _) => { SaveWorkspace(); closingWorkspace = true; foreach (var panel in workspacePanels.Values) panel.Window?.Close(); };
@@ -335,6 +319,29 @@ public partial class MainWindow : Window
             header.Children.Add(new TextBlock { Text = PanelName(key), Margin = new Thickness(10, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
             header.MouseLeftButtonDown += (_, _) => header.Focus();
             DockPanel.SetDock(header, System.Windows.Controls.Dock.Top); panel.Shell.Children.Add(header); panel.Shell.Children.Add(content); Grid.SetColumn(panel.Shell, column); WorkspaceGrid.Children.Add(panel.Shell);
+        }
+    }
+
+    /// <summary>Start-up and a restored studio backup both take the panels and dock sizes from the saved
+    /// workspace.</summary>
+    private void ReadWorkspace()
+    {
+        var state = preferences.Workspace; if (state is not null)
+        {
+            // Saved sizes are clamped to usable ranges. A timeline height that is NaN or infinite
+            // falls back to 252.
+            dockTimelineHeight = double.IsFinite(state.TimelineHeight) ? Math.Clamp(state.TimelineHeight, 224, 1000) : 252;
+            TimelineRow.Height = new GridLength(dockTimelineHeight);
+            LibraryColumn.Width = new GridLength(Math.Clamp(state.LibraryWidth, 200, 900));
+            InspectorColumn.Width = new GridLength(Math.Clamp(state.InspectorWidth, 220, 900));
+            foreach (var p in state.Panels ?? [])
+            {
+                // Saved entries for unknown panel keys are skipped. Saved floating bounds are at
+                // least 320×240 and are moved into a visible area.
+                if (!workspacePanels.TryGetValue(p.Key, out var panel)) continue;
+                panel.Visible = p.Visible; panel.Floating = p.Floating; panel.Collapsed = p.Collapsed;
+                panel.Bounds = SafeWindowBounds(new Rect(p.X, p.Y, Math.Max(320, p.Width), Math.Max(240, p.Height)));
+            }
         }
     }
 

@@ -239,7 +239,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             // IndexOutOfRangeException.
             return value with {
                 AiUpscale = UsesAi(),
-                AiQuality = new[] { 18U, 19U, 2U, 3U }[aiProfile.SelectedIndex],
+                AiQuality = new[] { 17U, 18U, 2U, 3U }[aiProfile.SelectedIndex],
                 AiStrength = (float)aiStrength.Value
             };
         }

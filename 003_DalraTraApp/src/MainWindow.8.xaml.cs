@@ -268,6 +268,7 @@ public partial class MainWindow
         if (Timeline.TrackSelection.Count > 0)
         {
             Menu("Spur umbenennen …", "Rename track …", context.RenameSelectedTrack, Timeline.TrackSelection.Count == 1);
+            Menu("Spurblenden …", "Track fades …", () => ConfigureTrack(Timeline.TrackSelection.First()), Timeline.TrackSelection.Count == 1);
             Menu("Spuren verankern / lösen", "Link / unlink tracks", ToggleSelectedTrackLinks, true, "LinkTracks");
         }
         var audioTracks = Timeline.TrackSelection.Where(t => t.Kind == TrackKind.Audio).ToArray();

@@ -25,8 +25,9 @@ public sealed class StudioStorageTests : IDisposable
     {
         Write($"PreviewMedia/{Hash}-{Hash}.mp4", 100);
         Write($"PreviewMedia/capture-{Guid.NewGuid():N}.mp4", 20);
+        Write($"PreviewMedia/{Hash}-{Hash}.mkv", 7); // a reversed preview
         var foreign = Write("PreviewMedia/notes.txt", 5);
-        Assert.Equal((120L, 0), await new PreviewCacheFiles(Path.Combine(folder, "PreviewMedia")).ClearAsync());
+        Assert.Equal((127L, 0), await new PreviewCacheFiles(Path.Combine(folder, "PreviewMedia")).ClearAsync());
         Assert.Equal([foreign], Directory.GetFiles(Path.Combine(folder, "PreviewMedia")));
 
         var exports = Path.Combine(folder, "Exports");

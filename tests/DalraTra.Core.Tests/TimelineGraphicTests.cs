@@ -20,6 +20,10 @@ public class TimelineGraphicTests
         Assert.Equal((1.0, 4.0, MediaKind.Graphic), (cue.Start, cue.End, cue.Kind));
         Assert.Equal("Neu", cue.TextOverride);
         Assert.Throws<InvalidDataException>(() => timeline.EditGraphicText(cue, new string('x', 61)));
+        // A speech bubble carries text too.
+        var bubble = timeline.AddGenerated(track, 5, 2, AppearanceRules.Default with { Graphic = new GraphicSettings(GraphicKind.SpeechBubble) });
+        timeline.EditGraphicText(bubble, "Hallo Welt");
+        Assert.Equal("Hallo Welt", bubble.TextOverride);
         // A light curve needs a text or graphic cue.
         var video = timeline.AddOnOwnTrack(TestTimeline.Video(audio: false));
         Assert.Throws<InvalidDataException>(() => timeline.SetAppearance([video], _ => AppearanceRules.Default with { HdrLight = RiseAndFall }));

@@ -76,4 +76,23 @@ public class TimelinePasteTests
         Assert.Equal((1.0, 2.0), (b.FadeIn!.Value, b.FadeOut!.Value));
         Assert.Null(still.Appearance);
     }
+
+    /// <summary>Pasted copies of a video with its sound are linked to each other, not to the originals.</summary>
+    [Fact]
+    public void PastedPairMovesApartFromItsOriginal()
+    {
+        var timeline = TestTimeline.Empty();
+        var video = timeline.AddOnOwnTrack(TestTimeline.Video());
+        var audio = TestTimeline.Audio(timeline, video);
+
+        var copies = timeline.Paste(timeline.CopyGroup([video, audio]), 20, 0, PasteMode.Unchanged);
+        Assert.True(timeline.MoveGroup([video], 2, 0));
+
+        Assert.Equal([video, audio], timeline.LinkedClips([video]).OrderBy(c => c.AudioOnly));
+        Assert.Equal(copies.OrderBy(c => c.AudioOnly), timeline.LinkedClips([copies[0]]).OrderBy(c => c.AudioOnly));
+        Assert.All(copies, c => Assert.Equal(20, c.Start));
+        var copiedTracks = timeline.PasteTracks(timeline.CopyTracks([timeline.Tracks[timeline.RowOf(video)], timeline.Tracks[timeline.RowOf(audio)]]));
+        var trackCopies = copiedTracks.SelectMany(t => t.Clips).Where(c => c.Start == 2).ToArray();
+        Assert.Equal(trackCopies.OrderBy(c => c.AudioOnly), timeline.LinkedClips([trackCopies[0]]).OrderBy(c => c.AudioOnly));
+    }
 }

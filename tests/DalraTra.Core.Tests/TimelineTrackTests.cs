@@ -107,4 +107,17 @@ public class TimelineTrackTests
         // The fade-in handle of b can meet a's fade length and the clip edges ahead of it.
         Assert.Equal([0, 1.5, 10], FadeAlignment.BoundaryTargets(timeline, b, incoming: true, maximum: 10));
     }
+
+    /// <summary>Video, text and graphic tracks take FX lanes; subtitle tracks do not.</summary>
+    [Fact]
+    public void EffectLaneGoesOnATextTrackButNotOnSubtitles()
+    {
+        var timeline = TestTimeline.Empty();
+        var text = timeline.Tracks[timeline.RowOf(timeline.AddOnOwnTrack(TestTimeline.Titles("titel.txt", new TextCue(0, 2, "Hallo"))))];
+        var subtitles = timeline.Tracks[timeline.RowOf(timeline.AddOnOwnTrack(new MediaAsset(Path.Combine(Path.GetTempPath(), "lines.srt"),
+            MediaKind.Text, 0, TimeSpan.FromSeconds(2), TextDocument: new TextDocument([new TextCue(0, 2, "eins")], "eins"))))];
+
+        Assert.Equal(text.Id, timeline.AddEffectTrack(text).ParentId);
+        Assert.Throws<InvalidOperationException>(() => timeline.AddEffectTrack(subtitles));
+    }
 }
