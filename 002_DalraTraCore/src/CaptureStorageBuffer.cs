@@ -290,7 +290,8 @@ public sealed class CaptureStorageBuffer : IAsyncDisposable
     {
         foreach (var file in journal.Files)
         {
-            if (!CopyAllowed(file)) continue;
+            // A live recording that the recorder has not created yet waits for a later pass.
+            if (!CopyAllowed(file) || !file.Closed && !File.Exists(file.Source)) continue;
             try { await CopyFilePass(file, token); }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
@@ -343,6 +344,7 @@ public sealed class CaptureStorageBuffer : IAsyncDisposable
         if (!Directory.Exists(journal.Primary) ||
             await File.ReadAllTextAsync(Path.Combine(journal.Primary, journal.Marker), token) != journal.Marker)
             throw new IOException("Aufnahmelaufwerk nicht erreichbar; Aufnahme läuft im Schutzpuffer weiter. / Recording drive unavailable; recording continues in fallback buffer.");
+        if (!available) SetAvailable(true, "Aufnahmelaufwerk wieder erreichbar. / Recording drive available again.");
         // A target that already exists is only accepted when it is byte-identical to a closed
         // original; it is compared without repair and never overwritten.
         if (File.Exists(file.Target))

@@ -24,7 +24,7 @@ public static class ProjectRecovery
                 // it.
                 var asset=sources.Count;
                 string? path=Path.Combine(Path.GetTempPath(),"albenia-title-"+Guid.NewGuid().ToString("N")+".txt");
-                sources.Add(new(path,MediaKind.Text,0,TimeSpan.FromSeconds(duration),TextDocument:new(new[]{cue},title.Text),
+                sources.Add(new(path,MediaKind.Title,0,TimeSpan.FromSeconds(duration),TextDocument:new(new[]{cue},title.Text),
                     CaptureSessionId:take.Session,CaptureInputId:take.Input));
                 clips.Add(new(asset,title.Start,duration,0,Guid.NewGuid(),0,StyleOverride:take.Style,Appearance:take.Layout,
                     CaptureSessionId:take.Session));

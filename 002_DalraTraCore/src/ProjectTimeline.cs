@@ -309,7 +309,7 @@ public sealed partial class ProjectTimeline
             // The cue starts at 0 inside its own document, and the clip's Start puts it on the
             // timeline.
             var cue = new TextCue(0, duration, title.Text, null, null, null, style);
-            var asset = new MediaAsset(Path.Combine(Path.GetTempPath(), "albenia-title-" + Guid.NewGuid().ToString("N") + ".txt"), MediaKind.Text, 0,
+            var asset = new MediaAsset(Path.Combine(Path.GetTempPath(), "albenia-title-" + Guid.NewGuid().ToString("N") + ".txt"), MediaKind.Title, 0,
                 TimeSpan.FromSeconds(duration), null, null, null, null, null, null, null, new TextDocument([cue], title.Text))
                 {
                     // Only our temporary preview file may be disposed.

@@ -69,7 +69,7 @@ internal static class MediaTitleDialog
             if (windows.SelectedItem is not CaptureWindow window) return null;
             // An earlier input keeps its id, so editing a source updates it rather than adding a
             // new one.
-            return new(previous?.Id ?? Guid.NewGuid(), CaptureInputKind.Window,
+            return new(previous?.Id ?? Guid.NewGuid(), CaptureInputKind.MediaTitle,
                 UiStrings.T("Titel · ", "Title · ") + window.Title[..Math.Min(480, window.Title.Length)],
                 "window:" + window.Handle,
                 window.Options(30, false), null, null,

@@ -61,5 +61,6 @@ public class CaptureProjectTests
         var titles = restored.Tracks.Single(t => t.Id == track.Id).Clips;
         Assert.Equal([(2.0, 5.0, "Erstes Lied"), (5.0, 7.0, "Zweites Lied")], titles.Select(c => (c.Start, c.End, c.Cue?.Text)));
         Assert.All(titles, c => Assert.Equal(36, SubtitleAppearance.Read(c).Size));
+        Assert.True(restored.MoveGroup([titles[1]], 1, 0));
     }
 }

@@ -83,4 +83,33 @@ public sealed class CaptureStorageTests : IDisposable
         Assert.Empty(reopened.Completed);
         Assert.Equal((true, 0, 0L), (reopened.Status.Finished, reopened.Status.Pending, reopened.Status.TotalBytes));
     }
+
+    /// <summary>
+    /// A take tracked before the recorder creates its file leaves the drive available; a marker
+    /// that disappears and comes back counts one failover and one return.
+    /// </summary>
+    [Fact]
+    public async Task RecordingDriveFailsOverOnceAndComesBack()
+    {
+        var primary = Directory.CreateDirectory(Path.Combine(root, "Aufnahmen")).FullName;
+        var input = new CaptureInput(Guid.NewGuid(), CaptureInputKind.Microphone, "Mikrofon", "endpoint");
+        await using var storage = CaptureStorageBuffer.Create(primary, Path.Combine(root, "Puffer"), Path.Combine(root, "CaptureTransfers"), checkDifferentVolume: false);
+        var files = new CaptureRegistry(Path.Combine(root, "captures.json"))
+            .ReserveSources(storage.BufferFolder, "Konzert", [input], Path.Combine(root, "preview"), 540)[input.Id];
+        storage.Track(files);
+        (bool, int, int, CaptureStorageTransferPhase) Shown() => (storage.Status.PrimaryAvailable, storage.Status.Failovers, storage.Status.Returns, storage.Status.Phase);
+
+        await storage.CopyPassAsync();
+        Assert.Equal((true, 0, 0, CaptureStorageTransferPhase.Moving), Shown());
+
+        await File.WriteAllBytesAsync(files.Microphone, new byte[1000]);
+        var marker = Directory.GetFiles(primary, ".albenia-storage-*").Single();
+        File.Move(marker, marker + ".weg");
+        await storage.CopyPassAsync();
+        await storage.CopyPassAsync();
+        Assert.Equal((false, 1, 0, CaptureStorageTransferPhase.Failed), Shown());
+        File.Move(marker + ".weg", marker);
+        await storage.CopyPassAsync();
+        Assert.Equal((true, 1, 1, CaptureStorageTransferPhase.Moving), Shown());
+    }
 }

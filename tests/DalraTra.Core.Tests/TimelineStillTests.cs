@@ -47,5 +47,10 @@ public class TimelineStillTests
         Assert.Equal(["Erstes Lied", "Zweites Lied", "Drittes Lied"], track.Clips.Select(c => c.Cue!.Text));
         Assert.Equal([1.0, 3, 7], track.Clips.Select(c => c.Start));
         Assert.All(track.Clips, c => Assert.Equal(timeline.ActiveCaptureSession, c.CaptureSessionId));
+        // After the session the titles move on their own track like other text cues.
+        timeline.EndCaptureSession();
+        var last = track.Clips[2];
+        Assert.True(timeline.MoveGroup([last], 1, 0));
+        Assert.Equal(8, last.Start);
     }
 }
