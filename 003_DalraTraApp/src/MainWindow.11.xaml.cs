@@ -118,10 +118,16 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         query.TextChanged += (_, _) => refresh();
         refresh();
 
+        // Every button is guarded like the history view's file actions, so a refused preset or a
+        // bad pack is shown instead of escaping the click handler.
         Button Button(string label, Action action)
         {
             Button button = new() { Content = label, FontSize = 11, Margin = new(2), Padding = new(5) };
-            button.Click += (_, _) => action();
+            button.Click += (_, _) =>
+            {
+                try { action(); }
+                catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException or InvalidDataException) { ShowProjectError(error); }
+            };
             return button;
         }
 
@@ -146,7 +152,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         switch (preset.Kind)
         {
             case PresetKind.Text:
-                MediaAsset title = new("title://" + Guid.NewGuid().ToString("N"), MediaKind.Text, 0, Duration: TimeSpan.FromSeconds(preset.Duration ?? 5), TextDocument: new TextDocument([new(0, preset.Duration ?? 5, preset.Text)], "albenia-history"));
+                MediaAsset title = new("title://" + Guid.NewGuid().ToString("N"), MediaKind.Title, 0, Duration: TimeSpan.FromSeconds(preset.Duration ?? 5), TextDocument: new TextDocument([new(0, preset.Duration ?? 5, preset.Text)], "albenia-history"));
                 TimelineClip clip = timeline.AddOnOwnTrack(title);
                 // Moves the new clip so it starts at the playhead; the row offset is the distance
                 // from the track it was created on to the chosen text track, or 0 when no text

@@ -598,10 +598,12 @@ public partial class MainWindow : INotifyPropertyChanged
                 FileName = "DalraTra-Einstellungen.zip", InitialDirectory = ExistingFolder(preferences.ExportFolder)
             };
             if (save.ShowDialog(this) == true)
-            {
-                StudioBackup.Export(SettingsDirectory, save.FileName);
-                StudioDialog.Info(dialog, "Video Studio", UiStrings.T("Studio-Einstellungen wurden gesichert.", "Studio settings were backed up."));
-            }
+                try
+                {
+                    StudioBackup.Export(SettingsDirectory, save.FileName);
+                    StudioDialog.Info(dialog, "Video Studio", UiStrings.T("Studio-Einstellungen wurden gesichert.", "Studio settings were backed up."));
+                }
+                catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException or System.Text.Json.JsonException) { ShowProjectError(error); }
         }, null, true);
         // Restoring is disabled while the project is busy or a capture is armed.
         dialog.Button(UiStrings.T("Studio-Einstellungen wiederherstellen …", "Restore studio settings …"), RestoreStudioBackup,

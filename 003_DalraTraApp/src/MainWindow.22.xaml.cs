@@ -345,7 +345,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 StopRecording();
                 Rebuild();
             }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidDataException)
             {
                 StudioShortcuts.Keymap.RestoreOverrides(previous);
                 StopRecording();

@@ -181,12 +181,12 @@ public partial class MainWindow
             // The restoring flag is set while the media list and timeline are being changed, and
             // the finally block always resets it, even when writing the file fails.
             restoring = true;
-            MediaItems.Add(new MediaItem(asset));
             var group = new DalraTra.Core.ClipGroup([new DalraTra.Core.GroupClip(asset, cue, 0, t.Seconds, 0, 0, DalraTra.Core.TrackKind.Subtitle, t.Text, t.Style)]);
             // The clip goes on the first subtitle track. If there is none (index -1), paste
             // creates new compatible tracks above instead.
             var target = timeline.Tracks.ToList().FindIndex(track => track.Kind == DalraTra.Core.TrackKind.Subtitle);
             var created = timeline.Paste(group, Timeline.Playhead, target, target < 0 ? DalraTra.Core.PasteMode.NewTracks : DalraTra.Core.PasteMode.Unchanged);
+            MediaItems.Add(new MediaItem(asset));
             Remember(before);
             Timeline.SelectClips(created);
             SelectedItem = MediaItems.Last();
@@ -197,6 +197,12 @@ public partial class MainWindow
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
+            ShowProjectError(exception);
+        }
+        catch (InvalidOperationException exception)
+        {
+            // A text over another one is refused before the timeline changes; its file goes too.
+            File.Delete(path);
             ShowProjectError(exception);
         }
         finally
@@ -235,6 +241,8 @@ public partial class MainWindow
             // all clips sharing that media come back online together.
             var candidateProject = DalraTra.Core.ProjectStorage.MapSources(CaptureSession(), s =>
                 s.ContentHash == source.ContentHash ? s with { FilePath = dialog.FileName, IsOffline = false } : s);
+            // Checked before the session is replaced: two identical sources would now share one path.
+            DalraTra.Core.ProjectStorage.Validate(candidateProject);
             RestoreProject(candidateProject);
             // RestoreProject replaces the session, so the current stacks are cleared and refilled
             // from the history stored in the mapped project. Without this, undo would still hold
@@ -245,7 +253,7 @@ public partial class MainWindow
             redo.AddRange(candidateProject.History?.Redo ?? []);
             NotifyHistory();
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException)
         {
             ShowProjectError(exception);
         }

@@ -83,7 +83,7 @@ static extern bool EnumDisplayMonitors(IntPtr dc,IntPtr clip,MonitorCallback cal
     StudioPreset[] ReadPersonalLibrary()
     {
         try { return personalLibrary.Read(); }
-        catch(Exception error) when(error is IOException or UnauthorizedAccessException or System.Text.Json.JsonException){
+        catch(Exception error) when(error is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or InvalidDataException){
             Status=UiStrings.T("Eigene Bibliothek konnte nicht gelesen werden: ","Could not read personal library: ")+error.Message;
             return [];
         }

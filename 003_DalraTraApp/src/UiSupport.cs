@@ -298,7 +298,7 @@ internal static class FontBrowser
             // Any close other than a true DialogResult returns null, even if a font was selected.
             return dialog.ShowDialog() == true ? result : null;
         }
-        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException or System.Text.Json.JsonException or System.IO.InvalidDataException)
         {
             StudioDialog.Info(owner, "Video Studio", UiStrings.T("Schriften konnten nicht geöffnet werden: ", "Could not open fonts: ") + ex.Message);
             return null;

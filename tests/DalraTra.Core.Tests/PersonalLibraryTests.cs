@@ -37,5 +37,8 @@ public sealed class PersonalLibraryTests : IDisposable
         Assert.Equal(["Kopie"], library.Read().Select(p => p.Name));
         library.Clear();
         Assert.Empty(library.Read());
+        // A library of another version is refused as invalid data, which the window shows.
+        File.WriteAllText(export, File.ReadAllText(export).Replace("\"Version\": 1", "\"Version\": 2"));
+        Assert.Throws<InvalidDataException>(() => other.Import(export));
     }
 }

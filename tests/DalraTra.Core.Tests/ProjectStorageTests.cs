@@ -127,6 +127,9 @@ public sealed class ProjectStorageTests : IDisposable
         var error = await Assert.ThrowsAsync<InvalidDataException>(() => ProjectStorage.LoadAsync(path, Path.Combine(folder, "cache")));
         Assert.Equal("Die Projektdatei enthält einen ungültigen Clip.", error.Message);
         await Assert.ThrowsAsync<InvalidDataException>(() => ProjectStorage.SaveAsync(Path.Combine(folder, "out.palkasvideo.json"), project, false));
+        // Two sources relinked to one file are refused too.
+        var relinked = await Project(new ProjectSaveOptions(false));
+        Assert.Throws<InvalidDataException>(() => ProjectStorage.Validate(ProjectStorage.MapSources(relinked, s => s with { FilePath = relinked.Sources[0].FilePath })));
     }
 
     /// <summary>

@@ -39,6 +39,8 @@ public sealed class StudioSettingsTests : IDisposable
         favourites.Write(["family:Zed", "file:" + new string('A', 64), "family:Zed"]);
         Assert.Equal(["family:Zed", "file:" + new string('A', 64)], favourites.Read());
         Assert.Throws<InvalidDataException>(() => favourites.Write(["Arial"]));
+        File.WriteAllText(Path.Combine(folder, "font-favorites.json"), "{\"Version\":2,\"Fonts\":[]}");
+        Assert.Throws<InvalidDataException>(() => favourites.Read());
     }
 
     /// <summary>
@@ -91,5 +93,8 @@ public sealed class StudioSettingsTests : IDisposable
         using (var stream = zip.GetEntry("Fonts/mine.ttf")!.Open())
             stream.Write([9, 9, 9]);
         Assert.Equal("Backup checksum mismatch.", Assert.Throws<InvalidDataException>(() => StudioBackup.Inspect(archive)).Message);
+        // A preset font that went missing stops the backup before anything is written.
+        File.Delete(brand);
+        Assert.Throws<FileNotFoundException>(() => StudioBackup.Export(source, archive));
     }
 }
