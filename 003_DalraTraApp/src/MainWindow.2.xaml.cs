@@ -631,7 +631,9 @@ public partial class MainWindow : INotifyPropertyChanged
             StudioBackup.Restore(open.FileName, SettingsDirectory);
             preferences = StudioPreferences.Load(Path.Combine(SettingsDirectory, "preferences.json"));
             StudioAccent.Apply(preferences.Accent);
-            ReadWorkspace(); ApplyWorkspace(); StartAutosave();
+            ReadWorkspace();
+            ApplyWorkspace();
+            StartAutosave();
             LoadKeymap();
             UiStrings.LoadPreference();
             ChangeLanguage(UiStrings.English);
