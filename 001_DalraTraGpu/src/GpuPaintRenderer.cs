@@ -222,6 +222,10 @@ float4 loadBounded(int2 p) {
     if(any(p<0)||p.x>=paint.z||p.y>=paint.w)return 0;
     return source.Load(int3(p,0));
 }
+float4 loadEndBounded(int2 p) {
+    if(any(p<0)||p.x>=paint.z||p.y>=paint.w)return 0;
+    return endpoint.Load(int3(p,0));
+}
 float4 main(float4 position:SV_Position,float2 tex:TEXCOORD0):SV_Target {
     if(paint.y==2) {
         float2 uv=tex*paint.zw-0.5;int2 q=(int2)floor(uv);float2 f=frac(uv);
@@ -231,7 +235,9 @@ float4 main(float4 position:SV_Position,float2 tex:TEXCOORD0):SV_Target {
     if(paint.z>0) {
         float2 uv=(position.xy-rect.xy)/rect.zw*paint.zw-0.5;
         int2 q=(int2)floor(uv);float2 f=frac(uv);
-        return lerp(lerp(loadBounded(q),loadBounded(q+int2(1,0)),f.x),lerp(loadBounded(q+int2(0,1)),loadBounded(q+int2(1,1)),f.x),f.y)*paint.x;
+        float4 start=lerp(lerp(loadBounded(q),loadBounded(q+int2(1,0)),f.x),lerp(loadBounded(q+int2(0,1)),loadBounded(q+int2(1,1)),f.x),f.y);
+        if(paint.y>0)return lerp(start,lerp(lerp(loadEndBounded(q),loadEndBounded(q+int2(1,0)),f.x),lerp(loadEndBounded(q+int2(0,1)),loadEndBounded(q+int2(1,1)),f.x),f.y),paint.x);
+        return start*paint.x;
     }
     int3 p=int3(int2(position.xy-rect.xy),0);
     float4 start=source.Load(p);
