@@ -184,9 +184,9 @@ public static class AiUpscaleJob
         };
         if (!p.Image)
         {
-            // When audio is re-encoded, the source input is cut to the same window as the video;
-            // with stream copy it is left whole.
-            if (!p.Request.CopyAudio) args.AddRange(["-ss", N(p.Request.Start), "-t", N(p.Duration)]);
+            // The source input is cut to the same window as the video, whether audio is
+            // re-encoded or copied.
+            args.AddRange(["-ss", N(p.Request.Start), "-t", N(p.Duration)]);
             args.AddRange(["-i", p.Request.Source]);
         }
         args.AddRange(["-map", "0:v:0"]);
