@@ -44,7 +44,7 @@ public sealed partial class ProjectTimeline
 
     public TimelineClip[] Paste(ClipGroup group, double time, int row, PasteMode mode)
     {
-        if (mode != PasteMode.NewTracks && !CanEditCapture(tracks.Where((_, i) => row + i < tracks.Count))) return Array.Empty<TimelineClip>();
+        if (mode != PasteMode.NewTracks && !CanEditCapture(tracks.Where((_, i) => group.Clips.Any(c => row + c.Row == i)))) return Array.Empty<TimelineClip>();
         if (group.Clips.Length == 0) return Array.Empty<TimelineClip>();
         // Clips of the running capture session may not be pasted back while it records.
         if (ActiveCaptureSession is { } session && group.Clips.Any(c => c.SyncGroupId == session)) { CaptureEditBlocked?.Invoke(this, EventArgs.Empty); return Array.Empty<TimelineClip>(); }
@@ -88,7 +88,7 @@ public sealed partial class ProjectTimeline
                     var data = g.First();
                     var parent = data.ParentRow is { } pr && extra.TryGetValue(pr, out var copiedParent)
                         ? copiedParent
-                        : tracks.FirstOrDefault(p => p.Kind is TrackKind.Video or TrackKind.Audio or TrackKind.Effect);
+                        : tracks.FirstOrDefault(p => p.Kind == TrackKind.Video);
                     if (parent is not null && !CanEditCapture([parent])) return Array.Empty<TimelineClip>();
                     if (parent is null || parent.Kind is TrackKind.Audio or TrackKind.Subtitle or TrackKind.Effect)
                         throw new InvalidOperationException("Die zugehörige visuelle Spur fehlt. Den Effekt auf eine vorhandene FX-Leiste einfügen.");

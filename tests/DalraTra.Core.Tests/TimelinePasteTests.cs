@@ -77,6 +77,20 @@ public class TimelinePasteTests
         Assert.Null(still.Appearance);
     }
 
+    /// <summary>While a capture session records, nothing is pasted onto its tracks; other rows stay open.</summary>
+    [Fact]
+    public void PasteSparesTheTracksOfARunningCapture()
+    {
+        var timeline = TestTimeline.Empty();
+        var video = timeline.AddOnOwnTrack(TestTimeline.Video(audio: false));
+        timeline.BeginCaptureSession();
+        var camera = timeline.AddCaptureSourceTrack(new CaptureInput(Guid.NewGuid(), CaptureInputKind.Camera, "Kamera", "device"));
+        var group = timeline.CopyGroup([video]);
+
+        Assert.Empty(timeline.Paste(group, 30, timeline.Tracks.ToList().IndexOf(camera), PasteMode.Unchanged));
+        Assert.Single(timeline.Paste(group, 30, 0, PasteMode.Unchanged));
+    }
+
     /// <summary>Pasted copies of a video with its sound are linked to each other, not to the originals.</summary>
     [Fact]
     public void PastedPairMovesApartFromItsOriginal()
