@@ -187,6 +187,7 @@ public sealed partial class ProjectTimeline
         var typed = valid.Where(c => AppearanceRules.TypeKey(c) == metadata.Type).ToArray();
         var edits = typed.Where(c => c.Appearance != metadata.Appearance || c.StyleOverride != metadata.Style
             || c.FadeIn != metadata.FadeIn || c.FadeOut != metadata.FadeOut || c.VttProfile != metadata.VttProfile).ToArray();
+        foreach (TimelineClip clip in edits) KineticSettings.ValidateText(metadata.Appearance?.Graphic, clip.TextOverride);
         if (edits.Length > 0) ChangeLive(() =>
         {
             // Each cue keeps its own playback speed in the pasted appearance.

@@ -77,6 +77,21 @@ public class TimelinePasteTests
         Assert.Null(still.Appearance);
     }
 
+    /// <summary>A look whose text rules one cue's text breaks is refused before any cue changes.</summary>
+    [Fact]
+    public void PastedPropertiesChangeNoCueWhenOneRefusesThem()
+    {
+        var timeline = TestTimeline.Empty();
+        var track = timeline.AddGraphicTrack();
+        var kinetic = AppearanceRules.Default with { Graphic = new GraphicSettings(GraphicKind.KineticText) };
+        var dense = timeline.AddGenerated(track, 0, 2, kinetic with { Graphic = kinetic.Graphic! with { Kinetic = new KineticSettings(Columns: 8, Rows: 8) } }, "Hi");
+        var fits = timeline.AddGenerated(track, 3, 2, kinetic, "Ok");
+        var refuses = timeline.AddGenerated(track, 6, 2, kinetic, "Zwanzig Zeichen lang");
+
+        Assert.Throws<InvalidDataException>(() => timeline.PasteMetadata(ProjectTimeline.CopyMetadata(dense), [fits, refuses]));
+        Assert.Equal(kinetic, fits.Appearance);
+    }
+
     /// <summary>While a capture session records, nothing is pasted onto its tracks; other rows stay open.</summary>
     [Fact]
     public void PasteSparesTheTracksOfARunningCapture()
