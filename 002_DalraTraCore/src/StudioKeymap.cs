@@ -66,15 +66,18 @@ public sealed partial class StudioKeymap
     }
 
     /// <summary>
-    /// Effective gestures are checked across every default shortcut, with overrides applied. Ids
-    /// that no shortcut uses are not checked.
+    /// Effective gestures are checked across every default shortcut, with overrides applied. A
+    /// default already blanked by a kept override is not counted; a new clash with a default is.
+    /// Ids that no shortcut uses are not checked.
     /// </summary>
-    private static void Check(Dictionary<string, string> proposed)
+    private void Check(Dictionary<string, string> proposed)
     {
         var used = new HashSet<string>();
         foreach (var shortcut in StudioShortcuts.All)
         {
-            var gesture = proposed.GetValueOrDefault(Ids[shortcut.Command], shortcut.Gesture);
+            var gesture = proposed.TryGetValue(Ids[shortcut.Command], out var own) ? own
+                : proposed.Any(p => Ids.Values.Contains(p.Key) && p.Value == shortcut.Gesture && Overrides.GetValueOrDefault(p.Key) == p.Value)
+                    ? "" : shortcut.Gesture;
             // An empty gesture means unassigned and may repeat freely.
             if (gesture.Length > 0 && !used.Add(gesture))
                 throw new InvalidDataException(

@@ -36,5 +36,13 @@ public sealed class KeymapTests : IDisposable
         Assert.Equal(("Ctrl+K", "Ctrl+Shift+Y"), (other.Gesture(StudioCommands.Copy), other.Gesture(StudioCommands.Redo)));
         other.Reset();
         Assert.Equal(("Ctrl+C", "Shift+R"), (other.Gesture(StudioCommands.Copy), other.Gesture(StudioCommands.Redo)));
+
+        // A loaded map may give one command another's default, which blanks that default; other
+        // shortcuts can still be changed afterwards.
+        File.WriteAllText(path, """{"Schema":1,"Overrides":{"cue.delete":"Ctrl+S"}}""");
+        var claimed = new StudioKeymap();
+        claimed.Load(path);
+        claimed.Set(StudioCommands.Copy, "Ctrl+K");
+        Assert.Equal(("", "Ctrl+K"), (claimed.Gesture(StudioCommands.Save), claimed.Gesture(StudioCommands.Copy)));
     }
 }
