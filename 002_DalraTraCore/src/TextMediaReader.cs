@@ -197,8 +197,8 @@ public static class TextMediaReader
             string? subFrameRateAttribute = AttributeValue(root, "subFrameRate");
             double subframes = subFrameRateAttribute is null ? 1d : Number(subFrameRateAttribute);
             string? tickRateAttribute = AttributeValue(root, "tickRate");
-            // Without tickRate, one tick is one subframe.
-            double ticks = tickRateAttribute is null ? fps * subframes : Number(tickRateAttribute);
+            // Without tickRate, one tick is one subframe when frameRate is given, else one second.
+            double ticks = tickRateAttribute is null ? (rateAttribute is null ? 1d : fps * subframes) : Number(tickRateAttribute);
             if (fps <= 0 || ticks <= 0 || subframes <= 0) throw new MediaImportException("Ungültige TTML-Bildrate.");
             string? dropMode = AttributeValue(root, "dropMode");
             if (dropMode is not null && dropMode != "nonDrop") throw new MediaImportException("TTML mit Drop-Frame-Zeitcode wird noch nicht unterstützt.");

@@ -60,6 +60,7 @@ public sealed class TextMediaReaderTests : IDisposable
     [InlineData("a.vtt", "WEBVTT\n\nNOTE skip\n\n00:01.000 --> 00:02.500 align:start\nHallo\n\nzwei\n00:00:03.000 --> 00:00:04.000\nWelt\n", "1-2.5 Hallo|3-4 Welt")]
     [InlineData("a.lrc", "[ar:Jemand]\n[offset:+500]\n[00:01.50]Hallo\n[00:03.50]Welt\n", "1-3 Hallo|3-5 Welt")]
     [InlineData("a.ttml", "<tt xmlns=\"http://www.w3.org/ns/ttml\"><body><div begin=\"1s\"><p end=\"1.5s\">Hallo</p><p begin=\"2s\" dur=\"1s\">Welt<br/>zwei</p></div></body></tt>", "1-2.5 Hallo|3-4 Welt\nzwei")]
+    [InlineData("b.ttml", "<tt xmlns=\"http://www.w3.org/ns/ttml\"><body><p begin=\"1t\" end=\"3t\">Hallo</p></body></tt>", "1-3 Hallo")]
     [InlineData("a.txt", "Hallo\n\nWelt\n", "0-5 Hallo|5-10 Welt")]
     public async Task ReadsTimedFormats(string name, string content, string expected)
     {
