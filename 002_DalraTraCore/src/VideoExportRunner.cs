@@ -94,7 +94,7 @@ public static class VideoExportRunner
                 } : r),
                 (plan, ct) => bounded && ReferenceEquals(plan, gpu)
                     ? BoundedHdrExport.RunAsync(ffmpeg, timeline, options, subtitles, candidate, progress, ct)
-                    : timeline.End > 30 * 60
+                    : timeline.End > 30 * 60 && !ReferenceEquals(plan, gpu)
                         ? BoundedSceneExport.RunAsync(ffmpeg, ffprobe, timeline, options, titles, subtitles,
                             output, positioned, regions, false, route, progress, ct)
                         : VideoExport.RunAsync(ffmpeg, plan, progress, ct),
