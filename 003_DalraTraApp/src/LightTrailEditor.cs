@@ -32,7 +32,7 @@ internal static class LightTrailEditor
         dialog.Body.Children.Add(x); dialog.Body.Children.Add(y);
         // Setting SelectedIndex here would otherwise raise SelectionChanged and call Changed
         // again; syncing prevents that loop.
-        view.Changed = () => { syncing = true; var point = view.Points()[view.Selected]; selected.SelectedIndex = view.Selected; if (x != null) x.Text = (point.X * 100).ToString("0.###", System.Globalization.CultureInfo.CurrentCulture); if (y != null) y.Text = (point.Y * 100).ToString("0.###", System.Globalization.CultureInfo.CurrentCulture); syncing = false; };
+        view.Changed = () => { syncing = true; var point = view.Points()[view.Selected]; selected.SelectedIndex = view.Selected; if (x != null && !x.IsKeyboardFocusWithin) x.Text = (point.X * 100).ToString("0.###", System.Globalization.CultureInfo.CurrentCulture); if (y != null && !y.IsKeyboardFocusWithin) y.Text = (point.Y * 100).ToString("0.###", System.Globalization.CultureInfo.CurrentCulture); syncing = false; };
         selected.SelectionChanged += (_, _) => { if (syncing) return; view.Selected = selected.SelectedIndex; view.Changed(); view.InvalidateVisual(); };
         void Number(string label, double value, double min, double max, Action<double> apply)
         {
