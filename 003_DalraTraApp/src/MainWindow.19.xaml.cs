@@ -157,7 +157,7 @@ public partial class MainWindow : Window
         internal void OnCurveClick(object sender, RoutedEventArgs e)
         {
             editor.owner.Preview.Pause();
-            var light = editor.clip.Appearance.LocalLight;
+            var light = editor.clip.Appearance?.LocalLight ?? local;
             // Length is in source time: offset plus duration scaled by playback rate, never below
             // 0.1. Offset 2, duration 4, rate 1.5 gives 8.
             var length = Math.Max(0.1, editor.clip.SourceOffset + editor.clip.Duration * editor.clip.PlaybackRate);
