@@ -141,7 +141,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 {
                     // The first pass stores each result under depth 8. These entries are what
                     // RefreshEncoderChoices reads when neither IsHdr() nor UsesAi() holds.
-                    EncoderAvailability result = await ExportEncoding.ProbeAsync(executable, encoder, token, false, 10);
+                    EncoderAvailability result = await ExportEncoding.ProbeAsync(executable, encoder, token, false, 8);
                     availability[(encoder, 8)] = result;
                     // Cancellation is checked after every await, so once the window has closed no
                     // control is touched. The exception is swallowed below.
