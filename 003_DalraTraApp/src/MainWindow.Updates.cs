@@ -9,7 +9,7 @@ public partial class MainWindow
     {
         // Offered only when the rollback release is older than the running version.
         if (!RollbackRelease.IsOlderThan(AppVersion)) return null;
-        return dialog.Button(UiStrings.T("Vorherige Beta wiederherstellen …", "Restore previous beta …"), choose, isDefault: true);
+        return dialog.Button(UiStrings.T("Vorherige Beta wiederherstellen …", "Restore previous beta …"), choose, isDefault: false);
     }
 
     private async Task ShowUpdateResultAsync(string title, string message)
