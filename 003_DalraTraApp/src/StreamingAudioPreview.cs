@@ -58,23 +58,28 @@ sealed class StreamingAudioPreview(MediaAsset source, PlaybackSettings settings)
         // overflowing gap into an exception.
         var frames = checked((int)Math.Round(seconds * 48000));
         var samples = checked(frames * 2);
-        var available = (read.Current?.Length ?? 0) - read.Offset + read.Queue.Sum(block => block.Length);
-        // All or nothing: a gap longer than the buffered samples skips nothing.
-        if (samples > available) return false;
-        var remaining = samples;
-        while (remaining > 0)
+        lock (read.Gate)
         {
-            if (read.Current is null || read.Offset == read.Current.Length)
+            // While Read waits for a block outside the gate, nothing is skipped.
+            if (read.Waiting) return false;
+            var available = (read.Current?.Length ?? 0) - read.Offset + read.Queue.Sum(block => block.Length);
+            // All or nothing: a gap longer than the buffered samples skips nothing.
+            if (samples > available) return false;
+            var remaining = samples;
+            while (remaining > 0)
             {
-                if (!read.Queue.TryTake(out read.Current)) return false; // drained concurrently
-                read.Offset = 0;
-            }
+                if (read.Current is null || read.Offset == read.Current.Length)
+                {
+                    if (!read.Queue.TryTake(out read.Current)) return false; // drained concurrently
+                    read.Offset = 0;
+                }
 
-            var take = Math.Min(remaining, read.Current.Length - read.Offset);
-            read.Offset += take;
-            remaining -= take;
+                var take = Math.Min(remaining, read.Current.Length - read.Offset);
+                read.Offset += take;
+                remaining -= take;
+            }
+            Interlocked.Add(ref read.ReadSamples, samples);
         }
-        Interlocked.Add(ref read.ReadSamples, samples);
         // Advances by whole frames, so the position stays aligned to the rounded skip.
         StartPosition += frames / 48000.0;
         return true;
@@ -176,18 +181,32 @@ sealed class StreamingAudioPreview(MediaAsset source, PlaybackSettings settings)
         {
             while (written < count && !state.Cancel.IsCancellationRequested)
             {
-                if (state.Current is null || state.Offset == state.Current.Length)
+                lock (state.Gate)
                 {
-                    // Returns false once adding is complete and the queue is empty, which ends the
-                    // stream.
-                    if (!state.Queue.TryTake(out var block, Timeout.Infinite, state.Cancel.Token)) break;
+                    if ((state.Current is null || state.Offset == state.Current.Length) && state.Queue.TryTake(out var next))
+                    {
+                        state.Current = next;
+                        state.Offset = 0;
+                    }
+                    if (state.Current is not null && state.Offset < state.Current.Length)
+                    {
+                        var take = Math.Min(count - written, state.Current.Length - state.Offset);
+                        for (var index = 0; index < take; index++) buffer[offset + written + index] = state.Current[state.Offset + index];
+                        state.Offset += take;
+                        written += take;
+                        continue;
+                    }
+                    state.Waiting = true;
+                }
+                // Returns false once adding is complete and the queue is empty, which ends the
+                // stream.
+                if (!state.Queue.TryTake(out var block, Timeout.Infinite, state.Cancel.Token)) break;
+                lock (state.Gate)
+                {
                     state.Current = block;
                     state.Offset = 0;
+                    state.Waiting = false;
                 }
-                var take = Math.Min(count - written, state.Current.Length - state.Offset);
-                for (var index = 0; index < take; index++) buffer[offset + written + index] = state.Current[state.Offset + index];
-                state.Offset += take;
-                written += take;
             }
         }
         catch (OperationCanceledException) { }
@@ -211,6 +230,8 @@ sealed class StreamingAudioPreview(MediaAsset source, PlaybackSettings settings)
         internal readonly CancellationTokenSource Cancel = new();
         internal readonly BlockingCollection<float[]> Queue = new(12);
         internal readonly TaskCompletionSource Ready = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        internal readonly object Gate = new();
+        internal bool Waiting;
         internal Exception? Error;
         internal float[]? Current;
         internal int Offset;
