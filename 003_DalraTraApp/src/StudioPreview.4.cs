@@ -406,6 +406,7 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
 		{
 			token.ThrowIfCancellationRequested();
 			var source = clip.Source;
+			string originalPath = source.FilePath;
 			if (source.IsOffline) return;
 			await Task.Yield();
 			var proxy = MediaPreviewProxy.ExistingVideo(source, height);
@@ -422,7 +423,7 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
 			else { time = key.Time; decoded = null; }
 			// The decode is awaited, so the position or the clip's source may have changed
 			// meanwhile; a stale result is neither cached nor shown.
-			if (request != generation || !videos.Any(c => c.Id == clip.Id && c.Source.FilePath == source.FilePath)) return;
+			if (request != generation || !videos.Any(c => c.Id == clip.Id && c.Source.FilePath == originalPath)) return;
 			// Only newly decoded frames are stored; a cache hit is not stored again.
 			if (cached is null && decoded is not null) pausedCache.Add(key, decoded);
 			var frame = cached ?? pausedCache.Get(key);
