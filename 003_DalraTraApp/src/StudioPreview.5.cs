@@ -275,7 +275,7 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
             if (cueVisuals[clip.Id].Children.OfType<DrawingVisual>().FirstOrDefault() is { } graphic) GraphicOverlay.Animate(graphic, clip, size.Width, size.Height, clip.SourceOffset + Position - clip.Start);
         // The blur radius is the effect intensity clamped to 0–100 and then scaled by the envelope
         // at the clip's local time.
-        foreach (var clip in active.Where(static c => c.Appearance?.Effect?.Kind == EffectKind.Blur && c.Appearance.Effect.Region is not null)) effectBlurs[clip.Id].Radius = Math.Clamp(clip.Appearance!.Effect!.Intensity, 0, 100) * EffectEnvelope.Weight(clip.Appearance.Effect, Position - clip.Start, clip.Duration);
+        foreach (var clip in active.Where(static c => c.Appearance?.Effect?.Kind == EffectKind.Blur)) effectBlurs[clip.Id].Radius = Math.Clamp(clip.Appearance!.Effect!.Intensity, 0, 100) * EffectEnvelope.Weight(clip.Appearance.Effect, Position - clip.Start, clip.Duration);
         foreach (var clip in active.Where(c => textShaders.ContainsKey(c.Id))) textShaders[clip.Id].Frame(clip.SourceOffset + Position - clip.Start, clip.Duration, size.Width, size.Height);
         foreach (var (shader, src) in hdrShaders.Values)
             shader.Frame(src.Appearance?.LocalLight is { } light ? light.At(DalraTra.Core.LocalHdrLight.SourceTime(src, Position - src.Start)) : DalraTra.Core.GeneratedHdr.WhiteAt(timeline, src, src.SourceOffset + Position - src.Start), 1, size.Width, size.Height);
