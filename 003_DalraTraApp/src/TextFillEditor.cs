@@ -7,10 +7,10 @@ namespace DalraTra.App;
 internal static partial class TextFillEditor
 {
     /// <summary>
-    /// Blocks until the modal dialog closes, then returns the style the session reports; the live
-    /// callback, if given, can see edits before that.
+    /// Blocks until the modal dialog closes, then returns the style the session reports, or null
+    /// when the dialog was cancelled; the live callback, if given, can see edits before that.
     /// </summary>
-    internal static CueStyle Show(Window owner, CueStyle initial, string text, Action<CueStyle>? live = null,
+    internal static CueStyle? Show(Window owner, CueStyle initial, string text, Action<CueStyle>? live = null,
                                   double duration = 5, double sourceOffset = 0, VideoFrameSize? canvas = null)
     {
         var session = Create(owner, initial, text, live, duration, sourceOffset, canvas);
