@@ -82,6 +82,7 @@ public sealed class TextOverlay
     }
     private void DrawDecorations(DrawingContext dc)
     {
+            if(visibleLength==0)return;
             if(visibleInk!=null)dc.PushClip(visibleInk);
             var origin=Origin;
             if(style.OutlineWidth>0||style.Shadow>0)
