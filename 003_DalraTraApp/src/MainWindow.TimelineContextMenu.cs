@@ -462,7 +462,7 @@ public partial class MainWindow : Window
         }
     }
 
-#if LEGACY_ASSET_BROWSER // Repeats InitializeAssetBrowser for the older asset browser in MainWindow.2.xaml.cs.
+#if LEGACY_ASSET_BROWSER // Repeats InitializeAssetBrowser for the older asset browser in MainWindow.AudioExport.cs.
     private sealed partial class AssetPageTabs
     {
         public MainWindow window;
