@@ -12,7 +12,7 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
 		// With no timeline the scene is empty and has zero duration.
 		clips = timeline?.AllClips ?? [];
 		totalDuration = timeline?.End ?? 0;
-		// S-6: a restore or delete can remove a clip while it is paused; its decoded
+		// A restore or delete can remove a clip while it is paused; its decoded
 		// grab must not outlive the scene, or a reused id composites stale pixels.
 		foreach (var id in pausedFrames.Keys.Where(id => !clips.Any(c => c.Id == id && c.Source.FilePath == pausedFrames[id].Path)).ToArray())
 			pausedFrames.Remove(id);
@@ -33,7 +33,7 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
 		timeline = project;
 		project.OverlayConstraint = OverlayCanvasBounds.Constrain;
 		RefreshScene();
-		// S-6: before rebuilding anything, find what actually changed. Adding a
+		// Before rebuilding anything, find what actually changed. Adding a
 		// clip, a second track or an effect leaves every existing clip identical
 		// and decoding untouched; only the clips that differ are the edit.
 		var mediaState = PreviewMediaState.Capture(project);
@@ -94,7 +94,7 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
 				var reusable = TakeReusablePlayer(clip);
 				if (reusable is not null) { players[clip.Id] = reusable; PlayerInstalled(); }
 			}
-			// S-6/P-1: replace only clips whose state changed; never destroy every
+			// Replace only clips whose state changed; never destroy every
 			// unrelated source decoder on a property edit or publication.
 			foreach (var id in players.Keys.Where(decoderIds.Contains).ToArray())
 			{
@@ -211,7 +211,7 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
 		}
 		if (!resume)
 		{
-			// P-17: a pause raced with an earlier request stays frame-only. Only a
+			// A pause raced with an earlier request stays frame-only. Only a
 			// request that still owns paused preparation after the cache miss may
 			// show loading, and only for work that can actually exceed a frame.
 			if (Active().Any(c => c.Source.Kind == MediaKind.Video && !ProjectTimeline.HasAudio(c)))
@@ -246,7 +246,7 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
 				await PreparePausedFrame(active, request, token);
 				return;
 			}
-			// S-6/P-15: capturing sessions are session-owned, never torn down or rebuilt
+			// Capturing sessions are session-owned, never torn down or rebuilt
 			// from the editor timeline; the recorder owns their suspend/restore boundary.
 			var media = active.Where(c => c.Source.Kind is MediaKind.Video or MediaKind.Audio
 				&& (!CaptureTransport || c.CaptureSessionId != timeline?.ActiveCaptureSession)).ToArray();
@@ -298,7 +298,7 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
 			InvalidateVisual();
 			if (IsPlaying)
 			{
-				// S-10: a live recording must keep resuming exactly where it was
+				// A live recording must keep resuming exactly where it was
 				// released - the recorder clock (and the virtual-camera effect's
 				// phase at capture) are continuous, and re-entering the pre-run
 				// boundary would stall and replay the same effect crossing.
@@ -480,7 +480,7 @@ public sealed partial class StudioPreview : FrameworkElement, IDisposable
 				&& Math.Abs(player.Position.TotalSeconds - (clip.PreviewOffset + Position - clip.Start)) < 0.12)
 				masterPlayer = id;
 			if (!ProjectTimeline.HasAudio(clip))
-				// S-9: video layers are display-only and follow the transport.
+				// Video layers are display-only and follow the transport.
 				player.FollowTransport(clip.PreviewOffset + Position - clip.Start, Position - lastAudioAlignment >= 0.25);
 			else if (id != masterPlayer && player.AudioRunning && Position - lastAudioAlignment >= 0.25)
 			{
