@@ -91,7 +91,7 @@ public partial class MainWindow
         // appears as 50 and 72 pt as 150. Apply converts it back with percent / 100 * 48.
         var size = editor.size = editor.AddField(UiStrings.T("Schriftgröße (%)", "Font size (%)"), (style.Size / 48 * 100).ToString("0.#", System.Globalization.CultureInfo.CurrentCulture));
         var color = editor.color = editor.AddField(UiStrings.T("Textfarbe (#RRGGBB)", "Text colour (#RRGGBB)"), style.Color);
-        // Background is stored as #RRGGBBAA; the colour field shows RGB only and Opacity
+        // Background is stored as #AARRGGBB; the colour field shows RGB only and Opacity
         // is separate. Falls back to transparent when the token is unreadable.
         Color backgroundColour;
         try { backgroundColour = (Color)ColorConverter.ConvertFromString(style.Background)!; }

@@ -55,6 +55,6 @@ internal static class SpotlightDrawing
 
     private static Color Colour(string value) => ((SolidColorBrush)TextOverlay.ColorBrush(value, Brushes.White)).Color;
 
-    /// <summary>Scales the colour's own alpha, so a translucent #RRGGBBAA light stays translucent.</summary>
+    /// <summary>Scales the colour's own alpha, so a translucent #AARRGGBB light stays translucent.</summary>
     private static Color Alpha(Color colour, double opacity) => Color.FromArgb((byte)Math.Round(colour.A * Math.Clamp(opacity, 0, 1)), colour.R, colour.G, colour.B);
 }

@@ -268,6 +268,6 @@ internal static partial class TextFillEditor
         return result.Count == 0 ? null : [.. result];
     }
 
-    /// <summary>The colour forms a text style stores: #RRGGBB or #RRGGBBAA.</summary>
+    /// <summary>The colour forms a text style stores: #RRGGBB or #AARRGGBB.</summary>
     private static bool IsColor(string value) => Regex.IsMatch(value, @"\A#(?:[0-9a-fA-F]{6}|[0-9a-fA-F]{8})\z");
 }

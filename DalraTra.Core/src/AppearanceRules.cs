@@ -31,7 +31,7 @@ public static class AppearanceRules
   ValidateStyle(a.Graphic?.TextStyle);
  }
  /// <summary>
- /// Accepts only #RRGGBB or #RRGGBBAA. \A and \z anchor the whole string, so a trailing newline
+ /// Accepts only #RRGGBB or #AARRGGBB. \A and \z anchor the whole string, so a trailing newline
  /// fails.
  /// </summary>
  static bool Color(string? value)=>value is not null&&Regex.IsMatch(value,@"\A#(?:[0-9a-fA-F]{6}|[0-9a-fA-F]{8})\z");

@@ -8,7 +8,7 @@ public sealed record TimelineSnap(double Delta, double TargetTime);
 
 /// <summary>
 /// Reapplies the last snap while a cue is held still, but releases on reversal/jump or when pointer
-/// speed exceeds the limit. Engine-neutral (no Avalonia) so the policy is unit-tested; the view supplies
+/// speed exceeds the limit. UI-neutral (no WPF) so the policy is unit-tested; the view supplies
 /// a monotonic <c>seconds</c> value from its stopwatch.
 /// </summary>
 public sealed class CueSnapHold

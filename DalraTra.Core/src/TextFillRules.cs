@@ -25,7 +25,7 @@ public static class TextFillRules
     }
 
     /// <summary>
-    /// Accepts only #RRGGBB or #RRGGBBAA; \A and \z reject a trailing newline that $ would allow.
+    /// Accepts only #RRGGBB or #AARRGGBB; \A and \z reject a trailing newline that $ would allow.
     /// </summary>
     internal static bool Color(string? value) => value is not null && Regex.IsMatch(value, @"\A#(?:[0-9a-fA-F]{6}|[0-9a-fA-F]{8})\z");
 }

@@ -51,7 +51,7 @@ public static class VideoColorConversion
         // Only "pc" or "jpeg" mean full range; null and anything else are read as limited.
         var range = color.Range is "pc" or "jpeg" ? "full" : "limited";
         // Any HDR transfer that is not HLG is fed to zscale as PQ.
-        var transfer = color.Transfer == "arib-std-b67" ? "arib-std-b67" : "smpte2084"; // zscase's spelling for PQ
+        var transfer = color.Transfer == "arib-std-b67" ? "arib-std-b67" : "smpte2084"; // zscale's spelling for PQ
         // Linearises with npl=100 into float RGB so the tonemap works on linear light before
         // ToneMap re-encodes to BT.709.
         return $"zscale=pin={primaries}:tin={transfer}:min={matrix}:rin={range}:t=linear:npl=100,format=gbrpf32le,{ToneMap}";
