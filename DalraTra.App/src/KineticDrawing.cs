@@ -87,8 +87,8 @@ sealed class KineticDrawing
             // Shrinks the font proportionally when wrapped text is taller than the box, e.g. 600
             // high in a 400 box gives 2/3 size.
             if (formatted.Height > box.Height) formatted.SetFontSize(style.Size * unit * box.Height / formatted.Height);
-            var origin = new Point(box.Left, (height - formatted.Height) / 2); var text_ = formatted.BuildGeometry(origin); text_.Freeze();
-            if (text_.Bounds.IsEmpty) { Parts = Array.Empty<Part>(); return; }
+            var origin = new Point(box.Left, (height - formatted.Height) / 2); var outline = formatted.BuildGeometry(origin); outline.Freeze();
+            if (outline.Bounds.IsEmpty) { Parts = Array.Empty<Part>(); return; }
             var gleamBrush = new LinearGradientBrush { StartPoint = new(0, 0), EndPoint = new(.1, 1) };
             // Assumes ColorBrush returns a SolidColorBrush; any other brush type throws here.
             var gleam = ((SolidColorBrush)TextOverlay.ColorBrush(graphic.Color, Brushes.Gold)).Color;
@@ -111,7 +111,7 @@ sealed class KineticDrawing
                         // Each glyph cell is cut into a Rows x Columns grid, and each slice is
                         // clipped from the full outline.
                         var sub = new Rect(cell.X + c * cell.Width / settings.Columns, cell.Y + r * cell.Height / settings.Rows, cell.Width / settings.Columns, cell.Height / settings.Rows);
-                        var part = Geometry.Combine(text_, new RectangleGeometry(sub), GeometryCombineMode.Intersect, null, 0.05, ToleranceType.Absolute);
+                        var part = Geometry.Combine(outline, new RectangleGeometry(sub), GeometryCombineMode.Intersect, null, 0.05, ToleranceType.Absolute);
                         if (part.Bounds.IsEmpty) continue;
                         var g = new DrawingGroup();
                         using (var dc = g.Open()) dc.DrawGeometry(gleamBrush, null, part);
@@ -120,15 +120,15 @@ sealed class KineticDrawing
                         g.Freeze(); int index = result.Count; result.Add(new(g, g.Bounds, index));
                         if (settings.Mode == KineticMode.FlyAndAssemble)
                         {
-                            var sq = new DrawingGroup();
-                            using (var dc = sq.Open())
+                            var square = new DrawingGroup();
+                            using (var dc = square.Open())
                                 dc.DrawRectangle(gleamBrush, new Pen(TextOverlay.ColorBrush(graphic.Stroke, Brushes.White), unit * .7), g.Bounds);
-                            sq.Freeze(); result.Add(new(sq, g.Bounds, index, false, true));
+                            square.Freeze(); result.Add(new(square, g.Bounds, index, false, true));
                         }
                     }
             }
             var final = new DrawingGroup();
-            using (var dc = final.Open()) dc.DrawGeometry(gleamBrush, null, text_);
+            using (var dc = final.Open()) dc.DrawGeometry(gleamBrush, null, outline);
             // The complete word is added last as a Whole part and replaces the fragments once the
             // build ends.
             final.Freeze(); result.Add(new(final, final.Bounds, result.Count, true));

@@ -34,29 +34,29 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             // Stage and backend are joined into one key, so a change of either counts as a new
             // phase. A new phase clears the previous phase fraction before the panel is refreshed,
             // so a value from the earlier phase is never shown against the new one.
-            string a = value.Stage + value.Backend;
-            if (!object.Equals(aiPhase, a))
+            string phase = value.Stage + value.Backend;
+            if (!object.Equals(aiPhase, phase))
             {
-                aiPhase = a;
+                aiPhase = phase;
                 export.session.phaseProgress = null;
                 export.session.RestartPhase();
             }
-            bool b = value.Stage == "hdr-measuring";
-            if (value.Stage == "processing" || b)
+            bool measuringHdr = value.Stage == "hdr-measuring";
+            if (value.Stage == "processing" || measuringHdr)
             {
-                long c, d;
+                long total, detailTotal;
                 // While HDR levels are being measured, the frame total comes from Detail, not from
                 // the timeline. If Detail is not a number, the export's totalFrames is used
                 // instead.
-                c = b && long.TryParse(value.Detail, out d) ? d : export.session.totalFrames;
+                total = measuringHdr && long.TryParse(value.Detail, out detailTotal) ? detailTotal : export.session.totalFrames;
                 // A total of zero or less would divide by zero, so the fraction is then 0.
                 // Otherwise it is clamped to 0..1; for example 450 of 300 frames shows 100%, not
                 // 150%.
-                double e = c > 0L ? Math.Clamp((double)value.Frames / (double)c, 0d, 1d) : 0d;
-                export.session.ReportProgress(new ExportProgress(value.Frames, c, 0d, e));
+                double fraction = total > 0L ? Math.Clamp((double)value.Frames / total, 0d, 1d) : 0d;
+                export.session.ReportProgress(new ExportProgress(value.Frames, total, 0d, fraction));
                 export.session.stages.Render.IsIndeterminate = false;
-                export.session.stages.Render.Value = e * 100d;
-                export.session.stages.RenderLabel.Text = UiStrings.T(b ? "HDR-Helligkeit prüfen" : "KI-Upscaling", b ? "Check HDR light levels" : "AI upscaling") + $" · {e:P0}";
+                export.session.stages.Render.Value = fraction * 100d;
+                export.session.stages.RenderLabel.Text = UiStrings.T(measuringHdr ? "HDR-Helligkeit prüfen" : "KI-Upscaling", measuringHdr ? "Check HDR light levels" : "AI upscaling") + $" · {fraction:P0}";
                 export.session.label.Text = export.session.stages.RenderLabel.Text;
             }
             else

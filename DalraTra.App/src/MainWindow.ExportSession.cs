@@ -485,7 +485,7 @@ namespace DalraTra.App
         }
         private sealed class ExportSourceIndex
         {
-            public int i;
+            public int index;
             public MainWindow.ExportSources group;
             public ExportSourceIndex() { }
 
@@ -500,7 +500,7 @@ namespace DalraTra.App
             /// An empty source counts as fully verified (fraction 1) so there is no division by
             /// zero; the index shown is one-based.
             /// </summary>
-            internal void ReportVerification(long read, long length) { entry.group.session.stages.SourceVerification(entry.i + 1, entry.group.sources.Length, Path.GetFileName(source.FilePath), length > 0 ? (double)read / length : 1); }
+            internal void ReportVerification(long read, long length) { entry.group.session.stages.SourceVerification(entry.index + 1, entry.group.sources.Length, Path.GetFileName(source.FilePath), length > 0 ? (double)read / length : 1); }
 
         }
         private sealed partial class AnimatedLayerProgressHandler

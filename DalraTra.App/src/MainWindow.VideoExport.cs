@@ -143,7 +143,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 Directory.CreateDirectory(work);
                 for (int i = 0; i < group.sources.Length; i++)
                 {
-                    var verification = new SourceVerification { source = group.sources[i], entry = new ExportSourceIndex { i = i, group = group } };
+                    var verification = new SourceVerification { source = group.sources[i], entry = new ExportSourceIndex { index = i, group = group } };
                     if (!(await ProjectStorage.HashAsync(verification.source.FilePath, token, verification.ReportVerification)).Equals(verification.source.ContentHash, StringComparison.OrdinalIgnoreCase))
                         throw new IOException(UiStrings.T("Die Quelldatei wurde verändert: ", "The source file was changed: ") + verification.source.FilePath);
                 }

@@ -17,13 +17,13 @@ public sealed record KineticSettings(
     {
         // Null means the effect has no kinetic settings, so there is nothing to check.
         if (s is null) return;
-        // Returns true when the value is outside [g, h] or is NaN or infinite, so any true result
+        // Returns true when the value is outside [min, max] or is NaN or infinite, so any true result
         // marks the settings invalid.
-        static bool In(double x, double g, double h) => !double.IsFinite(x) || x < g || x > h;
+        static bool OutOfRange(double value, double min, double max) => !double.IsFinite(value) || value < min || value > max;
         bool bad = !Enum.IsDefined(s.Mode) || s.Seed is < 0 or > 1_000_000 || s.Columns is < 1 or > 8 || s.Rows is < 1 or > 8
-            || In(s.BuildStart, 0, 600) || In(s.BuildDuration, .1, 600) || In(s.Travel, .1, 4) || In(s.Speed, 0, 4)
-            || In(s.Acceleration, 0, 4) || s.Count is < 16 or > 192 || In(s.FirstPass, 2, 600) || In(s.PassInterval, 1, 60)
-            || In(s.Depth, .5, 2.5) || In(s.Glow, 0, 2) || In(s.SpeedSpread, 0, 1);
+            || OutOfRange(s.BuildStart, 0, 600) || OutOfRange(s.BuildDuration, .1, 600) || OutOfRange(s.Travel, .1, 4) || OutOfRange(s.Speed, 0, 4)
+            || OutOfRange(s.Acceleration, 0, 4) || s.Count is < 16 or > 192 || OutOfRange(s.FirstPass, 2, 600) || OutOfRange(s.PassInterval, 1, 60)
+            || OutOfRange(s.Depth, .5, 2.5) || OutOfRange(s.Glow, 0, 2) || OutOfRange(s.SpeedSpread, 0, 1);
         if (bad) throw new InvalidDataException("Ungültige Fragment-/Orbitbewegung / Invalid fragment/orbit motion.");
     }
     /// <summary>

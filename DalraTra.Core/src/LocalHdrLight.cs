@@ -24,13 +24,13 @@ public sealed record LocalHdrLight(
     /// message for every field.
     /// </summary>
     public static void Validate(LocalHdrLight? light)
-    { if (light is null) return; bool ok(double n, double c, double b) => double.IsFinite(n) && n >= c && n <= b;
+    { if (light is null) return; bool In(double value, double min, double max) => double.IsFinite(value) && value >= min && value <= max;
       var r = light.Region;
       // Region must lie inside the unit frame; the 1e-9 slack keeps float rounding such as 0.3 +
       // 0.7 from rejecting a full-width region.
-      if (r is null || !ok(r.X, 0, 1) || !ok(r.Y, 0, 1) || !ok(r.Width, .0001, 1) || !ok(r.Height, .0001, 1) ||
+      if (r is null || !In(r.X, 0, 1) || !In(r.Y, 0, 1) || !In(r.Width, .0001, 1) || !In(r.Height, .0001, 1) ||
           r.X + r.Width > 1.000000001 || r.Y + r.Height > 1.000000001 ||
-          !ok(light.WhiteNits, 0, 10000) || !ok(light.PeakNits, 1, 10000) || !ok(light.Softness, 0, 1) ||
+          !In(light.WhiteNits, 0, 10000) || !In(light.PeakNits, 1, 10000) || !In(light.Softness, 0, 1) ||
           !Enum.IsDefined(light.Shape)) throw new InvalidDataException("Ungültiger HDR-Lichtbereich / Invalid HDR light area.");
       HdrLightAnimation.Validate(light.Animation); }
 

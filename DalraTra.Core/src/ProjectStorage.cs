@@ -146,12 +146,12 @@ public static partial class ProjectStorage
             var offline = source.IsOffline || !File.Exists(source.FilePath);
             if (!offline)
             {
-                var digest2 = await HashAsync(source.FilePath, token, (bytes, length) =>
+                var currentDigest = await HashAsync(source.FilePath, token, (bytes, length) =>
                     progress?.Report(new("verify", source.FilePath, verified - 1, all.Length, bytes, length)));
                 // A stored fingerprint that differs marks the source offline; a missing one is
                 // filled in from the freshly computed hash.
-                if (digest is not null && !digest.Equals(digest2, StringComparison.OrdinalIgnoreCase)) offline = true;
-                else digest = digest2;
+                if (digest is not null && !digest.Equals(currentDigest, StringComparison.OrdinalIgnoreCase)) offline = true;
+                else digest = currentDigest;
             }
             // A missing or changed file is only fatal when its kind is packed; otherwise it is
             // saved as offline with its old fingerprint.

@@ -7,7 +7,7 @@ public static class ReverseMedia
   public static async Task RenderAsync(TimelineClip clip, string output, int previewHeight, CancellationToken token, IProgress<double>? progress = null, bool preserveHdr = false)
   {
     if (!clip.IsReversed || !ProjectTimeline.HasSourceBounds(clip)) throw new InvalidOperationException("No reversed media selected.");
-    bool hasAudio = ProjectTimeline.HasAudio(clip), v1 = previewHeight == 0, hdr = preserveHdr && v1 && clip.Source.Color?.IsHdr == true;
+    bool hasAudio = ProjectTimeline.HasAudio(clip), lossless = previewHeight == 0, hdr = preserveHdr && lossless && clip.Source.Color?.IsHdr == true;
     string folder = Path.GetFullPath(Path.GetDirectoryName(output)!);
     Directory.CreateDirectory(folder);
     // A linked output folder is refused because the temporary folder is deleted recursively from
@@ -65,7 +65,7 @@ public static class ReverseMedia
         // Video bounds come from whole frame counts, so chunks meet on exact frame boundaries; the
         // last chunk starts at frame zero and may be shorter.
         if (!hasAudio) { int frames = forwardFrames - i * limit; s = Math.Max(0, frames - limit) / frameRate; e = frames / frameRate; }
-        string name = $"part-{i:D7}." + (hasAudio ? "wav" : v1 ? "mkv" : "mp4");
+        string name = $"part-{i:D7}." + (hasAudio ? "wav" : lossless ? "mkv" : "mp4");
         list.Add("file '" + name + "'");
         // Seeking one microsecond early keeps the first frame of a chunk from being dropped by
         // rounding at the boundary.
@@ -76,19 +76,19 @@ public static class ReverseMedia
           args.AddRange(["-map", "0:v:0", "-an", "-vf", "reverse,setpts=PTS-STARTPTS" + (hdr ? ",setparams=color_primaries=bt2020:color_trc=smpte2084:colorspace=bt2020nc:range=limited" : ""), "-threads", "2"]);
           // Full-quality renders use lossless FFV1 in Matroska, and previews use H.264 in MP4 to
           // match the part names above.
-          if (v1) args.AddRange(["-c:v", "ffv1", "-level", "3", "-pix_fmt", hdr ? "yuv444p16le" : "yuv444p"]); else args.AddRange(["-c:v", "libx264", "-preset", "veryfast", "-crf", "22", "-pix_fmt", "yuv420p"]);
+          if (lossless) args.AddRange(["-c:v", "ffv1", "-level", "3", "-pix_fmt", hdr ? "yuv444p16le" : "yuv444p"]); else args.AddRange(["-c:v", "libx264", "-preset", "veryfast", "-crf", "22", "-pix_fmt", "yuv420p"]);
           if (hdr) args.AddRange(["-color_primaries", "bt2020", "-color_trc", "smpte2084", "-colorspace", "bt2020nc", "-color_range", "tv"]);
         }
         args.Add(Path.Combine(temp, name));
         await Run(args, token).ConfigureAwait(false);
         progress?.Report(.15 + .85 * (i + 1) / (chunks + 1d));
       }
-      string list2 = Path.Combine(temp, "parts.txt");
-      await File.WriteAllLinesAsync(list2, list, token).ConfigureAwait(false);
+      string listFile = Path.Combine(temp, "parts.txt");
+      await File.WriteAllLinesAsync(listFile, list, token).ConfigureAwait(false);
       string joined = Path.Combine(temp, "joined" + Path.GetExtension(output));
       // Every part shares one codec and format, so they are joined by stream copy without
       // re-encoding.
-      await Run(["-hide_banner", "-loglevel", "error", "-nostdin", "-n", "-f", "concat", "-safe", "1", "-i", list2, "-c", "copy", joined], token).ConfigureAwait(false);
+      await Run(["-hide_banner", "-loglevel", "error", "-nostdin", "-n", "-f", "concat", "-safe", "1", "-i", listFile, "-c", "copy", joined], token).ConfigureAwait(false);
       token.ThrowIfCancellationRequested();
       // The output is moved into place only after the join succeeds, and the move throws if the
       // output already exists.

@@ -111,12 +111,12 @@ public sealed partial class StudioKeymap
         // The limit is 262,144 bytes (256 KiB). It is checked before the text is read into memory.
         if (new FileInfo(file).Length > 262_144)
             throw new InvalidDataException("Keymap zu groß / Keymap too large.");
-        var file2 = JsonSerializer.Deserialize<KeymapFile>(File.ReadAllText(file));
+        var keymap = JsonSerializer.Deserialize<KeymapFile>(File.ReadAllText(file));
         // A null document, any schema other than 1, a missing map or more than 1000 entries are
         // all rejected.
-        if (file2?.Schema != 1 || file2.Overrides == null || file2.Overrides.Count > 1000)
+        if (keymap?.Schema != 1 || keymap.Overrides == null || keymap.Overrides.Count > 1000)
             throw new InvalidDataException("Ungültige Keymap / Invalid keymap.");
-        return file2.Overrides.ToDictionary(p => p.Key, p => Normalize(p.Value));
+        return keymap.Overrides.ToDictionary(p => p.Key, p => Normalize(p.Value));
     }
 
     /// <summary>
