@@ -78,7 +78,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             {
                 export.session.backendNotice.Explanation.Text = value.Detail;
             }
-            if (b)
+            if (measuringHdr)
             {
                 // The nvdec-cpu backend decodes on the GPU and measures on the CPU. Every other
                 // backend is reported as a CPU-only measurement.
@@ -289,12 +289,12 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             }
         }
 
-        internal void OnResolutionChanged(object a, SelectionChangedEventArgs b)
+        internal void OnResolutionChanged(object sender, SelectionChangedEventArgs e)
         {
             UpdateResolutionHints();
         }
 
-        internal void OnCanvasHelpChanged(object a, SelectionChangedEventArgs b)
+        internal void OnCanvasHelpChanged(object sender, SelectionChangedEventArgs e)
         {
             canvasHelp.Visibility = IsSpotifyCanvas() ? Visibility.Visible : Visibility.Collapsed;
         }
@@ -313,12 +313,12 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
                 : UiStrings.T("Überträgt die berechneten Positionen der Studio-Vorschau, auch aus dem YouTube-Vorschaumodus, in Standard-WebVTT. Player unterscheiden sich in ihrer Unterstützung für Layout und Schrift.", "Converts the calculated studio preview positions, including YouTube preview mode, to standard WebVTT. Layout and font support varies between players.");
         }
 
-        internal void OnSubtitleFormatChanged(object a, SelectionChangedEventArgs b)
+        internal void OnSubtitleFormatChanged(object sender, SelectionChangedEventArgs e)
         {
             UpdatePositioning();
         }
 
-        internal void OnPositioningChanged(object a, SelectionChangedEventArgs b)
+        internal void OnPositioningChanged(object sender, SelectionChangedEventArgs e)
         {
             UpdatePositioning();
         }
@@ -349,12 +349,12 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             }
         }
 
-        internal void OnSubtitleControlsChanged(object a, SelectionChangedEventArgs b)
+        internal void OnSubtitleControlsChanged(object sender, SelectionChangedEventArgs e)
         {
             UpdateSubtitleControls();
         }
 
-        internal void OnGeneralHelpChanged(object a, SelectionChangedEventArgs b)
+        internal void OnGeneralHelpChanged(object sender, SelectionChangedEventArgs e)
         {
             generalHelp.Visibility = IsSpotifyCanvas() ? Visibility.Collapsed : Visibility.Visible;
         }
@@ -421,13 +421,13 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             compatibility.Text = encoder is VideoEncoder.H264 or VideoEncoder.H264Nvidia ? UiStrings.T("H.264 ist eine gute Wahl für möglichst viele Wiedergabeplayer.", "H.264 is a good choice for broad playback compatibility.") : UiStrings.T("Der Wiedergabeplayer benötigt Unterstützung für " + (encoder == VideoEncoder.Av1Nvidia ? "AV1" : "H.265 / HEVC") + ".", "The playback application needs " + (encoder == VideoEncoder.Av1Nvidia ? "AV1" : "H.265 / HEVC") + " support.");
         }
 
-        internal void OnAspectChanged(object a, SelectionChangedEventArgs b)
+        internal void OnAspectChanged(object sender, SelectionChangedEventArgs e)
         {
             UpdateResolutionHints();
             UpdateEstimate();
         }
 
-        internal void OnRateChanged(object a, SelectionChangedEventArgs b)
+        internal void OnRateChanged(object sender, SelectionChangedEventArgs e)
         {
             UpdateEstimate();
         }
@@ -437,22 +437,22 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             UpdateEstimate();
         }
 
-        internal void OnSpeedChanged(object a, SelectionChangedEventArgs b)
+        internal void OnSpeedChanged(object sender, SelectionChangedEventArgs e)
         {
             UpdateEstimate();
         }
 
-        internal void OnScalingChanged(object a, SelectionChangedEventArgs b)
+        internal void OnScalingChanged(object sender, SelectionChangedEventArgs e)
         {
             UpdateEstimate();
         }
 
-        internal void OnQualityChanged(object a, SelectionChangedEventArgs b)
+        internal void OnQualityChanged(object sender, SelectionChangedEventArgs e)
         {
             UpdateQuality();
         }
 
-        internal void OnCodecChanged(object a, SelectionChangedEventArgs b)
+        internal void OnCodecChanged(object sender, SelectionChangedEventArgs e)
         {
             UpdateQuality();
         }

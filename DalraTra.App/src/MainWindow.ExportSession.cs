@@ -35,7 +35,7 @@ namespace DalraTra.App
             /// <summary>Where the left button went down in the media list; null when no drag may start.</summary>
             public System.Windows.Point? mediaDown;
 
-            internal void MediaMouseMove(object a, MouseEventArgs e)
+            internal void MediaMouseMove(object sender, MouseEventArgs e)
             {
                 // Releasing the button drops the pending press so that a later move cannot start a
                 // drag.
@@ -48,9 +48,9 @@ namespace DalraTra.App
                 mediaDown = null;
                 DragDrop.DoDragDrop(window.MediaList, new DataObject(AssetDragFormat, window.SelectedItem!.Source), DragDropEffects.Move);
             }
-            internal void SoundPreviewEnded(object a, EventArgs b) => window.StopSoundPreview();
-            internal void SoundPreviewClosed(object a, EventArgs b) => window.StopSoundPreview();
-            internal void SoundPreviewFailed(object a, ExceptionEventArgs e) { window.StopSoundPreview(); window.Status = UiStrings.T("Hörprobe konnte nicht abgespielt werden: ", "Could not play sample: ") + e.ErrorException.Message; }
+            internal void SoundPreviewEnded(object sender, EventArgs e) => window.StopSoundPreview();
+            internal void SoundPreviewClosed(object sender, EventArgs e) => window.StopSoundPreview();
+            internal void SoundPreviewFailed(object sender, ExceptionEventArgs e) { window.StopSoundPreview(); window.Status = UiStrings.T("Hörprobe konnte nicht abgespielt werden: ", "Could not play sample: ") + e.ErrorException.Message; }
         }
 
         private sealed class SoundPreviewHandlers
@@ -61,7 +61,7 @@ namespace DalraTra.App
             /// <summary>
             /// The running sample is stopped before the open action runs.
             /// </summary>
-            internal void OpenClicked(object a, RoutedEventArgs b) { preview.window.StopSoundPreview(); open.Invoke(); }
+            internal void OpenClicked(object sender, RoutedEventArgs e) { preview.window.StopSoundPreview(); open.Invoke(); }
         }
 
 
@@ -215,11 +215,11 @@ namespace DalraTra.App
                 }
                 catch (Exception ex) when (ex is FormatException or NotSupportedException) { return false; }
             }
-            internal void ContentChanged(object a, TextChangedEventArgs b) { ApplyStyle(); }
-            internal void OptionChecked(object a, RoutedEventArgs b) { ApplyStyle(); }
-            internal void OptionUnchecked(object a, RoutedEventArgs b) { ApplyStyle(); }
+            internal void ContentChanged(object sender, TextChangedEventArgs e) { ApplyStyle(); }
+            internal void OptionChecked(object sender, RoutedEventArgs e) { ApplyStyle(); }
+            internal void OptionUnchecked(object sender, RoutedEventArgs e) { ApplyStyle(); }
             internal void OpacityChanged(object a, RoutedPropertyChangedEventArgs<double> b) { ApplyStyle(); }
-            internal void FontChanged(object a, SelectionChangedEventArgs b) { ApplyStyle(); }
+            internal void FontChanged(object sender, SelectionChangedEventArgs e) { ApplyStyle(); }
 
             internal void EditFill()
             {
@@ -355,7 +355,7 @@ namespace DalraTra.App
                     : UiStrings.T(" · Restdauer wird berechnet …", " · Calculating remaining time …");
             }
 
-            internal async void TimingTick(object a, EventArgs b)
+            internal async void TimingTick(object sender, EventArgs e)
             {
                 UpdateTiming();
                 // Hardware is sampled at most every 2 seconds, and never while an earlier sample
@@ -420,7 +420,7 @@ namespace DalraTra.App
             /// </summary>
             internal void RequestCancel() { if (running && !cleaning) cancel.Cancel(); }
             internal void ShowCancelling() { label.Text = UiStrings.T("Export wird abgebrochen · temporäre Dateien werden entfernt …", "Cancelling export · removing temporary files …"); cancelButton.IsEnabled = false; }
-            internal void CancelClicked(object a, RoutedEventArgs b) { if (running && !cleaning) ShowCancelling(); }
+            internal void CancelClicked(object sender, RoutedEventArgs e) { if (running && !cleaning) ShowCancelling(); }
             internal void ProgressClosing(object a, CancelEventArgs closing)
             {
                 // While the export runs, closing becomes a cancel request and the window stays
@@ -464,12 +464,12 @@ namespace DalraTra.App
                     ReportProgress(new(0, totalFrames, 0, 0)); stages.BeginRender();
                 }
             }
-            internal void CloseClicked(object a, RoutedEventArgs b) => progressDialog.Close();
+            internal void CloseClicked(object sender, RoutedEventArgs e) => progressDialog.Close();
             internal void OpenFolder() => Process.Start(new ProcessStartInfo(root) { UseShellExecute = true });
             internal void OpenDonation() => owner.OpenLink(DonationUrl);
             internal void OpenFeedback() => owner.OpenLink("mailto:feedback@studio.example?subject=Video%20Studio%20Feedback");
-            internal void DoneClicked(object a, RoutedEventArgs b) => progressDialog.Close();
-            internal void DismissClicked(object a, RoutedEventArgs b) => progressDialog.Close();
+            internal void DoneClicked(object sender, RoutedEventArgs e) => progressDialog.Close();
+            internal void DismissClicked(object sender, RoutedEventArgs e) => progressDialog.Close();
             internal async void RemoveTemporaryFiles()
             {
                 if (await ExportTemporaryFiles.RemoveAsync(root, staging)) label.Text = UiStrings.T("Temporäre Renderdateien entfernt.", "Temporary render files removed.");
