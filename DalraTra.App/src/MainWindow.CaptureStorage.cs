@@ -118,13 +118,9 @@ public partial class MainWindow
         var sources = captureSlots.Select(s => s.Input).ToArray();
         // ToArray fixes the set of slots before any await, so all following slots switch
         // concurrently and later changes to captureSlots do not affect this pass.
-        await Task.WhenAll(captureSlots.Where(s =>
-        {
-            bool follows = FollowsDefaultAudio(sources, s.Input)
+        await Task.WhenAll(captureSlots.Where(s => FollowsDefaultAudio(sources, s.Input)
                 && s.State is not (CaptureInputState.Starting or CaptureInputState.Finishing
-                    or CaptureInputState.Stopped);
-            return follows;
-        }).ToArray().Select(async slot =>
+                    or CaptureInputState.Stopped)).ToArray().Select(async slot =>
         {
             var device = SystemAudioCapture.DefaultDevice(
                 slot.Input.Kind == CaptureInputKind.Microphone);

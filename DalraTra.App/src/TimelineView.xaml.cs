@@ -521,7 +521,7 @@ public partial class TimelineView
         };
     }
 
-    double RowTop(int row) => timeline is null ? 0 : timeline.Tracks.Take(Math.Max(0, row)).Sum(t => (double)timeline.DisplayHeight(t));
+    double RowTop(int row) => timeline is null ? 0 : timeline.Tracks.Take(Math.Max(0, row)).Sum(t => timeline.DisplayHeight(t));
 
     double RowSize(int row) => timeline is null || row < 0 || row >= timeline.Tracks.Count ? RowHeight : timeline.DisplayHeight(timeline.Tracks[row]);
     int RowAt(double y)
@@ -1078,7 +1078,7 @@ public partial class TimelineView
         cueHandles.Clear();
         Labels.Children.Clear();
         EnsureExtent();
-        ClipCanvas.Height = Math.Max(RowHeight, timeline.Tracks.Sum(t => (double)timeline.DisplayHeight(t)) + RowHeight);
+        ClipCanvas.Height = Math.Max(RowHeight, timeline.Tracks.Sum(t => timeline.DisplayHeight(t)) + RowHeight);
         Labels.Height = ClipCanvas.Height;
 
         for (var row = 0; row < timeline.Tracks.Count; row++)

@@ -305,7 +305,7 @@ public sealed partial class CapturePreviewStream : IAsyncDisposable
                 : options.LivePreviewHeight;
         // Preview rate never exceeds the source rate, which comes from the screen or the capture
         // format.
-        var fps = Math.Min(options.PreviewFps, options.Screen?.Fps ?? (double)(options.Format?.Fps ?? options.PreviewFps))
+        var fps = Math.Min(options.PreviewFps, options.Screen?.Fps ?? options.Format?.Fps ?? options.PreviewFps)
             .ToString(System.Globalization.CultureInfo.InvariantCulture);
         var args = new List<string>
         {

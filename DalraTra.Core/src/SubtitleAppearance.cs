@@ -85,8 +85,7 @@ public static class SubtitleAppearance
         }
         // Positions are always clamped to 0–100, and generic sans-serif names map to the default
         // font.
-        CueStyle result = style with { X = Math.Clamp(style.X, 0, 100), Y = Math.Clamp(style.Y, 0, 100), Font = style.Font is "sansSerif" or "sans-serif" ? "Segoe UI" : style.Font };
-        return result;
+        return style with { X = Math.Clamp(style.X, 0, 100), Y = Math.Clamp(style.Y, 0, 100), Font = style.Font is "sansSerif" or "sans-serif" ? "Segoe UI" : style.Font };
     }
     private static CueStyle YouTubePlacement(CueStyle style, string settings, string text)
     {
