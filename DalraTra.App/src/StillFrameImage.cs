@@ -70,7 +70,7 @@ static class StillFrameImage
                 "0:v:0",
                 "-an",
                 "-vf",
-                ExportColor.ToHdr(source, 203) + "format=rgb48be",
+                ExportColor.ToHdr(source, GeneratedHdr.ReferenceWhite) + "format=rgb48be",
                 "-frames:v",
                 "1",
                 "-c:v",

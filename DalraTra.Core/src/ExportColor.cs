@@ -43,7 +43,7 @@ public static class ExportColor
         "smpte431" => "smpte431", "smpte432" => "smpte432", _ => color?.IsHdr == true ? "bt2020" : "bt709",
     };
 
-    public static string ToHdr(MediaAsset source, double referenceWhiteNits = 203)
+    public static string ToHdr(MediaAsset source, double referenceWhiteNits = GeneratedHdr.ReferenceWhite)
     {
         // Accepts 1 to 10,000 nits, which is wider than the 80 to 1000 window that
         // ValidReferenceWhite enforces.

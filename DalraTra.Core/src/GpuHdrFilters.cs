@@ -25,9 +25,8 @@ internal static class GpuHdrFilters
         // Any white level other than 203 nits rescales the colour through linear light, so a
         // 203-nit request skips the PQ round trip entirely; the test compares formatted text, so
         // "203.0" and "203" both match.
-        const double referenceWhite = 203.0;
         string pq = "";
-        if (whiteNits != N(referenceWhite)) {
+        if (whiteNits != N(GeneratedHdr.ReferenceWhite)) {
             // PQ decode: c.rgb is read as SMPTE 2084 signal, turned into linear light scaled by
             // the white level over 203, clamped to the full PQ range, then encoded back.
             pq = "vec3 p=pow(max(c.rgb,vec3(0.0)),vec3(32.0/2523.0));" +

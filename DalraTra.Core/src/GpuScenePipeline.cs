@@ -20,7 +20,7 @@ internal static class GpuScenePipeline
     internal static ExportWindow[] Windows(
         ProjectTimeline timeline,
         VideoExportOptions options,
-        int maximumSeconds = 1800) => ExportPartition.Windows(
+        int maximumSeconds = BoundedHdrExport.MaximumSectionSeconds) => ExportPartition.Windows(
             timeline.End,
             options.FramesPerSecond,
             timeline.Tracks

@@ -17,7 +17,7 @@ public sealed partial class ProjectTimeline
             var e = s + c.Duration;
             // The tolerance of one microsecond lets clips that merely touch at their edges not
             // count as a hit.
-            var hit = tracks[row + c.Row].Clips.Where(o => o.Start < e - .000001 && o.End > s + .000001).ToArray();
+            var hit = tracks[row + c.Row].Clips.Where(o => o.Start < e - TimelineGeometry.TimeEpsilon && o.End > s + TimelineGeometry.TimeEpsilon).ToArray();
             collision |= hit.Length > 0;
             // A hit that starts before the pasted clip's start plus 0.04 s cannot be trimmed away,
             // so trimming is ruled out for the whole group.
@@ -33,9 +33,9 @@ public sealed partial class ProjectTimeline
             var moved = next;
             foreach (var c in group.Clips.Where(c => c.Kind is TrackKind.Video or TrackKind.Subtitle))
                 foreach (var o in tracks[row + c.Row].Clips)
-                    if (o.Start < next + c.Offset + c.Duration - .000001 && o.End > next + c.Offset + .000001)
+                    if (o.Start < next + c.Offset + c.Duration - TimelineGeometry.TimeEpsilon && o.End > next + c.Offset + TimelineGeometry.TimeEpsilon)
                         moved = Math.Max(moved, o.End - c.Offset);
-            if (Math.Abs(moved - next) < .000001)
+            if (Math.Abs(moved - next) < TimelineGeometry.TimeEpsilon)
                 return new(true, collision, overlap, group.Clips.All(c => next + c.Offset + c.Duration <= 604800) ? next : null);
             next = moved;
         }
@@ -72,7 +72,7 @@ public sealed partial class ProjectTimeline
         // (CheckPaste has made sure that leaves at least 0.04 s).
         if (mode == PasteMode.TrimText)
             foreach (var (c, copy) in ids.Where(i => i.c.Kind is TrackKind.Video or TrackKind.Subtitle))
-                copy.Duration = tracks[row + c.Row].Clips.Where(o => o.Start < copy.End - .000001 && o.End > copy.Start + .000001)
+                copy.Duration = tracks[row + c.Row].Clips.Where(o => o.Start < copy.End - TimelineGeometry.TimeEpsilon && o.End > copy.Start + TimelineGeometry.TimeEpsilon)
                     .Select(o => o.Start - copy.Start).Append(copy.Duration).Min();
         var extra = new Dictionary<int, TimelineTrack>();
         if (mode == PasteMode.NewTracks)

@@ -91,7 +91,7 @@ public sealed partial class ProjectTimeline
     public VideoAspectRatio AspectRatio { get; private set; } = VideoAspectRatio.Auto;
     public ExportColorMode? ColorMode { get; private set; }
     /// <summary>Starts at 203 nits, the reference white a new project file also carries.</summary>
-    public double SdrReferenceWhiteNits { get; private set; } = 203;
+    public double SdrReferenceWhiteNits { get; private set; } = GeneratedHdr.ReferenceWhite;
 
     public void SetColorMode(ExportColorMode? mode)
         => SetColorSettings(mode, SdrReferenceWhiteNits);

@@ -205,7 +205,7 @@ public sealed partial class ProjectTimeline
         {
             List<(double Start,double End)> ranges=[];
             foreach(var c in group.OrderBy(c=>c.Start))
-                if(ranges.Count>0&&c.Start<=ranges[^1].End+1e-6) ranges[^1]=(ranges[^1].Start,Math.Max(ranges[^1].End,c.End));
+                if(ranges.Count>0&&c.Start<=ranges[^1].End+TimelineGeometry.TimeEpsilon) ranges[^1]=(ranges[^1].Start,Math.Max(ranges[^1].End,c.End));
                 else ranges.Add((c.Start,c.End));
             // A title is taken when it overlaps a merged span by more than TimeEpsilon; a title
             // that only touches a span edge stays.

@@ -50,7 +50,7 @@ public static class ReverseMedia
         string scale = previewHeight > 0 ? CaptureSession.PreviewScale(previewHeight) + "," : "";
         // The frame count parsed from the progress output drives chunking, so a run that reports
         // no frames aborts the render.
-        forwardFrames = await Run(["-hide_banner", "-loglevel", "error", "-nostdin", "-n", "-ss", N(clip.SourceOffset), "-t", N(duration), "-i", clip.Source.FilePath, "-map", "0:v:0", "-an", "-vf", (hdr ? ExportColor.ToHdr(clip.Source, 203) + "zscale=pin=bt2020:tin=smpte2084:min=gbr:rin=full:p=bt2020:t=smpte2084:m=bt2020nc:r=limited,format=yuv444p16le," : VideoColorConversion.PrefixForSdr(clip.Source)) + scale + $"fps={N(frameRate)},setpts=PTS-STARTPTS", "-threads", "2", "-c:v", "ffv1", "-level", "3", "-pix_fmt", hdr ? "yuv444p16le" : "yuv444p", "-progress", "pipe:1", forward], token).ConfigureAwait(false);
+        forwardFrames = await Run(["-hide_banner", "-loglevel", "error", "-nostdin", "-n", "-ss", N(clip.SourceOffset), "-t", N(duration), "-i", clip.Source.FilePath, "-map", "0:v:0", "-an", "-vf", (hdr ? ExportColor.ToHdr(clip.Source, GeneratedHdr.ReferenceWhite) + "zscale=pin=bt2020:tin=smpte2084:min=gbr:rin=full:p=bt2020:t=smpte2084:m=bt2020nc:r=limited,format=yuv444p16le," : VideoColorConversion.PrefixForSdr(clip.Source)) + scale + $"fps={N(frameRate)},setpts=PTS-STARTPTS", "-threads", "2", "-c:v", "ffv1", "-level", "3", "-pix_fmt", hdr ? "yuv444p16le" : "yuv444p", "-progress", "pipe:1", forward], token).ConfigureAwait(false);
         if (forwardFrames == 0) throw new IOException("The selected source interval contains no video frames.");
         progress?.Report(.15);
       }
