@@ -88,7 +88,7 @@ public sealed class CaptureSession:IAsyncDisposable{
             // uses LivePreviewHeight unchanged.
             int height=options.Performance==CapturePerformance.Ultra?540:options.Performance==CapturePerformance.Performance?Math.Min(options.LivePreviewHeight,720):options.LivePreviewHeight;
             bool hdrTonemap=options.Screen!=null&&options.VideoSettings?.ColorMode is CaptureColorMode.HdrToSdr or CaptureColorMode.PreserveHdr;
-            string conversion=hdrTonemap?"format=gbrpf32le,colorchannelmixer=rr=0.8:gg=0.8:bb=0.8,zscale=p=bt709,tonemap=mobius:param=0.3:desat=0:peak=10,zscale=t=bt709:m=bt709:r=limited,format=yuv444p,pad=ceil(iw/2)*2:ceil(ih/2)*2,format=yuv420p,sidedata=mode=delete:type=MASTERING_DISPLAY_METADATA,sidedata=mode=delete:type=CONTENT_LIGHT_LEVEL,sidedata=mode=delete:type=DYNAMIC_HDR_PLUS,sidedata=mode=delete:type=DOVI_RPU_BUFFER,sidedata=mode=delete:type=DOVI_METADATA,":"";
+            string conversion=hdrTonemap?VideoColorConversion.CaptureToSdr+",":"";
             args.AddRange(["-map",files.Screen!=null?"0:v:0":$"{cameraInput}:v:0","-an","-vf",conversion+"fps="+Math.Min(options.PreviewFps,options.Screen?.Fps??options.Format?.Fps??options.PreviewFps).ToString(CultureInfo.InvariantCulture)+","+PreviewScale(height),"-c:v","mjpeg","-q:v","5","-threads","1","-f","image2pipe","pipe:1"]);
         }
         return args;
@@ -101,8 +101,8 @@ public sealed class CaptureSession:IAsyncDisposable{
             // format (PQ capture input). PreserveHdr converts to 10-bit PQ/BT.2020 limited range.
             // Other HDR modes tone-map to 8-bit BT.709 and strip HDR side data, so players do not
             // treat the file as HDR.
-            string hdrFilter=hdr&&!PqCaptureInput(options)?(preserveHdr?"format=gbrpf32le,zscale=pin=bt709:tin=linear:min=gbr:rin=full:p=bt2020:t=smpte2084:m=bt2020nc:r=limited:npl=80,format=yuv444p10le,pad=ceil(iw/2)*2:ceil(ih/2)*2,format=yuv420p10le":
-        "format=gbrpf32le,colorchannelmixer=rr=0.8:gg=0.8:bb=0.8,zscale=p=bt709,tonemap=mobius:param=0.3:desat=0:peak=10,zscale=t=bt709:m=bt709:r=limited,format=yuv444p,pad=ceil(iw/2)*2:ceil(ih/2)*2,format=yuv420p,sidedata=mode=delete:type=MASTERING_DISPLAY_METADATA,sidedata=mode=delete:type=CONTENT_LIGHT_LEVEL,sidedata=mode=delete:type=DYNAMIC_HDR_PLUS,sidedata=mode=delete:type=DOVI_RPU_BUFFER,sidedata=mode=delete:type=DOVI_METADATA")+",":"";
+            string hdrFilter=hdr&&!PqCaptureInput(options)?(preserveHdr?VideoColorConversion.CaptureToHdr:
+        VideoColorConversion.CaptureToSdr)+",":"";
             string codec=preserveHdr?(options.Nvidia?"hevc_nvenc":"libx265"):(options.Nvidia?"h264_nvenc":"libx264");
             // Padding to even sizes is left out for PQ capture input. The fps filter rounds down
             // only in CPU HDR mode.
@@ -130,7 +130,7 @@ public sealed class CaptureSession:IAsyncDisposable{
                     "|[f=mpegts:onfail=ignore:bsfs/v="+annexB+":mpegts_flags=+resend_headers:flush_packets=1]pipe:1"]);}
             else args.AddRange(["-movflags","+frag_keyframe+empty_moov+default_base_moof","-frag_duration","1000000","-flush_packets","1",path]);
             if(proxy!=null&&!options.SharedPreview){
-                args.AddRange(["-map",input,"-an","-vf",(hdr?"format=gbrpf32le,colorchannelmixer=rr=0.8:gg=0.8:bb=0.8,zscale=p=bt709,tonemap=mobius:param=0.3:desat=0:peak=10,zscale=t=bt709:m=bt709:r=limited,format=yuv444p,pad=ceil(iw/2)*2:ceil(ih/2)*2,format=yuv420p,sidedata=mode=delete:type=MASTERING_DISPLAY_METADATA,sidedata=mode=delete:type=CONTENT_LIGHT_LEVEL,sidedata=mode=delete:type=DYNAMIC_HDR_PLUS,sidedata=mode=delete:type=DOVI_RPU_BUFFER,sidedata=mode=delete:type=DOVI_METADATA,":"")+"fps="+Math.Min(frameRate,30).ToString(CultureInfo.InvariantCulture)+":start_time=0,"+PreviewScale(files.PreviewHeight),
+                args.AddRange(["-map",input,"-an","-vf",(hdr?VideoColorConversion.CaptureToSdr+",":"")+"fps="+Math.Min(frameRate,30).ToString(CultureInfo.InvariantCulture)+":start_time=0,"+PreviewScale(files.PreviewHeight),
                     "-c:v","libx264","-preset","ultrafast","-tune","zerolatency","-crf","24","-g","30",
                     "-pix_fmt","yuv420p","-threads","2",
                     "-movflags","+frag_keyframe+empty_moov+default_base_moof","-frag_duration","1000000","-flush_packets","1",proxy]);

@@ -215,7 +215,7 @@ internal static class VulkanHdrPipeline
                 // SDR sources are brought to the project's reference white on the GPU only when it
                 // differs from 203 nits.
                 string reference = color?.IsHdr != true && timeline.SdrReferenceWhiteNits != GeneratedHdr.ReferenceWhite
-                    ? ",libplacebo=format=rgba64le:colorspace=gbr:color_primaries=bt2020:color_trc=smpte2084:range=pc:alpha_mode=straight:peak_detect=0:tonemapping=clip:gamut_mode=clip:contrast_recovery=0:apply_filmgrain=0:apply_dolbyvision=0:deband=0:dithering=none:disable_linear=1" +
+                    ? ",libplacebo=" + GpuHdrFilters.Rgb +
                       GpuHdrFilters.SourceOutput(timeline.SdrReferenceWhiteNits, "1", fps) + ",format=vulkan"
                     : "";
                 filters.Add($"[{input++}:v]{clock.Filter},setpts=PTS-STARTPTS,setparams=color_primaries={ExportColor.SourcePrimaries(color)}:color_trc={colorspace}:" +
