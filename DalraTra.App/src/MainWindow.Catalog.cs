@@ -151,6 +151,7 @@ public partial class MainWindow
         // Each refresh replaces the manifest and then rebuilds both the categories and the cards.
         refresh.Click += async (_, _) => await RefreshCatalog();
         query.TextChanged += (_,_) => Display(); categories.SelectionChanged += (_,_) => Display();
+        RebuildCategories();
         Modal(title, new FrameworkElement[] { header, categories, new ScrollViewer { Content = items, Height = 330 }, info }, labels: true);
         // Modal is called before the refresh is awaited, so locally installed items show straight
         // away while the server catalog loads.
